@@ -1,0 +1,11 @@
+using System;
+
+namespace Components
+{
+    internal class BridgeException : Exception
+    {
+        internal BridgeException(string message) : base(message)
+        {
+        }
+    }
+}

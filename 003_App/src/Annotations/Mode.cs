@@ -1,0 +1,2 @@
+namespace Annotations;
+public enum Mode{Zero,One,Two}

@@ -1,0 +1,9 @@
+using App.Text;
+
+namespace App.Meshing 
+{ 
+    public static class ReaderDefaults
+    {
+        public static string DefaultLabel = StringTable.CachedText123();
+    }
+}
