@@ -61,7 +61,7 @@ internal sealed class RegistrationManager : IDisposable
         else
         {
             isUserReload = true;
-            RegistrationDialog.Show(Licensing.AppHost.Current().Options().MainWindow as Eto.Forms.Window, true);
+            RegistrationDialog.ShowDialog(Licensing.AppHost.Current().Options().MainWindow as Eto.Forms.Window, true);
             Licensing.AppHost.Current().Logger().SetAnonymizeUsageData(AnonymizeUsageData);
             isUserReload = false;
         }
@@ -354,7 +354,7 @@ internal sealed class RegistrationManager : IDisposable
         var res = task.Result;
         var userReg = res.Value;
 
-        if (userReg == null || userReg.Result == UserRegistration_Output.ResultStatus.Unknown)
+        if (userReg == null || userReg.Result == UserRegistration_Output.ResultStatus.Error)
             LogWriter.LogError(StringTable.GetText68(), StringTable.GetText70(), userReg == null ? res.ErrorText : userReg.ErrorText);
         else if (userReg.Result != UserRegistration_Output.ResultStatus.LicensesGranted)
         {

@@ -1,0 +1,45 @@
+using Dramevik.Cloud.DataTypes;
+
+namespace Licensing;
+
+/// <summary>
+/// The licensing part's view of the running product: its settings, registration state and the
+/// registration client. One instance is made when the plug-in loads.
+/// </summary>
+internal sealed class AppHost
+{
+    private static AppHost? current;
+
+    private readonly UserSettings settings;
+    private readonly RegistrationClient client = new();
+    private readonly string publicKeyPem;
+
+    internal AppHost(string appDataFolder, string publicKeyPem)
+    {
+        AppDataFolder = appDataFolder;
+        this.publicKeyPem = publicKeyPem;
+        settings = UserSettings.Load(Path.Combine(appDataFolder, UserSettings.FileName));
+    }
+
+    internal static AppHost? Current() => current;
+
+    internal static void SetCurrent(AppHost? host) => current = host;
+
+    internal string AppDataFolder { get; }
+
+    internal string LicensePublicKey() => publicKeyPem;
+
+    internal UserSettings Logger() => settings;
+
+    internal UserSettings ProfileStorage() => settings;
+
+    internal AppHost Options() => this;
+
+    internal object? MainWindow { get; set; }
+
+    internal AppHost Installation() => this;
+
+    internal Func<UserRegistration_Input, CancellationToken, Task<OperationResult<UserRegistration_Output>>> RegisterUser() => client.RegistrationHandler;
+
+    internal RegistrationClient Client() => client;
+}

@@ -1,0 +1,5 @@
+namespace Utility
+{
+    // The namespace that PrivacySetting.cs imports; the first commit holds none of its classes.
+    internal static class UtilityNamespace { }
+}
