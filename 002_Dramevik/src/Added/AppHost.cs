@@ -40,6 +40,4 @@ internal sealed class AppHost
     internal AppHost Installation() => this;
 
     internal Func<UserRegistration_Input, CancellationToken, Task<OperationResult<UserRegistration_Output>>> RegisterUser() => client.RegistrationHandler;
-
-    internal RegistrationClient Client() => client;
 }
