@@ -3,7 +3,7 @@ using Dramevik.Cloud.DataTypes;
 namespace Licensing;
 
 /// <summary>
-/// The licensing part's view of the running product: its settings, registration state and the
+/// The licensing part's view of the running product: its settings, the licence public key and the
 /// registration client. One instance is made when the plug-in loads.
 /// </summary>
 internal sealed class AppHost
@@ -16,7 +16,6 @@ internal sealed class AppHost
 
     internal AppHost(string appDataFolder, string publicKeyPem)
     {
-        AppDataFolder = appDataFolder;
         this.publicKeyPem = publicKeyPem;
         settings = UserSettings.Load(Path.Combine(appDataFolder, UserSettings.FileName));
     }
@@ -24,8 +23,6 @@ internal sealed class AppHost
     internal static AppHost? Current() => current;
 
     internal static void SetCurrent(AppHost? host) => current = host;
-
-    internal string AppDataFolder { get; }
 
     internal string LicensePublicKey() => publicKeyPem;
 

@@ -7,19 +7,16 @@ namespace Licensing;
 /// </summary>
 internal sealed class LicenseEntry
 {
-    internal static readonly LicenseEntry Empty = new(SignedLicense.Empty, LicenseData.Empty, false);
+    internal static readonly LicenseEntry Empty = new(LicenseData.Empty, false);
 
     private readonly LicenseData data;
     private readonly bool valid;
 
-    private LicenseEntry(SignedLicense signed, LicenseData data, bool valid)
+    private LicenseEntry(LicenseData data, bool valid)
     {
-        Signed = signed;
         this.data = data;
         this.valid = valid;
     }
-
-    internal SignedLicense Signed { get; }
 
     /// <summary>
     /// Reads the licence; it is valid only when its signature verifies with the product's public key,
@@ -38,7 +35,7 @@ internal sealed class LicenseEntry
                 && LicenseSigner.Verify(license, publicKey)
                 && data.RegistrationUUID == registrationUUID
                 && (!data.HasLicenseExpiration || data.LicenseExpirationUTC > DateTime.UtcNow);
-            return new LicenseEntry(license, data, valid);
+            return new LicenseEntry(data, valid);
         }
         catch (Exception ex)
         {
