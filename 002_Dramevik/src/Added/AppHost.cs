@@ -13,11 +13,14 @@ internal sealed class AppHost
     private readonly UserSettings settings;
     private readonly RegistrationClient client = new();
     private readonly string publicKeyPem;
+    private readonly RegistrationManager registration = new();
 
     internal AppHost(string appDataFolder, string publicKeyPem)
     {
         this.publicKeyPem = publicKeyPem;
         settings = UserSettings.Load(Path.Combine(appDataFolder, UserSettings.FileName));
+        if (!string.IsNullOrWhiteSpace(settings.Values().ServerAddress))
+            client.ServerAddress = settings.Values().ServerAddress;
     }
 
     internal static AppHost? Current() => current;
@@ -33,6 +36,14 @@ internal sealed class AppHost
     internal AppHost Options() => this;
 
     internal object? MainWindow { get; set; }
+
+    internal object? b() => MainWindow;
+
+    internal RegistrationManager AppState() => registration;
+
+    internal ProductTerm Telemetry() => new(registration.CurrentLicenseSet.UserLicense.Data());
+
+    internal FeatureFlagSet Workspace() => new(registration, settings.SettingsData());
 
     internal AppHost Installation() => this;
 

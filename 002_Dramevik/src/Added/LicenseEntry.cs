@@ -5,7 +5,7 @@ namespace Licensing;
 /// <summary>
 /// One signed licence of a <see cref="LicenseSet"/>, read and checked against the registration it was issued to.
 /// </summary>
-internal sealed class LicenseEntry
+internal sealed partial class LicenseEntry
 {
     internal static readonly LicenseEntry Empty = new(LicenseData.Empty, false);
 

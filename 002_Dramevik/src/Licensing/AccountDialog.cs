@@ -299,7 +299,7 @@ namespace Licensing
 			if (string.IsNullOrWhiteSpace(Registration.PendingOrganizationId))
 			{
 				var systemData = DisplayedLicenses.FindLicenseForOrganization(StringTable.GetText1());
-				var userOrg = systemData.IsValid ? systemData.License.UserOrganization : StringTable.GetText146();
+				var userOrg = systemData.IsValid() ? systemData.License.UserOrganization : StringTable.GetText146();
 				uxOrgLabel.Text = StringTable.GetText147() + userOrg + StringTable.GetText148();
 			}
 			else
@@ -344,7 +344,7 @@ namespace Licensing
 		/// <param name="isActiveLicense">A flag to determine whether the license is the active license in the running system.</param>
 		private static string LicenseToText(LicenseEntry license, bool isActiveLicense)
 		{
-			if (!license.IsValid)
+			if (!license.IsValid())
 			{
 				return isActiveLicense ? StringTable.GetText151() : StringTable.GetText150();
 			}

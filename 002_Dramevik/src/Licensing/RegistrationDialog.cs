@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using App.Text;
 using Eto.Drawing;
 using Eto.Forms;
+using Dramevik.Base;
 using Dramevik.Cloud.DataTypes;
 
 namespace Licensing

@@ -6,7 +6,7 @@ using Dramevik.Cloud.DataTypes;
 
 namespace Licensing;
 
-internal sealed class RegistrationManager : IDisposable
+internal sealed partial class RegistrationManager : IDisposable
 {
     private const string LicenseFileName = "rlp_licenses.lic";
 
