@@ -7,7 +7,7 @@ using System.Reflection;
 using Core;
 using Grasshopper.Kernel;
 using Text;
-using Dramevik.Cloud.DataTypes.LicenseData;
+using static Dramevik.Cloud.DataTypes.LicenseData;
 
 namespace Components
 {
@@ -112,7 +112,7 @@ namespace Components
 
             if (licenseCapabilities == null)
             {
-                licenseCapabilities = new List<LicenseType> { LicenseType.Gold, LicenseType.Silver };
+                licenseCapabilities = new List<LicenseType> { LicenseType.Commercial, LicenseType.NonCommercial };
             }
 
             SetLicenseCapabilities(licenseCapabilities);

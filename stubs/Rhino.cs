@@ -1,0 +1,612 @@
+// Plain stand-in for the CAD host (RhinoCommon, Grasshopper, GH_IO and the Windows Forms menu type they hand in),
+// which no registry serves. It holds only the members that the plug-in calls, enough for its code to run outside the host;
+// it draws nothing and keeps no document.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+
+namespace Rhino
+{
+    public static class RhinoApp
+    {
+        public static event EventHandler Closing;
+
+        public static Version Version { get; set; }
+
+        /// <summary>Called by the host when it shuts down.</summary>
+        public static void RaiseClosing() => Closing?.Invoke(null, EventArgs.Empty);
+    }
+
+    public class RhinoDoc
+    {
+        public static RhinoDoc ActiveDoc { get; set; } = new RhinoDoc();
+
+        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+
+        public DocObjects.Tables.ObjectTable Objects { get; } = new();
+    }
+}
+
+namespace Rhino.DocObjects
+{
+    public class ObjectAttributes { }
+}
+
+namespace Rhino.DocObjects.Tables
+{
+    public class ObjectTable
+    {
+        public List<object> Added { get; } = new();
+
+        public Guid AddPolyline(Rhino.Geometry.Polyline polyline)
+        {
+            Added.Add(polyline);
+            return Guid.NewGuid();
+        }
+    }
+}
+
+namespace Rhino.Geometry
+{
+    public struct Point3d
+    {
+        public double X, Y, Z;
+
+        public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public double DistanceTo(Point3d p) => Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y) + (Z - p.Z) * (Z - p.Z));
+
+        public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static Point3d operator /(Point3d a, double d) => new(a.X / d, a.Y / d, a.Z / d);
+    }
+
+    public struct Point3f
+    {
+        public float X, Y, Z;
+
+        public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+
+        public double DistanceTo(Point3f p) => ((Point3d)this).DistanceTo(p);
+
+        public static implicit operator Point3d(Point3f p) => new(p.X, p.Y, p.Z);
+    }
+
+    public struct Vector3d
+    {
+        public double X, Y, Z;
+
+        public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+    }
+
+    public struct Vector3f
+    {
+        public float X, Y, Z;
+
+        public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+    }
+
+    public struct Line
+    {
+        public Point3d From, To;
+
+        public Line(Point3d from, Point3d to) { From = from; To = to; }
+
+        public Line(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
+    }
+
+    public struct BoundingBox
+    {
+        public Point3d Min, Max;
+
+        public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
+        {
+            Min = new Point3d(minX, minY, minZ);
+            Max = new Point3d(maxX, maxY, maxZ);
+        }
+    }
+
+    public struct Transform { }
+
+    public abstract class SpaceMorph { }
+
+    public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot }
+
+    public class Curve
+    {
+        public List<Point3d> Points { get; } = new();
+
+        public bool IsValid => Points.Count > 1;
+
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots)
+        {
+            var curve = new NurbsCurve();
+            curve.Points.AddRange(points);
+            return curve;
+        }
+    }
+
+    public class NurbsCurve : Curve { }
+
+    public class PolylineCurve : Curve { }
+
+    public class Polyline : List<Point3d>
+    {
+        public Polyline() { }
+
+        public Polyline(IEnumerable<Point3d> points) : base(points) { }
+
+        public void Add(double x, double y, double z) => Add(new Point3d(x, y, z));
+
+        public PolylineCurve ToPolylineCurve()
+        {
+            var curve = new PolylineCurve();
+            curve.Points.AddRange(this);
+            return curve;
+        }
+
+        public NurbsCurve ToNurbsCurve()
+        {
+            var curve = new NurbsCurve();
+            curve.Points.AddRange(this);
+            return curve;
+        }
+    }
+
+    public struct MeshFace
+    {
+        public int A, B, C, D;
+
+        public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
+
+        public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
+
+        public bool IsTriangle => C == D;
+
+        public bool IsQuad => C != D;
+    }
+
+    public class MeshPoint
+    {
+        public int FaceIndex { get; set; } = -1;
+    }
+
+    public class MeshVertexList : IEnumerable<Point3f>
+    {
+        private readonly List<Point3f> points = new();
+
+        public int Count => points.Count;
+
+        public Point3f this[int index] { get => points[index]; set => points[index] = value; }
+
+        public int Add(float x, float y, float z)
+        {
+            points.Add(new Point3f(x, y, z));
+            return points.Count - 1;
+        }
+
+        public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
+
+        public int Add(Point3d p) => Add(p.X, p.Y, p.Z);
+
+        public Point3d Point3dAt(int index) => points[index];
+
+        internal void RemoveAt(int index) => points.RemoveAt(index);
+
+        public IEnumerator<Point3f> GetEnumerator() => points.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class MeshFaceList : IEnumerable<MeshFace>
+    {
+        private readonly List<MeshFace> faces = new();
+
+        public int Count => faces.Count;
+
+        public MeshFace this[int index] { get => faces[index]; set => faces[index] = value; }
+
+        public int AddFace(int a, int b, int c)
+        {
+            faces.Add(new MeshFace(a, b, c));
+            return faces.Count - 1;
+        }
+
+        public int AddFace(int a, int b, int c, int d)
+        {
+            faces.Add(new MeshFace(a, b, c, d));
+            return faces.Count - 1;
+        }
+
+        public void RemoveAt(int index) => faces.RemoveAt(index);
+
+        public IEnumerator<MeshFace> GetEnumerator() => faces.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class MeshVertexNormalList
+    {
+        private readonly Mesh mesh;
+        private readonly List<Vector3f> normals = new();
+
+        internal MeshVertexNormalList(Mesh mesh) => this.mesh = mesh;
+
+        public int Count => normals.Count;
+
+        public Vector3f this[int index] => normals[index];
+
+        public int Add(float x, float y, float z)
+        {
+            normals.Add(new Vector3f(x, y, z));
+            return normals.Count - 1;
+        }
+
+        /// <summary>Sets each vertex normal to the normalized sum of the normals of the faces around it.</summary>
+        public bool ComputeNormals()
+        {
+            var sums = new double[mesh.Vertices.Count, 3];
+            foreach (var f in mesh.Faces)
+            {
+                Point3d a = mesh.Vertices[f.A], b = mesh.Vertices[f.B], c = mesh.Vertices[f.C];
+                double ux = b.X - a.X, uy = b.Y - a.Y, uz = b.Z - a.Z, vx = c.X - a.X, vy = c.Y - a.Y, vz = c.Z - a.Z;
+                double nx = uy * vz - uz * vy, ny = uz * vx - ux * vz, nz = ux * vy - uy * vx;
+                foreach (int i in f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C })
+                {
+                    sums[i, 0] += nx; sums[i, 1] += ny; sums[i, 2] += nz;
+                }
+            }
+
+            normals.Clear();
+            for (int i = 0; i < mesh.Vertices.Count; i++)
+            {
+                double len = Math.Sqrt(sums[i, 0] * sums[i, 0] + sums[i, 1] * sums[i, 1] + sums[i, 2] * sums[i, 2]);
+                normals.Add(len > 0 ? new Vector3f((float)(sums[i, 0] / len), (float)(sums[i, 1] / len), (float)(sums[i, 2] / len)) : new Vector3f(0, 0, 1));
+            }
+
+            return true;
+        }
+    }
+
+    public class MeshNgon
+    {
+        private readonly uint[] boundary;
+
+        public MeshNgon(uint[] boundary) => this.boundary = boundary;
+
+        public uint[] BoundaryVertexIndexList() => boundary;
+    }
+
+    public class MeshNgonList : IEnumerable<MeshNgon>
+    {
+        private readonly Mesh mesh;
+        private readonly List<MeshNgon> ngons = new();
+
+        internal MeshNgonList(Mesh mesh) => this.mesh = mesh;
+
+        public int Count => ngons.Count;
+
+        /// <summary>Makes one n-gon of each face (the stand-in does not merge coplanar faces).</summary>
+        public int AddPlanarNgons(double tolerance)
+        {
+            foreach (var f in mesh.Faces)
+                ngons.Add(new MeshNgon(f.IsQuad ? new[] { (uint)f.A, (uint)f.B, (uint)f.C, (uint)f.D } : new[] { (uint)f.A, (uint)f.B, (uint)f.C }));
+            return mesh.Faces.Count;
+        }
+
+        public IEnumerator<MeshNgon> GetEnumerator() => ngons.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Mesh
+    {
+        public Mesh()
+        {
+            Normals = new MeshVertexNormalList(this);
+            Ngons = new MeshNgonList(this);
+        }
+
+        public MeshVertexList Vertices { get; } = new();
+
+        public MeshFaceList Faces { get; } = new();
+
+        public MeshVertexNormalList Normals { get; }
+
+        public MeshNgonList Ngons { get; }
+
+        public bool IsValid => Vertices.Count > 0 && Faces.Count > 0;
+
+        /// <summary>A fan of triangles over the polyline's points (its closing point left out).</summary>
+        public static Mesh CreateFromClosedPolyline(Polyline polyline)
+        {
+            var mesh = new Mesh();
+            int count = polyline.Count > 1 && polyline[0].DistanceTo(polyline[polyline.Count - 1]) == 0 ? polyline.Count - 1 : polyline.Count;
+            for (int i = 0; i < count; i++) mesh.Vertices.Add(polyline[i]);
+            for (int i = 1; i + 1 < count; i++) mesh.Faces.AddFace(0, i, i + 1);
+            return mesh;
+        }
+
+        public void Append(Mesh other)
+        {
+            int offset = Vertices.Count;
+            foreach (var p in other.Vertices) Vertices.Add(p.X, p.Y, p.Z);
+            foreach (var f in other.Faces) Faces.AddFace(f.A + offset, f.B + offset, f.C + offset, f.D + offset);
+        }
+
+        public bool UnifyNormals() => Normals.ComputeNormals();
+
+        /// <summary>Removes the vertices that no face uses.</summary>
+        public bool Compact()
+        {
+            var used = new HashSet<int>(Faces.SelectMany(f => new[] { f.A, f.B, f.C, f.D }));
+            for (int i = Vertices.Count - 1; i >= 0; i--)
+            {
+                if (used.Contains(i)) continue;
+                Vertices.RemoveAt(i);
+                for (int k = 0; k < Faces.Count; k++)
+                {
+                    var f = Faces[k];
+                    Faces[k] = new MeshFace(f.A > i ? f.A - 1 : f.A, f.B > i ? f.B - 1 : f.B, f.C > i ? f.C - 1 : f.C, f.D > i ? f.D - 1 : f.D);
+                }
+            }
+            return true;
+        }
+
+        /// <summary>Marks the vertices that lie on an edge used by only one face.</summary>
+        public bool[] GetNakedEdgePointStatus()
+        {
+            var edges = new Dictionary<(int, int), int>();
+            foreach (var f in Faces)
+            {
+                var v = f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
+                for (int i = 0; i < v.Length; i++)
+                {
+                    var key = (Math.Min(v[i], v[(i + 1) % v.Length]), Math.Max(v[i], v[(i + 1) % v.Length]));
+                    edges[key] = edges.TryGetValue(key, out int n) ? n + 1 : 1;
+                }
+            }
+            var naked = new bool[Vertices.Count];
+            foreach (var (key, n) in edges.Where(e => e.Value == 1)) { naked[key.Item1] = true; naked[key.Item2] = true; }
+            return naked;
+        }
+
+        /// <summary>The face whose centre lies nearest to the point.</summary>
+        public MeshPoint ClosestMeshPoint(Point3d point, double maximumDistance)
+        {
+            var result = new MeshPoint();
+            double best = double.MaxValue;
+            for (int i = 0; i < Faces.Count; i++)
+            {
+                var f = Faces[i];
+                Point3d c = ((Point3d)Vertices[f.A] + Vertices[f.B] + Vertices[f.C]) / 3;
+                double d = c.DistanceTo(point);
+                if (d < best && (maximumDistance <= 0 || d <= maximumDistance)) { best = d; result.FaceIndex = i; }
+            }
+            return result;
+        }
+    }
+}
+
+namespace Rhino.Display
+{
+    public class DisplayPipeline
+    {
+        public bool SupportsShading { get; set; }
+
+        public void DrawPolyline(IEnumerable<Rhino.Geometry.Point3d> polyline, Color color) { }
+    }
+
+    public class DisplayMaterial
+    {
+        public Color Diffuse { get; set; } = Color.White;
+
+        public double Transparency { get; set; }
+    }
+}
+
+namespace GH_IO.Serialization
+{
+    public interface GH_IWriter
+    {
+        void SetByteArray(string name, byte[] value);
+    }
+
+    public interface GH_IReader
+    {
+        bool ItemExists(string name);
+
+        byte[] GetByteArray(string name);
+    }
+
+    /// <summary>A chunk of named items, as the host keeps them in a document.</summary>
+    public class GH_Chunk : GH_IWriter, GH_IReader
+    {
+        private readonly Dictionary<string, byte[]> items = new();
+
+        public void SetByteArray(string name, byte[] value) => items[name] = value;
+
+        public bool ItemExists(string name) => items.ContainsKey(name);
+
+        public byte[] GetByteArray(string name) => items[name];
+    }
+}
+
+namespace System.Windows.Forms
+{
+    public class ToolStripItem
+    {
+        public string Text { get; set; }
+
+        public event EventHandler Click;
+
+        public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
+    }
+
+    public class ToolStripDropDown
+    {
+        public List<ToolStripItem> Items { get; } = new();
+    }
+}
+
+namespace Grasshopper.Kernel
+{
+    public enum GH_LoadingInstruction { Proceed, Abort }
+
+    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8 }
+
+    public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
+
+    public abstract class GH_AssemblyPriority
+    {
+        public abstract GH_LoadingInstruction PriorityLoad();
+    }
+
+    public abstract class GH_AssemblyInfo
+    {
+        public virtual string Name => null;
+        public virtual Bitmap Icon => null;
+        public virtual string Description => null;
+        public virtual Guid Id => Guid.Empty;
+        public virtual string AuthorName => null;
+        public virtual string AuthorContact => null;
+        public virtual string AssemblyVersion => null;
+    }
+
+    public class GH_PreviewWireArgs
+    {
+        public Rhino.Display.DisplayPipeline Pipeline { get; set; } = new();
+    }
+
+    public class GH_PreviewMeshArgs
+    {
+        public Rhino.Display.DisplayPipeline Pipeline { get; set; } = new();
+
+        public Rhino.Display.DisplayMaterial Material { get; set; } = new();
+    }
+
+    public interface IGH_PreviewData
+    {
+        Rhino.Geometry.BoundingBox ClippingBox { get; }
+
+        void DrawViewportWires(GH_PreviewWireArgs args);
+
+        void DrawViewportMeshes(GH_PreviewMeshArgs args);
+    }
+
+    public interface IGH_BakeAwareData
+    {
+        bool BakeGeometry(Rhino.RhinoDoc doc, Rhino.DocObjects.ObjectAttributes att, out Guid obj_guid);
+    }
+
+    public interface IGH_DataAccess { }
+
+    public class GH_InputParamManager { }
+
+    public class GH_OutputParamManager { }
+
+    public abstract class GH_Component
+    {
+        private readonly List<(GH_RuntimeMessageLevel Level, string Text)> messages = new();
+
+        protected GH_Component(string name, string nickname, string description, string category, string subCategory)
+        {
+            Name = name;
+            NickName = nickname;
+            Description = description;
+            Category = category;
+            SubCategory = subCategory;
+        }
+
+        public string Name { get; set; }
+        public string NickName { get; set; }
+        public string Description { get; set; }
+        public string Category { get; set; }
+        public string SubCategory { get; set; }
+        public Guid InstanceGuid { get; } = Guid.NewGuid();
+        public int RunCount { get; protected set; }
+        public TimeSpan ProcessorTime { get; protected set; }
+
+        public abstract Guid ComponentGuid { get; }
+        public virtual GH_Exposure Exposure => GH_Exposure.primary;
+        protected virtual Bitmap Icon => null;
+
+        protected abstract void RegisterInputParams(GH_InputParamManager pManager);
+        protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
+        protected virtual void BeforeSolveInstance() { }
+        protected abstract void SolveInstance(IGH_DataAccess DA);
+        protected virtual void AfterSolveInstance() { }
+
+        public virtual void AppendAdditionalMenuItems(System.Windows.Forms.ToolStripDropDown menu) { }
+
+        public System.Windows.Forms.ToolStripItem Menu_AppendItem(System.Windows.Forms.ToolStripDropDown menu, string text, EventHandler click)
+        {
+            var item = new System.Windows.Forms.ToolStripItem { Text = text };
+            item.Click += click;
+            menu.Items.Add(item);
+            return item;
+        }
+
+        public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => messages.Add((level, text));
+
+        public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
+
+        /// <summary>What the host does to solve the component once: before, one solve, after.</summary>
+        public void ComputeData(IGH_DataAccess access)
+        {
+            messages.Clear();
+            BeforeSolveInstance();
+            RunCount++;
+            SolveInstance(access);
+            AfterSolveInstance();
+        }
+    }
+}
+
+namespace Grasshopper.Kernel.Types
+{
+    public interface IGH_Goo
+    {
+        bool IsValid { get; }
+    }
+
+    public interface IGH_GeometricGoo : IGH_Goo
+    {
+        Rhino.Geometry.BoundingBox Boundingbox { get; }
+    }
+
+    public abstract class GH_Goo<T> : IGH_Goo
+    {
+        public T Value { get; set; }
+
+        public abstract bool IsValid { get; }
+        public abstract string TypeName { get; }
+        public abstract string TypeDescription { get; }
+        public abstract IGH_Goo Duplicate();
+        public virtual object ScriptVariable() => Value;
+        public virtual bool CastTo<Q>(out Q target) { target = default; return false; }
+        public virtual bool CastFrom(object source) => false;
+        public virtual bool Write(GH_IO.Serialization.GH_IWriter writer) => true;
+        public virtual bool Read(GH_IO.Serialization.GH_IReader reader) => true;
+    }
+
+    public abstract class GH_GeometricGoo<T> : GH_Goo<T>, IGH_GeometricGoo
+    {
+        public abstract Rhino.Geometry.BoundingBox Boundingbox { get; }
+        public abstract IGH_GeometricGoo DuplicateGeometry();
+        public abstract Rhino.Geometry.BoundingBox GetBoundingBox(Rhino.Geometry.Transform xform);
+        public abstract IGH_GeometricGoo Transform(Rhino.Geometry.Transform xform);
+        public abstract IGH_GeometricGoo Morph(Rhino.Geometry.SpaceMorph xmorph);
+    }
+
+    public class GH_Curve : GH_Goo<Rhino.Geometry.Curve>
+    {
+        public GH_Curve(Rhino.Geometry.Curve curve) => Value = curve;
+
+        public override bool IsValid => Value != null && Value.IsValid;
+        public override string TypeName => nameof(GH_Curve);
+        public override string TypeDescription => nameof(GH_Curve);
+        public override IGH_Goo Duplicate() => new GH_Curve(Value);
+    }
+}
