@@ -129,7 +129,12 @@ namespace Rhino.Geometry
 
     public class NurbsCurve : Curve { }
 
-    public class PolylineCurve : Curve { }
+    public class PolylineCurve : Curve
+    {
+        public PolylineCurve() { }
+
+        public PolylineCurve(IEnumerable<Point3d> points) => Points.AddRange(points);
+    }
 
     public class Polyline : List<Point3d>
     {
@@ -138,6 +143,8 @@ namespace Rhino.Geometry
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
 
         public void Add(double x, double y, double z) => Add(new Point3d(x, y, z));
+
+        public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) == 0;
 
         public PolylineCurve ToPolylineCurve()
         {
@@ -396,6 +403,10 @@ namespace Rhino.Display
         public bool SupportsShading { get; set; }
 
         public void DrawPolyline(IEnumerable<Rhino.Geometry.Point3d> polyline, Color color) { }
+
+        public void DrawMeshShaded(Rhino.Geometry.Mesh mesh, DisplayMaterial material) { }
+
+        public void DrawMeshWires(Rhino.Geometry.Mesh mesh, Color color) { }
     }
 
     public class DisplayMaterial
@@ -500,11 +511,190 @@ namespace Grasshopper.Kernel
         bool BakeGeometry(Rhino.RhinoDoc doc, Rhino.DocObjects.ObjectAttributes att, out Guid obj_guid);
     }
 
-    public interface IGH_DataAccess { }
+    public enum GH_ParamAccess { item, list, tree }
 
-    public class GH_InputParamManager { }
+    public enum GH_GetterResult { success, cancel, accept }
 
-    public class GH_OutputParamManager { }
+    /// <summary>A parameter of a component: its names, access and the data it holds in this solution.</summary>
+    public class GH_ParamSpec
+    {
+        public string Name { get; set; }
+        public string NickName { get; set; }
+        public string Description { get; set; }
+        public GH_ParamAccess Access { get; set; }
+        public bool Optional { get; set; }
+        public object Default { get; set; }
+    }
+
+    public abstract class GH_ParamManager
+    {
+        internal readonly List<GH_ParamSpec> Params = new();
+
+        public int ParamCount => Params.Count;
+
+        public GH_ParamSpec this[int index] => Params[index];
+
+        protected int Add(string name, string nick, string description, GH_ParamAccess access, object defaultValue = null)
+        {
+            Params.Add(new GH_ParamSpec { Name = name, NickName = nick, Description = description, Access = access, Default = defaultValue });
+            return Params.Count - 1;
+        }
+
+        public int AddNumberParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddNumberParameter(string name, string nick, string description, GH_ParamAccess access, double defaultValue) => Add(name, nick, description, access, defaultValue);
+        public int AddIntegerParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddIntegerParameter(string name, string nick, string description, GH_ParamAccess access, int defaultValue) => Add(name, nick, description, access, defaultValue);
+        public int AddTextParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddTextParameter(string name, string nick, string description, GH_ParamAccess access, string defaultValue) => Add(name, nick, description, access, defaultValue);
+        public int AddBooleanParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddBooleanParameter(string name, string nick, string description, GH_ParamAccess access, bool defaultValue) => Add(name, nick, description, access, defaultValue);
+        public int AddColourParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddCurveParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddGenericParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddMeshParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddVectorParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddPointParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddParameter(IGH_Param param) => Add(param.Name, param.NickName, param.Description, param.Access);
+        public int AddParameter(IGH_Param param, string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+    }
+
+    public interface IGH_Param
+    {
+        string Name { get; }
+        string NickName { get; }
+        string Description { get; }
+        GH_ParamAccess Access { get; }
+    }
+
+    public interface IGH_DataAccess
+    {
+        bool GetData<T>(int index, ref T destination);
+        bool GetData<T>(string name, ref T destination);
+        bool GetDataList<T>(int index, List<T> list);
+        bool GetDataList<T>(string name, List<T> list);
+        bool GetDataTree<T>(int index, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo;
+        bool GetDataTree<T>(string name, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo;
+        bool SetData(int index, object data);
+        bool SetData(string name, object data);
+        bool SetDataList(int index, IEnumerable data);
+        bool SetDataList(string name, IEnumerable data);
+        bool SetDataTree(int index, object tree);
+    }
+
+    /// <summary>The data of one solution: the inputs the host hands in and the outputs the component sets, by parameter.</summary>
+    public class GH_DataAccess : IGH_DataAccess
+    {
+        private readonly GH_Component component;
+
+        public GH_DataAccess(GH_Component component) => this.component = component;
+
+        public Dictionary<int, object> Inputs { get; } = new();
+
+        public Dictionary<int, object> Outputs { get; } = new();
+
+        private int In(string name) => component.InputParams.FindIndex(p => p.Name == name);
+
+        private int Out(string name) => component.OutputParams.FindIndex(p => p.Name == name);
+
+        private object Input(int index) => Inputs.TryGetValue(index, out var value) ? value : index >= 0 && index < component.InputParams.Count ? component.InputParams[index].Default : null;
+
+        public bool GetData<T>(int index, ref T destination)
+        {
+            object value = Input(index);
+            if (value is Types.IGH_Goo goo && !(goo is T)) value = goo.ScriptVariable();
+            if (value is T typed) { destination = typed; return true; }
+            if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(typeof(T))) { destination = (T)Convert.ChangeType(value, typeof(T)); return true; }
+            return false;
+        }
+
+        public bool GetData<T>(string name, ref T destination) => GetData(In(name), ref destination);
+
+        public bool GetDataList<T>(int index, List<T> list)
+        {
+            if (Input(index) is not IEnumerable values) return false;
+            foreach (var value in values)
+            {
+                T item = default;
+                var single = new GH_DataAccess(component);
+                single.Inputs[index] = value;
+                if (single.GetData(index, ref item)) list.Add(item);
+            }
+            return true;
+        }
+
+        public bool GetDataList<T>(string name, List<T> list) => GetDataList(In(name), list);
+
+        public bool GetDataTree<T>(int index, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo
+        {
+            tree = Input(index) as Data.GH_Structure<T>;
+            return tree != null;
+        }
+
+        public bool GetDataTree<T>(string name, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo => GetDataTree(In(name), out tree);
+
+        public bool SetData(int index, object data) { Outputs[index] = data; return true; }
+
+        public bool SetData(string name, object data) => SetData(Out(name), data);
+
+        public bool SetDataList(int index, IEnumerable data) { Outputs[index] = data?.Cast<object>().ToList(); return true; }
+
+        public bool SetDataList(string name, IEnumerable data) => SetDataList(Out(name), data);
+
+        public bool SetDataTree(int index, object tree) { Outputs[index] = tree; return true; }
+    }
+
+    public interface IGH_PreviewArgs
+    {
+        Rhino.Display.DisplayPipeline Display { get; }
+    }
+
+    public interface IGH_PreviewObject
+    {
+        bool Hidden { get; set; }
+        bool IsPreviewCapable { get; }
+        Rhino.Geometry.BoundingBox ClippingBox { get; }
+        void DrawViewportWires(IGH_PreviewArgs args);
+        void DrawViewportMeshes(IGH_PreviewArgs args);
+    }
+
+    public class GH_Document
+    {
+        public delegate void GH_ScheduleDelegate(GH_Document doc);
+
+        public List<GH_ScheduleDelegate> Scheduled { get; } = new();
+
+        public void ScheduleSolution(int delay, GH_ScheduleDelegate callback) => Scheduled.Add(callback);
+    }
+
+    /// <summary>A parameter that keeps data of its own, as the host's persistent parameters do.</summary>
+    public abstract class GH_PersistentParam<T> where T : class, Types.IGH_Goo
+    {
+        protected GH_PersistentParam(string name, string nickname, string description, string category, string subCategory)
+        {
+            Name = name;
+            NickName = nickname;
+            Description = description;
+            Category = category;
+            SubCategory = subCategory;
+        }
+
+        public string Name { get; set; }
+        public string NickName { get; set; }
+        public string Description { get; set; }
+        public string Category { get; set; }
+        public string SubCategory { get; set; }
+        public Data.GH_Structure<T> PersistentData { get; } = new();
+
+        public abstract Guid ComponentGuid { get; }
+        public virtual GH_Exposure Exposure => GH_Exposure.primary;
+        protected virtual Bitmap Icon => null;
+        protected abstract GH_GetterResult Prompt_Singular(ref T value);
+        protected abstract GH_GetterResult Prompt_Plural(ref List<T> values);
+
+        public Rhino.Geometry.BoundingBox Preview_ComputeClippingBox() => default;
+        public void Preview_DrawWires(IGH_PreviewArgs args) { }
+        public void Preview_DrawMeshes(IGH_PreviewArgs args) { }
+    }
 
     public abstract class GH_Component
     {
@@ -519,12 +709,37 @@ namespace Grasshopper.Kernel
             SubCategory = subCategory;
         }
 
+        public class GH_InputParamManager : GH_ParamManager { }
+
+        public class GH_OutputParamManager : GH_ParamManager { }
+
         public string Name { get; set; }
         public string NickName { get; set; }
         public string Description { get; set; }
         public string Category { get; set; }
         public string SubCategory { get; set; }
+        public string Message { get; set; }
         public Guid InstanceGuid { get; } = Guid.NewGuid();
+        public GH_Document Document { get; set; } = new();
+        public int ExpireCount { get; private set; }
+        public List<GH_ParamSpec> InputParams => inputs.Params;
+        public List<GH_ParamSpec> OutputParams => outputs.Params;
+
+        private GH_InputParamManager inputs;
+        private GH_OutputParamManager outputs;
+
+        public GH_Document OnPingDocument() => Document;
+
+        public void ExpireSolution(bool recompute) => ExpireCount++;
+
+        /// <summary>What the host does when it places the component: it asks for its parameters.</summary>
+        public void CreateParameters()
+        {
+            inputs = new GH_InputParamManager();
+            outputs = new GH_OutputParamManager();
+            RegisterInputParams(inputs);
+            RegisterOutputParams(outputs);
+        }
         public int RunCount { get; protected set; }
         public TimeSpan ProcessorTime { get; protected set; }
 
@@ -537,6 +752,13 @@ namespace Grasshopper.Kernel
         protected virtual void BeforeSolveInstance() { }
         protected abstract void SolveInstance(IGH_DataAccess DA);
         protected virtual void AfterSolveInstance() { }
+
+        public bool Hidden { get; set; }
+        public virtual bool IsPreviewCapable => false;
+        public virtual Rhino.Geometry.BoundingBox ClippingBox => default;
+        public virtual void DrawViewportWires(IGH_PreviewArgs args) { }
+        public virtual void DrawViewportMeshes(IGH_PreviewArgs args) { }
+        public virtual void ClearData() { }
 
         public virtual void AppendAdditionalMenuItems(System.Windows.Forms.ToolStripDropDown menu) { }
 
@@ -564,11 +786,105 @@ namespace Grasshopper.Kernel
     }
 }
 
+namespace Grasshopper
+{
+    public static class Instances
+    {
+        public static GUI.Canvas.GH_Canvas ActiveCanvas { get; set; } = new();
+    }
+}
+
+namespace Grasshopper.GUI.Canvas
+{
+    public class GH_Canvas
+    {
+        public Kernel.GH_Document Document { get; set; } = new();
+    }
+}
+
+namespace Grasshopper.Kernel.Attributes
+{
+    /// <summary>Holds the namespace the plug-in imports; the stand-in draws no component.</summary>
+    public class GH_ComponentAttributes { }
+}
+
+namespace Grasshopper.Kernel.Parameters
+{
+    public class Param_Integer : IGH_Param
+    {
+        public string Name { get; set; }
+        public string NickName { get; set; }
+        public string Description { get; set; }
+        public GH_ParamAccess Access { get; set; }
+        public Data.GH_Structure<Types.GH_Integer> PersistentData { get; } = new();
+    }
+}
+
+namespace Grasshopper.Kernel.Data
+{
+    public class GH_Path : IEquatable<GH_Path>
+    {
+        public GH_Path(params int[] indices) => Indices = indices;
+
+        public int[] Indices { get; }
+
+        public GH_Path AppendElement(int index) => new(Indices.Append(index).ToArray());
+
+        public bool Equals(GH_Path other) => other != null && Indices.SequenceEqual(other.Indices);
+
+        public override bool Equals(object obj) => Equals(obj as GH_Path);
+
+        public override int GetHashCode() => Indices.Aggregate(17, (h, i) => h * 31 + i);
+
+        public override string ToString() => "{" + string.Join(";", Indices) + "}";
+    }
+
+    /// <summary>A data tree: lists of items under paths, in the order the paths were first used.</summary>
+    public class GH_Structure<T> where T : Types.IGH_Goo
+    {
+        private readonly List<GH_Path> paths = new();
+        private readonly Dictionary<GH_Path, List<T>> branches = new();
+
+        public IList<GH_Path> Paths => paths;
+
+        public IEnumerable<T> AllData(bool skipNulls) => paths.SelectMany(p => branches[p]).Where(x => !skipNulls || x != null);
+
+        public int DataCount => branches.Values.Sum(b => b.Count);
+
+        public List<T> get_Branch(GH_Path path) => branches.TryGetValue(path, out var branch) ? branch : null;
+
+        private List<T> Branch(GH_Path path)
+        {
+            if (!branches.TryGetValue(path, out var branch))
+            {
+                branch = new List<T>();
+                branches[path] = branch;
+                paths.Add(path);
+            }
+            return branch;
+        }
+
+        public void Append(T item) => Branch(new GH_Path(0)).Add(item);
+
+        public void Append(T item, GH_Path path) => Branch(path).Add(item);
+
+        public void AppendRange(IEnumerable<T> items, GH_Path path) => Branch(path).AddRange(items);
+
+        public void Clear()
+        {
+            paths.Clear();
+            branches.Clear();
+        }
+    }
+}
+
 namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo
     {
         bool IsValid { get; }
+
+        object ScriptVariable();
     }
 
     public interface IGH_GeometricGoo : IGH_Goo
@@ -598,6 +914,36 @@ namespace Grasshopper.Kernel.Types
         public abstract Rhino.Geometry.BoundingBox GetBoundingBox(Rhino.Geometry.Transform xform);
         public abstract IGH_GeometricGoo Transform(Rhino.Geometry.Transform xform);
         public abstract IGH_GeometricGoo Morph(Rhino.Geometry.SpaceMorph xmorph);
+    }
+
+    public class GH_Number : GH_Goo<double>
+    {
+        public GH_Number(double value) => Value = value;
+
+        public override bool IsValid => !double.IsNaN(Value);
+        public override string TypeName => nameof(GH_Number);
+        public override string TypeDescription => nameof(GH_Number);
+        public override IGH_Goo Duplicate() => new GH_Number(Value);
+    }
+
+    public class GH_Integer : GH_Goo<int>
+    {
+        public GH_Integer(int value) => Value = value;
+
+        public override bool IsValid => true;
+        public override string TypeName => nameof(GH_Integer);
+        public override string TypeDescription => nameof(GH_Integer);
+        public override IGH_Goo Duplicate() => new GH_Integer(Value);
+    }
+
+    public class GH_String : GH_Goo<string>
+    {
+        public GH_String(string value) => Value = value;
+
+        public override bool IsValid => Value != null;
+        public override string TypeName => nameof(GH_String);
+        public override string TypeDescription => nameof(GH_String);
+        public override IGH_Goo Duplicate() => new GH_String(Value);
     }
 
     public class GH_Curve : GH_Goo<Rhino.Geometry.Curve>

@@ -9,8 +9,8 @@ namespace Core.am
     /// twenty lists of values per vertex or segment, one scalar and one more list. Getters and setters keep
     /// the names that the goo type reads and writes them by: a()/A(PolyLine3d) the polyline, B()/A(LineMode) the kind,
     /// A()/A(List&lt;PolyLine3d&gt;) the further polylines, M()/a(double) the scalar, m()/K(list) the last list,
-    /// and the twenty lists in the order b, C, c, D, d, E, e, F, f, G, g, H, h, J, j, K, k, L, l (getters)
-    /// and A, a, B, b, C, c, D, d, E, e, F, f, G, H, h, I, i, J, j (setters).
+    /// the nineteen stored lists in the order b, C, c, D, d, E, e, F, f, G, g, H, h, J, j, K, k, L, l (getters)
+    /// and A, a, B, b, C, c, D, d, E, e, F, f, G, H, h, I, i, J, j (setters), and I(), one more list.
     /// </summary>
     public class PolylineData
     {
@@ -28,7 +28,7 @@ namespace Core.am
             f
         }
 
-        private const int ListCount = 19;
+        private const int ListCount = 20;
 
         private PolyLine3d polyline = new PolyLine3d();
         private LineMode mode = LineMode.Unspecified;
@@ -71,6 +71,9 @@ namespace Core.am
         public List<double> k() => lists[16];
         public List<double> L() => lists[17];
         public List<double> l() => lists[18];
+
+        /// <summary>A list that the decomposer reads; the goo type does not store it and no setter of the first commit fills it.</summary>
+        public List<double> I() => lists[19];
 
         public void A(List<double> value) => Set(0, value);
         public void a(List<double> value) => Set(1, value);

@@ -7,6 +7,8 @@ using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using g4;
 using Core;
+using Core.am;
+using Vector3d = g4.Vector3d;
 using Text;
 namespace Components
 {
