@@ -69,12 +69,12 @@ public class MeshWriter : IMeshWriter
             }
 
             // write vertices
-            plyWriter.AddVertices(vertices);
+            plyWriter.SetPositions(vertices);
             if (bColors) {
-                plyWriter.AddColors(colors);
+                plyWriter.SetColors(colors);
             }
             if (bNormals) {
-                plyWriter.AddNormals(normals);
+                plyWriter.SetNormals(normals);
             }
 
             List<List<int>> triangles = new List<List<int>>();
@@ -82,7 +82,7 @@ public class MeshWriter : IMeshWriter
                 Index3i vt = mesh.GetTriangle(tid);
                 triangles.Add(new List<int> { mapV[vt[0]], mapV[vt[1]], mapV[vt[2]] });
             }
-            plyWriter.AddFaces<int>(triangles);
+            plyWriter.SetIndices<int>(triangles);
 
 
             if (options.ProgressFunc != null)

@@ -56,7 +56,7 @@ namespace Annotations
             return c;
         }
 
-        public void SetColumn<T>(string propertyName, List<T> data) where T : struct
+        public void SetValues<T>(string propertyName, List<T> data) where T : struct
         {
             if (data.Count != this.RowCount())
             {
@@ -67,7 +67,7 @@ namespace Annotations
             this.Columns().Add(new ValueColumn<T>(propertyName, data));
         }
 
-        public void SetColumn<T>(string propertyName, List<List<T>> data) where T : struct
+        public void SetValues<T>(string propertyName, List<List<T>> data) where T : struct
         {
             if (data.Count != this.RowCount())
             {
