@@ -9,8 +9,8 @@ namespace Core
         /// <summary>A polyline through the vertices, in their order.</summary>
         public static PolyLine3d A(List<Vector3d> vertices) => new PolyLine3d(vertices);
 
-        /// <summary>Whether the polyline's first and last vertex coincide within the tolerance.</summary>
+        /// <summary>Whether the polyline's first and last vertex coincide within the tolerance (the geometry core's IsClosed).</summary>
         public static bool A(PolyLine3d polyline, double tolerance) =>
-            polyline != null && polyline.VertexCount > 1 && polyline.Start.EpsilonEqual(polyline.End, tolerance);
+            polyline != null && App.Meshing.GeometryExtensions.IsClosed(polyline, tolerance);
     }
 }
