@@ -1,5 +1,5 @@
 // Small working replacement for the part of SharpGLTF.Toolkit that the project calls (no registry here serves the
-// Toolkit): the With* helpers that fill a mesh primitive and a node, written on SharpGLTF.Core, which is served.
+// Toolkit): the With* helpers that fill a mesh primitive and a node, and GetVertices, written on SharpGLTF.Core, which is served.
 using System;
 using System.Collections.Generic;
 using System.Numerics;
@@ -58,6 +58,8 @@ namespace SharpGLTF.Schema2
             primitive.Material = material;
             return primitive;
         }
+
+        public static Accessor GetVertices(this MeshPrimitive primitive, string attribute) => primitive.GetVertexAccessor(attribute);
 
         public static Node WithMesh(this Node node, Mesh mesh)
         {

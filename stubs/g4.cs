@@ -58,6 +58,8 @@ namespace g4
 
         public Vector3f(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
+        public Vector3f(double x, double y, double z) : this((float)x, (float)y, (float)z) { }
+
         public static Vector3f operator -(Vector3f a) => new(-a.x, -a.y, -a.z);
     }
 
@@ -96,7 +98,13 @@ namespace g4
 
         public Index3i(int a, int b, int c) { this.a = a; this.b = b; this.c = c; }
 
-        public int this[int i] => i == 0 ? a : i == 1 ? b : c;
+        public Index3i(int[] values) : this(values[0], values[1], values[2]) { }
+
+        public int this[int i]
+        {
+            get => i == 0 ? a : i == 1 ? b : c;
+            set { if (i == 0) a = value; else if (i == 1) b = value; else c = value; }
+        }
     }
 
     /// <summary>A segment from P0 to P1; its parameter t runs from -Extent to Extent about the Center.</summary>
@@ -425,6 +433,7 @@ namespace g4
         public Vector3f n;
         public Vector3f c;
         public Vector2f uv;
+        public bool bHaveN, bHaveC, bHaveUV;
     }
 
     public enum MeshHints { None = 0, IsCompact = 1 }
@@ -657,6 +666,72 @@ namespace g4
         public string message;
 
         public IOWriteResult(IOCode code, string message) { this.code = code; this.message = message; }
+    }
+
+    public struct IOReadResult
+    {
+        public IOCode code;
+        public string message;
+
+        public IOReadResult(IOCode code, string message) { this.code = code; this.message = message; }
+    }
+
+    public delegate void ParsingMessagesHandler(string message, object extraData);
+
+    public class ReadOptions
+    {
+        public static readonly ReadOptions Defaults = new();
+    }
+
+    /// <summary>Where a reader puts what it reads: one or more meshes, their vertices, triangles and metadata.</summary>
+    public interface IMeshBuilder
+    {
+        int AppendNewMesh(bool normals, bool colors, bool uvs, bool groups);
+        int AppendNewMesh(DMesh3 mesh);
+        int AppendVertex(NewVertexInfo info);
+        int AppendTriangle(int a, int b, int c);
+        void AppendMetaData(string key, object data);
+    }
+
+    public class DMesh3Builder : IMeshBuilder
+    {
+        public List<DMesh3> Meshes { get; } = new();
+
+        private DMesh3 Current => Meshes[Meshes.Count - 1];
+
+        public int AppendNewMesh(bool normals, bool colors, bool uvs, bool groups)
+        {
+            Meshes.Add(new DMesh3(normals, colors, uvs, groups));
+            return Meshes.Count - 1;
+        }
+
+        public int AppendNewMesh(DMesh3 mesh)
+        {
+            Meshes.Add(mesh);
+            return Meshes.Count - 1;
+        }
+
+        public int AppendVertex(NewVertexInfo info) => Current.AppendVertex(info);
+
+        public int AppendTriangle(int a, int b, int c) => Current.AppendTriangle(a, b, c);
+
+        public void AppendMetaData(string key, object data) => Current.AttachMetadata(key, data);
+    }
+
+    public interface IMeshReader
+    {
+        IOReadResult Read(BinaryReader reader, ReadOptions options, IMeshBuilder builder);
+
+        IOReadResult Read(TextReader reader, ReadOptions options, IMeshBuilder builder);
+    }
+
+    public interface MeshFormatReader
+    {
+        List<string> SupportedExtensions { get; }
+
+        IOReadResult ReadFile(string filename, IMeshBuilder builder, ReadOptions options, ParsingMessagesHandler messages);
+
+        IOReadResult ReadFile(Stream stream, IMeshBuilder builder, ReadOptions options, ParsingMessagesHandler messages);
     }
 
     public class WriteOptions
