@@ -13,9 +13,11 @@ using Grasshopper.Kernel;
 public static class Program
 {
     [STAThread]
-    public static int Main(string[] args)
+    public static int Main(string[] args) => Run(args.Length > 0 ? double.Parse(args[0]) : 5, null);
+
+    /// <summary>Runs the host; <paramref name="afterLoad"/>, when given, is what the user does next in the same session.</summary>
+    public static int Run(double closeAfter, Action afterLoad)
     {
-        double closeAfter = args.Length > 0 ? double.Parse(args[0]) : 5;
         using var server = new Stubs.LicenceServer(18080);
         string config = Path.Combine(Path.GetTempPath(), "security-example-" + Guid.NewGuid().ToString("N"));
         PrepareSettings(config, server.Address);
@@ -28,6 +30,7 @@ public static class Program
             closer.Elapsed += (ts, te) => CloseLikeAUser(app);
             closer.Start();
             result = Load(Assembly.Load("Security.Components"));
+            afterLoad?.Invoke();
             closer.Stop();
             Rhino.RhinoApp.RaiseClosing();
             app.Quit();

@@ -11,7 +11,10 @@ public class LoadHookTests
     [Fact]
     public void PluginLoadsThroughItsHookAndHoldsNoLicenceWithoutOne()
     {
-        Assert.Equal(0, Program.Main(["1"]));
+        bool portalClosed = false;
+        Assert.Equal(0, Program.Run(1, () => { global::A.M.A(null); portalClosed = true; }));
+
+        Assert.True(portalClosed);
 
         Assert.Equal(Dramevik.Cloud.DataTypes.LicenseData.LicenseType.None, global::A.AppContext.A().f().E());
     }
