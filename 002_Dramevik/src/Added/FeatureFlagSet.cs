@@ -23,6 +23,7 @@ internal sealed class FeatureFlagSet
 
     internal bool UseFlags { get; }
 
+    // Nothing in the first commit sets flags by hand or gives defaults: these two stay empty until something does.
     internal Dictionary<string, string> OverrideFlags { get; } = new();
 
     internal Dictionary<string, string> LicenseFlags { get; } = new();
