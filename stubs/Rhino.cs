@@ -598,13 +598,21 @@ namespace Grasshopper.Kernel
 
         private object Input(int index) => Inputs.TryGetValue(index, out var value) ? value : index >= 0 && index < component.InputParams.Count ? component.InputParams[index].Default : null;
 
+        /// <summary>Unwraps a goo and converts the value to <typeparamref name="T"/> where it can.</summary>
+        private static bool TryCast<T>(object value, out T result)
+        {
+            if (value is Types.IGH_Goo goo && !(goo is T)) value = goo.ScriptVariable();
+            if (value is T typed) { result = typed; return true; }
+            if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(typeof(T))) { result = (T)Convert.ChangeType(value, typeof(T)); return true; }
+            result = default;
+            return false;
+        }
+
         public bool GetData<T>(int index, ref T destination)
         {
-            object value = Input(index);
-            if (value is Types.IGH_Goo goo && !(goo is T)) value = goo.ScriptVariable();
-            if (value is T typed) { destination = typed; return true; }
-            if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(typeof(T))) { destination = (T)Convert.ChangeType(value, typeof(T)); return true; }
-            return false;
+            if (!TryCast(Input(index), out T value)) return false;
+            destination = value;
+            return true;
         }
 
         public bool GetData<T>(string name, ref T destination) => GetData(In(name), ref destination);
@@ -614,10 +622,7 @@ namespace Grasshopper.Kernel
             if (Input(index) is not IEnumerable values) return false;
             foreach (var value in values)
             {
-                T item = default;
-                var single = new GH_DataAccess(component);
-                single.Inputs[index] = value;
-                if (single.GetData(index, ref item)) list.Add(item);
+                if (TryCast(value, out T item)) list.Add(item);
             }
             return true;
         }

@@ -541,16 +541,31 @@ namespace g4
 
         public int MaxTriangleID => triangles.Count;
 
-        public DVector<double> VerticesBuffer => new(vertices.SelectMany(v => new[] { v.x, v.y, v.z }));
+        // The flat buffers are made once after each change, not on every read: callers index them in loops.
+        private DVector<double> verticesBuffer;
+        private DVector<float> normalsBuffer, colorsBuffer;
+        private DVector<int> trianglesBuffer;
 
-        public DVector<float> NormalsBuffer => HasVertexNormals ? new(normals.SelectMany(n => new[] { n.x, n.y, n.z })) : null;
+        /// <summary>Drops what is worked out from the elements, after one of them changed.</summary>
+        private void Changed()
+        {
+            edges = null;
+            verticesBuffer = null;
+            normalsBuffer = colorsBuffer = null;
+            trianglesBuffer = null;
+        }
 
-        public DVector<float> ColorsBuffer => HasVertexColors ? new(colors.SelectMany(c => new[] { c.x, c.y, c.z })) : null;
+        public DVector<double> VerticesBuffer => verticesBuffer ??= new(vertices.SelectMany(v => new[] { v.x, v.y, v.z }));
 
-        public DVector<int> TrianglesBuffer => new(triangles.SelectMany(t => new[] { t.a, t.b, t.c }));
+        public DVector<float> NormalsBuffer => HasVertexNormals ? normalsBuffer ??= new(normals.SelectMany(n => new[] { n.x, n.y, n.z })) : null;
+
+        public DVector<float> ColorsBuffer => HasVertexColors ? colorsBuffer ??= new(colors.SelectMany(c => new[] { c.x, c.y, c.z })) : null;
+
+        public DVector<int> TrianglesBuffer => trianglesBuffer ??= new(triangles.SelectMany(t => new[] { t.a, t.b, t.c }));
 
         public int AppendVertex(NewVertexInfo info)
         {
+            Changed();
             vertices.Add(info.v);
             normals.Add(info.n);
             colors.Add(info.c);
@@ -568,25 +583,25 @@ namespace g4
                 return -1;
             triangles.Add(t);
             groups.Add(groupID);
-            edges = null;
+            Changed();
             return triangles.Count - 1;
         }
 
         public void SetTriangle(int tid, Index3i t, bool updateNormals = false)
         {
             triangles[tid] = t;
-            edges = null;
+            Changed();
         }
 
         public int GetTriangleGroup(int tid) => groups[tid];
 
         public void SetTriangleGroup(int tid, int groupID) => groups[tid] = groupID;
 
-        public void SetVertexNormal(int vid, Vector3f n) => normals[vid] = n;
+        public void SetVertexNormal(int vid, Vector3f n) { normals[vid] = n; Changed(); }
 
-        public void SetVertexColor(int vid, Vector3f c) => colors[vid] = c;
+        public void SetVertexColor(int vid, Vector3f c) { colors[vid] = c; Changed(); }
 
-        public void SetVertexUV(int vid, Vector2f uv) => uvs[vid] = uv;
+        public void SetVertexUV(int vid, Vector2f uv) { uvs[vid] = uv; Changed(); }
 
         public double GetTriArea(int tid)
         {
