@@ -23,8 +23,6 @@ namespace A
     /// </summary>
     internal sealed class AppContext
     {
-        private static AppContext current;
-
         private readonly AppHost host;
 
         private AppContext(AppHost host) => this.host = host;
@@ -40,7 +38,6 @@ namespace A
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), VersionInfo.ProductName, product.A());
                 var appHost = new AppHost(folder, product.B()) { MainWindow = product.b() };
                 AppHost.SetCurrent(appHost);
-                current = new AppContext(appHost);
                 LogWriter.LogInfo(VersionInfo.ProductName, product.a());
                 appHost.AppState().LoadFromFolder(folder);
                 return true;
@@ -53,9 +50,10 @@ namespace A
         }
 
         /// <summary>Ends the registration that may still run, when the host closes.</summary>
-        internal static void B() => current?.host.AppState().Dispose();
+        internal static void B() => AppHost.Current()?.AppState().Dispose();
 
-        internal static AppContext A() => current ?? throw new InvalidOperationException(nameof(AppContext));
+        /// <summary>The context of the host that the load made current.</summary>
+        internal static AppContext A() => new(AppHost.Current() ?? throw new InvalidOperationException(nameof(AppContext)));
 
         internal RegistrationManager f() => host.AppState();
 
