@@ -34,5 +34,8 @@ internal sealed class FeatureFlagSet
         OverrideFlags.Concat(LicenseFlags).Concat(DefaultFlags).GroupBy(f => f.Key).ToDictionary(g => g.Key, g => g.First().Value);
 
     /// <summary>Whether the flag <paramref name="id"/> is on.</summary>
-    internal bool B(string id) => UseFlags && KnownFlags.TryGetValue(id, out var value) && bool.TryParse(value, out var on) && on;
+    internal bool B(string id) =>
+        UseFlags
+        && (OverrideFlags.TryGetValue(id, out var value) || LicenseFlags.TryGetValue(id, out value) || DefaultFlags.TryGetValue(id, out value))
+        && bool.TryParse(value, out var on) && on;
 }
