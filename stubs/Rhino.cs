@@ -17,6 +17,9 @@ namespace Rhino
 
         /// <summary>Called by the host when it shuts down.</summary>
         public static void RaiseClosing() => Closing?.Invoke(null, EventArgs.Empty);
+
+        /// <summary>The host's command line: the stand-in writes to the console.</summary>
+        public static void WriteLine(string message) => Console.WriteLine(message);
     }
 
     public class RhinoDoc
@@ -36,7 +39,7 @@ namespace Rhino.DocObjects
 
 namespace Rhino.DocObjects.Tables
 {
-    public class ObjectTable
+    public partial class ObjectTable
     {
         public List<object> Added { get; } = new();
 
@@ -50,7 +53,7 @@ namespace Rhino.DocObjects.Tables
 
 namespace Rhino.Geometry
 {
-    public struct Point3d
+    public partial struct Point3d
     {
         public double X, Y, Z;
 
@@ -60,6 +63,10 @@ namespace Rhino.Geometry
 
         public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator /(Point3d a, double d) => new(a.X / d, a.Y / d, a.Z / d);
+        public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+        public static bool operator !=(Point3d a, Point3d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Point3d p && this == p;
+        public override int GetHashCode() => HashCode.Combine(X, Y, Z);
     }
 
     public struct Point3f
@@ -73,7 +80,7 @@ namespace Rhino.Geometry
         public static implicit operator Point3d(Point3f p) => new(p.X, p.Y, p.Z);
     }
 
-    public struct Vector3d
+    public partial struct Vector3d
     {
         public double X, Y, Z;
 
@@ -87,7 +94,7 @@ namespace Rhino.Geometry
         public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
     }
 
-    public struct Line
+    public partial struct Line
     {
         public Point3d From, To;
 
@@ -105,6 +112,19 @@ namespace Rhino.Geometry
             Min = new Point3d(minX, minY, minZ);
             Max = new Point3d(maxX, maxY, maxZ);
         }
+
+        /// <summary>The box around nothing: not valid, and a union with it gives the other box.</summary>
+        public static BoundingBox Empty => new(1, 1, 1, -1, -1, -1);
+
+        public bool IsValid => Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
+
+        public void Union(BoundingBox other)
+        {
+            if (!other.IsValid) return;
+            if (!IsValid) { this = other; return; }
+            Min = new Point3d(Math.Min(Min.X, other.Min.X), Math.Min(Min.Y, other.Min.Y), Math.Min(Min.Z, other.Min.Z));
+            Max = new Point3d(Math.Max(Max.X, other.Max.X), Math.Max(Max.Y, other.Max.Y), Math.Max(Max.Z, other.Max.Z));
+        }
     }
 
     public struct Transform { }
@@ -113,11 +133,21 @@ namespace Rhino.Geometry
 
     public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot }
 
-    public class Curve
+    public partial class Curve
     {
         public List<Point3d> Points { get; } = new();
 
         public bool IsValid => Points.Count > 1;
+
+        public BoundingBox GetBoundingBox(bool accurate) => Points.Count == 0 ? BoundingBox.Empty
+            : new(Points.Min(p => p.X), Points.Min(p => p.Y), Points.Min(p => p.Z), Points.Max(p => p.X), Points.Max(p => p.Y), Points.Max(p => p.Z));
+
+        /// <summary>The curve's points as a polyline, where the curve is one (a polyline curve).</summary>
+        public bool TryGetPolyline(out Polyline polyline)
+        {
+            polyline = this is PolylineCurve ? new Polyline(Points) : null;
+            return polyline != null;
+        }
 
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots)
         {
@@ -136,7 +166,7 @@ namespace Rhino.Geometry
         public PolylineCurve(IEnumerable<Point3d> points) => Points.AddRange(points);
     }
 
-    public class Polyline : List<Point3d>
+    public class Polyline : Rhino.Collections.RhinoList<Point3d>
     {
         public Polyline() { }
 
@@ -161,7 +191,7 @@ namespace Rhino.Geometry
         }
     }
 
-    public struct MeshFace
+    public partial struct MeshFace
     {
         public int A, B, C, D;
 
@@ -174,12 +204,12 @@ namespace Rhino.Geometry
         public bool IsQuad => C != D;
     }
 
-    public class MeshPoint
+    public partial class MeshPoint
     {
         public int FaceIndex { get; set; } = -1;
     }
 
-    public class MeshVertexList : IEnumerable<Point3f>
+    public partial class MeshVertexList : IEnumerable<Point3f>
     {
         private readonly List<Point3f> points = new();
 
@@ -307,12 +337,13 @@ namespace Rhino.Geometry
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Mesh
+    public partial class Mesh : GeometryBase
     {
         public Mesh()
         {
             Normals = new MeshVertexNormalList(this);
             Ngons = new MeshNgonList(this);
+            Vertices.Mesh = this;
         }
 
         public MeshVertexList Vertices { get; } = new();
@@ -340,6 +371,7 @@ namespace Rhino.Geometry
             int offset = Vertices.Count;
             foreach (var p in other.Vertices) Vertices.Add(p.X, p.Y, p.Z);
             foreach (var f in other.Faces) Faces.AddFace(f.A + offset, f.B + offset, f.C + offset, f.D + offset);
+            if (VertexColors.Count == offset && other.VertexColors.Count == other.Vertices.Count) VertexColors.AppendColors(other.VertexColors.ToArray());
         }
 
         public bool UnifyNormals() => Normals.ComputeNormals();
@@ -379,7 +411,8 @@ namespace Rhino.Geometry
             return naked;
         }
 
-        /// <summary>The face whose centre lies nearest to the point.</summary>
+        /// <summary>The point of the mesh nearest to the point (a quad taken as the triangles ABC and ACD): its face and the
+        /// weights of the face's corners A, B, C, D there.</summary>
         public MeshPoint ClosestMeshPoint(Point3d point, double maximumDistance)
         {
             var result = new MeshPoint();
@@ -387,9 +420,16 @@ namespace Rhino.Geometry
             for (int i = 0; i < Faces.Count; i++)
             {
                 var f = Faces[i];
-                Point3d c = ((Point3d)Vertices[f.A] + Vertices[f.B] + Vertices[f.C]) / 3;
-                double d = c.DistanceTo(point);
-                if (d < best && (maximumDistance <= 0 || d <= maximumDistance)) { best = d; result.FaceIndex = i; }
+                foreach (var (a, b, c, corner) in f.IsQuad ? new[] { (f.A, f.B, f.C, 1), (f.A, f.C, f.D, 2) } : new[] { (f.A, f.B, f.C, 1) })
+                {
+                    var (p, u, v, w) = MeshPoint.ClosestOnTriangle(point, Vertices[a], Vertices[b], Vertices[c]);
+                    double d = p.DistanceTo(point);
+                    if (d >= best || (maximumDistance > 0 && d > maximumDistance)) continue;
+                    best = d;
+                    result.FaceIndex = i;
+                    result.Point = p;
+                    result.T = corner == 1 ? new[] { u, v, w, 0 } : new[] { u, 0, v, w };
+                }
             }
             return result;
         }
@@ -398,18 +438,24 @@ namespace Rhino.Geometry
 
 namespace Rhino.Display
 {
-    public class DisplayPipeline
+    public partial class DisplayPipeline
     {
         public bool SupportsShading { get; set; }
 
         public void DrawPolyline(IEnumerable<Rhino.Geometry.Point3d> polyline, Color color) { }
+
+        public void DrawPolyline(IEnumerable<Rhino.Geometry.Point3d> polyline, Color color, int thickness) { }
+
+        public void DrawCurve(Rhino.Geometry.Curve curve, Color color, int thickness) { }
+
+        public void DrawPoint(Rhino.Geometry.Point3d point, PointStyle style, int radius, Color color) { }
 
         public void DrawMeshShaded(Rhino.Geometry.Mesh mesh, DisplayMaterial material) { }
 
         public void DrawMeshWires(Rhino.Geometry.Mesh mesh, Color color) { }
     }
 
-    public class DisplayMaterial
+    public partial class DisplayMaterial
     {
         public Color Diffuse { get; set; } = Color.White;
 
@@ -419,12 +465,12 @@ namespace Rhino.Display
 
 namespace GH_IO.Serialization
 {
-    public interface GH_IWriter
+    public partial interface GH_IWriter
     {
         void SetByteArray(string name, byte[] value);
     }
 
-    public interface GH_IReader
+    public partial interface GH_IReader
     {
         bool ItemExists(string name);
 
@@ -432,7 +478,7 @@ namespace GH_IO.Serialization
     }
 
     /// <summary>A chunk of named items, as the host keeps them in a document.</summary>
-    public class GH_Chunk : GH_IWriter, GH_IReader
+    public partial class GH_Chunk : GH_IWriter, GH_IReader
     {
         private readonly Dictionary<string, byte[]> items = new();
 
@@ -446,7 +492,7 @@ namespace GH_IO.Serialization
 
 namespace System.Windows.Forms
 {
-    public class ToolStripItem
+    public partial class ToolStripItem
     {
         public string Text { get; set; }
 
@@ -523,10 +569,11 @@ namespace Grasshopper.Kernel
         public string Description { get; set; }
         public GH_ParamAccess Access { get; set; }
         public bool Optional { get; set; }
-        public object Default { get; set; }
+        public virtual object Default { get; set; }
+        public bool Hidden { get; set; }
     }
 
-    public abstract class GH_ParamManager
+    public abstract partial class GH_ParamManager
     {
         internal readonly List<GH_ParamSpec> Params = new();
 
@@ -554,7 +601,16 @@ namespace Grasshopper.Kernel
         public int AddMeshParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
         public int AddVectorParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
         public int AddPointParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
-        public int AddParameter(IGH_Param param) => Add(param.Name, param.NickName, param.Description, param.Access);
+        public int AddGeometryParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
+        public int AddParameter(IGH_Param param)
+        {
+            if (param is not GH_ParamSpec spec) return Add(param.Name, param.NickName, param.Description, param.Access);
+            Params.Add(spec);
+            return Params.Count - 1;
+        }
+
+        /// <summary>Turns the parameter's preview off.</summary>
+        public void HideParameter(int index) => Params[index].Hidden = true;
         public int AddParameter(IGH_Param param, string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
     }
 
@@ -631,7 +687,9 @@ namespace Grasshopper.Kernel
 
         public bool GetDataTree<T>(int index, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo
         {
-            tree = Input(index) as Data.GH_Structure<T>;
+            // an input that nothing feeds hands in an empty tree
+            object value = Input(index);
+            tree = value as Data.GH_Structure<T> ?? (value == null && index >= 0 ? new Data.GH_Structure<T>() : null);
             return tree != null;
         }
 
@@ -701,7 +759,7 @@ namespace Grasshopper.Kernel
         public void Preview_DrawMeshes(IGH_PreviewArgs args) { }
     }
 
-    public abstract class GH_Component
+    public abstract partial class GH_Component
     {
         private readonly List<(GH_RuntimeMessageLevel Level, string Text)> messages = new();
 
@@ -727,6 +785,8 @@ namespace Grasshopper.Kernel
         public Guid InstanceGuid { get; } = Guid.NewGuid();
         public GH_Document Document { get; set; } = new();
         public int ExpireCount { get; private set; }
+        public bool Locked { get; set; }
+        public GH_ComponentParamServer Params => new(this);
         public List<GH_ParamSpec> InputParams => inputs.Params;
         public List<GH_ParamSpec> OutputParams => outputs.Params;
 
@@ -815,13 +875,21 @@ namespace Grasshopper.Kernel.Attributes
 
 namespace Grasshopper.Kernel.Parameters
 {
-    public class Param_Integer : IGH_Param
+    public class Param_Integer : GH_ParamSpec, IGH_Param
     {
-        public string Name { get; set; }
-        public string NickName { get; set; }
-        public string Description { get; set; }
-        public GH_ParamAccess Access { get; set; }
         public Data.GH_Structure<Types.GH_Integer> PersistentData { get; } = new();
+
+        /// <summary>The named values the parameter offers to pick from, in the order added.</summary>
+        public List<(string Name, int Value)> NamedValues { get; } = new();
+
+        public void AddNamedValue(string name, int value) => NamedValues.Add((name, value));
+
+        /// <summary>Its persistent data is what it hands in when nothing is connected.</summary>
+        public override object Default
+        {
+            get => PersistentData.AllData(true).FirstOrDefault() ?? base.Default;
+            set => base.Default = value;
+        }
     }
 }
 
@@ -845,7 +913,7 @@ namespace Grasshopper.Kernel.Data
     }
 
     /// <summary>A data tree: lists of items under paths, in the order the paths were first used.</summary>
-    public class GH_Structure<T> where T : Types.IGH_Goo
+    public partial class GH_Structure<T> : IEnumerable<T> where T : Types.IGH_Goo
     {
         private readonly List<GH_Path> paths = new();
         private readonly Dictionary<GH_Path, List<T>> branches = new();
@@ -855,6 +923,12 @@ namespace Grasshopper.Kernel.Data
         public IEnumerable<T> AllData(bool skipNulls) => paths.SelectMany(p => branches[p]).Where(x => !skipNulls || x != null);
 
         public int DataCount => branches.Values.Sum(b => b.Count);
+
+        public IList<List<T>> Branches => paths.Select(p => branches[p]).ToList();
+
+        public IEnumerator<T> GetEnumerator() => AllData(false).GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public List<T> get_Branch(GH_Path path) => branches.TryGetValue(path, out var branch) ? branch : null;
 
@@ -885,7 +959,7 @@ namespace Grasshopper.Kernel.Data
 
 namespace Grasshopper.Kernel.Types
 {
-    public interface IGH_Goo
+    public partial interface IGH_Goo
     {
         bool IsValid { get; }
 
@@ -897,7 +971,7 @@ namespace Grasshopper.Kernel.Types
         Rhino.Geometry.BoundingBox Boundingbox { get; }
     }
 
-    public abstract class GH_Goo<T> : IGH_Goo
+    public abstract partial class GH_Goo<T> : IGH_Goo
     {
         public T Value { get; set; }
 

@@ -1,22 +1,35 @@
 // Small working replacement for the g4 geometry library, which no registry serves.
 // Only the members that the project calls; written from those callers.
+// This file: vectors, indices, segments, lines, planes, circles, triangles, boxes, intervals, quaternions, curves and polylines.
+// The mesh is in g4.Mesh.cs, the mesh operations in g4.MeshOps.cs, the spatial queries in g4.Spatial.cs, file input/output in g4.IO.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
+using System.Collections.ObjectModel;
 using System.Linq;
 
 namespace g4
 {
-    public struct Vector3d
+    public static class MathUtil
+    {
+        public const double Rad2Deg = 180.0 / Math.PI;
+
+        public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
+    }
+
+    public struct Vector3d : IEquatable<Vector3d>
     {
         public double x, y, z;
 
         public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
 
+        public Vector3d(Vector3d v) : this(v.x, v.y, v.z) { }
+
         public double this[int i] => i == 0 ? x : i == 1 ? y : z;
 
         public static readonly Vector3d Zero = new(0, 0, 0);
+        public static readonly Vector3d AxisX = new(1, 0, 0);
+        public static readonly Vector3d AxisZ = new(0, 0, 1);
 
         public double LengthSquared => x * x + y * y + z * z;
 
@@ -24,13 +37,37 @@ namespace g4
 
         public Vector3d Normalized => Length > 0 ? this / Length : Zero;
 
+        /// <summary>Makes this vector unit length and returns the length it had; a vector not longer than <paramref name="epsilon"/> becomes zero.</summary>
+        public double Normalize(double epsilon = 1e-8)
+        {
+            double length = Length;
+            if (length > epsilon)
+            {
+                x /= length; y /= length; z /= length;
+            }
+            else
+            {
+                length = 0;
+                x = y = z = 0;
+            }
+            return length;
+        }
+
         public double Dot(Vector3d v) => x * v.x + y * v.y + z * v.z;
 
         public Vector3d Cross(Vector3d v) => new(y * v.z - z * v.y, z * v.x - x * v.z, x * v.y - y * v.x);
 
+        public static Vector3d Cross(Vector3d a, Vector3d b) => a.Cross(b);
+
         public double Distance(Vector3d v) => (this - v).Length;
 
         public static double Dot(Vector3d a, Vector3d b) => a.Dot(b);
+
+        /// <summary>The angle between this vector and <paramref name="v"/>, in radians (both taken as unit vectors).</summary>
+        public double AngleR(Vector3d v) => Math.Acos(MathUtil.Clamp(Dot(v), -1, 1));
+
+        /// <summary>The angle between two unit vectors, in degrees.</summary>
+        public static double AngleD(Vector3d a, Vector3d b) => a.AngleR(b) * MathUtil.Rad2Deg;
 
         public static Vector3d Lerp(Vector3d a, Vector3d b, double t) => a + t * (b - a);
 
@@ -50,6 +87,11 @@ namespace g4
         public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3d operator *(double s, Vector3d a) => new(s * a.x, s * a.y, s * a.z);
+
+        // Callers key dictionaries by position: equal coordinates, equal keys.
+        public bool Equals(Vector3d v) => x == v.x && y == v.y && z == v.z;
+        public override bool Equals(object obj) => obj is Vector3d v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y, z);
     }
 
     public struct Vector3f
@@ -60,7 +102,13 @@ namespace g4
 
         public Vector3f(double x, double y, double z) : this((float)x, (float)y, (float)z) { }
 
+        public static readonly Vector3f Zero = new(0f, 0f, 0f);
+        public static readonly Vector3f AxisY = new(0f, 1f, 0f);
+
         public static Vector3f operator -(Vector3f a) => new(-a.x, -a.y, -a.z);
+        public static Vector3f operator +(Vector3f a, Vector3f b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3f operator *(Vector3f a, float s) => new(a.x * s, a.y * s, a.z * s);
+        public static Vector3f operator /(Vector3f a, float s) => new(a.x / s, a.y / s, a.z / s);
     }
 
     public struct Vector2d
@@ -107,6 +155,14 @@ namespace g4
         }
     }
 
+    /// <summary>An edge of a mesh: its vertices a, b and its triangles c, d (d is -1 on a boundary edge).</summary>
+    public struct Index4i
+    {
+        public int a, b, c, d;
+
+        public Index4i(int a, int b, int c, int d) { this.a = a; this.b = b; this.c = c; this.d = d; }
+    }
+
     /// <summary>A segment from P0 to P1; its parameter t runs from -Extent to Extent about the Center.</summary>
     public struct Segment3d
     {
@@ -129,6 +185,7 @@ namespace g4
         public double DistanceSquared(Vector3d p) => (PointAt(Project(p)) - p).LengthSquared;
     }
 
+    /// <summary>The plane of the points p with Normal·p = Constant.</summary>
     public struct Plane3d
     {
         public Vector3d Normal;
@@ -139,6 +196,13 @@ namespace g4
         public Plane3d(Vector3d normal, Vector3d point) { Normal = normal; Constant = normal.Dot(point); }
 
         public double DistanceTo(Vector3d p) => Normal.Dot(p) - Constant;
+
+        /// <summary>1 on the side the normal points to, -1 on the other, 0 on the plane.</summary>
+        public int WhichSide(Vector3d p)
+        {
+            double d = DistanceTo(p);
+            return d > 0 ? 1 : d < 0 ? -1 : 0;
+        }
     }
 
     public struct Frame3f
@@ -148,6 +212,7 @@ namespace g4
         public Frame3f(Vector3d origin, Vector3d normal) { Origin = origin; Z = normal.Normalized; }
     }
 
+    /// <summary>A circle about the origin of its frame, in the plane normal to the frame's Z axis.</summary>
     public struct Circle3d
     {
         public Frame3f Frame;
@@ -155,6 +220,109 @@ namespace g4
         public int NormalAxis;
 
         public Circle3d(Frame3f frame, double radius, int normalAxis) { Frame = frame; Radius = radius; NormalAxis = normalAxis; }
+
+        public Vector3d Center => (Vector3d)Frame.Origin;
+
+        /// <summary>The point of the circle at angle <paramref name="theta"/> (radians), measured from a fixed axis in its plane.</summary>
+        public Vector3d SampleRad(double theta)
+        {
+            Vector3d normal = ((Vector3d)Frame.Z).Normalized;
+            // an axis in the plane: the world axis least aligned with the normal, made perpendicular to it
+            Vector3d seed = Math.Abs(normal.x) < 0.9 ? Vector3d.AxisX : new Vector3d(0, 1, 0);
+            Vector3d u = (seed - seed.Dot(normal) * normal).Normalized;
+            Vector3d v = normal.Cross(u);
+            return Center + Radius * (Math.Cos(theta) * u + Math.Sin(theta) * v);
+        }
+    }
+
+    public struct Triangle3d
+    {
+        public Vector3d V0, V1, V2;
+
+        public Triangle3d(Vector3d v0, Vector3d v1, Vector3d v2) { V0 = v0; V1 = v1; V2 = v2; }
+
+        /// <summary>The weights of V0, V1, V2 of the point of the triangle's plane nearest to <paramref name="p"/>; they sum to one.</summary>
+        public Vector3d BarycentricCoords(Vector3d p)
+        {
+            Vector3d e0 = V1 - V0, e1 = V2 - V0, d = p - V0;
+            double d00 = e0.Dot(e0), d01 = e0.Dot(e1), d11 = e1.Dot(e1), d20 = d.Dot(e0), d21 = d.Dot(e1);
+            double denom = d00 * d11 - d01 * d01;
+            if (Math.Abs(denom) < 1e-30)
+                return new Vector3d(1, 0, 0);
+            double v = (d11 * d20 - d01 * d21) / denom;
+            double w = (d00 * d21 - d01 * d20) / denom;
+            return new Vector3d(1 - v - w, v, w);
+        }
+    }
+
+    /// <summary>The values from A to B, reached by a parameter from 0 to 1.</summary>
+    public struct Interval1d
+    {
+        private readonly double a, b;
+
+        public Interval1d(double a, double b) { this.a = a; this.b = b; }
+
+        public double Interpolate(double t) => (1 - t) * a + t * b;
+    }
+
+    /// <summary>A rotation, as the unit quaternion x i + y j + z k + w.</summary>
+    public struct Quaterniond
+    {
+        private readonly double x, y, z, w;
+
+        private Quaterniond(double x, double y, double z, double w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+
+        public static readonly Quaterniond Identity = new(0, 0, 0, 1);
+
+        /// <summary>The vector rotated: q v q*, worked out as v + 2 w (u × v) + 2 u × (u × v) with u = (x, y, z).</summary>
+        internal Vector3d Rotate(Vector3d v)
+        {
+            double n = Math.Sqrt(x * x + y * y + z * z + w * w);
+            if (n == 0) return v;
+            var u = new Vector3d(x / n, y / n, z / n);
+            double s = w / n;
+            Vector3d t = 2 * u.Cross(v);
+            return v + s * t + u.Cross(t);
+        }
+    }
+
+    public struct Line3d
+    {
+        public Vector3d Origin, Direction;
+
+        public Line3d(Vector3d origin, Vector3d direction) { Origin = origin; Direction = direction; }
+
+        public Vector3d PointAt(double t) => Origin + t * Direction;
+    }
+
+    public struct AxisAlignedBox3d
+    {
+        public Vector3d Min, Max;
+
+        public static readonly AxisAlignedBox3d Empty =
+            new(new Vector3d(double.MaxValue, double.MaxValue, double.MaxValue), new Vector3d(double.MinValue, double.MinValue, double.MinValue));
+
+        public AxisAlignedBox3d(Vector3d min, Vector3d max) { Min = min; Max = max; }
+
+        // the box's extent along each axis (zero for an empty box)
+        private Vector3d Size => new(Math.Max(Max.x - Min.x, 0), Math.Max(Max.y - Min.y, 0), Math.Max(Max.z - Min.z, 0));
+
+        public double MaxDim => Math.Max(Size.x, Math.Max(Size.y, Size.z));
+
+        public double DiagonalLength => Size.Length;
+
+        public void Contain(Vector3d v)
+        {
+            Min = new Vector3d(Math.Min(Min.x, v.x), Math.Min(Min.y, v.y), Math.Min(Min.z, v.z));
+            Max = new Vector3d(Math.Max(Max.x, v.x), Math.Max(Max.y, v.y), Math.Max(Max.z, v.z));
+        }
+
+        public bool Contains(Vector3d v) =>
+            v.x >= Min.x && v.x <= Max.x && v.y >= Min.y && v.y <= Max.y && v.z >= Min.z && v.z <= Max.z;
+
+        /// <summary>The box grown by <paramref name="radius"/> on every side.</summary>
+        public AxisAlignedBox3d Expanded(double radius) =>
+            new(Min - new Vector3d(radius, radius, radius), Max + new Vector3d(radius, radius, radius));
     }
 
     /// <summary>A series of point transforms applied in order.</summary>
@@ -167,6 +335,8 @@ namespace g4
             steps.Add(step);
             return this;
         }
+
+        public void AppendTranslation(double dx, double dy, double dz) => Append(p => p + new Vector3d(dx, dy, dz));
 
         public Vector3d TransformP(Vector3d p)
         {
@@ -186,11 +356,36 @@ namespace g4
 
         public int SegmentCount => Closed ? vertices.Count : Math.Max(0, vertices.Count - 1);
 
+        public IEnumerable<Vector3d> Vertices => vertices;
+
+        public Vector3d this[int i] => vertices[i];
+
+        public double ArcLength
+        {
+            get
+            {
+                double length = 0;
+                for (int i = 0; i < SegmentCount; i++) length += GetSegment(i).Length;
+                return length;
+            }
+        }
+
         public void AppendVertex(Vector3d v) => vertices.Add(v);
 
         public Vector3d GetVertex(int i) => vertices[i];
 
         public Segment3d GetSegment(int i) => new(vertices[i], vertices[(i + 1) % vertices.Count]);
+
+        /// <summary>The unit tangent at vertex <paramref name="i"/>: along its neighbours (wrapping round on a closed curve).</summary>
+        public Vector3d Tangent(int i)
+        {
+            int n = vertices.Count;
+            if (n < 2) return Vector3d.Zero;
+            int prev = i - 1, next = i + 1;
+            if (Closed) { prev = (prev + n) % n; next %= n; }
+            else { prev = Math.Max(prev, 0); next = Math.Min(next, n - 1); }
+            return (vertices[next] - vertices[prev]).Normalized;
+        }
 
         /// <summary>The squared distance to the nearest segment, its index and the parameter on it (-1 when there is none).</summary>
         public double DistanceSquared(Vector3d p, out int segment, out double t)
@@ -233,169 +428,6 @@ namespace g4
         }
     }
 
-    public class DistPoint3Triangle3
-    {
-        public Vector3d TriangleClosest;
-        public double DistanceSquared;
-    }
-
-    public static class MeshQueries
-    {
-        /// <summary>The point of triangle <paramref name="tid"/> nearest to <paramref name="p"/>.</summary>
-        public static DistPoint3Triangle3 TriangleDistance(DMesh3 mesh, int tid, Vector3d p)
-        {
-            var t = mesh.GetTriangle(tid);
-            Vector3d a = mesh.GetVertex(t.a), b = mesh.GetVertex(t.b), c = mesh.GetVertex(t.c);
-            var closest = ClosestOnTriangle(p, a, b, c);
-            return new DistPoint3Triangle3 { TriangleClosest = closest, DistanceSquared = (closest - p).LengthSquared };
-        }
-
-        private static Vector3d ClosestOnTriangle(Vector3d p, Vector3d a, Vector3d b, Vector3d c)
-        {
-            Vector3d n = (b - a).Cross(c - a);
-            if (n.LengthSquared > 0)
-            {
-                Vector3d q = p - ((p - a).Dot(n) / n.LengthSquared) * n;
-                bool inside = (b - a).Cross(q - a).Dot(n) >= 0 && (c - b).Cross(q - b).Dot(n) >= 0 && (a - c).Cross(q - c).Dot(n) >= 0;
-                if (inside) return q;
-            }
-            var edges = new[] { new Segment3d(a, b), new Segment3d(b, c), new Segment3d(c, a) };
-            var best = edges.OrderBy(e => e.DistanceSquared(p)).First();
-            return best.PointAt(best.Project(p));
-        }
-    }
-
-    /// <summary>Finds the triangle nearest to a point (by checking each triangle).</summary>
-    public class DMeshAABBTree3
-    {
-        private readonly DMesh3 mesh;
-
-        public DMeshAABBTree3(DMesh3 mesh, bool autoBuild = false) => this.mesh = mesh;
-
-        public int FindNearestTriangle(Vector3d p)
-        {
-            int best = -1;
-            double bestDistance = double.MaxValue;
-            foreach (int tid in mesh.TriangleIndices())
-            {
-                double d = MeshQueries.TriangleDistance(mesh, tid, p).DistanceSquared;
-                if (d < bestDistance) { bestDistance = d; best = tid; }
-            }
-            return best;
-        }
-    }
-
-    /// <summary>The sets of triangles connected through shared edges.</summary>
-    public class MeshConnectedComponents
-    {
-        public class Component
-        {
-            public int[] Indices;
-        }
-
-        private readonly DMesh3 mesh;
-
-        public MeshConnectedComponents(DMesh3 mesh) => this.mesh = mesh;
-
-        public List<Component> Components { get; } = new();
-
-        public void FindConnectedT()
-        {
-            Components.Clear();
-            var seen = new bool[mesh.MaxTriangleID];
-            foreach (int start in mesh.TriangleIndices())
-            {
-                if (seen[start]) continue;
-                var found = new List<int>();
-                var stack = new Stack<int>();
-                stack.Push(start);
-                seen[start] = true;
-                while (stack.Count > 0)
-                {
-                    int tid = stack.Pop();
-                    found.Add(tid);
-                    foreach (int next in mesh.TriNeighbours(tid).Where(n => n >= 0 && !seen[n]))
-                    {
-                        seen[next] = true;
-                        stack.Push(next);
-                    }
-                }
-                Components.Add(new Component { Indices = found.ToArray() });
-            }
-        }
-
-        public void SortByCount(bool increasing = true)
-        {
-            Components.Sort((a, b) => increasing ? a.Indices.Length.CompareTo(b.Indices.Length) : b.Indices.Length.CompareTo(a.Indices.Length));
-        }
-    }
-
-    /// <summary>A new mesh made of some triangles of another.</summary>
-    public class DSubmesh3
-    {
-        private readonly DMesh3 source;
-        private readonly int[] triangles;
-        private DMesh3 submesh;
-
-        public DSubmesh3(DMesh3 source, IEnumerable<int> triangles)
-        {
-            this.source = source;
-            this.triangles = triangles.ToArray();
-        }
-
-        public int OverrideGroupID { get; set; } = -1;
-
-        public DMesh3 SubMesh => submesh ??= Build();
-
-        private DMesh3 Build()
-        {
-            var mesh = new DMesh3(source.HasVertexNormals, source.HasVertexColors, source.HasVertexUVs, true);
-            var map = new Dictionary<int, int>();
-            int Map(int vid)
-            {
-                if (!map.TryGetValue(vid, out int id))
-                {
-                    id = mesh.AppendVertex(new NewVertexInfo { v = source.GetVertex(vid), n = source.GetVertexNormal(vid), c = source.GetVertexColor(vid), uv = source.GetVertexUV(vid) });
-                    map[vid] = id;
-                }
-                return id;
-            }
-            foreach (int tid in triangles)
-            {
-                var t = source.GetTriangle(tid);
-                mesh.AppendTriangle(new Index3i(Map(t.a), Map(t.b), Map(t.c)), OverrideGroupID >= 0 ? OverrideGroupID : source.GetTriangleGroup(tid));
-            }
-            return mesh;
-        }
-    }
-
-
-
-    public struct Line3d
-    {
-        public Vector3d Origin, Direction;
-
-        public Line3d(Vector3d origin, Vector3d direction) { Origin = origin; Direction = direction; }
-
-        public Vector3d PointAt(double t) => Origin + t * Direction;
-    }
-
-    public struct AxisAlignedBox3d
-    {
-        public Vector3d Min, Max;
-
-        public static readonly AxisAlignedBox3d Empty =
-            new(new Vector3d(double.MaxValue, double.MaxValue, double.MaxValue), new Vector3d(double.MinValue, double.MinValue, double.MinValue));
-
-        public AxisAlignedBox3d(Vector3d min, Vector3d max) { Min = min; Max = max; }
-
-        public void Contain(Vector3d v)
-        {
-            Min = new Vector3d(Math.Min(Min.x, v.x), Math.Min(Min.y, v.y), Math.Min(Min.z, v.z));
-            Max = new Vector3d(Math.Max(Max.x, v.x), Math.Max(Max.y, v.y), Math.Max(Max.z, v.z));
-        }
-    }
-
     public class PolyLine3d : IEnumerable<Vector3d>
     {
         private readonly List<Vector3d> vertices = new();
@@ -408,13 +440,29 @@ namespace g4
 
         public Vector3d this[int i] { get => vertices[i]; set => vertices[i] = value; }
 
-        public IReadOnlyList<Vector3d> Vertices => vertices;
+        public ReadOnlyCollection<Vector3d> Vertices => vertices.AsReadOnly();
 
         public Vector3d Start => vertices[0];
 
         public Vector3d End => vertices[vertices.Count - 1];
 
         public void AppendVertex(Vector3d v) => vertices.Add(v);
+
+        /// <summary>The unit tangent at vertex <paramref name="i"/>: along its neighbours, or its one segment at an end.</summary>
+        public Vector3d GetTangent(int i)
+        {
+            int n = vertices.Count;
+            if (n < 2) return Vector3d.Zero;
+            int prev = Math.Max(i - 1, 0), next = Math.Min(i + 1, n - 1);
+            return (vertices[next] - vertices[prev]).Normalized;
+        }
+
+        public AxisAlignedBox3d GetBounds()
+        {
+            var box = AxisAlignedBox3d.Empty;
+            foreach (var v in vertices) box.Contain(v);
+            return box;
+        }
 
         public IEnumerable<Segment3d> SegmentItr()
         {
@@ -425,351 +473,5 @@ namespace g4
         public IEnumerator<Vector3d> GetEnumerator() => vertices.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public struct NewVertexInfo
-    {
-        public Vector3d v;
-        public Vector3f n;
-        public Vector3f c;
-        public Vector2f uv;
-        public bool bHaveN, bHaveC, bHaveUV;
-    }
-
-    public enum MeshHints { None = 0, IsCompact = 1 }
-
-    /// <summary>A growable array, as the mesh keeps its buffers.</summary>
-    public class DVector<T> : IEnumerable<T>
-    {
-        private readonly List<T> items = new();
-
-        public DVector() { }
-
-        public DVector(IEnumerable<T> values) => items.AddRange(values);
-
-        public int Length => items.Count;
-
-        public T this[int i] { get => items[i]; set => items[i] = value; }
-
-        public void Add(T value) => items.Add(value);
-
-        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public interface IMesh
-    {
-        int VertexCount { get; }
-        int TriangleCount { get; }
-        int MaxVertexID { get; }
-        int MaxTriangleID { get; }
-        bool HasVertexColors { get; }
-        bool HasVertexNormals { get; }
-        bool HasVertexUVs { get; }
-        bool IsVertex(int id);
-        bool IsTriangle(int id);
-        Vector3d GetVertex(int id);
-        Vector3f GetVertexNormal(int id);
-        Vector3f GetVertexColor(int id);
-        Vector2f GetVertexUV(int id);
-        Index3i GetTriangle(int id);
-        IEnumerable<int> VertexIndices();
-        IEnumerable<int> TriangleIndices();
-    }
-
-    /// <summary>A triangle mesh; removed elements are not kept, so every ID below the maximum is in use.</summary>
-    public class DMesh3 : IMesh
-    {
-        private readonly List<Vector3d> vertices = new();
-        private readonly List<Vector3f> normals = new();
-        private readonly List<Vector3f> colors = new();
-        private readonly List<Vector2f> uvs = new();
-        private readonly List<Index3i> triangles = new();
-        private readonly List<int> groups = new();
-        private readonly Dictionary<string, object> metadata = new();
-        private List<Index2i> edges;
-        private Dictionary<(int, int), List<int>> edgeTriangles;
-
-        public DMesh3(bool wantNormals = true, bool wantColors = false, bool wantUVs = false, bool wantTriGroups = false)
-        {
-            HasVertexNormals = wantNormals;
-            HasVertexColors = wantColors;
-            HasVertexUVs = wantUVs;
-        }
-
-        /// <summary>A compact copy of another mesh, with the vertex data it has.</summary>
-        public DMesh3(IMesh mesh, MeshHints hints = MeshHints.None) : this(mesh.HasVertexNormals, mesh.HasVertexColors, mesh.HasVertexUVs)
-        {
-            var map = new Dictionary<int, int>();
-            foreach (int vid in mesh.VertexIndices())
-            {
-                map[vid] = AppendVertex(new NewVertexInfo
-                {
-                    v = mesh.GetVertex(vid),
-                    n = mesh.HasVertexNormals ? mesh.GetVertexNormal(vid) : default,
-                    c = mesh.HasVertexColors ? mesh.GetVertexColor(vid) : default,
-                    uv = mesh.HasVertexUVs ? mesh.GetVertexUV(vid) : default,
-                });
-            }
-            foreach (int tid in mesh.TriangleIndices())
-            {
-                var t = mesh.GetTriangle(tid);
-                AppendTriangle(new Index3i(map[t.a], map[t.b], map[t.c]), mesh is DMesh3 d ? d.GetTriangleGroup(tid) : -1);
-            }
-            if (mesh is DMesh3 other)
-            {
-                foreach (var (key, value) in other.metadata) metadata[key] = value;
-            }
-        }
-
-        public DMesh3(DMesh3 mesh, bool compact) : this((IMesh)mesh) { }
-
-        public bool HasVertexNormals { get; }
-
-        public bool HasVertexColors { get; }
-
-        public bool HasVertexUVs { get; }
-
-        public bool IsCompact => true;
-
-        public int VertexCount => vertices.Count;
-
-        public int TriangleCount => triangles.Count;
-
-        public int MaxVertexID => vertices.Count;
-
-        public int MaxTriangleID => triangles.Count;
-
-        // The flat buffers are made once after each change, not on every read: callers index them in loops.
-        private DVector<double> verticesBuffer;
-        private DVector<float> normalsBuffer, colorsBuffer;
-        private DVector<int> trianglesBuffer;
-
-        /// <summary>Drops what is worked out from the elements, after one of them changed.</summary>
-        private void Changed()
-        {
-            edges = null;
-            verticesBuffer = null;
-            normalsBuffer = colorsBuffer = null;
-            trianglesBuffer = null;
-        }
-
-        public DVector<double> VerticesBuffer => verticesBuffer ??= new(vertices.SelectMany(v => new[] { v.x, v.y, v.z }));
-
-        public DVector<float> NormalsBuffer => HasVertexNormals ? normalsBuffer ??= new(normals.SelectMany(n => new[] { n.x, n.y, n.z })) : null;
-
-        public DVector<float> ColorsBuffer => HasVertexColors ? colorsBuffer ??= new(colors.SelectMany(c => new[] { c.x, c.y, c.z })) : null;
-
-        public DVector<int> TrianglesBuffer => trianglesBuffer ??= new(triangles.SelectMany(t => new[] { t.a, t.b, t.c }));
-
-        public int AppendVertex(NewVertexInfo info)
-        {
-            Changed();
-            vertices.Add(info.v);
-            normals.Add(info.n);
-            colors.Add(info.c);
-            uvs.Add(info.uv);
-            return vertices.Count - 1;
-        }
-
-        public int AppendVertex(Vector3d v) => AppendVertex(new NewVertexInfo { v = v });
-
-        public int AppendTriangle(int a, int b, int c) => AppendTriangle(new Index3i(a, b, c), -1);
-
-        public int AppendTriangle(Index3i t, int groupID)
-        {
-            if (!IsVertex(t.a) || !IsVertex(t.b) || !IsVertex(t.c) || t.a == t.b || t.b == t.c || t.a == t.c)
-                return -1;
-            triangles.Add(t);
-            groups.Add(groupID);
-            Changed();
-            return triangles.Count - 1;
-        }
-
-        public void SetTriangle(int tid, Index3i t, bool updateNormals = false)
-        {
-            triangles[tid] = t;
-            Changed();
-        }
-
-        public int GetTriangleGroup(int tid) => groups[tid];
-
-        public void SetTriangleGroup(int tid, int groupID) => groups[tid] = groupID;
-
-        public void SetVertexNormal(int vid, Vector3f n) { normals[vid] = n; Changed(); }
-
-        public void SetVertexColor(int vid, Vector3f c) { colors[vid] = c; Changed(); }
-
-        public void SetVertexUV(int vid, Vector2f uv) { uvs[vid] = uv; Changed(); }
-
-        public double GetTriArea(int tid)
-        {
-            var t = triangles[tid];
-            return 0.5 * (vertices[t.b] - vertices[t.a]).Cross(vertices[t.c] - vertices[t.a]).Length;
-        }
-
-        public IEnumerable<int> VtxTrianglesItr(int vid) => TriangleIndices().Where(tid => triangles[tid].a == vid || triangles[tid].b == vid || triangles[tid].c == vid);
-
-        /// <summary>The edges, each pair of vertices that a triangle joins, numbered in the order they are first met.</summary>
-        private void BuildEdges()
-        {
-            if (edges != null) return;
-            edges = new List<Index2i>();
-            edgeTriangles = new Dictionary<(int, int), List<int>>();
-            for (int tid = 0; tid < triangles.Count; tid++)
-            {
-                var t = triangles[tid];
-                foreach (var (u, v) in new[] { (t.a, t.b), (t.b, t.c), (t.c, t.a) })
-                {
-                    var key = (Math.Min(u, v), Math.Max(u, v));
-                    if (!edgeTriangles.TryGetValue(key, out var list))
-                    {
-                        list = new List<int>();
-                        edgeTriangles[key] = list;
-                        edges.Add(new Index2i(key.Item1, key.Item2));
-                    }
-                    list.Add(tid);
-                }
-            }
-        }
-
-        public int EdgeCount { get { BuildEdges(); return edges.Count; } }
-
-        public IEnumerable<int> EdgeIndices() => Enumerable.Range(0, EdgeCount);
-
-        public Index2i GetEdgeV(int eid) { BuildEdges(); return edges[eid]; }
-
-        /// <summary>The triangles sharing an edge with triangle <paramref name="tid"/>.</summary>
-        public IEnumerable<int> TriNeighbours(int tid)
-        {
-            BuildEdges();
-            var t = triangles[tid];
-            foreach (var (u, v) in new[] { (t.a, t.b), (t.b, t.c), (t.c, t.a) })
-                foreach (int other in edgeTriangles[(Math.Min(u, v), Math.Max(u, v))])
-                    if (other != tid) yield return other;
-        }
-
-        public bool IsVertex(int id) => id >= 0 && id < vertices.Count;
-
-        public bool IsTriangle(int id) => id >= 0 && id < triangles.Count;
-
-        public Vector3d GetVertex(int id) => vertices[id];
-
-        public Vector3f GetVertexNormal(int id) => normals[id];
-
-        public Vector3f GetVertexColor(int id) => colors[id];
-
-        public Vector2f GetVertexUV(int id) => uvs[id];
-
-        public Index3i GetTriangle(int id) => triangles[id];
-
-        public IEnumerable<int> VertexIndices() => Enumerable.Range(0, vertices.Count);
-
-        public IEnumerable<int> TriangleIndices() => Enumerable.Range(0, triangles.Count);
-
-        public void AttachMetadata(string key, object value) => metadata[key] = value;
-
-        public object FindMetadata(string key) => metadata.TryGetValue(key, out var value) ? value : null;
-    }
-
-    public enum IOCode { Ok, FileAccessError, UnknownFormatError, FormatNotSupportedError, FileParsingError, GenericReaderError, GarbageDataError }
-
-    public struct IOWriteResult
-    {
-        public IOCode code;
-        public string message;
-
-        public IOWriteResult(IOCode code, string message) { this.code = code; this.message = message; }
-    }
-
-    public struct IOReadResult
-    {
-        public IOCode code;
-        public string message;
-
-        public IOReadResult(IOCode code, string message) { this.code = code; this.message = message; }
-    }
-
-    public delegate void ParsingMessagesHandler(string message, object extraData);
-
-    public class ReadOptions
-    {
-        public static readonly ReadOptions Defaults = new();
-    }
-
-    /// <summary>Where a reader puts what it reads: one or more meshes, their vertices, triangles and metadata.</summary>
-    public interface IMeshBuilder
-    {
-        int AppendNewMesh(bool normals, bool colors, bool uvs, bool groups);
-        int AppendNewMesh(DMesh3 mesh);
-        int AppendVertex(NewVertexInfo info);
-        int AppendTriangle(int a, int b, int c);
-        void AppendMetaData(string key, object data);
-    }
-
-    public class DMesh3Builder : IMeshBuilder
-    {
-        public List<DMesh3> Meshes { get; } = new();
-
-        private DMesh3 Current => Meshes[Meshes.Count - 1];
-
-        public int AppendNewMesh(bool normals, bool colors, bool uvs, bool groups)
-        {
-            Meshes.Add(new DMesh3(normals, colors, uvs, groups));
-            return Meshes.Count - 1;
-        }
-
-        public int AppendNewMesh(DMesh3 mesh)
-        {
-            Meshes.Add(mesh);
-            return Meshes.Count - 1;
-        }
-
-        public int AppendVertex(NewVertexInfo info) => Current.AppendVertex(info);
-
-        public int AppendTriangle(int a, int b, int c) => Current.AppendTriangle(a, b, c);
-
-        public void AppendMetaData(string key, object data) => Current.AttachMetadata(key, data);
-    }
-
-    public interface IMeshReader
-    {
-        IOReadResult Read(BinaryReader reader, ReadOptions options, IMeshBuilder builder);
-
-        IOReadResult Read(TextReader reader, ReadOptions options, IMeshBuilder builder);
-    }
-
-    public interface MeshFormatReader
-    {
-        List<string> SupportedExtensions { get; }
-
-        IOReadResult ReadFile(string filename, IMeshBuilder builder, ReadOptions options, ParsingMessagesHandler messages);
-
-        IOReadResult ReadFile(Stream stream, IMeshBuilder builder, ReadOptions options, ParsingMessagesHandler messages);
-    }
-
-    public class WriteOptions
-    {
-        public bool bPerVertexNormals;
-        public bool bPerVertexColors;
-        public bool bPerVertexUVs;
-        public Action<int, int> ProgressFunc;
-    }
-
-    public struct WriteMesh
-    {
-        public IMesh Mesh;
-        public string Name;
-        public object UVs;
-
-        public WriteMesh(IMesh mesh, string name = "") { Mesh = mesh; Name = name; UVs = null; }
-    }
-
-    public interface IMeshWriter
-    {
-        IOWriteResult Write(BinaryWriter writer, List<WriteMesh> meshes, WriteOptions options);
-
-        IOWriteResult Write(TextWriter writer, List<WriteMesh> meshes, WriteOptions options);
     }
 }

@@ -97,6 +97,18 @@ namespace Core.am
 
         private void Set(int index, List<double> value) => lists[index] = value ?? new List<double>();
 
+        // Further parts that PolylineComponent reads (by these names) besides the polyline (a()) and its angles (C()):
+        // no data of the plug-in holds them and nothing of the first commit sets them, so each reads as none and the
+        // component leaves that output empty.
+        public List<Vector3d> GetDirectVertices() => null;
+        public List<Vector3d> GetTeleportVertices() => null;
+        public List<double> GetTapers() => null;
+        public List<System.Drawing.Color> GetColors() => null;
+        public List<double> GetSumAngles() => null;
+        public object GetModuleFrame() => null;
+        public object GetCutPlaneFrame() => null;
+        public object GetFabricationDocument() => null;
+
         /// <summary>Whether the data holds a polyline of at least two vertices.</summary>
         public bool N() => polyline != null && polyline.VertexCount > 1;
 
@@ -123,6 +135,51 @@ namespace Core.am
             for (int index = 0; index < ListCount; index++)
                 copy.lists[index] = new List<double>(lists[index]);
             return copy;
+        }
+
+        /// <summary>
+        /// The same data in the geometry core's form (<see cref="App.Meshing.MeshModel.PolyLineSet"/>, whose members these are in
+        /// their order): the polyline as its outline, the kind by its number, the further polylines, the nineteen stored lists as
+        /// Values1 to Values19, the scalar as Scale and the last list as VertexFactors. The lists are shared, not copied.
+        /// </summary>
+        public static implicit operator App.Meshing.MeshModel.PolyLineSet(PolylineData data)
+        {
+            if (data == null)
+                return null;
+            var set = new App.Meshing.MeshModel.PolyLineSet
+            {
+                Outline = data.polyline,
+                Kind = (App.Meshing.MeshModel.PolyLineSet.ProfileKind)(int)data.mode,
+                Polylines = data.polylines,
+                Values1 = data.lists[0], Values2 = data.lists[1], Values3 = data.lists[2], Values4 = data.lists[3], Values5 = data.lists[4],
+                Values6 = data.lists[5], Values7 = data.lists[6], Values8 = data.lists[7], Values9 = data.lists[8], Values10 = data.lists[9],
+                Values11 = data.lists[10], Values12 = data.lists[11], Values13 = data.lists[12], Values14 = data.lists[13], Values15 = data.lists[14],
+                Values16 = data.lists[15], Values17 = data.lists[16], Values18 = data.lists[17], Values19 = data.lists[18],
+                Scale = data.scalar,
+            };
+            // the outline's setter has filled the angle scores and the vertex factors; a last list of its own replaces the factors
+            if (data.lastList.Count > 0)
+                set.VertexFactors = data.lastList;
+            return set;
+        }
+
+        /// <summary>The geometry core's form read back (see the conversion above); its angle scores become I().</summary>
+        public static implicit operator PolylineData(App.Meshing.MeshModel.PolyLineSet set)
+        {
+            if (set == null)
+                return null;
+            var data = new PolylineData { mode = (LineMode)(int)set.Kind, scalar = set.Scale };
+            data.A(set.Outline);
+            data.A(set.Polylines);
+            data.K(set.VertexFactors);
+            List<double>[] values =
+            {
+                set.Values1, set.Values2, set.Values3, set.Values4, set.Values5, set.Values6, set.Values7, set.Values8, set.Values9, set.Values10,
+                set.Values11, set.Values12, set.Values13, set.Values14, set.Values15, set.Values16, set.Values17, set.Values18, set.Values19, set.AngleScores,
+            };
+            for (int index = 0; index < ListCount; index++)
+                data.Set(index, values[index]);
+            return data;
         }
     }
 }

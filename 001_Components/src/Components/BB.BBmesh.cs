@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 
 using Core.am;
+using MeshData = App.Meshing.MeshModel.MeshSession;
 
 using Text;
 
@@ -247,38 +248,38 @@ namespace Components
                 var vertexPoints = new List<Point3d>();
                 var vertexColors = new List<Color>();
 
-                if (data == null || data.A() == null)
+                if (data == null || data.Mesh == null)
                 {
                     return (vertexPoints, vertexColors);
                 }
 
                 // 确保标量数组长度与顶点数相同
-                if (data.j() == null || data.j().Count != data.A().VertexCount)
+                if (data.Distances == null || data.Distances.Count != data.Mesh.VertexCount)
                 {
                     return (vertexPoints, vertexColors);
                 }
 
                 // 第一组节点为橙色
-                var openIndices = data.c();
+                var openIndices = data.Groups;
                 foreach (var idx in openIndices)
                 {
-                    vertexPoints.Add(GeometryConverter.Vector3dToPoint3d(data.A().GetVertex(idx)));
+                    vertexPoints.Add(GeometryConverter.Vector3dToPoint3d(data.Mesh.GetVertex(idx)));
                     vertexColors.Add(MeshColourizer.Orange);
                 }
 
                 // 第二组节点为青色
-                var closedIndices = data.D();
+                var closedIndices = data.Labels;
                 foreach (var idx in closedIndices)
                 {
-                    vertexPoints.Add(GeometryConverter.Vector3dToPoint3d(data.A().GetVertex(idx)));
+                    vertexPoints.Add(GeometryConverter.Vector3dToPoint3d(data.Mesh.GetVertex(idx)));
                     vertexColors.Add(MeshColourizer.Teal);
                 }
 
                 // 第三组节点为品红色
-                var outOfBoundsIndices = data.d();
+                var outOfBoundsIndices = data.Seams;
                 foreach (var idx in outOfBoundsIndices)
                 {
-                    vertexPoints.Add(GeometryConverter.Vector3dToPoint3d(data.A().GetVertex(idx)));
+                    vertexPoints.Add(GeometryConverter.Vector3dToPoint3d(data.Mesh.GetVertex(idx)));
                     vertexColors.Add(MeshColourizer.Magenta);
                 }
 
@@ -290,13 +291,13 @@ namespace Components
             /// </summary>
             public static Mesh BuildThickenedMesh(MeshData data)
             {
-                if (data == null || data.A() == null || data.A().VertexCount == 0)
+                if (data == null || data.Mesh == null || data.Mesh.VertexCount == 0)
                 {
                     return new Mesh();
                 }
 
                 // 1. 构建基础网格（几何结构）
-                Mesh baseMesh = GeometryConverter.DMesh3ToMesh(data.A());
+                Mesh baseMesh = GeometryConverter.DMesh3ToMesh(data.Mesh);
                 if (baseMesh.Vertices.Count == 0)
                 {
                     return new Mesh();
@@ -325,7 +326,7 @@ namespace Components
                 {
                     Point3d point = baseMesh.Vertices[index];
                     Vector3f normal = baseMesh.Normals[index];
-                    double thickness = data.b().Count > index ? data.b()[index] : 0.0;
+                    double thickness = data.Weights.Count > index ? data.Weights[index] : 0.0;
 
                     Vector3d direction = new Vector3d(normal.X, normal.Y, normal.Z);
                     direction.Unitize();
@@ -392,12 +393,12 @@ namespace Components
             /// </summary>
             public static Mesh BuildUnweldedMeshPerVertex(MeshData data, List<Color> colors)
             {
-                if (data == null || data.A() == null)
+                if (data == null || data.Mesh == null)
                 {
                     return new Mesh();
                 }
 
-                g4.DMesh3 dmesh = data.A();
+                g4.DMesh3 dmesh = data.Mesh;
                 int vertexCount = dmesh.VertexCount;
 
                 // 1. 处理顶点颜色
@@ -471,13 +472,13 @@ namespace Components
             /// </summary>
             public static Mesh BuildUnweldedMeshPerFace(MeshData data, List<Color> colors)
             {
-                if (data == null || data.A() == null)
+                if (data == null || data.Mesh == null)
                 {
                     return new Mesh();
                 }
 
                 // 1. 获取 DMesh3 三角面数量
-                g4.DMesh3 dmesh = data.A();
+                g4.DMesh3 dmesh = data.Mesh;
                 int triangleCount = dmesh.TriangleCount;
 
                 // 2. 颜色处理
@@ -551,12 +552,12 @@ namespace Components
             /// </summary>
             public static Mesh BuildMeshWithOptionalUVs(MeshData data, bool applyTextureCoordinates = false)
             {
-                if (data == null || data.A() == null)
+                if (data == null || data.Mesh == null)
                 {
                     return new Mesh();
                 }
 
-                g4.DMesh3 dmesh = data.A();
+                g4.DMesh3 dmesh = data.Mesh;
                 int vertexCount = dmesh.VertexCount;
 
                 // 1. 处理顶点颜色
@@ -565,12 +566,12 @@ namespace Components
                 List<double> scalars = new List<double>(vertexCount);
 
                 // 根据顶点标量修改颜色
-                if (data.j() != null && data.j().Count > 0)
+                if (data.Distances != null && data.Distances.Count > 0)
                 {
-                    scalars = data.j();
+                    scalars = data.Distances;
                     sourceColors = MeshColourizer.ColourVerticesByNormalised(data);
                 }
-                else if (data.J() != null && data.J().Count > 0 || data.i() != null && data.i().Count > 0)
+                else if (data.VentNormals != null && data.VentNormals.Count > 0 || data.Normals != null && data.Normals.Count > 0)
                 {
                     // 根据 VertextScalar Field or VertextVectorScalar Field 修改UV坐标
                     var displacement = MeshColourizer.ColourVerticesByDisplacement(data);
@@ -665,23 +666,23 @@ namespace Components
             /// </summary>
             public static Mesh BuildMeshWithColorsAndUVs(MeshData data, List<Color> colors, bool applyTextureCoordinates = false)
             {
-                if (data == null || data.A() == null)
+                if (data == null || data.Mesh == null)
                 {
                     return new Mesh();
                 }
 
-                var dmesh = data.A();
+                var dmesh = data.Mesh;
                 int triangleCount = dmesh.TriangleCount;
 
                 List<Color> faceColors = new List<Color>(triangleCount);
                 List<double> scalars = new List<double>(dmesh.VertexCount);
 
-                if (data.j() != null && data.j().Count > 0)
+                if (data.Distances != null && data.Distances.Count > 0)
                 {
-                    scalars = data.j();
+                    scalars = data.Distances;
                     MeshColourizer.ColourVerticesByNormalised(data);
                 }
-                else if (data.J() != null && data.J().Count > 0 || data.i() != null && data.i().Count > 0)
+                else if (data.VentNormals != null && data.VentNormals.Count > 0 || data.Normals != null && data.Normals.Count > 0)
                 {
                     // 根据 VertextScalar Field or VertextVectorScalar Field 修改UV坐标
                     scalars = MeshColourizer.ColourVerticesByDisplacement(data).Item2;
@@ -777,12 +778,12 @@ namespace Components
             /// </summary>
             public static void ApplyScalarTextureCoords(MeshData data, Mesh mesh)
             {
-                if (data == null || data.A() == null || mesh == null ||
-                    data.j() == null || data.j().Count != data.A().VertexCount)
+                if (data == null || data.Mesh == null || mesh == null ||
+                    data.Distances == null || data.Distances.Count != data.Mesh.VertexCount)
                     return;
 
                 // 获取最小和最大值用于归一化
-                List<double> values = data.j();
+                List<double> values = data.Distances;
                 double minInside = values.Min();
                 double maxInside = values.Max() - minInside;
 
@@ -802,7 +803,7 @@ namespace Components
                 mesh.TextureCoordinates.Clear();
 
                 // 为每个面的顶点分配纹理坐标
-                foreach (var tri in data.A().Triangles())
+                foreach (var tri in data.Mesh.Triangles())
                 {
                     // 获取三个顶点的热力值
                     double value0 = values[tri.a];

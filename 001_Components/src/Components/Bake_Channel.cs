@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Core;
+using CurveConverter = App.Meshing.CurveMeshQueries;
 using g4;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
@@ -91,7 +92,7 @@ namespace Components
                     }
 
                     anyVertexInAnyCurveProcessed = true;
-                    foreach (var v in CurveConverter.A(polylineData.a()).Vertices)
+                    foreach (var v in CurveConverter.PolylineToCurve(polylineData.a()).Vertices)
                     {
                         processedMinX = System.Math.Min(processedMinX, v.x); processedMaxX = System.Math.Max(processedMaxX, v.x);
                         processedMinY = System.Math.Min(processedMinY, v.y); processedMaxY = System.Math.Max(processedMaxY, v.y);
@@ -155,7 +156,7 @@ namespace Components
                                 if (originalData != null)
                                 {
                                     Core.am.PolylineData newTranslatedData = originalData.O();
-                                    DCurve3 originalG4Curve = CurveConverter.A(newTranslatedData.a());
+                                    DCurve3 originalG4Curve = CurveConverter.PolylineToCurve(newTranslatedData.a());
 
                                     PolyLine3d translatedG4Curve = new PolyLine3d();
                                     foreach (var vertex in originalG4Curve.Vertices)

@@ -126,10 +126,10 @@ namespace Components
                 if (meshFace.IsQuad)
                     triangles.Add(meshFace.D);
             }
-            List<global::A.SimplePoint> vertices = (from a in mesh.Vertices.ToList() select new global::A.SimplePoint(a.X, a.Y, a.Z)).ToList();
+            List<Annotations.Vec3> vertices = (from a in mesh.Vertices.ToList() select new Annotations.Vec3(a.X, a.Y, a.Z)).ToList();
             int triangleMeshTriNMVerts = 2;
-            var polyMesh = (from a in triangles.Select((index, position) => new Core.Pair<int, int>(index, position)).GroupBy(pair => pair.Second() / 4) select a.Select(pair => pair.First()).ToList()).ToList();
-            Core.aP.A origMesh = Core.ap.A(polyMesh, vertices, triangleMeshTriNMVerts);
+            var polyMesh = (from a in triangles.Select((index, position) => new App.Meshing.Twin<int, int>(index, position)).GroupBy(pair => pair.Second() / 4) select a.Select(pair => pair.First()).ToList()).ToList();
+            App.Meshing.MeshData.TopologyStore origMesh = App.Meshing.CellMesher.BuildPatchMesh(polyMesh, vertices, triangleMeshTriNMVerts);
             List<double> filletingRadiusList = new List<double>();
             bool hasFilletingRadiusList = DA.GetDataList(Text.StringTable.GetString093(), filletingRadiusList) && filletingRadiusList.Count > 0;
             string parseError = null;
@@ -137,11 +137,11 @@ namespace Components
             {
                 if (filletingRadiusList.Count == 1)
                 {
-                    filletingRadiusList = Enumerable.Repeat(filletingRadiusList[0], origMesh.p().Count).ToList();
+                    filletingRadiusList = Enumerable.Repeat(filletingRadiusList[0], origMesh.FaceSegments.Count).ToList();
                 }
-                else if (filletingRadiusList.Count != origMesh.p().Count)
+                else if (filletingRadiusList.Count != origMesh.FaceSegments.Count)
                 {
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString293()}{origMesh.p().Count}{Text.StringTable.GetString115()}");
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString293()}{origMesh.FaceSegments.Count}{Text.StringTable.GetString115()}");
                     return;
                 }
             }
@@ -153,26 +153,26 @@ namespace Components
             var filletingRadiusUserText = new List<double>();
             if (hasCreaseAngleManagerRuleSet)
             {
-                var manager = new Core.am.ColorChannels();
-                if (!manager.A(creaseAngleManagerRuleSet, ref parseError))
+                var manager = new App.Meshing.MeshModel.WeightSet();
+                if (!manager.TryParse(creaseAngleManagerRuleSet, out parseError))
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, parseError);
                     return;
                 }
-                creaseAngleManagerOrCA = manager.a();
-                creaseAngleManagerForceCrease = manager.B();
-                creaseAngleManagerClearPrevious = manager.b();
-                filletingRadiusUserText = manager.C();
+                creaseAngleManagerOrCA = manager.FirstShares;
+                creaseAngleManagerForceCrease = manager.SecondShares;
+                creaseAngleManagerClearPrevious = manager.ThirdShares;
+                filletingRadiusUserText = manager.FourthShares;
                 if (creaseAngleManagerOrCA.Count == 1)
                 {
-                    creaseAngleManagerOrCA = Enumerable.Repeat(creaseAngleManagerOrCA[0], origMesh.p().Count).ToList();
-                    creaseAngleManagerForceCrease = Enumerable.Repeat(creaseAngleManagerForceCrease[0], origMesh.p().Count).ToList();
-                    creaseAngleManagerClearPrevious = Enumerable.Repeat(creaseAngleManagerClearPrevious[0], origMesh.p().Count).ToList();
-                    filletingRadiusUserText = Enumerable.Repeat(filletingRadiusUserText[0], origMesh.p().Count).ToList();
+                    creaseAngleManagerOrCA = Enumerable.Repeat(creaseAngleManagerOrCA[0], origMesh.FaceSegments.Count).ToList();
+                    creaseAngleManagerForceCrease = Enumerable.Repeat(creaseAngleManagerForceCrease[0], origMesh.FaceSegments.Count).ToList();
+                    creaseAngleManagerClearPrevious = Enumerable.Repeat(creaseAngleManagerClearPrevious[0], origMesh.FaceSegments.Count).ToList();
+                    filletingRadiusUserText = Enumerable.Repeat(filletingRadiusUserText[0], origMesh.FaceSegments.Count).ToList();
                 }
-                else if (creaseAngleManagerOrCA.Count != origMesh.p().Count)
+                else if (creaseAngleManagerOrCA.Count != origMesh.FaceSegments.Count)
                 {
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString294()}{origMesh.p().Count}{Text.StringTable.GetString115()}");
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString294()}{origMesh.FaceSegments.Count}{Text.StringTable.GetString115()}");
                     return;
                 }
             }
@@ -181,11 +181,11 @@ namespace Components
                 voxelSizeList = new List<double>() { 0.1 };
             if (voxelSizeList.Count == 1)
             {
-                voxelSizeList = Enumerable.Repeat(voxelSizeList[0], origMesh.p().Count).ToList();
+                voxelSizeList = Enumerable.Repeat(voxelSizeList[0], origMesh.FaceSegments.Count).ToList();
             }
-            else if (voxelSizeList.Count != origMesh.p().Count)
+            else if (voxelSizeList.Count != origMesh.FaceSegments.Count)
             {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString295()}{origMesh.p().Count}{Text.StringTable.GetString115()}");
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString295()}{origMesh.FaceSegments.Count}{Text.StringTable.GetString115()}");
                 return;
             }
             var fillVoxelSizeList = new List<double>();
@@ -194,9 +194,9 @@ namespace Components
             var fillCreaseAngleForceCreaseList = new List<double>();
             var fillCreaseAngleClearPreviousList = new List<double>();
             var fillUserTextList = new List<double>();
-            for (int i = 0; i < origMesh.p().Count; i++)
+            for (int i = 0; i < origMesh.FaceSegments.Count; i++)
             {
-                int sourceIndex = origMesh.V()[i];
+                int sourceIndex = origMesh.ShellOffsets[i];
                 double cellVoxelSize = voxelSizeList[sourceIndex];
                 for (int j = 0; j < 8; j++)
                 {
@@ -224,15 +224,15 @@ namespace Components
             var voxelSize = new List<double>();
             if (!DA.GetDataList(Text.StringTable.GetString242(), voxelSize) || voxelSize.Count == 0)
             {
-                voxelSize = Enumerable.Repeat(60.0, origMesh.p().Count).ToList();
+                voxelSize = Enumerable.Repeat(60.0, origMesh.FaceSegments.Count).ToList();
             }
             else if (voxelSize.Count == 1)
             {
-                voxelSize = Enumerable.Repeat(voxelSize[0], origMesh.p().Count).ToList();
+                voxelSize = Enumerable.Repeat(voxelSize[0], origMesh.FaceSegments.Count).ToList();
             }
-            else if (voxelSize.Count != origMesh.p().Count)
+            else if (voxelSize.Count != origMesh.FaceSegments.Count)
             {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString297()}{origMesh.p().Count}{Text.StringTable.GetString115()}");
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString297()}{origMesh.FaceSegments.Count}{Text.StringTable.GetString115()}");
                 return;
             }
             double maxVoxelSizeGradient = 85.0;
@@ -245,12 +245,12 @@ namespace Components
             DA.GetData(Text.StringTable.GetString250(), ref cellWiseErosion);
             int fillingAlgorithm = 0;
             DA.GetData(Text.StringTable.GetString236(), ref fillingAlgorithm);
-            if (!Enum.IsDefined(typeof(Core.aP.SolverMode), fillingAlgorithm))
+            if (!Enum.IsDefined(typeof(App.Meshing.MeshData.ElementKind), fillingAlgorithm))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Text.StringTable.GetString298());
                 return;
             }
-            var solverMode = (Core.aP.SolverMode)fillingAlgorithm;
+            var solverMode = (App.Meshing.MeshData.ElementKind)fillingAlgorithm;
             bool expandNeighbours = true;
             bool extraCheck = true;
             int smoothingSteps = 1;
@@ -265,22 +265,22 @@ namespace Components
             int win = 0;
             double tolerance = 1e-06;
             var degenerateCells = new List<int>();
-            for (int i = 0; i < origMesh.p().Count; i++)
+            for (int i = 0; i < origMesh.FaceSegments.Count; i++)
             {
                 var cellVertexIds = new HashSet<int>();
-                foreach (int faceId in origMesh.p()[i])
-                    foreach (int vertexId in origMesh.P()[faceId])
+                foreach (int faceId in origMesh.FaceSegments[i])
+                    foreach (int vertexId in origMesh.FacePaths[faceId])
                         cellVertexIds.Add(vertexId);
-                var uniquePoints = new List<global::A.SimplePoint>();
+                var uniquePoints = new List<Annotations.Vec3>();
                 foreach (int vertexId in cellVertexIds)
                 {
-                    var point = origMesh.Q()[vertexId];
+                    var point = origMesh.EdgeSegments[vertexId];
                     bool duplicate = false;
                     foreach (var existing in uniquePoints)
                     {
-                        double dx = point.cq - existing.cq;
-                        double dy = point.cR - existing.cR;
-                        double dz = point.cr - existing.cr;
+                        double dx = point.X - existing.X;
+                        double dy = point.Y - existing.Y;
+                        double dz = point.Z - existing.Z;
                         if (dx * dx + dy * dy + dz * dz < tolerance * tolerance)
                         {
                             duplicate = true;
@@ -297,11 +297,11 @@ namespace Components
                     $"{Text.StringTable.GetString299()}{degenerateCells.Count}{Text.StringTable.GetString300()}{string.Join(Text.StringTable.GetString301(), degenerateCells.Take(20))}{(degenerateCells.Count > 20 ? Text.StringTable.GetString302() : Text.StringTable.GetString034())}");
             }
             var adjustedVoxelSize = new List<double>(voxelSize);
-            Core.aP.a sp = null;
+            App.Meshing.MeshData.AttributeStore sp = null;
             GH_Structure<GH_Integer> iterationLatticeAssignment = null;
             GH_Structure<GH_Integer> latticeAssignment = null;
             var fillEdgeNbs = new List<HashSet<int>>();
-            Core.aP.C filter = null;
+            App.Meshing.MeshData.SetStore filter = null;
             List<HashSet<int>> removalSets = null;
             int nUAnalysis = 0;
             int nUInputAnalysis = 0;
@@ -311,14 +311,14 @@ namespace Components
             for (int iteration = 0; iteration < maxIter; iteration++)
             {
                 if (DiagnosticsEnabled) sw.Restart();
-                origMesh = Core.ap.A(origMesh, adjustedVoxelSize);
+                origMesh = App.Meshing.CellMesher.AssignPatches(origMesh, adjustedVoxelSize);
                 if (DiagnosticsEnabled)
                 {
                     sw.Stop();
                     RhinoApp.WriteLine($"{Text.StringTable.GetString304()}{sw.ElapsedMilliseconds}{Text.StringTable.GetString305()}");
                 }
                 if (DiagnosticsEnabled) sw.Restart();
-                var solveResult = Core.ap.A(win, solverMode, origMesh);
+                var solveResult = App.Meshing.CellMesher.Traverse(win, solverMode, origMesh);
                 sp = solveResult.Item1;
                 origMesh = solveResult.Item2;
                 if (DiagnosticsEnabled)
@@ -327,7 +327,7 @@ namespace Components
                     RhinoApp.WriteLine($"{Text.StringTable.GetString306()}{sw.ElapsedMilliseconds}{Text.StringTable.GetString305()}");
                 }
                 if (DiagnosticsEnabled) sw.Restart();
-                var neighbourSets = Core.ap.A(sp, origMesh);
+                var neighbourSets = App.Meshing.CellMesher.BuildAdjacency(sp, origMesh);
                 if (DiagnosticsEnabled)
                 {
                     sw.Stop();
@@ -335,12 +335,12 @@ namespace Components
                 }
                 fillEdgeNbs = neighbourSets;
                 iterationLatticeAssignment = new GH_Structure<GH_Integer>();
-                for (int i = 0; i < sp.F().Count; i++)
+                for (int i = 0; i < sp.VertexLists.Count; i++)
                 {
-                    for (int j = 0; j < sp.F()[i].Count; j++)
+                    for (int j = 0; j < sp.VertexLists[i].Count; j++)
                     {
                         GH_Path graftPath = new GH_Path(i, j);
-                        foreach (int id in sp.F()[i][j])
+                        foreach (int id in sp.VertexLists[i][j])
                         {
                             iterationLatticeAssignment.Append(new GH_Integer(id), graftPath);
                         }
@@ -349,7 +349,7 @@ namespace Components
                 if (expandNeighbours)
                 {
                     if (DiagnosticsEnabled) sw.Restart();
-                    var expanded = Core.ap.A(sp, origMesh, neighbourSets);
+                    var expanded = App.Meshing.CellMesher.ReduceGraph(sp, origMesh, neighbourSets);
                     sp = expanded.Item1;
                     fillEdgeNbs = expanded.Item2;
                     if (DiagnosticsEnabled)
@@ -359,15 +359,15 @@ namespace Components
                     }
                 }
                 if (DiagnosticsEnabled) sw.Restart();
-                filter = Core.ap.A(sp, origMesh, fillEdgeNbs, true);
+                filter = App.Meshing.CellMesher.BuildResult(sp, origMesh, fillEdgeNbs, true);
                 if (DiagnosticsEnabled)
                 {
                     sw.Stop();
                     RhinoApp.WriteLine($"{Text.StringTable.GetString309()}{sw.ElapsedMilliseconds}{Text.StringTable.GetString305()}");
                 }
-                removalSets = filter.KZ;
-                var conflicts = filter.Ky;
-                int analysedCount = filter.KY.Count;
+                removalSets = filter.EdgeSets;
+                var conflicts = filter.BlockList;
+                int analysedCount = filter.FaceIndexLists.Count;
                 if (iteration == 0) nUAnalysis = analysedCount;
                 nUInputAnalysis = analysedCount;
                 nIterations = iteration + 1;
@@ -379,9 +379,9 @@ namespace Components
                 var affectedCells = new HashSet<int>();
                 foreach (var conflict in conflicts)
                 {
-                    foreach (int cellId in sp.F()[conflict.Kt][conflict.Ku])
+                    foreach (int cellId in sp.VertexLists[conflict.ReadVertices][conflict.ReadFaces])
                         affectedCells.Add(cellId);
-                    foreach (int cellId in sp.F()[conflict.KU][conflict.KV])
+                    foreach (int cellId in sp.VertexLists[conflict.ReadEdges][conflict.ReadShells])
                         affectedCells.Add(cellId);
                 }
                 bool changed = false;
@@ -403,13 +403,13 @@ namespace Components
             if (DiagnosticsEnabled)
             {
                 partitionPoints = new GH_Structure<GH_Point>();
-                for (int i = 0; i < sp.g().Length; i++)
+                for (int i = 0; i < sp.Blocks.Length; i++)
                 {
                     GH_Path path = new GH_Path(i);
-                    foreach (int vertexId in sp.g()[i])
+                    foreach (int vertexId in sp.Blocks[i])
                     {
-                        var point = origMesh.Q()[vertexId];
-                        partitionPoints.Append(new GH_Point(new Point3d(point.cq, point.cR, point.cr)), path);
+                        var point = origMesh.EdgeSegments[vertexId];
+                        partitionPoints.Append(new GH_Point(new Point3d(point.X, point.Y, point.Z)), path);
                     }
                 }
             }
@@ -440,26 +440,26 @@ namespace Components
                 }
             }
             latticeAssignment = new GH_Structure<GH_Integer>();
-            for (int i = 0; i < sp.F().Count; i++)
+            for (int i = 0; i < sp.VertexLists.Count; i++)
             {
-                for (int j = 0; j < sp.F()[i].Count; j++)
+                for (int j = 0; j < sp.VertexLists[i].Count; j++)
                 {
                     GH_Path graftPath = new GH_Path(i, j);
-                    foreach (int id in sp.F()[i][j])
+                    foreach (int id in sp.VertexLists[i][j])
                     {
                         latticeAssignment.Append(new GH_Integer(id), graftPath);
                     }
                 }
             }
             if (DiagnosticsEnabled) sw.Restart();
-            sp = Core.ap.a(sp, origMesh, removalSets);
+            sp = App.Meshing.CellMesher.GreedyOrder(sp, origMesh, removalSets);
             if (DiagnosticsEnabled)
             {
                 sw.Stop();
                 RhinoApp.WriteLine($"{Text.StringTable.GetString322()}{sw.ElapsedMilliseconds}{Text.StringTable.GetString305()}");
             }
             if (DiagnosticsEnabled) sw.Restart();
-            sp = Core.ap.A(sp, fillingAlgorithm);
+            sp = App.Meshing.CellMesher.Subdivide(sp, fillingAlgorithm);
             if (DiagnosticsEnabled)
             {
                 sw.Stop();
@@ -479,26 +479,26 @@ namespace Components
             if (enableFillingPost)
             {
                 if (!hasFillingPostFilterList)
-                    origMesh.j((int[])origMesh.t().Clone());
+                    origMesh.ShellIndices = (int[])origMesh.ShellLabels.Clone();
                 else
                 {
-                    var userU = fillingPostFilterList.Where(a => a < 0 || a >= origMesh.ae().Length).Distinct().ToList();
+                    var userU = fillingPostFilterList.Where(a => a < 0 || a >= origMesh.SelectionOrder.Length).Distinct().ToList();
                     if (userU.Count > 0)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{Text.StringTable.GetString325()}{string.Join(Text.StringTable.GetString301(), userU.Take(20))}");
                         return;
                     }
-                    var userF = fillingPostFilterList.Select(a => origMesh.ae()[a]).Distinct().ToList();
-                    var userE = userF.Where(a => !origMesh.W().ContainsKey(a)).ToList();
+                    var userF = fillingPostFilterList.Select(a => origMesh.SelectionOrder[a]).Distinct().ToList();
+                    var userE = userF.Where(a => !origMesh.EdgeLookup.ContainsKey(a)).ToList();
                     if (userE.Count > 0)
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"{userE.Count}{Text.StringTable.GetString326()}");
-                    origMesh.j(userF.Where(a => origMesh.W().ContainsKey(a)).SelectMany(a => origMesh.W()[a]).Distinct().ToArray());
+                    origMesh.ShellIndices = userF.Where(a => origMesh.EdgeLookup.ContainsKey(a)).SelectMany(a => origMesh.EdgeLookup[a]).Distinct().ToArray();
                 }
             }
-            else origMesh.j(new int[0]);
-            var faceNeighbourIds = origMesh.R();
-            origMesh.r();
-            origMesh.q();
+            else origMesh.ShellIndices = new int[0];
+            var faceNeighbourIds = origMesh.LoopSegments;
+            _ = origMesh.LoopRecords;
+            _ = origMesh.LoopPaths;
             var initialMeshNeighbourIDsPresorted = faceNeighbourIds.SelectMany(a => a).ToList();
             var nbCountArray = new Dictionary<int, int>();
             foreach (int nbID in initialMeshNeighbourIDsPresorted)
@@ -510,9 +510,9 @@ namespace Components
                 nbCountArray[nbID]++;
             }
             var branchFrames = nbCountArray.Where(a => a.Value == 1).Select(a => a.Key).ToList();
-            origMesh.i(branchFrames.ToArray());
+            origMesh.ShellLabels = branchFrames.ToArray();
             if (DiagnosticsEnabled) sw.Restart();
-            var finalizeResult = Core.ap.A(sp, origMesh, fillingAlgorithm, cellWiseErosion);
+            var finalizeResult = App.Meshing.CellMesher.BuildMesh(sp, origMesh, fillingAlgorithm, cellWiseErosion);
             sp = finalizeResult.Item1;
             origMesh = finalizeResult.Item2;
             if (DiagnosticsEnabled)
@@ -520,9 +520,9 @@ namespace Components
                 sw.Stop();
                 RhinoApp.WriteLine($"{Text.StringTable.GetString327()}{sw.ElapsedMilliseconds}{Text.StringTable.GetString305()}");
             }
-            var cellOrder = Enumerable.Range(0, origMesh.p().Count).OrderBy(m => sp.a()[m]).ThenBy(m => sp.B()[m]).ThenBy(m => sp.b()[m]).ToList();
-            var meshReorderIndices2 = Enumerable.Range(0, origMesh.R().Count).OrderBy(idx => sp.d()[idx]).ThenBy(idx => sp.E()[idx]).ThenBy(idx => sp.e()[idx]).ToList();
-            var meshReorderIndices3 = meshReorderIndices2.Select(idx => origMesh.S()[idx]).ToList();
+            var cellOrder = Enumerable.Range(0, origMesh.FaceSegments.Count).OrderBy(m => sp.VertexIds[m]).ThenBy(m => sp.FaceIds[m]).ThenBy(m => sp.EdgeIds[m]).ToList();
+            var meshReorderIndices2 = Enumerable.Range(0, origMesh.LoopSegments.Count).OrderBy(idx => sp.VertexTags[idx]).ThenBy(idx => sp.FaceTags[idx]).ThenBy(idx => sp.EdgeTags[idx]).ToList();
+            var meshReorderIndices3 = meshReorderIndices2.Select(idx => origMesh.ShellFlags[idx]).ToList();
             GH_Structure<GH_Point> cornerPoints = null;
             if (DiagnosticsEnabled)
             {
@@ -534,25 +534,25 @@ namespace Components
                     for (int j = 0; j < 8; j++)
                     {
                         int cornerIndex = faceIndex * 8 + j;
-                        var corner = origMesh.X()[cornerIndex];
-                        cornerPoints.Append(new GH_Point(new Point3d(corner.cq, corner.cR, corner.cr)), path);
+                        var corner = origMesh.FaceRecords[cornerIndex];
+                        cornerPoints.Append(new GH_Point(new Point3d(corner.X, corner.Y, corner.Z)), path);
                     }
                 }
             }
             if (DiagnosticsEnabled) sw.Restart();
-            origMesh = Core.ap.A(sp, origMesh, fillingAlgorithm, true, thinWallThreshold, maxVoxelSizeOrNull, fillVoxelSizeList, fillRadiusList, fillCreaseAngleOrCAList, fillCreaseAngleForceCreaseList, fillCreaseAngleClearPreviousList, fillUserTextList, segmentCount, smoothingSteps, -filAngleThres);
+            origMesh = App.Meshing.CellMesher.BuildMeshLayout(sp, origMesh, fillingAlgorithm, true, thinWallThreshold, maxVoxelSizeOrNull, fillVoxelSizeList, fillRadiusList, fillCreaseAngleOrCAList, fillCreaseAngleForceCreaseList, fillCreaseAngleClearPreviousList, fillUserTextList, segmentCount, smoothingSteps, -filAngleThres);
             if (DiagnosticsEnabled)
             {
                 sw.Stop();
                 RhinoApp.WriteLine($"{Text.StringTable.GetString328()}{sw.ElapsedMilliseconds}{Text.StringTable.GetString305()}");
             }
             var curves = new List<PolylineCurve>();
-            for (int i = 0; i < origMesh.ad().Count; i++)
+            for (int i = 0; i < origMesh.PolylineCache.Count; i++)
             {
                 var curve = new List<Point3d>();
-                for (int j = 0; j < origMesh.ad()[i].VertexCount; j++)
+                for (int j = 0; j < origMesh.PolylineCache[i].VertexCount; j++)
                 {
-                    curve.Add(new Point3d(origMesh.ad()[i][j].x, origMesh.ad()[i][j].y, origMesh.ad()[i][j].z));
+                    curve.Add(new Point3d(origMesh.PolylineCache[i][j].x, origMesh.PolylineCache[i][j].y, origMesh.PolylineCache[i][j].z));
                 }
                 PolylineCurve addCurve = new PolylineCurve(new Polyline(curve));
                 curves.Add(addCurve);
@@ -560,21 +560,21 @@ namespace Components
             previewCurves.AddRange(curves);
             DA.SetDataList(Text.StringTable.GetString260(), curves);
             var cellDataCollection = new List<Core.PolylineGoo>();
-            for (int i = 0; i < origMesh.aD().Count; i++)
+            for (int i = 0; i < origMesh.Polylines.Count; i++)
             {
                 MeshCellComponents nStruct;
-                nStruct.Polyline = Core.PlaneUtilities.A((from a in origMesh.aD()[i].Vertices select a).ToList());
-                var neighBarBeamsAttributesO = (from a in (i < origMesh.z().Count ? origMesh.z()[i] : new List<double>()) select a).ToList();
-                var neighBarBeamsAttributesOD = MatchVertexCount((from a in (i < origMesh.aa().Count ? origMesh.aa()[i] : new List<double>()) select a).ToList(), ref nStruct);
-                var neighBarBeamsAttributesForceCrease = MatchVertexCount((from a in (i < origMesh.aA().Count ? origMesh.aA()[i] : new List<double>()) select a).ToList(), ref nStruct);
-                var neighBarBeamsAttributesUserText = MatchVertexCount((from a in (i < origMesh.KC.Count ? origMesh.KC[i] : new List<double>()) select a).ToList(), ref nStruct);
-                var nd = Core.CurveFrames.A(nStruct.Polyline);
+                nStruct.Polyline = Core.PlaneUtilities.A((from a in origMesh.Polylines[i].Vertices select a).ToList());
+                var neighBarBeamsAttributesO = (from a in (i < origMesh.NormalGroups.Count ? origMesh.NormalGroups[i] : new List<double>()) select a).ToList();
+                var neighBarBeamsAttributesOD = MatchVertexCount((from a in (i < origMesh.UvGroups.Count ? origMesh.UvGroups[i] : new List<double>()) select a).ToList(), ref nStruct);
+                var neighBarBeamsAttributesForceCrease = MatchVertexCount((from a in (i < origMesh.NormalLists.Count ? origMesh.NormalLists[i] : new List<double>()) select a).ToList(), ref nStruct);
+                var neighBarBeamsAttributesUserText = MatchVertexCount((from a in (i < origMesh.DoubleGroups.Count ? origMesh.DoubleGroups[i] : new List<double>()) select a).ToList(), ref nStruct);
+                var nd = App.Meshing.NormalAngleMetrics.ScorePolyline(nStruct.Polyline);
                 var neighBarBeamsAttributesC = nd.Item1;
-                var neighBarBeamsAttributesCrit = Core.RangeMapper.A(-90.0, 90.0, 0.0, 1.0, neighBarBeamsAttributesC);
-                var neighBarBeamsAttributesDensity = (from a in (i < origMesh.aB().Count ? origMesh.aB()[i] : new List<double>()) select a).ToList();
-                var neighBarBeamsAttributesFilletRadius = (from a in (i < origMesh.ab().Count ? origMesh.ab()[i] : new List<double>()) select a).ToList();
-                var neighBarBeamsAttributesForceFillet = (from a in (i < origMesh.aC().Count ? origMesh.aC()[i] : new List<double>()) select a).ToList();
-                var neighBarBeamsAttributesClearPreviousFillet = (from a in (i < origMesh.ac().Count ? origMesh.ac()[i] : new List<double>()) select a).ToList();
+                var neighBarBeamsAttributesCrit = App.Meshing.CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, neighBarBeamsAttributesC);
+                var neighBarBeamsAttributesDensity = (from a in (i < origMesh.UvLists.Count ? origMesh.UvLists[i] : new List<double>()) select a).ToList();
+                var neighBarBeamsAttributesFilletRadius = (from a in (i < origMesh.ColorGroups.Count ? origMesh.ColorGroups[i] : new List<double>()) select a).ToList();
+                var neighBarBeamsAttributesForceFillet = (from a in (i < origMesh.ColorLists.Count ? origMesh.ColorLists[i] : new List<double>()) select a).ToList();
+                var neighBarBeamsAttributesClearPreviousFillet = (from a in (i < origMesh.WeightGroups.Count ? origMesh.WeightGroups[i] : new List<double>()) select a).ToList();
                 neighBarBeamsAttributesDensity = MatchVertexCount(neighBarBeamsAttributesDensity, ref nStruct);
                 neighBarBeamsAttributesFilletRadius = MatchVertexCount(neighBarBeamsAttributesFilletRadius, ref nStruct);
                 neighBarBeamsAttributesForceFillet = MatchVertexCount(neighBarBeamsAttributesForceFillet, ref nStruct);
@@ -604,44 +604,44 @@ namespace Components
                 DA.SetDataList(Text.StringTable.GetString291(), meshReorderIndices3);
                 DA.SetDataList(Text.StringTable.GetString262(), cellOrder);
                 DA.SetDataList(Text.StringTable.GetString264(), meshReorderIndices2);
-                DA.SetDataList(Text.StringTable.GetString266(), origMesh.V());
+                DA.SetDataList(Text.StringTable.GetString266(), origMesh.ShellOffsets);
                 var meshReorderedNbCentroids = new List<Point3d>();
-                for (int j = 0; j < origMesh.p().Count; j++)
+                for (int j = 0; j < origMesh.FaceSegments.Count; j++)
                 {
-                    int faceId = origMesh.M()[j];
-                    List<int> faceVertexIds = origMesh.P()[faceId];
-                    var meshFaceCentroidPts = (from a in faceVertexIds select origMesh.Q()[a]).Select(a => new Point3d(a.cq, a.cR, a.cr)).ToList();
+                    int faceId = origMesh.EdgeWeights[j];
+                    List<int> faceVertexIds = origMesh.FacePaths[faceId];
+                    var meshFaceCentroidPts = (from a in faceVertexIds select origMesh.EdgeSegments[a]).Select(a => new Point3d(a.X, a.Y, a.Z)).ToList();
                     Point3d meshFaceCentroid = new Point3d(meshFaceCentroidPts.Average(a => a.X), meshFaceCentroidPts.Average(a => a.Y), meshFaceCentroidPts.Average(a => a.Z));
                     meshReorderedNbCentroids.Add(meshFaceCentroid);
                 }
                 DA.SetDataList(Text.StringTable.GetString268(), meshReorderedNbCentroids);
                 var cellNeighbourMeshVertCentroids = new GH_Structure<GH_Point>();
-                for (int i = 0; i < origMesh.p().Count; i++)
+                for (int i = 0; i < origMesh.FaceSegments.Count; i++)
                 {
                     GH_Path graftPath = new GH_Path(i);
-                    foreach (int id in origMesh.D()[i])
+                    foreach (int id in origMesh.TriangleGroups[i])
                     {
-                        List<int> faceVertexIds = origMesh.P()[id];
-                        var nMeshFaceCentroidPtsj = (from a in faceVertexIds select origMesh.Q()[a]).Select(a => new Point3d(a.cq, a.cR, a.cr)).ToList();
+                        List<int> faceVertexIds = origMesh.FacePaths[id];
+                        var nMeshFaceCentroidPtsj = (from a in faceVertexIds select origMesh.EdgeSegments[a]).Select(a => new Point3d(a.X, a.Y, a.Z)).ToList();
                         Point3d centroid = new Point3d(nMeshFaceCentroidPtsj.Average(a => a.X), nMeshFaceCentroidPtsj.Average(a => a.Y), nMeshFaceCentroidPtsj.Average(a => a.Z));
                         cellNeighbourMeshVertCentroids.Append(new GH_Point(centroid), graftPath);
                     }
                 }
                 DA.SetDataTree(Params.IndexOfOutputParam(Text.StringTable.GetString270()), cellNeighbourMeshVertCentroids);
                 var meshIsolatedFaceIds = new List<int>();
-                for (int i = 0; i < origMesh.N().Length; i++)
+                for (int i = 0; i < origMesh.FaceOrder.Length; i++)
                 {
-                    if (origMesh.N()[i] == 0)
+                    if (origMesh.FaceOrder[i] == 0)
                         meshIsolatedFaceIds.Add(i);
                 }
                 DA.SetDataList(Text.StringTable.GetString272(), meshIsolatedFaceIds);
                 var finalLatticeAssignment = new GH_Structure<GH_Integer>();
-                for (int i = 0; i < sp.F().Count; i++)
+                for (int i = 0; i < sp.VertexLists.Count; i++)
                 {
-                    for (int j = 0; j < sp.F()[i].Count; j++)
+                    for (int j = 0; j < sp.VertexLists[i].Count; j++)
                     {
                         GH_Path graftPath = new GH_Path(i, j);
-                        foreach (int id in sp.F()[i][j])
+                        foreach (int id in sp.VertexLists[i][j])
                         {
                             finalLatticeAssignment.Append(new GH_Integer(id), graftPath);
                         }
@@ -653,16 +653,16 @@ namespace Components
                 var meshFineReductionPreTestKZ1KZ2 = new GH_Structure<GH_Integer>();
                 var meshFineReductionPreTestKY1KY2 = new GH_Structure<GH_Integer>();
                 var meshFineReductionPreTestKX1KX2 = new GH_Structure<GH_Integer>();
-                for (int i = 0; i < filter.Ky.Count; i++)
+                for (int i = 0; i < filter.BlockList.Count; i++)
                 {
                     GH_Path meshSubdivDataTreePath = new GH_Path(i);
-                    var geometryID = filter.Ky[i];
-                    meshFineReductionPreTestKZ1KZ2.Append(new GH_Integer(geometryID.Kt), meshSubdivDataTreePath);
-                    meshFineReductionPreTestKZ1KZ2.Append(new GH_Integer(geometryID.KU), meshSubdivDataTreePath);
-                    meshFineReductionPreTestKY1KY2.Append(new GH_Integer(geometryID.Ku), meshSubdivDataTreePath);
-                    meshFineReductionPreTestKY1KY2.Append(new GH_Integer(geometryID.KV), meshSubdivDataTreePath);
-                    meshFineReductionPreTestKX1KX2.Append(new GH_Integer(geometryID.Kv), meshSubdivDataTreePath);
-                    meshFineReductionPreTestKX1KX2.Append(new GH_Integer(geometryID.KW), meshSubdivDataTreePath);
+                    var geometryID = filter.BlockList[i];
+                    meshFineReductionPreTestKZ1KZ2.Append(new GH_Integer(geometryID.ReadVertices), meshSubdivDataTreePath);
+                    meshFineReductionPreTestKZ1KZ2.Append(new GH_Integer(geometryID.ReadEdges), meshSubdivDataTreePath);
+                    meshFineReductionPreTestKY1KY2.Append(new GH_Integer(geometryID.ReadFaces), meshSubdivDataTreePath);
+                    meshFineReductionPreTestKY1KY2.Append(new GH_Integer(geometryID.ReadShells), meshSubdivDataTreePath);
+                    meshFineReductionPreTestKX1KX2.Append(new GH_Integer(geometryID.ReadLoops), meshSubdivDataTreePath);
+                    meshFineReductionPreTestKX1KX2.Append(new GH_Integer(geometryID.ReadGroups), meshSubdivDataTreePath);
                 }
                 DA.SetDataTree(Params.IndexOfOutputParam(Text.StringTable.GetString281()), meshFineReductionPreTestKZ1KZ2);
                 DA.SetDataTree(Params.IndexOfOutputParam(Text.StringTable.GetString283()), meshFineReductionPreTestKY1KY2);

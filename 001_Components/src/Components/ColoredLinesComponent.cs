@@ -5,6 +5,7 @@ using System.Linq;
 using Rhino.Geometry;
 using Grasshopper.Kernel;
 using Core;
+using Core.am;
 using Text;
 
 namespace Components
@@ -65,7 +66,7 @@ namespace Components
                 return;
             }
 
-            var modes = Enumerable.ToList(Enumerable.Distinct(Enumerable.Select(Enumerable.Where(objectsInStream, vObj => vObj != null), vObj => vObj.GetMode())));
+            var modes = Enumerable.ToList(Enumerable.Distinct(Enumerable.Select(Enumerable.Where(objectsInStream, vObj => vObj != null), vObj => vObj.B())));
 
             _dataMode = modes.Count == 1 ? modes[0] : PolylineData.LineMode.Unspecified;
 
@@ -78,7 +79,7 @@ namespace Components
 
             foreach (var vObj in objectsInStream)
             {
-                if (vObj != null && vObj.Polyline() != null)
+                if (vObj != null && vObj.a() != null)
                 {
                     var currentColors = new System.Collections.Generic.List<Color>();
                     System.Collections.Generic.List<Line> currentLines = new System.Collections.Generic.List<Line>();
@@ -87,53 +88,53 @@ namespace Components
                     {
                         case string m when m == StringTable.GetString727():
                             currentColors = MeshColourizer.ColourFacesByGradientD(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Polyline());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
                             break;
 
                         case string m when m == StringTable.GetString739():
                             currentColors = MeshColourizer.ColourFacesByGradientC(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Polyline());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
                             break;
 
                         case string m when m == StringTable.GetString737():
                             currentColors = MeshColourizer.ColourFacesByRange(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Polyline());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
                             break;
 
                         case string m when m == StringTable.GetString736():
                             currentColors = MeshColourizer.ColourFacesByNormalised(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Polyline());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
                             break;
 
                         case string m when m == StringTable.GetString740():
                             currentColors = MeshColourizer.ColourFacesByCount(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Polyline());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
                             break;
 
                         case string m when m == StringTable.GetString738():
                             currentColors = MeshColourizer.ColourFacesByDisplacement(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Polyline());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
                             break;
 
                         case string m when m == StringTable.GetString715():
                             {
-                                currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Polyline());
+                                currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
                                 int lineCount = currentLines.Count;
 
-                                if (vObj.Alea() != null && vObj.Alea().Count > 0 &&
-                                    vObj.EpiMeas() != null && vObj.EpiMeas().Count > 0 &&
-                                    vObj.EpiIdentifiable() != null && vObj.EpiIdentifiable().Count > 0 &&
-                                    vObj.EpiUnidentifiable() != null && vObj.EpiUnidentifiable().Count > 0)
+                                if (vObj.F() != null && vObj.F().Count > 0 &&
+                                    vObj.f() != null && vObj.f().Count > 0 &&
+                                    vObj.G() != null && vObj.G().Count > 0 &&
+                                    vObj.g() != null && vObj.g().Count > 0)
                                 {
                                     var blue = Color.Blue;
                                     var red = Color.Red;
                                     currentColors = new System.Collections.Generic.List<Color>(lineCount);
                                     for (int i = 0; i < lineCount; i++)
                                     {
-                                        double A = vObj.Alea()[i];
-                                        double AE = vObj.EpiMeas()[i];
-                                        double EE = vObj.EpiIdentifiable()[i];
-                                        double E = vObj.EpiUnidentifiable()[i];
+                                        double A = vObj.F()[i];
+                                        double AE = vObj.f()[i];
+                                        double EE = vObj.G()[i];
+                                        double E = vObj.g()[i];
 
                                         double sSum = A + AE;
                                         double uSum = EE + E;
@@ -154,7 +155,7 @@ namespace Components
                         default:
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, StringTable.GetString718() + _mode + StringTable.GetString054());
                             currentColors = MeshColourizer.ColourFacesByGradientD(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Polyline());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
                             break;
                     }
 

@@ -4,6 +4,7 @@ using Rhino;
 using Rhino.Geometry;
 using Grasshopper.Kernel;
 using Core;
+using MeshData = App.Meshing.MeshModel.MeshSession;
 using Text;
 
 namespace Components
@@ -80,7 +81,7 @@ namespace Components
                             catch (System.Exception e)
                             {
                                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"{StringTable.GetString716()}{objectsInStream.IndexOf(vObj)}{StringTable.GetString717()}");
-                                currentColors = Enumerable.Repeat(MeshColourizer.LightGrey, vObj.Mesh().VertexCount).ToList();
+                                currentColors = Enumerable.Repeat(MeshColourizer.LightGrey, vObj.Mesh.VertexCount).ToList();
                                 objectMesh = GeometryConverter.MeshColorUtilities.BuildUnweldedMeshPerVertex(vObj, currentColors);
                             }
                             break;
@@ -96,11 +97,11 @@ namespace Components
 
                         case string m when m == StringTable.GetString715():
                             {
-                                int vCount = vObj.Mesh().VertexCount;
-                                bool statsValid = vObj.VertexAlea() != null && vObj.VertexAlea().Count == vCount &&
-                                                  vObj.VertexEpiErr() != null && vObj.VertexEpiErr().Count == vCount &&
-                                                  vObj.VertexAleaErr() != null && vObj.VertexAleaErr().Count == vCount &&
-                                                  vObj.VertexEpiUnc() != null && vObj.VertexEpiUnc().Count == vCount;
+                                int vCount = vObj.Mesh.VertexCount;
+                                bool statsValid = vObj.Series3 != null && vObj.Series3.Count == vCount &&
+                                                  vObj.Series4 != null && vObj.Series4.Count == vCount &&
+                                                  vObj.Series5 != null && vObj.Series5.Count == vCount &&
+                                                  vObj.Series6 != null && vObj.Series6.Count == vCount;
 
                                 if (!statsValid)
                                 {
@@ -116,10 +117,10 @@ namespace Components
 
                                 for (int i = 0; i < vCount; i++)
                                 {
-                                    double A = vObj.VertexAlea()[i];
-                                    double AE = vObj.VertexEpiErr()[i];
-                                    double EE = vObj.VertexAleaErr()[i];
-                                    double E = vObj.VertexEpiUnc()[i];
+                                    double A = vObj.Series3[i];
+                                    double AE = vObj.Series4[i];
+                                    double EE = vObj.Series5[i];
+                                    double E = vObj.Series6[i];
 
                                     double sSum = A + AE;
                                     double uSum = EE + E;

@@ -123,7 +123,7 @@ namespace Components {
 			if(!access.GetDataList(StringTable.GetString166(), meshes)) {
 				return;
 			}
-			var ranked = (from entry in meshes.Select((mesh, index) => new Core.Triple<Rg.Mesh, int, double>(
+			var ranked = (from entry in meshes.Select((mesh, index) => new Annotations.Triple<Rg.Mesh, int, double>(
 				mesh,
 				index,
 				mesh is null || mesh.Vertices.Count == 0

@@ -4,6 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Core;
+using Core.am;
+using ColorChannels = App.Meshing.MeshModel.WeightSet;
+using CurveConverter = App.Meshing.CurveMeshQueries;
 using g4;
 using Text;
 
@@ -80,55 +83,55 @@ public class CurveProfileComponent : LicensedComponent
           PolylineData inputDramevikPoly = (goo as PolylineGoo)?.Value;
           if (inputDramevikPoly != null)
           {
-            if (inputDramevikPoly.GetPolyline() == null || inputDramevikPoly.GetPolyline().VertexCount < 2)
+            if (inputDramevikPoly.a() == null || inputDramevikPoly.a().VertexCount < 2)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString214()}{num1}{StringTable.GetString488()}");
               return;
             }
-            if (inputDramevikPoly.GetWeights() == null || inputDramevikPoly.GetWeights().Count != inputDramevikPoly.GetPolyline().VertexCount)
+            if (inputDramevikPoly.b() == null || inputDramevikPoly.b().Count != inputDramevikPoly.a().VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString490()}");
               return;
             }
-            if (inputDramevikPoly.GetOverrideValues() != null && inputDramevikPoly.GetOverrideValues().Count > 0 && inputDramevikPoly.GetOverrideValues().Count != inputDramevikPoly.GetPolyline().VertexCount)
+            if (inputDramevikPoly.D() != null && inputDramevikPoly.D().Count > 0 && inputDramevikPoly.D().Count != inputDramevikPoly.a().VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString491()}");
               return;
             }
-            if (inputDramevikPoly.GetStartFractions() != null && inputDramevikPoly.GetStartFractions().Count > 0 && inputDramevikPoly.GetStartFractions().Count != inputDramevikPoly.GetPolyline().VertexCount)
+            if (inputDramevikPoly.E() != null && inputDramevikPoly.E().Count > 0 && inputDramevikPoly.E().Count != inputDramevikPoly.a().VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString492()}");
               return;
             }
-            int count1 = Math.Max(0, inputDramevikPoly.GetPolyline().VertexCount - 1);
-            if (inputDramevikPoly.GetOffsets() != null && inputDramevikPoly.GetOffsets().Count > 0 && inputDramevikPoly.GetOffsets().Count != inputDramevikPoly.GetPolyline().VertexCount)
+            int count1 = Math.Max(0, inputDramevikPoly.a().VertexCount - 1);
+            if (inputDramevikPoly.e() != null && inputDramevikPoly.e().Count > 0 && inputDramevikPoly.e().Count != inputDramevikPoly.a().VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString493()}");
               return;
             }
-            if (inputDramevikPoly.GetSegmentFactors() != null && inputDramevikPoly.GetSegmentFactors().Count > 0 && inputDramevikPoly.GetSegmentFactors().Count != count1)
+            if (inputDramevikPoly.d() != null && inputDramevikPoly.d().Count > 0 && inputDramevikPoly.d().Count != count1)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString494()}");
               return;
             }
-            bool hasChannels = (inputDramevikPoly.GetFirstChannel() != null && inputDramevikPoly.GetFirstChannel().Count > 0) || (inputDramevikPoly.GetSecondChannel() != null && inputDramevikPoly.GetSecondChannel().Count > 0) || (inputDramevikPoly.GetThirdChannel() != null && inputDramevikPoly.GetThirdChannel().Count > 0) || (inputDramevikPoly.GetFourthChannel() != null && inputDramevikPoly.GetFourthChannel().Count > 0);
-            if (hasChannels && (inputDramevikPoly.GetFirstChannel() == null || inputDramevikPoly.GetFirstChannel().Count != inputDramevikPoly.GetPolyline().VertexCount || inputDramevikPoly.GetSecondChannel() == null || inputDramevikPoly.GetSecondChannel().Count != inputDramevikPoly.GetPolyline().VertexCount || inputDramevikPoly.GetThirdChannel() == null || inputDramevikPoly.GetThirdChannel().Count != inputDramevikPoly.GetPolyline().VertexCount || inputDramevikPoly.GetFourthChannel() == null || inputDramevikPoly.GetFourthChannel().Count != inputDramevikPoly.GetPolyline().VertexCount))
+            bool hasChannels = (inputDramevikPoly.F() != null && inputDramevikPoly.F().Count > 0) || (inputDramevikPoly.f() != null && inputDramevikPoly.f().Count > 0) || (inputDramevikPoly.G() != null && inputDramevikPoly.G().Count > 0) || (inputDramevikPoly.g() != null && inputDramevikPoly.g().Count > 0);
+            if (hasChannels && (inputDramevikPoly.F() == null || inputDramevikPoly.F().Count != inputDramevikPoly.a().VertexCount || inputDramevikPoly.f() == null || inputDramevikPoly.f().Count != inputDramevikPoly.a().VertexCount || inputDramevikPoly.G() == null || inputDramevikPoly.G().Count != inputDramevikPoly.a().VertexCount || inputDramevikPoly.g() == null || inputDramevikPoly.g().Count != inputDramevikPoly.a().VertexCount))
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString495()}");
               return;
             }
-            polyList.Add(inputDramevikPoly.Clone());
-            curveList.Add(CurveConverter.ToCurve(inputDramevikPoly.GetPolyline()));
-            weightLists.Add(new List<double>((IEnumerable<double>) inputDramevikPoly.GetWeights()));
-            overrideLists.Add(inputDramevikPoly.GetOverrideValues() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetOverrideValues()) : new List<double>());
-            startFractionLists.Add(inputDramevikPoly.GetStartFractions() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetStartFractions()) : new List<double>());
-            scaleFactorLists.Add(inputDramevikPoly.GetScaleFactors() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetScaleFactors()) : new List<double>());
-            offsetLists.Add(inputDramevikPoly.GetOffsets() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetOffsets()) : new List<double>());
-            segmentFactorLists.Add(inputDramevikPoly.GetSegmentFactors() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetSegmentFactors()) : new List<double>());
-            firstChannelLists.Add(inputDramevikPoly.GetFirstChannel() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetFirstChannel()) : new List<double>());
-            secondChannelLists.Add(inputDramevikPoly.GetSecondChannel() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetSecondChannel()) : new List<double>());
-            thirdChannelLists.Add(inputDramevikPoly.GetThirdChannel() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetThirdChannel()) : new List<double>());
-            fourthChannelLists.Add(inputDramevikPoly.GetFourthChannel() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.GetFourthChannel()) : new List<double>());
+            polyList.Add(inputDramevikPoly.O());
+            curveList.Add(CurveConverter.PolylineToCurve(inputDramevikPoly.a()));
+            weightLists.Add(new List<double>((IEnumerable<double>) inputDramevikPoly.b()));
+            overrideLists.Add(inputDramevikPoly.D() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.D()) : new List<double>());
+            startFractionLists.Add(inputDramevikPoly.E() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.E()) : new List<double>());
+            scaleFactorLists.Add(inputDramevikPoly.h() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.h()) : new List<double>());
+            offsetLists.Add(inputDramevikPoly.e() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.e()) : new List<double>());
+            segmentFactorLists.Add(inputDramevikPoly.d() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.d()) : new List<double>());
+            firstChannelLists.Add(inputDramevikPoly.F() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.F()) : new List<double>());
+            secondChannelLists.Add(inputDramevikPoly.f() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.f()) : new List<double>());
+            thirdChannelLists.Add(inputDramevikPoly.G() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.G()) : new List<double>());
+            fourthChannelLists.Add(inputDramevikPoly.g() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.g()) : new List<double>());
           }
         }
         List<Grasshopper.Kernel.Types.GH_Curve> aaList2 = new List<Grasshopper.Kernel.Types.GH_Curve>();
@@ -197,10 +200,10 @@ public class CurveProfileComponent : LicensedComponent
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, parseError);
                 return;
               }
-              pielTextSize = channels.GetFirstChannel();
-              pielTextOpacity = channels.GetSecondChannel();
-              pielDashFraction = channels.GetThirdChannel();
-              pielTextPadding = channels.GetFourthChannel();
+              pielTextSize = channels.FirstShares;
+              pielTextOpacity = channels.SecondShares;
+              pielDashFraction = channels.ThirdShares;
+              pielTextPadding = channels.FourthShares;
               if (pielTextSize.Count == 1)
               {
                 pielTextSize = Enumerable.ToList<double>(Enumerable.Repeat<double>(pielTextSize[0], vertexCount));
@@ -229,26 +232,26 @@ public class CurveProfileComponent : LicensedComponent
             if (index5 >= 0)
             {
               PolylineData amVar = polyList[index5];
-              g4.DCurve3 hostCurve = CurveConverter.ToCurve(amVar.GetPolyline());
+              g4.DCurve3 hostCurve = CurveConverter.PolylineToCurve(amVar.a());
               List<g4.Vector3d> vertices = new List<g4.Vector3d>(hostCurve.Vertices);
               bool closed = hostCurve.Closed;
-              bool flag1 = amVar.GetOverrideValues() != null && amVar.GetOverrideValues().Count == vertices.Count;
-              bool flag2 = amVar.GetFirstChannel() != null && amVar.GetFirstChannel().Count == vertices.Count && amVar.GetSecondChannel() != null && amVar.GetSecondChannel().Count == vertices.Count && amVar.GetThirdChannel() != null && amVar.GetThirdChannel().Count == vertices.Count && amVar.GetFourthChannel() != null && amVar.GetFourthChannel().Count == vertices.Count;
+              bool flag1 = amVar.D() != null && amVar.D().Count == vertices.Count;
+              bool flag2 = amVar.F() != null && amVar.F().Count == vertices.Count && amVar.f() != null && amVar.f().Count == vertices.Count && amVar.G() != null && amVar.G().Count == vertices.Count && amVar.g() != null && amVar.g().Count == vertices.Count;
               if (!flag1 & hasDotStrides)
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Warning, $"{StringTable.GetString489()}{num1}{StringTable.GetString504()}");
               if (!flag2 & hasLabels)
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Warning, $"{StringTable.GetString489()}{num1}{StringTable.GetString505()}");
-              if (amVar.GetWeights() == null || amVar.GetWeights().Count != vertices.Count)
+              if (amVar.b() == null || amVar.b().Count != vertices.Count)
               {
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, StringTable.GetString506());
                 return;
               }
-              List<double> flrList = new List<double>((IEnumerable<double>) amVar.GetWeights());
-              List<double> ddflList = !flag1 ? (List<double>) null : new List<double>((IEnumerable<double>) amVar.GetOverrideValues());
+              List<double> flrList = new List<double>((IEnumerable<double>) amVar.b());
+              List<double> ddflList = !flag1 ? (List<double>) null : new List<double>((IEnumerable<double>) amVar.D());
               List<double> csfractList = (List<double>) null;
-              if (amVar.GetStartFractions() != null && amVar.GetStartFractions().Count == vertices.Count)
+              if (amVar.E() != null && amVar.E().Count == vertices.Count)
               {
-                csfractList = new List<double>((IEnumerable<double>) amVar.GetStartFractions());
+                csfractList = new List<double>((IEnumerable<double>) amVar.E());
               }
               else
               {
@@ -257,9 +260,9 @@ public class CurveProfileComponent : LicensedComponent
                   csfractList = new List<double>((IEnumerable<double>) lockeCsfs);
               }
               List<double> csfList = (List<double>) null;
-              if (amVar.GetScaleFactors() != null && amVar.GetScaleFactors().Count == vertices.Count)
+              if (amVar.h() != null && amVar.h().Count == vertices.Count)
               {
-                csfList = new List<double>((IEnumerable<double>) amVar.GetScaleFactors());
+                csfList = new List<double>((IEnumerable<double>) amVar.h());
               }
               else
               {
@@ -269,9 +272,9 @@ public class CurveProfileComponent : LicensedComponent
               }
               int count4 = Math.Max(0, vertices.Count - 1);
               List<double> esFractList = (List<double>) null;
-              if (amVar.GetOffsets() != null && amVar.GetOffsets().Count == vertices.Count)
+              if (amVar.e() != null && amVar.e().Count == vertices.Count)
               {
-                esFractList = new List<double>((IEnumerable<double>) amVar.GetOffsets());
+                esFractList = new List<double>((IEnumerable<double>) amVar.e());
               }
               else
               {
@@ -280,9 +283,9 @@ public class CurveProfileComponent : LicensedComponent
                   esFractList = new List<double>((IEnumerable<double>) lockeEsFracs);
               }
               List<double> nsFFactors = (List<double>) null;
-              if (amVar.GetSegmentFactors() != null && amVar.GetSegmentFactors().Count == count4)
+              if (amVar.d() != null && amVar.d().Count == count4)
               {
-                nsFFactors = new List<double>((IEnumerable<double>) amVar.GetSegmentFactors());
+                nsFFactors = new List<double>((IEnumerable<double>) amVar.d());
               }
               else
               {
@@ -291,16 +294,16 @@ public class CurveProfileComponent : LicensedComponent
                 if (lockeNsfFactors != null && lockeNsfFactors.Count == num6)
                   nsFFactors = new List<double>((IEnumerable<double>) lockeNsfFactors);
               }
-              List<double> nsfFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.GetFirstChannel()) : (List<double>) null;
-              List<double> wettingSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.GetSecondChannel()) : (List<double>) null;
-              List<double> weCsFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.GetThirdChannel()) : (List<double>) null;
-              List<double> csSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.GetFourthChannel()) : (List<double>) null;
+              List<double> nsfFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.F()) : (List<double>) null;
+              List<double> wettingSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.f()) : (List<double>) null;
+              List<double> weCsFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.G()) : (List<double>) null;
+              List<double> csSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.g()) : (List<double>) null;
               g4.DCurve3 closestEmitterGeom = curveList[index5];
               List<double> closetEmitterFlows = weightLists[index5];
               closestEmitterGeom.DistanceSquared(vector3d, out int segmentIndex, out double segmentT);
               g4.Segment3d segment = closestEmitterGeom.GetSegment(segmentIndex);
               g4.Vector3d position = segment.PointAt(segmentT);
-              int num7 = CurveConverter.FindSegmentIndex(vertices, closed, position) + 1;
+              int num7 = CurveConverter.NearestSegmentIndex(vertices, closed, position) + 1;
               int num8 = Math.Max(0, vertices.Count - 1);
               if (nsFFactors != null && nsFFactors.Count == num8 && num8 > 0)
               {
@@ -456,35 +459,35 @@ public class CurveProfileComponent : LicensedComponent
               g4.PolyLine3d newPolyline = new g4.PolyLine3d();
               foreach (g4.Vector3d vector3d1 in vertices)
                 newPolyline.AppendVertex(vector3d1);
-              amVar.SetPolyline(newPolyline);
-              amVar.SetWeights(flrList);
-              amVar.SetCachedValues((List<double>) null);
-              amVar.SetCachedSegmentValues((List<double>) null);
+              amVar.A(newPolyline);
+              amVar.A(flrList);
+              amVar.a((List<double>) null);
+              amVar.B((List<double>) null);
               if (flag1)
-                amVar.SetOverrideValues(ddflList);
+                amVar.b(ddflList);
               if (csfractList != null)
-                amVar.SetStartFractions(csfractList);
+                amVar.c(csfractList);
               if (csfList != null)
-                amVar.SetScaleFactors(csfList);
+                amVar.G(csfList);
               if (esFractList != null)
-                amVar.SetOffsets(esFractList);
+                amVar.D(esFractList);
               if (nsFFactors != null)
-                amVar.SetSegmentFactors(nsFFactors);
+                amVar.C(nsFFactors);
               if (flag2)
               {
-                amVar.SetFirstChannel(nsfFracts);
-                amVar.SetSecondChannel(wettingSFracts);
-                amVar.SetThirdChannel(weCsFracts);
-                amVar.SetFourthChannel(csSFracts);
+                amVar.d(nsfFracts);
+                amVar.E(wettingSFracts);
+                amVar.e(weCsFracts);
+                amVar.F(csSFracts);
               }
             }
           }
         }
         foreach (PolylineData dramevikPoly in polyList)
         {
-          List<double> values = CurveFrames.ComputeAngles(dramevikPoly.GetPolyline()).Item1;
-          List<double> objList = RangeMapper.Remap(-90.0, 90.0, 0.0, 1.0, values);
-          dramevikPoly.SetNormalizedAngles(objList);
+          List<double> values = App.Meshing.NormalAngleMetrics.ScorePolyline(dramevikPoly.a()).Item1;
+          List<double> objList = App.Meshing.CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, values);
+          dramevikPoly.I(objList);
           oDramevikPolies.Append((Grasshopper.Kernel.Types.IGH_Goo) new PolylineGoo(dramevikPoly), path);
         }
       }

@@ -169,19 +169,19 @@ namespace Components
 
         public struct ColoredMeshData { public Mesh Mesh; public List<Point3d> Points; public List<Color> PointColors; public List<List<Point3d>> CurvePointLists; public List<Color> CurveColors; }
 
-        public static ColoredMeshData BuildColoredMesh(Core.MeshData meshData, Dictionary<int, Color> groupColors)
+        public static ColoredMeshData BuildColoredMesh(App.Meshing.MeshModel.MeshSession meshData, Dictionary<int, Color> groupColors)
         {
             ColoredMeshData result = new ColoredMeshData(){Mesh = null, Points = new List<Point3d>(), PointColors = new List<Color>(), CurvePointLists = new List<List<Point3d>>(), CurveColors = new List<Color>()};
-            if (meshData?.A() == null) return result;
-            g4.DMesh3 dmesh = meshData.A();
+            if (meshData?.Mesh == null) return result;
+            g4.DMesh3 dmesh = meshData.Mesh;
             Mesh mesh = GeometryConverter.DMesh3ToMesh(dmesh);
             if (mesh == null || mesh.Faces.Count == 0) return result;
             var faceColors = Enumerable.Repeat(Color.LightGray, mesh.Faces.Count).ToList();
-            if (meshData.E() != null) { foreach (int face in meshData.E()) { if (face >= 0 && face < faceColors.Count) faceColors[face] = Color.FromArgb(233, 205, 188); } }
-            if (meshData.e() != null) { foreach (int face in meshData.e()) { if (face >= 0 && face < faceColors.Count) faceColors[face] = Color.FromArgb(155, 155, 155); } }
-            for (int group = 0; group < meshData.u().Count; group++) { var groupFaces = meshData.u()[group]; var groupId = meshData.U()[group]; Color color = groupColors.TryGetValue(groupId, out Color mapped) ? mapped : Color.Black; foreach (int face in groupFaces) { if (face >= 0 && face < faceColors.Count) faceColors[face] = color; } }
+            if (meshData.Holes != null) { foreach (int face in meshData.Holes) { if (face >= 0 && face < faceColors.Count) faceColors[face] = Color.FromArgb(233, 205, 188); } }
+            if (meshData.VentUpWedgeVertices != null) { foreach (int face in meshData.VentUpWedgeVertices) { if (face >= 0 && face < faceColors.Count) faceColors[face] = Color.FromArgb(155, 155, 155); } }
+            for (int group = 0; group < meshData.DisjointSetPolylines.Count; group++) { var groupFaces = meshData.DisjointSetPolylines[group]; var groupId = meshData.DisjointSetData[group]; Color color = groupColors.TryGetValue(groupId, out Color mapped) ? mapped : Color.Black; foreach (int face in groupFaces) { if (face >= 0 && face < faceColors.Count) faceColors[face] = color; } }
             result.Mesh = GeometryConverter.MeshColorUtilities.BuildUnweldedMeshPerFace(meshData, faceColors);
-            for (int group = 0; group < meshData.W().Count; group++) { var vertexIds = meshData.W()[group]; Color color = groupColors.TryGetValue(meshData.U()[group], out Color mapped) ? mapped : Color.White; var points = new List<Point3d>();
+            for (int group = 0; group < meshData.TileVertexVertices.Count; group++) { var vertexIds = meshData.TileVertexVertices[group]; Color color = groupColors.TryGetValue(meshData.DisjointSetData[group], out Color mapped) ? mapped : Color.White; var points = new List<Point3d>();
                 foreach (int vertexId in vertexIds) { if (vertexId >= 0 && vertexId < dmesh.VertexCount) { var vertex = dmesh.GetVertex(vertexId); points.Add(new Point3d(vertex.x, vertex.y, vertex.z)); } }
                 if (points.Count == 1) { result.Points.Add(points[0]); result.PointColors.Add(color); } 
                 else if (points.Count > 1) { int firstVertex = vertexIds[0]; int lastVertex = vertexIds[vertexIds.Count - 1]; int edge = dmesh.FindEdge(firstVertex, lastVertex);

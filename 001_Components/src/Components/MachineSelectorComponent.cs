@@ -138,13 +138,13 @@ namespace Components
             int selMachineId = selMachine.InternalID + 1;
             int selVersionId = selMachine.Version;
             // 2) Teile-Bäume holen
-            Core.aJ.ProcessKind machine;
+            App.Meshing.GCodeGenerator.StrategyKind machine;
             switch (selMachineId)
             {
-                case 1: machine = Core.aJ.ProcessKind.Default;   break;
-                case 2: machine = Core.aJ.ProcessKind.ShapeOKO;  break;
-                case 3: machine = Core.aJ.ProcessKind.BlackForest; break;
-                case 5: machine = Core.aJ.ProcessKind.Lasercutter; break;
+                case 1: machine = App.Meshing.GCodeGenerator.StrategyKind.Standard;   break;
+                case 2: machine = App.Meshing.GCodeGenerator.StrategyKind.Support;  break;
+                case 3: machine = App.Meshing.GCodeGenerator.StrategyKind.Infill; break;
+                case 5: machine = App.Meshing.GCodeGenerator.StrategyKind.Perimeter; break;
                 default:
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                                       Text.StringTable.GetString568() + packed + Text.StringTable.GetString569());
@@ -154,7 +154,7 @@ namespace Components
             if (!DA.GetDataTree(Text.StringTable.GetString021(), out GH_Structure<IGH_Goo> structure))
                 return;
 
-            var partsData = new List<Core.am.PolylineData>();
+            var partsData = new List<App.Meshing.MeshModel.PolyLineSet>();
             foreach (var goo in structure.AllData(true))
             {
                 if (goo is Core.PolylineGoo tg && tg.Value != null)
@@ -173,24 +173,24 @@ namespace Components
                 return;
             }
 
-            var preparedParts = partsData.Select(f => f.O()).ToList();
+            var preparedParts = partsData.Select(f => f.Copy()).ToList();
 
             // 4) Prozessparameter
-            Core.am.ProcessParameters options = null;
+            App.Meshing.MeshModel.Tuning options = null;
             if (!DA.GetData(Text.StringTable.GetString549(), ref options) || options == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
                                   Text.StringTable.GetString572());
-                options = new Core.am.ProcessParameters(true);
+                options = new App.Meshing.MeshModel.Tuning(true);
             }
-            options.A(machine);
+            options.Source = machine;
 
             // 5) Maschinenprogramm erzeugen und Teile verarbeiten
-            var program = Core.aJ.A(options.A(), selVersionId, null);
+            var program = App.Meshing.GCodeGenerator.Create(options.Source, selVersionId, null);
             foreach (var part in preparedParts)
-                Core.SampleProcessor.A(part, options);
+                App.Meshing.VertexAttributeDefaults.ApplyDefaults(part, options);
 
-            (_exportJson, var result) = Core.MeshProcessor.A(preparedParts, program, options);
+            (_exportJson, var result) = App.Meshing.ToolpathBuilder.GenerateLayerGcode(preparedParts, program, options);
             // 6) Optional speichern
             bool export = false;
             DA.GetData(Text.StringTable.GetString553(), ref export);
@@ -229,23 +229,23 @@ namespace Components
             }
 
             // 8) Outputs
-            DA.SetData(Text.StringTable.GetString555(), result.A());
+            DA.SetData(Text.StringTable.GetString555(), result.Label);
             DA.SetData(Text.StringTable.GetString557(),
-                       new Vector3d(result.a().A(),
-                                     result.a().a(),
-                                     result.a().B()));
-            DA.SetDataList(Text.StringTable.GetString559(), result.B()?.Take(4) ?? Enumerable.Empty<double>());
-            var groupedVectors = result.b()
+                       new Vector3d(result.Span.Minimum,
+                                     result.Span.Maximum,
+                                     result.Span.Average));
+            DA.SetDataList(Text.StringTable.GetString559(), result.Values?.Take(4) ?? Enumerable.Empty<double>());
+            var groupedVectors = result.Vertices
                                    .Select(f => new Vector3d(f.x, f.y, f.z))
                                    .ToList();
             DA.SetDataList(Text.StringTable.GetString563(), groupedVectors);
             var internalOut = Text.StringTable.GetString034();
             double editingScrapEditing = 100 *
-                                   preparedParts[0].G()[0] /
-                                   (preparedParts[0].G()[0] + preparedParts[0].F()[0]);
+                                   preparedParts[0].Values10[0] /
+                                   (preparedParts[0].Values10[0] + preparedParts[0].Values8[0]);
             double weightedScrapEditing = 100 *
-                                   preparedParts[0].g()[0] /
-                                   (preparedParts[0].g()[0] + preparedParts[0].f()[0]);
+                                   preparedParts[0].Values11[0] /
+                                   (preparedParts[0].Values11[0] + preparedParts[0].Values9[0]);
 
             internalOut = $"{Text.StringTable.GetString580()}{editingScrapEditing}{Text.StringTable.GetString127()}" +
                           $"{Text.StringTable.GetString581()}{weightedScrapEditing}";

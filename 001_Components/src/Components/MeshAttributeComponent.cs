@@ -106,22 +106,22 @@ namespace Components
                 catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, StringTable.GetString116() + ex.Message); }
 
                 var compactDMesh = new DMesh3(true, false, false, false);
-                try { compactDMesh = MeshProcessor.A(dMesh); }
+                try { compactDMesh = App.Meshing.ToolpathBuilder.PrepareMesh(dMesh); }
                 catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, StringTable.GetString117() + ex.Message); return; }
 
-                Core.am.MeshData ma = new Core.am.MeshData(); 
-                ma.A(compactDMesh);
+                App.Meshing.MeshModel.MeshSession ma = new App.Meshing.MeshModel.MeshSession(); 
+                ma.Mesh = compactDMesh;
 
-                List<double> vals = new List<double>(ma.A().MaxVertexID); 
-                foreach (int vi in ma.A().VertexIndices()) { var c = ma.A().GetVertexColor(vi); vals.Add((double)c.x); } 
-                ma.A(vals);
+                List<double> vals = new List<double>(ma.Mesh.MaxVertexID); 
+                foreach (int vi in ma.Mesh.VertexIndices()) { var c = ma.Mesh.GetVertexColor(vi); vals.Add((double)c.x); } 
+                ma.Weights = vals;
 
-                ma.A(Quaterniond.Identity);
+                ma.Rotation = Quaterniond.Identity;
 
                 List<double> fs = DataTreeConverter.GetDoubleItemsByPath(tree2, curPath, StringTable.GetString093(), out bool hasNormScale); 
                 if (hasNormScale)
                 {
-                    ma.F(fs);
+                    ma.Rotations = fs;
                     if (fs.Count == 1) fs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Repeat(fs[0], dMesh.VertexCount));
                     else if (fs.Count != dMesh.VertexCount) 
                     { 
@@ -129,17 +129,17 @@ namespace Components
                         return; 
                     }
                 }
-                if (hasNormScale) { ma.F(fs); }
+                if (hasNormScale) { ma.Rotations = fs; }
 
                 List<string> transVals = DataTreeConverter.GetDoubleItemsByPath(tree3, curPath, StringTable.GetString095(), out bool hasTransform);
                 if (hasTransform)
                 {
-                    var helper = new Core.am.ColorChannels(); 
+                    var helper = new App.Meshing.MeshModel.WeightSet(); 
                     string helperMsg = "";
-                    if (!helper.A(transVals, ref helperMsg)) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, helperMsg); return; }
-                    List<double> rfs = helper.a(), 
-                        uts = helper.B(), rtos = helper.b(), 
-                        uvos = helper.C(); 
+                    if (!helper.TryParse(transVals, out helperMsg)) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, helperMsg); return; }
+                    List<double> rfs = helper.FirstShares, 
+                        uts = helper.SecondShares, rtos = helper.ThirdShares, 
+                        uvos = helper.FourthShares; 
                     if (rfs.Count != uts.Count 
                         || rfs.Count != rtos.Count 
                         || rfs.Count != uvos.Count) 
@@ -159,10 +159,10 @@ namespace Components
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString121()}{rfs.Count}{StringTable.GetString119()}{dMesh.VertexCount}{StringTable.GetString115()}"); 
                         return; 
                     }
-                    ma.D(rfs); 
-                    ma.d(uts); 
-                    ma.E(rtos); 
-                    ma.e(uvos);
+                    ma.Series3 = rfs; 
+                    ma.Series4 = uts; 
+                    ma.Series5 = rtos; 
+                    ma.Series6 = uvos;
                 }
 
                 List<Rhino.Geometry.Vector3d> urts = DataTreeConverter.GetDoubleItemsByPath(tree4, curPath, StringTable.GetString097(), out bool hasVectors); 
@@ -177,13 +177,13 @@ namespace Components
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString122()}{urts.Count}{StringTable.GetString123()}{dMesh.TriangleCount}{StringTable.GetString115()}"); 
                         return; 
                     }
-                    ma.a(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(urts, u => new g4.Vector3d(u.X, u.Y, u.Z))));
+                    ma.VentNormals = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(urts, u => new g4.Vector3d(u.X, u.Y, u.Z)));
                 }
 
                 List<double> sacinefmturvds = DataTreeConverter.GetDoubleItemsByPath(tree5, curPath, StringTable.GetString099(), out bool hasDrivingScale); 
                 if (hasDrivingScale)
                 {
-                    ma.a(sacinefmturvds);
+                    ma.Distances = sacinefmturvds;
                     if (sacinefmturvds.Count == 1) sacinefmturvds = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Repeat(sacinefmturvds[0], dMesh.VertexCount));
                     else if (sacinefmturvds.Count != dMesh.VertexCount) 
                     {
@@ -191,30 +191,30 @@ namespace Components
                         return; 
                     }
                 }
-                if (hasDrivingScale) { ma.a(sacinefmturvds); }
+                if (hasDrivingScale) { ma.Distances = sacinefmturvds; }
 
                 List<int> sc = DataTreeConverter.GetDoubleItemsByPath(tree6, curPath, StringTable.GetString101(), out bool hasFirstIndexValues); 
-                if (hasFirstIndexValues) { ma.c(sc); }
-                if (hasFirstIndexValues) { ma.c(sc); }
+                if (hasFirstIndexValues) { ma.CardOriginalIndices = sc; }
+                if (hasFirstIndexValues) { ma.CardOriginalIndices = sc; }
 
                 List<int> bc = DataTreeConverter.GetDoubleItemsByPath(tree7, curPath, StringTable.GetString103(), out bool hasSecondIndexValues); 
-                if (hasSecondIndexValues) { ma.D(bc); }
-                if (hasSecondIndexValues) { ma.D(bc); }
+                if (hasSecondIndexValues) { ma.DisjointSetData = bc; }
+                if (hasSecondIndexValues) { ma.DisjointSetData = bc; }
 
                 List<double> rc = DataTreeConverter.GetDoubleItemsByPath(tree8, curPath, StringTable.GetString105(), out bool hasRealValues); 
-                if (hasRealValues) { ma.g(rc); }
-                if (hasRealValues) { ma.g(rc); }
+                if (hasRealValues) { ma.TileAreas = rc; }
+                if (hasRealValues) { ma.TileAreas = rc; }
 
                 List<List<int>> nc = DataTreeConverter.GetIntegerBranchesByFirstIndex(tree9, meshIndex, out bool hasNestedIndices);
-                if (hasNestedIndices) ma.c(nc);
+                if (hasNestedIndices) ma.DisjointSetPolylines = nc;
 
-                bool hasCvci = ma.U() != null && ma.U().Count > 0,
-                    hasRvci = ma.X() != null && ma.X().Count > 0,
-                    hasPalbi = ma.u() != null && ma.u().Count > 0;
+                bool hasCvci = ma.DisjointSetData != null && ma.DisjointSetData.Count > 0,
+                    hasRvci = ma.TileAreas != null && ma.TileAreas.Count > 0,
+                    hasPalbi = ma.DisjointSetPolylines != null && ma.DisjointSetPolylines.Count > 0;
 
                 if (hasCvci && hasRvci && hasPalbi)
                 {
-                    int j = ma.U().Count, k = ma.X().Count, l = ma.u().Count;
+                    int j = ma.DisjointSetData.Count, k = ma.TileAreas.Count, l = ma.DisjointSetPolylines.Count;
                     if (j != k || k != l) 
                     { 
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, 

@@ -100,22 +100,22 @@ namespace Components
 
         protected override void SolveCore(IGH_DataAccess DA)
         {
-            Core.am.MeshData _filedData = null;
+            App.Meshing.MeshModel.MeshSession _filedData = null;
             bool isvalid = DA.GetData(StringTable.GetString003(), ref _filedData);
             if (!isvalid || _filedData == null) { return; }
-            Core.am.MeshData liveData = _filedData.aC();
-            DMesh3 baseMesh = liveData.A();
-            liveData.D(new List<int>());
-            liveData.g(new List<double>());  
-            liveData.D(new List<List<int>>());
-            liveData.c(new List<List<int>>());
-            liveData.A(new List<List<g4.Vector3d>>());
-            liveData.d(new List<List<int>>());  
-            liveData.E(new List<List<int>>());
-            liveData.A(new List<bool>());
-            liveData.a(new List<bool>());
-            liveData.c(new List<int>());
-            liveData.a(new List<double>());
+            App.Meshing.MeshModel.MeshSession liveData = _filedData.Clone();
+            DMesh3 baseMesh = liveData.Mesh;
+            liveData.DisjointSetData = new List<int>();
+            liveData.TileAreas = new List<double>();  
+            liveData.TileFaceVertices = new List<List<int>>();
+            liveData.DisjointSetPolylines = new List<List<int>>();
+            liveData.Tiles = new List<List<g4.Vector3d>>();
+            liveData.TileVertexVertices = new List<List<int>>();  
+            liveData.TileEdgeVertices = new List<List<int>>();
+            liveData.TileEdgesPlanar = new List<bool>();
+            liveData.TileVerticesPlanar = new List<bool>();
+            liveData.CardOriginalIndices = new List<int>();
+            liveData.Distances = new List<double>();
 
             List<object> _PointList = new List<object>();
             DA.GetDataList(StringTable.GetString513(), _PointList);
@@ -149,7 +149,7 @@ namespace Components
 
             double _defaultInterestLength = _averegeEdgeLength * 2;
             double _defaultinfluenceLength = _averegeEdgeLength * 0.1;
-            liveData.d(_defaultInterestLength);
+            liveData.Factor = _defaultInterestLength;
 
             
             bool isUpdateNeed = DA.GetDataList(StringTable.GetString105(), _influenceWholeLength);
@@ -169,7 +169,7 @@ namespace Components
             {
                 _influenceWholeLength = Enumerable.Repeat(_defaultInterestLength, pointcount).ToList();
             }
-            liveData.g(_influenceWholeLength);
+            liveData.TileAreas = _influenceWholeLength;
 
             _pinchLength = _defaultinfluenceLength;
             bool isInputValid= DA.GetData(StringTable.GetString697(), ref  _pinchLength);
@@ -177,7 +177,7 @@ namespace Components
             {
                 _pinchLength = _defaultinfluenceLength;
             }
-            liveData.D(_pinchLength);
+            liveData.Spacing = _pinchLength;
             
             // empty extra parameter model
             List<bool> islimitsAngle=new List<bool>();
@@ -186,14 +186,14 @@ namespace Components
             if (ontherIn)
             {
                 List<List<g4.Vector3d>> _special1, _special2, _special3, _specail4;
-                DataTreeConverter.ProjectGeometryToMesh(_PointList, _pointList_, _SuppointList, _Sup_pointList_, baseMesh, liveData.y(), out _special1, out _special2, out _special3, out _specail4);
-                CreaseAngleProcessor.A(liveData, _special1, _special2, _special3, _specail4);
-                CreaseAngleProcessor.A(liveData, islimitsAngle);
+                DataTreeConverter.ProjectGeometryToMesh(_PointList, _pointList_, _SuppointList, _Sup_pointList_, baseMesh, liveData.Spacing, out _special1, out _special2, out _special3, out _specail4);
+                App.Meshing.PathPlanner.AddAllStrips(liveData, _special1, _special2, _special3, _specail4);
+                App.Meshing.PathPlanner.ApplyRegionFilters(liveData, islimitsAngle);
             }
             
-            MeshRelaxer.A(liveData,ontherIn,_supClosed,degreeLink);
+            App.Meshing.ToolpathBuilder2.BuildToolpaths(liveData,ontherIn,_supClosed,degreeLink);
             
-            if (new List<g4.Vector3d>(liveData.J()).All(v=>v.LengthSquared < 1e-12))
+            if (new List<g4.Vector3d>(liveData.VentNormals).All(v=>v.LengthSquared < 1e-12))
             { throw new InvalidOperationException(StringTable.GetString213()); }
 
             

@@ -7,6 +7,8 @@ using Rhino.Display;
 using Rhino.Geometry;
 using g4;
 using Core;
+using ColorChannels = App.Meshing.MeshModel.WeightSet;
+using MeshData = App.Meshing.MeshModel.MeshSession;
 using Text;
 
 
@@ -128,31 +130,31 @@ namespace Components
 					return;
 				}
 
-				DMesh3 g4_mesh = MeshProcessor.PrepareMesh(GeometryConverter.MeshToDMesh3(rh_mesh));
+				DMesh3 g4_mesh = App.Meshing.ToolpathBuilder.PrepareMesh(GeometryConverter.MeshToDMesh3(rh_mesh));
 
 				MeshData global_sender_obj = new MeshData();
-				global_sender_obj.set_G4_DMesh3(g4_mesh);
-				global_sender_obj.set_point_frame(Quaterniond.Identity);
-				MeshProcessor.Fix_Surface_Inconsistencies(global_sender_obj);
-				if (global_sender_obj.get_uv_data().Count == 0)
+				global_sender_obj.Mesh = g4_mesh;
+				global_sender_obj.Rotation = Quaterniond.Identity;
+				App.Meshing.ToolpathBuilder.RefineMeshWithChannels(global_sender_obj);
+				if (global_sender_obj.Weights.Count == 0)
 				{
 					this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, StringTable.GetString221());
 					return;
 				}
 
 				// Initialize all vertex colors from the per-vertex values
-				global_sender_obj.get_get_g4_dmesh().EnableVertexColors(g4.Vector3f.Zero);
-				for (int j = 0; j < global_sender_obj.get_get_g4_dmesh().VertexCount; j++)
+				global_sender_obj.Mesh.EnableVertexColors(g4.Vector3f.Zero);
+				for (int j = 0; j < global_sender_obj.Mesh.VertexCount; j++)
 				{
-					if (global_sender_obj.get_get_g4_dmesh().IsVertex(j))
+					if (global_sender_obj.Mesh.IsVertex(j))
 					{
-						float value = (float)global_sender_obj.get_uv_data()[j];
-						global_sender_obj.get_get_g4_dmesh().SetVertexColor(j, new g4.Vector3f(value, value, value));
+						float value = (float)global_sender_obj.Weights[j];
+						global_sender_obj.Mesh.SetVertexColor(j, new g4.Vector3f(value, value, value));
 					}
 				}
 
 				//Reset the frame back to identity
-				global_sender_obj.set_point_frame(Quaterniond.Identity);
+				global_sender_obj.Rotation = Quaterniond.Identity;
 
 				ColorChannels intensityrod_data;
 
@@ -174,7 +176,7 @@ namespace Components
 					return;
 				}
 
-				var sdfIntensitiesList = intensityrod_data.getSdfIntensities();
+				var sdfIntensitiesList = intensityrod_data.Ratios;
 				bool seedIntensities_bool = sdfIntensitiesList != null && sdfIntensitiesList.Count > 0;
 
 				if (seedIntensities_bool)
@@ -182,128 +184,128 @@ namespace Components
 
 					if (sdfIntensitiesList.Count == 1)
 					{
-						sdfIntensitiesList = Enumerable.Repeat(sdfIntensitiesList[0], global_sender_obj.get_get_g4_dmesh().VertexCount).ToList();
+						sdfIntensitiesList = Enumerable.Repeat(sdfIntensitiesList[0], global_sender_obj.Mesh.VertexCount).ToList();
 					}
-					else if (sdfIntensitiesList.Count != global_sender_obj.get_get_g4_dmesh().VertexCount)
+					else if (sdfIntensitiesList.Count != global_sender_obj.Mesh.VertexCount)
 					{
-						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString118()}{sdfIntensitiesList.Count}{StringTable.GetString119()}{global_sender_obj.get_get_g4_dmesh().VertexCount}{StringTable.GetString115()}");
+						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString118()}{sdfIntensitiesList.Count}{StringTable.GetString119()}{global_sender_obj.Mesh.VertexCount}{StringTable.GetString115()}");
 						return;
 					}
 				}
 
-				var seedIntensitiesList = intensityrod_data.getSeedIntensities();
+				var seedIntensitiesList = intensityrod_data.FirstShares;
 				bool sdfIntensities_bool = seedIntensitiesList != null && seedIntensitiesList.Count > 0;
 
 				if (sdfIntensities_bool)
 				{
 					if (seedIntensitiesList.Count == 1)
 					{
-						seedIntensitiesList = Enumerable.Repeat(seedIntensitiesList[0], global_sender_obj.get_get_g4_dmesh().VertexCount).ToList();
+						seedIntensitiesList = Enumerable.Repeat(seedIntensitiesList[0], global_sender_obj.Mesh.VertexCount).ToList();
 					}
-					else if (seedIntensitiesList.Count != global_sender_obj.get_get_g4_dmesh().VertexCount)
+					else if (seedIntensitiesList.Count != global_sender_obj.Mesh.VertexCount)
 					{
-						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString209()}{seedIntensitiesList.Count}{StringTable.GetString119()}{global_sender_obj.get_get_g4_dmesh().VertexCount}{StringTable.GetString115()}");
+						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString209()}{seedIntensitiesList.Count}{StringTable.GetString119()}{global_sender_obj.Mesh.VertexCount}{StringTable.GetString115()}");
 						return;
 					}
 				}
 
-				var sdfSeedMultsList = intensityrod_data.getSdfSeedMult();
+				var sdfSeedMultsList = intensityrod_data.SecondShares;
 				bool seedMults_bool = sdfSeedMultsList != null && sdfSeedMultsList.Count > 0;
 
 				if (seedMults_bool)
 				{
 					if (sdfSeedMultsList.Count == 1)
 					{
-						sdfSeedMultsList = Enumerable.Repeat(sdfSeedMultsList[0], global_sender_obj.get_get_g4_dmesh().VertexCount).ToList();
+						sdfSeedMultsList = Enumerable.Repeat(sdfSeedMultsList[0], global_sender_obj.Mesh.VertexCount).ToList();
 					}
-					else if (sdfSeedMultsList.Count != global_sender_obj.get_get_g4_dmesh().VertexCount)
+					else if (sdfSeedMultsList.Count != global_sender_obj.Mesh.VertexCount)
 					{
-						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString210()}{sdfSeedMultsList.Count}{StringTable.GetString119()}{global_sender_obj.get_get_g4_dmesh().VertexCount}{StringTable.GetString115()}");
+						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString210()}{sdfSeedMultsList.Count}{StringTable.GetString119()}{global_sender_obj.Mesh.VertexCount}{StringTable.GetString115()}");
 						return;
 					}
 				}
 
-				var seedMultsList = intensityrod_data.getSeedMult();
+				var seedMultsList = intensityrod_data.ThirdShares;
 				bool seedMult_bool = seedMultsList != null && seedMultsList.Count > 0;
 
 				if (seedMult_bool)
 				{
 					if (seedMultsList.Count == 1)
 					{
-						seedMultsList = Enumerable.Repeat(seedMultsList[0], global_sender_obj.get_get_g4_dmesh().VertexCount).ToList();
+						seedMultsList = Enumerable.Repeat(seedMultsList[0], global_sender_obj.Mesh.VertexCount).ToList();
 					}
-					else if (seedMultsList.Count != global_sender_obj.get_get_g4_dmesh().VertexCount)
+					else if (seedMultsList.Count != global_sender_obj.Mesh.VertexCount)
 					{
-						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString211()}{seedMultsList.Count}{StringTable.GetString119()}{global_sender_obj.get_get_g4_dmesh().VertexCount}{StringTable.GetString115()}");
+						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString211()}{seedMultsList.Count}{StringTable.GetString119()}{global_sender_obj.Mesh.VertexCount}{StringTable.GetString115()}");
 						return;
 					}
 				}
 
-				var blendWeightsList = intensityrod_data.getBlendWeights();
+				var blendWeightsList = intensityrod_data.FourthShares;
 				bool blendWeights_bool = blendWeightsList != null && blendWeightsList.Count > 0;
 
 				if (blendWeights_bool)
 				{
 					if (blendWeightsList.Count == 1)
 					{
-						blendWeightsList = Enumerable.Repeat(blendWeightsList[0], global_sender_obj.get_get_g4_dmesh().VertexCount).ToList();
+						blendWeightsList = Enumerable.Repeat(blendWeightsList[0], global_sender_obj.Mesh.VertexCount).ToList();
 					}
-					else if (blendWeightsList.Count != global_sender_obj.get_get_g4_dmesh().VertexCount)
+					else if (blendWeightsList.Count != global_sender_obj.Mesh.VertexCount)
 					{
-						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString212()}{blendWeightsList.Count}{StringTable.GetString119()}{global_sender_obj.get_get_g4_dmesh().VertexCount}{StringTable.GetString115()}");
+						this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString212()}{blendWeightsList.Count}{StringTable.GetString119()}{global_sender_obj.Mesh.VertexCount}{StringTable.GetString115()}");
 						return;
 					}
 				}
 
 				if (seedIntensities_bool)
 				{
-					global_sender_obj.setSdfIntensity(sdfIntensitiesList);
+					global_sender_obj.Rotations = sdfIntensitiesList;
 				}
 
 				if (sdfIntensities_bool)
 				{
-					global_sender_obj.setSeedIntensity(seedIntensitiesList);
+					global_sender_obj.Series3 = seedIntensitiesList;
 				}
 
 				if (seedMults_bool)
 				{
-					global_sender_obj.setSdfSeedMult(sdfSeedMultsList);
+					global_sender_obj.Series4 = sdfSeedMultsList;
 				}
 
 				if (seedMult_bool)
 				{
-					global_sender_obj.setSeedMult(seedMultsList);
+					global_sender_obj.Series5 = seedMultsList;
 				}
 
 				if (blendWeights_bool)
 				{
-					global_sender_obj.setBlendWeights(blendWeightsList);
+					global_sender_obj.Series6 = blendWeightsList;
 				}
 
 				var crossFreq = 45.0;
 				var customBool = false;
-				bool useCreases = intensityrod_data.getUseCreases();
-				bool useSecondPass = intensityrod_data.getUseSecondPass();
+				bool useCreases = intensityrod_data.UseAlpha;
+				bool useSecondPass = intensityrod_data.UseBeta;
 
 				if (useCreases)
 				{
-					CreaseAngleProcessor.MarkCreases(global_sender_obj, crossFreq);
-					bool hasCreases = global_sender_obj.get_crease_edges().Count > 0;
-					MeshRelaxer.Relax(global_sender_obj, hasCreases, customBool, crossFreq);
+					App.Meshing.PathPlanner.GenerateFillPaths(global_sender_obj, crossFreq);
+					bool hasCreases = global_sender_obj.TileVertexVertices.Count > 0;
+					App.Meshing.ToolpathBuilder2.BuildToolpaths(global_sender_obj, hasCreases, customBool, crossFreq);
 					if (useSecondPass)
 					{
-						CreaseAngleProcessor.MarkSecondaryCreases(global_sender_obj, crossFreq);
-						hasCreases = global_sender_obj.get_crease_edges().Count > 0;
-						MeshRelaxer.Relax(global_sender_obj, hasCreases, customBool, crossFreq);
+						App.Meshing.PathPlanner.GenerateContourPaths(global_sender_obj, crossFreq);
+						hasCreases = global_sender_obj.TileVertexVertices.Count > 0;
+						App.Meshing.ToolpathBuilder2.BuildToolpaths(global_sender_obj, hasCreases, customBool, crossFreq);
 					}
 				}
 				else
 				{
 					bool hasCreases = false;
-					MeshRelaxer.Relax(global_sender_obj, hasCreases, customBool, crossFreq);
+					App.Meshing.ToolpathBuilder2.BuildToolpaths(global_sender_obj, hasCreases, customBool, crossFreq);
 				}
 
-				if (new List<g4.Vector3d>(global_sender_obj.get_direction_field()).All(v => v.LengthSquared < 1e-12))
+				if (new List<g4.Vector3d>(global_sender_obj.VentNormals).All(v => v.LengthSquared < 1e-12))
 				{
 					throw new InvalidOperationException(StringTable.GetString213());
 				}

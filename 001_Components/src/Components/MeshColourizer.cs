@@ -1,6 +1,8 @@
 #nullable enable
 
 using Core;
+using Core.am;
+using MeshData = App.Meshing.MeshModel.MeshSession;
 using Grasshopper.GUI.Gradient;
 
 namespace Components;
@@ -193,36 +195,36 @@ public static class MeshColourizer {
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByRange( MeshData? data ) {
         GH_Gradient gradient = CreateLightToDarkGradient();
-        var values = data?.r();
+        var values = data?.Rotations;
         return MapValuesToVertexColours(data, values, gradient, ColourRanges.RangeAMin, ColourRanges.RangeAMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByValues( MeshData? data ) {
         GH_Gradient gradient = CreateAlphaFadeGradient();
-        var values = data?.b();
+        var values = data?.Weights;
         return MapValuesToVertexColours(data, values, gradient, ColourRanges.RangeEMin, ColourRanges.RangeEMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByLoad( MeshData? data ) {
         GH_Gradient gradient = CreateDarkToLightGradient();
-        var values = data?.s();
+        var values = data?.Series8;
         return MapValuesToVertexColours(data, values, gradient, ColourRanges.RangeDMin, ColourRanges.RangeDMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByStress( MeshData? data ) {
         GH_Gradient gradient = CreatePurpleToLightGradient();
-        var values = data?.o();
+        var values = data?.Series1;
         return MapValuesToVertexColours(data, values, gradient, ColourRanges.RangeBMin, ColourRanges.RangeBMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByPressure( MeshData? data ) {
         GH_Gradient gradient = CreatePurpleToPaleGradient();
-        var values = data?.P();
+        var values = data?.Series2;
         return MapValuesToVertexColours(data, values, gradient, ColourRanges.RangeCMin, ColourRanges.RangeCMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByNormalised( MeshData? data ) {
-        var values = data?.j();
+        var values = data?.Distances;
         if (values == null || values.Count == 0) {
             return new System.Collections.Generic.List<System.Drawing.Color>();
         }
@@ -236,17 +238,17 @@ public static class MeshColourizer {
     }
 
     public static (System.Collections.Generic.List<System.Drawing.Color>, System.Collections.Generic.List<double>) ColourVerticesByDisplacement( MeshData? data ) {
-        var vectors = data?.J();
+        var vectors = data?.VentNormals;
         var values = new System.Collections.Generic.List<double>();
 
         if (vectors == null || vectors.Count == 0) {
-            vectors = data?.i();
+            vectors = data?.Normals;
             if (vectors == null || vectors.Count == 0) {
                 return (new System.Collections.Generic.List<System.Drawing.Color>(), values);
             }
         }
 
-        values = VertexSplitter.A(data!.A(), vectors, true).Item1;
+        values = App.Meshing.MeshSolver.ClassifyMeshRegions(data!.Mesh, vectors, true).Item1;
 
         double min = System.Linq.Enumerable.Min(values);
         double max = System.Linq.Enumerable.Max(values);
@@ -258,7 +260,7 @@ public static class MeshColourizer {
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByForce( MeshData? data ) {
         GH_Gradient gradient = CreateBandedRedGradient();
-        var (angles, _) = CurveFrames.A(data!.A(), data.j());
+        var (angles, _) = App.Meshing.NormalAngleMetrics.ComputeAngleDeviations(data!.Mesh, data.Distances);
         return MapValuesToVertexColours(data, angles, gradient, ColourRanges.AngleFMin, ColourRanges.AngleFMax);
     }
 
@@ -266,12 +268,12 @@ public static class MeshColourizer {
         GH_Gradient gradient = CreateBandedRedGradient();
         var values = new System.Collections.Generic.List<double>();
 
-        if (data!.J() != null && data.J().Count != 0) {
-            var primary = CurveFrames.a( data.A(), data.J() );
+        if (data!.VentNormals != null && data.VentNormals.Count != 0) {
+            var primary = App.Meshing.NormalAngleMetrics.ScoreMeshNormals( data.Mesh, data.VentNormals );
             values = primary.Item1;
         }
-        else if (data.i() != null && data.i().Count != 0) {
-            var fallback = CurveFrames.a( data.A(), data.i() );
+        else if (data.Normals != null && data.Normals.Count != 0) {
+            var fallback = App.Meshing.NormalAngleMetrics.ScoreMeshNormals( data.Mesh, data.Normals );
             values = fallback.Item1;
         }
 
@@ -283,24 +285,24 @@ public static class MeshColourizer {
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByMarkers( MeshData? data ) {
-        if (data == null || data.A() == null) {
+        if (data == null || data.Mesh == null) {
             return new System.Collections.Generic.List<System.Drawing.Color>();
         }
 
-        var colours = new System.Collections.Generic.List<System.Drawing.Color>( data.A().VertexCount );
-        for (int i = 0; i < data.A().VertexCount; i++) {
+        var colours = new System.Collections.Generic.List<System.Drawing.Color>( data.Mesh.VertexCount );
+        for (int i = 0; i < data.Mesh.VertexCount; i++) {
             colours.Add( LightGrey ); 
         }
 
-        foreach (int index in data.c()) {
+        foreach (int index in data.Groups) {
             colours[index] = Orange; 
         }
 
-        foreach (int index in data.D()) {
+        foreach (int index in data.Labels) {
             colours[index] = Teal; 
         }
 
-        foreach (int index in data.d()) {
+        foreach (int index in data.Seams) {
             colours[index] = Magenta; 
         }
 
@@ -309,7 +311,7 @@ public static class MeshColourizer {
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourVerticesByUtilisation( MeshData? data ) {
         GH_Gradient gradient = CreateAlphaFadeGradient();
-        var values = data?.S();
+        var values = data?.Series7;
         return MapValuesToVertexColours(data, values, gradient, ColourRanges.RangeGMin, ColourRanges.RangeGMax);
     }
     #endregion
@@ -317,15 +319,15 @@ public static class MeshColourizer {
     private static System.Collections.Generic.List<System.Drawing.Color> MapValuesToVertexColours( MeshData? data, 
         System.Collections.Generic.List<double>? values, 
         GH_Gradient? gradient, double min, double max ) {
-        if (data == null || data.A() == null || values == null || gradient == null) {
+        if (data == null || data.Mesh == null || values == null || gradient == null) {
             return new System.Collections.Generic.List<System.Drawing.Color>();
         }
 
-        int vertexCount = data.A().VertexCount;
+        int vertexCount = data.Mesh.VertexCount;
 
         if (values.Count != vertexCount) {
-            if (values.Count == data.A().TriangleCount) {
-                var vertexValues = RangeMapper.ProfileMath.B( data.A(), values );
+            if (values.Count == data.Mesh.TriangleCount) {
+                var vertexValues = App.Meshing.CurveLib.PolylineTools.AreaWeightedVertexScalars( data.Mesh, values );
                 values.Clear();
                 values = vertexValues;
             }
@@ -423,7 +425,7 @@ public static class MeshColourizer {
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByAveraged( PolylineData? data ) {
         GH_Gradient gradient = CreateHeatGradient();
-        var values = aK.A(data!.a());
+        var values = App.Meshing.PolyLineExtensions.CumulativeLengths(data!.a());
         return MapValuesToSegmentColours(data, values, gradient, System.Linq.Enumerable.Min(values), System.Linq.Enumerable.Max(values));
     }
 

@@ -9,6 +9,7 @@ using Rhino.Geometry;
 
 using g4;
 using Core;
+using MeshData = App.Meshing.MeshModel.MeshSession;
 using Text;
 
 namespace Components
@@ -77,22 +78,22 @@ namespace Components
                 MeshData item = items[index];
                 GH_Path path = new GH_Path(index);
 
-                Rhino.Geometry.Mesh mesh = GeometryConverter.DMesh3ToMesh(item.GetMesh());
+                Rhino.Geometry.Mesh mesh = GeometryConverter.DMesh3ToMesh(item.Mesh);
                 meshes.Add(mesh);
 
-                if (item.GetPrimaryValues() != null)
-                    primaryValues.AppendRange(item.GetPrimaryValues().Select(v => new GH_Number(v)), path);
-                if (item.GetSecondaryValues() != null)
-                    secondaryValues.AppendRange(item.GetSecondaryValues().Select(v => new GH_Number(v)), path);
+                if (item.Weights != null)
+                    primaryValues.AppendRange(item.Weights.Select(v => new GH_Number(v)), path);
+                if (item.Rotations != null)
+                    secondaryValues.AppendRange(item.Rotations.Select(v => new GH_Number(v)), path);
 
                 List<string> itemLabels = new List<string>();
-                int labelCount = item.GetFirstComponents() != null ? item.GetFirstComponents().Count : 0;
+                int labelCount = item.Series3 != null ? item.Series3.Count : 0;
                 for (int i = 0; i < labelCount; i++)
                 {
-                    double first = item.GetFirstComponents()[i];
-                    double second = item.GetSecondComponents()[i];
-                    double third = item.GetThirdComponents()[i];
-                    double fourth = item.GetFourthComponents()[i];
+                    double first = item.Series3[i];
+                    double second = item.Series4[i];
+                    double third = item.Series5[i];
+                    double fourth = item.Series6[i];
                     string format = StringTable.GetString446();
                     string separator = StringTable.GetString447();
                     itemLabels.Add(first.ToString(format) + separator
@@ -100,26 +101,26 @@ namespace Components
                         + third.ToString(format) + separator
                         + fourth.ToString(format));
                 }
-                if (item.GetFirstComponents() != null)
+                if (item.Series3 != null)
                     labels.AppendRange(itemLabels.Select(v => new GH_String(v)), path);
 
-                if (item.GetVectors() != null)
-                    vectors.AppendRange(item.GetVectors().Select(v => new GH_Vector(new Rhino.Geometry.Vector3d(v.x, v.y, v.z))), path);
-                if (item.GetScalars() != null)
-                    scalars.AppendRange(item.GetScalars().Select(v => new GH_Number(v)), path);
-                if (item.GetIndices() != null)
-                    indices.AppendRange(item.GetIndices().Select(v => new GH_Integer(v)), path);
-                if (item.GetCounts() != null)
-                    counts.AppendRange(item.GetCounts().Select(v => new GH_Integer(v)), path);
-                if (item.GetFactors() != null)
-                    factors.AppendRange(item.GetFactors().Select(v => new GH_Number(v)), path);
+                if (item.VentNormals != null)
+                    vectors.AppendRange(item.VentNormals.Select(v => new GH_Vector(new Rhino.Geometry.Vector3d(v.x, v.y, v.z))), path);
+                if (item.Distances != null)
+                    scalars.AppendRange(item.Distances.Select(v => new GH_Number(v)), path);
+                if (item.CardOriginalIndices != null)
+                    indices.AppendRange(item.CardOriginalIndices.Select(v => new GH_Integer(v)), path);
+                if (item.DisjointSetData != null)
+                    counts.AppendRange(item.DisjointSetData.Select(v => new GH_Integer(v)), path);
+                if (item.TileAreas != null)
+                    factors.AppendRange(item.TileAreas.Select(v => new GH_Number(v)), path);
 
-                if (item.GetGroups() != null)
+                if (item.DisjointSetPolylines != null)
                 {
-                    for (int group = 0; group < item.GetGroups().Count; group++)
+                    for (int group = 0; group < item.DisjointSetPolylines.Count; group++)
                     {
                         GH_Path groupPath = new GH_Path(index, group);
-                        groups.AppendRange(item.GetGroups()[group].Select(v => new GH_Integer(v)), groupPath);
+                        groups.AppendRange(item.DisjointSetPolylines[group].Select(v => new GH_Integer(v)), groupPath);
                     }
                 }
             }

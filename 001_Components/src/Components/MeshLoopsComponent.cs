@@ -33,22 +33,22 @@ namespace Components
         }
         protected override void SolveCore(IGH_DataAccess DA)
         {
-            Core.am.MeshData nestingPath = null;
+            App.Meshing.MeshModel.MeshSession nestingPath = null;
             if (!DA.GetData(Text.StringTable.GetString003(), ref nestingPath) || nestingPath == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Text.StringTable.GetString523());
                 return;
             }
-            List<g4.Vector3d> pts = nestingPath.A().Vertices().ToList();
+            List<g4.Vector3d> pts = nestingPath.Mesh.Vertices().ToList();
             List<object> boundary = new List<object>();
             List<object> engraveCut = new List<object>();
             List<object> fingerJointedIn = new List<object>();
             List<object> fingerJointedOut = new List<object>();
             List<object> fingerJointedInOut = new List<object>();
-            for (int i = 0; i < nestingPath.W().Count; i++)
+            for (int i = 0; i < nestingPath.TileVertexVertices.Count; i++)
             {
-                List<int> groups = nestingPath.W()[i];
-                int type = nestingPath.U()[i];
+                List<int> groups = nestingPath.TileVertexVertices[i];
+                int type = nestingPath.DisjointSetData[i];
                 if (groups == null || groups.Count == 0) { continue; }
                 object domainObject;
                 if (groups.Count == 1)
@@ -71,12 +71,12 @@ namespace Components
                         int first = groups[0];
                         int last = groups[groups.Count - 1];
                         // Prüfe ob es eine echte Boundary-Edge ist
-                        if (first >= 0 && first < nestingPath.A().VertexCount &&
-                            last >= 0 && last < nestingPath.A().VertexCount)
+                        if (first >= 0 && first < nestingPath.Mesh.VertexCount &&
+                            last >= 0 && last < nestingPath.Mesh.VertexCount)
                         {
-                            int edgeIndex = nestingPath.A().FindEdge(first, last);
+                            int edgeIndex = nestingPath.Mesh.FindEdge(first, last);
                             if (edgeIndex != -1 && edgeIndex != -1 &&
-                                nestingPath.A().IsBoundaryEdge(edgeIndex))
+                                nestingPath.Mesh.IsBoundaryEdge(edgeIndex))
                             {
                                 if (polyline[0] != polyline[polyline.Count - 1]) polyline.Add(polyline[0]);
                             }

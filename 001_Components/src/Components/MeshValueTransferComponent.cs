@@ -7,6 +7,11 @@ namespace Components
 {
     public class MeshValueTransferComponent : LicensedComponent
     {
+        public MeshValueTransferComponent()
+          : base(Text.StringTable.GetString752(), Text.StringTable.GetString752(), Text.StringTable.GetString753(), Core.SettingKeys.SettingKeyOne, new Guid(Text.StringTable.GetString754()), Text.StringTable.GetString755(), null, RegistrationMode.Named)
+        {
+        }
+
         protected override void DefineInputs(GH_InputParamManager pManager)
         {
             pManager.AddMeshParameter(Text.StringTable.GetString529(), Text.StringTable.GetString529(), Text.StringTable.GetString530(), GH_ParamAccess.item);

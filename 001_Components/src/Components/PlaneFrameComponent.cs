@@ -7,6 +7,7 @@ using Rhino.Geometry;
 
 using g4;
 using Core;
+using FrameData = App.Meshing.MeshModel.Registry;
 using Text;
 
 namespace Components
@@ -21,7 +22,7 @@ namespace Components
             /* GUID */ new Guid(StringTable.GetString409()),
             StringTable.GetString410(),
             null,
-            global::AppContext.Current().Settings().IsEnabled(StringTable.GetString340()) ? RegistrationMode.Alternate : RegistrationMode.Default
+            global::A.AppContext.A().g().B(StringTable.GetString340()) ? RegistrationMode.Named : RegistrationMode.Unnamed
             )
         {
             defaultExposure = GH_Exposure.secondary;
@@ -56,18 +57,18 @@ namespace Components
                 return;
             }
 
-            DA.SetData(0, frames.GetScale());
-            DA.SetDataList(1, frames.GetFrames());
-            DA.SetDataList(2, frames.GetLabels());
-            DA.SetDataList(3, frames.GetTransforms());
-            DA.SetData(4, frames.GetModule());
-            DA.SetData(5, frames.GetCutPlane());
-            DA.SetData(6, (Dictionary<string, object>)frames.GetAttributes());
+            DA.SetData(0, frames.Spacing);
+            DA.SetDataList(1, frames.Groups);
+            DA.SetDataList(2, frames.LeafGroups);
+            DA.SetDataList(3, frames.OtherGroups);
+            DA.SetData(4, frames.ParentMap);
+            DA.SetData(5, frames.ChildMap);
+            DA.SetData(6, (Dictionary<string, object>)frames.generic_attributes);
 
-            if (frames.GetFrames().Count > 0)
+            if (frames.Groups.Count > 0)
             {
-                Plane3d plane = frames.GetPlane();
-                g4.Vector3d origin = PlaneUtilities.GetOrigin(plane);
+                Plane3d plane = frames.Bounds();
+                g4.Vector3d origin = App.Meshing.GeometryExtensions.GetClosestPointToOrigin(plane);
                 DA.SetData(7, new Plane(new Point3d(origin.x, origin.y, origin.z), new Rhino.Geometry.Vector3d(plane.Normal.x, plane.Normal.y, plane.Normal.z)));
             }
         }

@@ -57,7 +57,7 @@ namespace Components
             // points
             var points = new List<Point3d>();
             DA.GetDataList(StringTable.GetString667(), points);
-            List<global::A.SimplePoint> np_points = points.Select(p => new global::A.SimplePoint(p.X, p.Y, p.Z)).ToList();
+            List<Annotations.Vec3> np_points = points.Select(p => new Annotations.Vec3(p.X, p.Y, p.Z)).ToList();
             
 
             // other
@@ -87,18 +87,18 @@ namespace Components
             }
 
             
-            var typeCake = new Core.am.MeshSettings()
+            var typeCake = new App.Meshing.MeshModel.Options()
             {
-                ie = _toggle,
-                iF = enableDebugOutput,
-                @if = np_points,
-                iG = targetFaceCircumradius,
-                ih = maxIterations,
-                iI = smoothingIterations,
-                ii = convergenceThreshold,
-                iJ = stopIterationCount,
-                ij = preserveBoundary,
-                iH = maxSplitcornerAngle
+                FlagA = _toggle,
+                FlagB = enableDebugOutput,
+                Points = np_points,
+                Scale = targetFaceCircumradius,
+                Iterations = maxIterations,
+                Passes = smoothingIterations,
+                Epsilon = convergenceThreshold,
+                Interval = stopIterationCount,
+                FlagC = preserveBoundary,
+                Tolerance = maxSplitcornerAngle
             };
             
             DA.SetData(StringTable.GetString335(), typeCake);

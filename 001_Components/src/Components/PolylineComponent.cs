@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using g4;
 using Core;
+using Core.am;
 using Text;
 
 namespace Components
@@ -18,7 +19,7 @@ namespace Components
                 /* GUID */ new Guid(StringTable.GetString369()),
                 StringTable.GetString370(),
                 null,
-                global::AppContext.Current().Settings().IsEnabled(StringTable.GetString340()) ? RegistrationMode.Alternate : RegistrationMode.Default)
+                global::A.AppContext.A().g().B(StringTable.GetString340()) ? RegistrationMode.Named : RegistrationMode.Unnamed)
         {
             defaultExposure = GH_Exposure.secondary;
         }
@@ -59,7 +60,7 @@ namespace Components
             }
 
             // Convert 'Vectors' on `Polyline` to Grasshopper 'Point3d'
-            Polyline _tempPLine = new Polyline(hat.GetPolyline().Vertices.ToList().ConvertAll(f => new Point3d(f.x, f.y, f.z)));
+            Polyline _tempPLine = new Polyline(hat.a().Vertices.ToList().ConvertAll(f => new Point3d(f.x, f.y, f.z)));
             DA.SetData(0, new PolylineCurve(_tempPLine));
             DA.SetData(1, _tempPLine.IsClosed);
 
@@ -68,8 +69,8 @@ namespace Components
             if (hat.GetTeleportVertices() != null)
                 DA.SetDataList(3, hat.GetTeleportVertices().ConvertAll(f => new Rhino.Geometry.Vector3d(f.x, f.y, f.z)));
 
-            if (hat.GetAngles() != null)
-                DA.SetDataList(4, hat.GetAngles());
+            if (hat.C() != null)
+                DA.SetDataList(4, hat.C());
             if (hat.GetTapers() != null)
                 DA.SetDataList(5, hat.GetTapers());
             if (hat.GetColors() != null)

@@ -14,14 +14,14 @@ using Rhino.Geometry;
 
 using g4;
 
-using MeshData = Core.am.MeshData;
+using MeshData = App.Meshing.MeshModel.MeshSession;
 using PolylineData = Core.am.PolylineData;
-using MeshSettings = Core.am.MeshSettings;
-using Segment = Core.am.Segment;
-using Loop = Core.am.Loop;
-using FrameData = Core.am.FrameData;
-using ContourGroup = Core.am.ContourGroup;
-using ProfileMath = Core.RangeMapper.ProfileMath;
+using MeshSettings = App.Meshing.MeshModel.Options;
+using Segment = App.Meshing.MeshModel.Sample;
+using Loop = App.Meshing.MeshModel.Group;
+using FrameData = App.Meshing.MeshModel.Registry;
+using ContourGroup = App.Meshing.MeshModel.Chain;
+using ProfileMath = App.Meshing.CurveLib.PolylineTools;
 using Vector3d = g4.Vector3d;
 
 namespace Components
@@ -197,7 +197,7 @@ namespace Components
 
                 GH_Path path = new GH_Path(i);
 
-                MeshData mesh = inputMeshes[i]?.aC();
+                MeshData mesh = inputMeshes[i]?.Clone();
 
                 if (mesh == null) // item is null
                 {
@@ -224,32 +224,32 @@ namespace Components
                     return;
                 }
 
-                if (mesh.j() == null || mesh.j().Count == 0)
+                if (mesh.Distances == null || mesh.Distances.Count == 0)
                 {
-                    MeshOps.A(mesh, settings);
+                    App.Meshing.IsoCurveBuilder.RunSmoothingPass(mesh, settings);
                 }
                 else
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Blank, StringTable.GetString356());
                 }
 
-                mesh.a(mesh.j().Select(value => value * settings.iG).ToList());
+                mesh.Distances = mesh.Distances.Select(value => value * settings.Scale).ToList();
 
                 List<Vector3d> splitVertices = new List<Vector3d>();
 
-                (List<Vector3d> splitFirst, List<Vector3d> splitSecond) = VertexSplitter.A(mesh.A(), mesh.j(), false);
+                (List<Vector3d> splitFirst, List<Vector3d> splitSecond) = App.Meshing.MeshSolver.ClassifyMeshRegions(mesh.Mesh, mesh.Distances, false);
 
                 splitVertices = splitFirst;
 
-                mesh.a(splitVertices);
+                mesh.VentNormals = splitVertices;
 
                 Stopwatch timer = Stopwatch.StartNew();
 
-                DMeshAABBTree3 tree = new DMeshAABBTree3(mesh.A());
+                DMeshAABBTree3 tree = new DMeshAABBTree3(mesh.Mesh);
 
                 tree.Build();
 
-                (List<Loop> foundLoops, List<List<Segment>> foundSegments, List<double> foundValues, List<Vector3d> foundPoints) = MeshOps.A(mesh, settings, tree);
+                (List<Loop> foundLoops, List<List<Segment>> foundSegments, List<double> foundValues, List<Vector3d> foundPoints) = App.Meshing.IsoCurveBuilder.BuildContourLayers(mesh, settings, tree);
 
                 List<Loop> loops = foundLoops;
 
@@ -281,7 +281,7 @@ namespace Components
                 {
                     timer.Restart();
 
-                    (DMesh3 cutMesh, List<double> cutOutValues, List<List<int>> cutOutTriangles) = MeshOps.A(mesh.A(), segmentGroups, mesh.j(), segmentValues, tolerance, tolerance);
+                    (DMesh3 cutMesh, List<double> cutOutValues, List<List<int>> cutOutTriangles) = App.Meshing.IsoCurveBuilder.SplitMeshAlongContours(mesh.Mesh, segmentGroups, mesh.Distances, segmentValues, tolerance, tolerance);
 
                     splitMesh = cutMesh;
 
@@ -298,7 +298,7 @@ namespace Components
 
                     timer.Restart();
 
-                    (DMesh3 facetedMesh, List<DMesh3> facetedRegions, List<List<int>> facetedTriangles) = MeshOps.A(splitMesh, cutTriangles, cutValues, segmentValues);
+                    (DMesh3 facetedMesh, List<DMesh3> facetedRegions, List<List<int>> facetedTriangles) = App.Meshing.IsoCurveBuilder.SplitRegionsByThreshold(splitMesh, cutTriangles, cutValues, segmentValues);
 
                     bufferedMesh = facetedMesh;
 
@@ -315,11 +315,11 @@ namespace Components
                 }
                 else if (segmentGroups.Count == 0)
                 {
-                    splitMesh = new DMesh3(mesh.A(), false, true, true, true);
+                    splitMesh = new DMesh3(mesh.Mesh, false, true, true, true);
 
-                    bufferedMesh = new DMesh3(mesh.A(), false, true, true, true);
+                    bufferedMesh = new DMesh3(mesh.Mesh, false, true, true, true);
 
-                    regionMeshes.Add(mesh.A());
+                    regionMeshes.Add(mesh.Mesh);
                 }
 
                 // make all DMesh3 based mesh now, so we dont have to do this many times later
@@ -340,7 +340,7 @@ namespace Components
                 timer.Restart();
                 List<FrameData> frames = new List<FrameData>();
 
-                frames = MeshOps.a(mesh, settings);
+                frames = App.Meshing.IsoCurveBuilder.ExtractIsoContoursFromInput(mesh, settings);
 
                 timer.Stop();
 
@@ -356,7 +356,7 @@ namespace Components
 
 
                 timer.Restart();
-                List<ContourGroup> contours = MeshOps.A(frames, regionMeshes, tolerance);
+                List<ContourGroup> contours = App.Meshing.IsoCurveBuilder.GroupContoursByMesh(frames, regionMeshes, tolerance);
                 timer.Stop();
 
                 if (debug)
@@ -365,7 +365,7 @@ namespace Components
                 }
 
                 timer.Restart();
-                List<ContourGroup> mergedContours = MeshOps.A(contours, tolerance);
+                List<ContourGroup> mergedContours = App.Meshing.IsoCurveBuilder.JoinPolylines(contours, tolerance);
                 timer.Stop();
 
                 if (debug)
@@ -374,15 +374,15 @@ namespace Components
                 }
 
 
-                contourLoops = MeshOps.A(contours);
-                if (settings.ij)
+                contourLoops = App.Meshing.IsoCurveBuilder.ChainCrossingsIntoPolylines(contours);
+                if (settings.FlagC)
                 {
-                    contourLoops.ForEach(loop => loop.H());
+                    contourLoops.ForEach(loop => loop.Reverse2());
                 }
 
 
                 timer.Restart();
-                polylines = MeshOps.A(mesh, mergedContours, settings);
+                polylines = App.Meshing.IsoCurveBuilder.BuildToolpathLayers(mesh, mergedContours, settings).ConvertAll<PolylineData>(layer => layer);
                 timer.Stop();
 
                 if (debug)
@@ -394,32 +394,32 @@ namespace Components
                 {
                     List<double> profileB = new List<double>();
 
-                    profileB = ProfileMath.A(mesh.A(), mesh.b(), polylines[j].a(), polylines[j].b()).Item1;
+                    profileB = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Weights, polylines[j].a(), polylines[j].b()).Item1;
 
                     List<double> profileR = new List<double>();
 
-                    profileR = ProfileMath.A(mesh.A(), mesh.r(), polylines[j].a(), polylines[j].b()).Item1;
+                    profileR = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Rotations, polylines[j].a(), polylines[j].b()).Item1;
 
                     List<double> profileP = new List<double>();
 
-                    profileP = ProfileMath.A(mesh.A(), mesh.p(), polylines[j].a(), polylines[j].b()).Item1;
+                    profileP = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series3, polylines[j].a(), polylines[j].b()).Item1;
 
 
                     List<double> profileUpperQ = new List<double>();
 
-                    profileUpperQ = ProfileMath.A(mesh.A(), mesh.Q(), polylines[j].a(), polylines[j].b()).Item1;
+                    profileUpperQ = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series4, polylines[j].a(), polylines[j].b()).Item1;
 
                     List<double> profileQ = new List<double>();
 
-                    profileQ = ProfileMath.A(mesh.A(), mesh.q(), polylines[j].a(), polylines[j].b()).Item1;
+                    profileQ = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series5, polylines[j].a(), polylines[j].b()).Item1;
 
                     List<double> profileUpperR = new List<double>();
 
-                    profileUpperR = ProfileMath.A(mesh.A(), mesh.R(), polylines[j].a(), polylines[j].b()).Item1;
+                    profileUpperR = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series6, polylines[j].a(), polylines[j].b()).Item1;
 
                     List<double> profileS = new List<double>();
 
-                    profileS = ProfileMath.A(mesh.A(), mesh.s(), polylines[j].a(), polylines[j].b()).Item1;
+                    profileS = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series8, polylines[j].a(), polylines[j].b()).Item1;
 
 
 
@@ -450,20 +450,20 @@ namespace Components
                 var lastPolyline = polylines.Last();
 
 
-                PolylineData leadIn = settings.ie ? MeshOps.A(firstPolyline) : null;
+                PolylineData leadIn = settings.FlagA ? App.Meshing.IsoCurveBuilder.SmoothLayer(firstPolyline) : null;
 
-                PolylineData leadOut = settings.iF ? MeshOps.A(mesh, lastPolyline) : null;
+                PolylineData leadOut = settings.FlagB ? App.Meshing.IsoCurveBuilder.ExtendLayerToNearestSeed(mesh, lastPolyline) : null;
 
                 if (leadOut != null)
                 {
                     PolyLine3d leadOutLine = leadOut.a();
-                    PlaneUtilities.A(lastPolyline.a(), leadOutLine.Vertices, false);
+                    App.Meshing.GeometryExtensions.AppendVertices(lastPolyline.a(), leadOutLine.Vertices, false);
                     lastPolyline.d().AddRange(leadOut.d());
-                    lastPolyline.h().AddRange(ProfileMath.A(leadOutLine, 1.0));
-                    lastPolyline.F().AddRange(ProfileMath.A(leadOutLine, 0.5));
-                    lastPolyline.f().AddRange(ProfileMath.A(leadOutLine, 0.5));
-                    lastPolyline.G().AddRange(ProfileMath.A(leadOutLine, 0.0));
-                    lastPolyline.g().AddRange(ProfileMath.A(leadOutLine, 0.0));
+                    lastPolyline.h().AddRange(ProfileMath.FillPerVertex(leadOutLine, 1.0));
+                    lastPolyline.F().AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.5));
+                    lastPolyline.f().AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.5));
+                    lastPolyline.G().AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.0));
+                    lastPolyline.g().AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.0));
                     lastPolyline.H().AddRange(leadOut.H());
                     lastPolyline.b().AddRange(Enumerable.Repeat(1.0, leadOutLine.VertexCount).ToList());
                 }
@@ -496,7 +496,7 @@ namespace Components
                     {
                         var contourPath = new GH_Path(i, j);
 
-                        contourCurveTree.AppendRange(mergedContours[j].a().Select(loop => new GH_Curve(new PolylineCurve(ToPolyline(loop)))), contourPath);
+                        contourCurveTree.AppendRange(mergedContours[j].Members.Select(loop => new GH_Curve(new PolylineCurve(ToPolyline(loop)))), contourPath);
                     }
                 }
 
@@ -611,7 +611,7 @@ namespace Components
         {
 
             return new Polyline(
-                loop.A().Vertices.Select(vertex => new Rhino.Geometry.Point3d(vertex.x, vertex.y, vertex.z)
+                loop.Curve.Vertices.Select(vertex => new Rhino.Geometry.Point3d(vertex.x, vertex.y, vertex.z)
                     ));
                 
         }

@@ -43,7 +43,7 @@ namespace Components
             double A1 = 0.0, A2 = 0.0, A3 = 0.0, A4 = 0.0;
             string log1 = null;
             
-            if (!MeshOps.A(inputValue, ref A1, ref A2, ref A3, ref A4, ref log1))
+            if (!App.Meshing.IsoCurveBuilder.TryGetInterpolatedCoefficients(inputValue, out A1, out A2, out A3, out A4, out log1))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, log1 ?? StringTable.GetString628());
                 return;

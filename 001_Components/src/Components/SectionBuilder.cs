@@ -8,7 +8,7 @@ namespace Components
     public class SectionBuilder : LicensedComponent
     {
         public SectionBuilder()  : 
-            base(Text.StringTable.GetString132(), Text.StringTable.GetString132(), Text.StringTable.GetString133(), global::Core.SettingKeys.SettingKeyTwo, new Guid(Text.StringTable.GetString134()), Text.StringTable.GetString135(), null, LicensedComponent.RegistrationMode.Primary)
+            base(Text.StringTable.GetString132(), Text.StringTable.GetString132(), Text.StringTable.GetString133(), global::Core.SettingKeys.SettingKeyTwo, new Guid(Text.StringTable.GetString134()), Text.StringTable.GetString135(), null, LicensedComponent.RegistrationMode.Named)
         {
             defaultExposure = global::Grasshopper.Kernel.GH_Exposure.tertiary;
         }
@@ -189,18 +189,18 @@ namespace Components
                     List<string> colorValues = DataTreeConverter.GetDoubleItems(colorTree, itemPath, count, totalCount, Text.StringTable.GetString095(), out bool hasColors);
                     if (hasColors)
                     {
-                        global::Core.am.ColorChannels channels = new global::Core.am.ColorChannels();
+                        global::App.Meshing.MeshModel.WeightSet channels = new global::App.Meshing.MeshModel.WeightSet();
                         string colorError = null;
-                        if (!channels.A(colorValues, ref colorError))
+                        if (!channels.TryParse(colorValues, out colorError))
                         {
                             AddRuntimeMessage(global::Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, colorError);
                             return;
                         }
 
-                        List<double> channelA = channels.a();
-                        List<double> channelB = channels.B();
-                        List<double> channelC = channels.b();
-                        List<double> channelD = channels.C();
+                        List<double> channelA = channels.FirstShares;
+                        List<double> channelB = channels.SecondShares;
+                        List<double> channelC = channels.ThirdShares;
+                        List<double> channelD = channels.FourthShares;
                         if (channelA.Count != channelB.Count || channelA.Count != channelC.Count || channelA.Count != channelD.Count)
                         {
                             AddRuntimeMessage(global::Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, Text.StringTable.GetString120());
@@ -240,9 +240,9 @@ namespace Components
                     }
 
                     data.f(extraValues);
-                    (List<double>, double) frames = global::Core.CurveFrames.A(points);
+                    (List<double>, double) frames = global::App.Meshing.NormalAngleMetrics.ScorePolyline(points);
                     List<double> angles = frames.Item1;
-                    List<double> mappedAngles = global::Core.RangeMapper.A(-90.0, 90.0, 0.0, 1.0, angles);
+                    List<double> mappedAngles = global::App.Meshing.CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, angles);
                     data.I(mappedAngles);
                     if (hasAreas && hasThicknesses)
                     {
@@ -257,7 +257,7 @@ namespace Components
                             segmentValues.Add((d2 + d3) / 2.0);
                         }
 
-                        (List<double>, double) derivedFrames = global::Core.CurveFrames.A(derived, thicknesses);
+                        (List<double>, double) derivedFrames = global::App.Meshing.NormalAngleMetrics.ScoreSamples(derived, thicknesses);
                         List<double> derivedAngles = derivedFrames.Item1;
                         List<double> segmentAngles = new List<double>();
                         for (int j = 0; j < derivedAngles.Count - 1; j++)

@@ -61,10 +61,10 @@ namespace Components
             bool useParameters = (selectedMode > 0);
             bool useLinear = (selectedMode == 2);
             
-            var converter0 = new Core.am.ColorChannels();
-            converter0.A(valueList);
-            converter0.A(useParameters);
-            converter0.a(useLinear);
+            var converter0 = new App.Meshing.MeshModel.WeightSet();
+            converter0.Ratios = valueList;
+            converter0.UseAlpha = useParameters;
+            converter0.UseBeta = useLinear;
             
             var channels = converter0;
             
@@ -75,7 +75,7 @@ namespace Components
 
             string log = null;
             
-            if (!channels.A(texts, ref log))
+            if (!channels.TryParse(texts, out log))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, log);
                 return;

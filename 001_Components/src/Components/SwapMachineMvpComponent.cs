@@ -46,15 +46,15 @@ namespace Components
             DA.GetData(Text.StringTable.GetString598(), ref overfill);
             DA.GetData(Text.StringTable.GetString600(), ref extraValue);
 
-            Core.am.ProcessParameters opts = new Core.am.ProcessParameters(true);
-            opts.A(edgOuter);
-            opts.a(trimInner);
-            opts.B(edgeDeg);
-            opts.b(trimDeg);
-            opts.C(trimOuter);
-            opts.c(overfill);
-            opts.D(extraValue);
-            opts.E(edgInner);
+            App.Meshing.MeshModel.Tuning opts = new App.Meshing.MeshModel.Tuning(true);
+            opts.Primary = edgOuter;
+            opts.Secondary = trimInner;
+            opts.FactorA = edgeDeg;
+            opts.FactorB = trimDeg;
+            opts.FactorC = trimOuter;
+            opts.FactorD = overfill;
+            opts.Limit = extraValue;
+            opts.Offset = edgInner;
             DA.SetData(Text.StringTable.GetString549(), opts);
 
         }

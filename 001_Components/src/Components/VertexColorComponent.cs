@@ -16,6 +16,8 @@ using Rhino.DocObjects;
 using Rhino.Display;
 
 using Core;
+using ColorChannels = App.Meshing.MeshModel.WeightSet;
+using MeshData = App.Meshing.MeshModel.MeshSession;
 using cs_g4 = global::g4;
 
 namespace Components
@@ -134,7 +136,7 @@ namespace Components
 		        var dmesh = GeometryConverter.MeshToDMesh3(mesh);
 
 		        var meshData = new MeshData();
-		        meshData.SetMesh(dmesh);
+		        meshData.Mesh = dmesh;
 		        
 		        var values = DataTreeConverter.GetDoubleItemsByPath(valueTree, path, Text.StringTable.GetString091(), out var valuesFound);
 		        if (values.Count == 1) values = Enumerable.Repeat(values[0], dmesh.VertexCount).ToList();
@@ -154,7 +156,7 @@ namespace Components
 			        return;
 		        }
 
-		        var channelOne = channels.GetChannelOne();
+		        var channelOne = channels.Ratios;
 		        var channelOneValues = new List<double>();
 		        var hasChannelOne = channelOne != null && channelOne.Count > 0;
 		        if (hasChannelOne)
@@ -167,7 +169,7 @@ namespace Components
 			        }
 		        }
 
-		        var channelTwo = channels.GetChannelTwo();
+		        var channelTwo = channels.FirstShares;
 		        var hasChannelTwo = channelTwo != null && channelTwo.Count > 0;
 		        var channelTwoValues = new List<double>();
 		        if (hasChannelTwo)
@@ -180,7 +182,7 @@ namespace Components
 			        }
 		        }
 
-		        var channelThree = channels.GetChannelThree();
+		        var channelThree = channels.SecondShares;
 		        var hasChannelThree = channelThree != null && channelThree.Count > 0;
 		        var channelThreeValues = new List<double>();
 		        if (hasChannelThree)
@@ -193,7 +195,7 @@ namespace Components
 			        }
 		        }
 
-		        var channelFour = channels.GetChannelFour();
+		        var channelFour = channels.ThirdShares;
 		        var hasChannelFour = channelFour != null && channelFour.Count > 0;
 		        var channelFourValues = new List<double>();
 		        if (hasChannelFour)
@@ -206,7 +208,7 @@ namespace Components
 			        }
 		        }
 
-		        var channelFive = channels.GetChannelFive();
+		        var channelFive = channels.FourthShares;
 		        var hasChannelFive = channelFive != null && channelFive.Count > 0;
 		        var channelFiveValues = new List<double>();
 		        if (hasChannelFive)
@@ -234,8 +236,8 @@ namespace Components
 			        dmesh.SetVertexColor(i, c);
 		        }
 		        
-		        var processed = MeshProcessor.Process(dmesh);
-		        meshData.SetMesh(processed);
+		        var processed = App.Meshing.ToolpathBuilder.PrepareMesh(dmesh);
+		        meshData.Mesh = processed;
 
 		        var processedValues = new List<double>(processed.VertexCount);
 		        foreach (var i in processed.VertexIndices())
@@ -246,7 +248,7 @@ namespace Components
 			        channelTwoValues.Add((double)color.z);
 		        }
                 
-		        meshData.SetValues(processedValues); if (hasChannelOne) meshData.SetChannelOneValues(channelOneValues);
+		        meshData.Weights = processedValues; if (hasChannelOne) meshData.Rotations = channelOneValues;
 
 		        for (var i = 0; i < dmesh.VertexCount; ++i)
 		        {
@@ -263,7 +265,7 @@ namespace Components
 			        dmesh.SetVertexColor(i, c);
 		        }
 
-		        var reprocessed = MeshProcessor.Process(dmesh);
+		        var reprocessed = App.Meshing.ToolpathBuilder.PrepareMesh(dmesh);
 
 		        foreach (var i in reprocessed.VertexIndices())
 		        {
@@ -273,36 +275,36 @@ namespace Components
 			        channelFiveValues.Add((double)color.z);
 		        }
 		        
-		        if (hasChannelTwo) meshData.SetChannelTwoValues(channelTwoValues);
-		        if (hasChannelThree) meshData.SetChannelThreeValues(channelThreeValues);
-		        if (hasChannelFour) meshData.SetChannelFourValues(channelFourValues);
-		        if (hasChannelFive) meshData.SetChannelFiveValues(channelFiveValues);
+		        if (hasChannelTwo) meshData.Series3 = channelTwoValues;
+		        if (hasChannelThree) meshData.Series4 = channelThreeValues;
+		        if (hasChannelFour) meshData.Series5 = channelFourValues;
+		        if (hasChannelFive) meshData.Series6 = channelFiveValues;
 		      
-		        meshData.SetOrientation(cs_g4.Quaterniond.Identity);
+		        meshData.Rotation = cs_g4.Quaterniond.Identity;
 		        
 		        var convexAngle = 45.0;
 		        var concaveAngle = false;
-		        var applyCreases = channels.UsesCreaseAngle();
-		        var repeatCreases = channels.RepeatsCreasePass();
+		        var applyCreases = channels.UseAlpha;
+		        var repeatCreases = channels.UseBeta;
 		        if (applyCreases)
 		        {
-			        CreaseAngleProcessor.Apply(meshData, convexAngle);
-			        var hasCreases = meshData.GetCreaseEdges().Count > 0;
-			        MeshRelaxer.Relax(meshData, hasCreases, concaveAngle, convexAngle);
+			        App.Meshing.PathPlanner.GenerateFillPaths(meshData, convexAngle);
+			        var hasCreases = meshData.TileVertexVertices.Count > 0;
+			        App.Meshing.ToolpathBuilder2.BuildToolpaths(meshData, hasCreases, concaveAngle, convexAngle);
 
 			        if (repeatCreases)
 			        {
-				        CreaseAngleProcessor.ApplySecondPass(meshData, convexAngle);
-				        hasCreases = meshData.GetCreaseEdges().Count > 0;
-				        MeshRelaxer.Relax(meshData, hasCreases, concaveAngle, convexAngle);
+				        App.Meshing.PathPlanner.GenerateContourPaths(meshData, convexAngle);
+				        hasCreases = meshData.TileVertexVertices.Count > 0;
+				        App.Meshing.ToolpathBuilder2.BuildToolpaths(meshData, hasCreases, concaveAngle, convexAngle);
 			        }
 		        }
 		        else
 		        {
-			        MeshRelaxer.Relax(meshData, false, concaveAngle, convexAngle);
+			        App.Meshing.ToolpathBuilder2.BuildToolpaths(meshData, false, concaveAngle, convexAngle);
 		        }
 
-		        if (meshData.GetVertexVectors().All(vertex => vertex.LengthSquared < 0.000000000001))
+		        if (meshData.VentNormals.All(vertex => vertex.LengthSquared < 0.000000000001))
 		        {
 			        throw new InvalidOperationException(Text.StringTable.GetString213());
 		        }

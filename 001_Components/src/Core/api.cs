@@ -15,6 +15,8 @@ using g4;
 using Components;
 
 using Vector3d = g4.Vector3d;
+using FrameData = App.Meshing.MeshModel.Registry;
+using MeshData = App.Meshing.MeshModel.MeshSession;
 
 namespace Core
 {
@@ -116,7 +118,7 @@ namespace Core
         public override string ToString()
         {
             if (Value == null) return "<invalid rlp grid>";
-            return $"Dramevik RLP Grid Area: {Value.GetArea()}, Edges: {Value.B().Count}, Corners: {Value.b().Count}, Walls: {Value.C().Count}";
+            return $"Dramevik RLP Grid Area: {Value.Spacing}, Edges: {Value.Groups.Count}, Corners: {Value.LeafGroups.Count}, Walls: {Value.OtherGroups.Count}";
         }
 
         public override object ScriptVariable()
@@ -190,7 +192,7 @@ namespace Core
             get
             {
                 if (Value == null) return false;
-                return Value.IsValid;
+                return Value.IsValid();
             }
         }
         /// <summary>
@@ -211,7 +213,7 @@ namespace Core
         }
         public override BoundingBox Boundingbox
         {
-            get { return GeometryConverter.AxisBoxToBoundingBox(Value.GetBounds()); }
+            get { return GeometryConverter.AxisBoxToBoundingBox(Value.GetBounds2()); }
         }
         public override BoundingBox GetBoundingBox(Transform xform)
         {
@@ -221,10 +223,10 @@ namespace Core
         {
             obj_guid = Guid.Empty;
             if (Value == null) return false;
-            if (!Value.IsValid) return false;
+            if (!Value.IsValid()) return false;
 
             //  Only the mesh is baked.
-            doc.Objects.AddMesh(GeometryConverter.DMesh3ToMesh(Value.ToMesh()));
+            doc.Objects.AddMesh(GeometryConverter.DMesh3ToMesh(Value.Mesh));
             return true;
         }
         /// <summary>
@@ -252,13 +254,13 @@ namespace Core
 
             if (typeof(Q).IsAssignableFrom(typeof(GH_Mesh)))
             {
-                target = (Q)(object)(new GH_Mesh(GeometryConverter.DMesh3ToMesh(Value.ToMesh())));
+                target = (Q)(object)(new GH_Mesh(GeometryConverter.DMesh3ToMesh(Value.Mesh)));
                 return true;
             }
 
             if ((typeof(Q) == typeof(Mesh)) || (typeof(Q) == typeof(GeometryBase)))
             {
-                target = (Q)(object)GeometryConverter.DMesh3ToMesh(Value.ToMesh());
+                target = (Q)(object)GeometryConverter.DMesh3ToMesh(Value.Mesh);
                 return true;
             }
 
@@ -292,56 +294,56 @@ namespace Core
             using (var binaryWriter = new BinaryWriter(stream))
             {
                 //  MESHES
-                Write(binaryWriter, Value.ToMesh());
+                Write(binaryWriter, Value.Mesh);
 
 
                 //  SEMANTIC STUFF
-                Write(binaryWriter, Value.b());
-                Write(binaryWriter, Value.C());
-                Write(binaryWriter, Value.c());
-                Write(binaryWriter, Value.D());
-                Write(binaryWriter, Value.d());
-                Write(binaryWriter, Value.E());
-                Write(binaryWriter, Value.e());
-                Write(binaryWriter, Value.f());
-                Write(binaryWriter, Value.G());
-                Write(binaryWriter, Value.g());
-                Write(binaryWriter, Value.H());
-                Write(binaryWriter, Value.h());
-                binaryWriter.Write(Value.I());  //int
-                Write(binaryWriter, Value.i());
-                Write(binaryWriter, Value.J());
-                Write(binaryWriter, Value.j());
-                Write(binaryWriter, Value.K());
-                Write(binaryWriter, Value.k());
-                Write(binaryWriter, Value.L());
-                binaryWriter.Write(Value.l());  //double
-                binaryWriter.Write(Value.M());  //double
-                binaryWriter.Write(Value.m());  //double
-                binaryWriter.Write(Value.N());  //double
-                binaryWriter.Write(Value.n());  //double
-                binaryWriter.Write(Value.O());  //double
-                Write(binaryWriter, Value.o());
-                Write(binaryWriter, Value.P());
-                Write(binaryWriter, Value.p());
-                Write(binaryWriter, Value.Q());
-                Write(binaryWriter, Value.q());
-                Write(binaryWriter, Value.R());
-                Write(binaryWriter, Value.r());
-                Write(binaryWriter, Value.S());
-                Write(binaryWriter, Value.s());
-                binaryWriter.Write(Value.t());  //bool
-                Write(binaryWriter, Value.U());
-                Write(binaryWriter, Value.u());
-                Write(binaryWriter, Value.V());
-                Write(binaryWriter, Value.v());
-                Write(binaryWriter, Value.W());
-                Write(binaryWriter, Value.w());
-                Write(binaryWriter, Value.X());
-                Write(binaryWriter, Value.x());
-                Write(binaryWriter, Value.Y());
-                binaryWriter.Write(Value.y());  //double
-                binaryWriter.Write(Value.Z());  //double
+                Write(binaryWriter, Value.Weights);
+                Write(binaryWriter, Value.VertexColors);
+                Write(binaryWriter, Value.Groups);
+                Write(binaryWriter, Value.Labels);
+                Write(binaryWriter, Value.Seams);
+                Write(binaryWriter, Value.Holes);
+                Write(binaryWriter, Value.VentUpWedgeVertices);
+                Write(binaryWriter, Value.Loops);
+                Write(binaryWriter, Value.VentFaceUpVertices);
+                Write(binaryWriter, Value.VentFaceDownWedgeVertices);
+                Write(binaryWriter, Value.VentFaceDownVertices);
+                Write(binaryWriter, Value.VentFaceVertices);
+                binaryWriter.Write(Value.Mode);  //int
+                Write(binaryWriter, Value.Normals);
+                Write(binaryWriter, Value.VentNormals);
+                Write(binaryWriter, Value.Distances);
+                Write(binaryWriter, Value.MaskData);
+                Write(binaryWriter, Value.CardOriginalIndices);
+                Write(binaryWriter, Value.PersistenceLandscape);
+                binaryWriter.Write(Value.Threshold);  //double
+                binaryWriter.Write(Value.MinRadius);  //double
+                binaryWriter.Write(Value.MaxRadius);  //double
+                binaryWriter.Write(Value.Saturation);  //double
+                binaryWriter.Write(Value.Tolerance);  //double
+                binaryWriter.Write(Value.Ratio);  //double
+                Write(binaryWriter, Value.Series1);
+                Write(binaryWriter, Value.Series2);
+                Write(binaryWriter, Value.Series3);
+                Write(binaryWriter, Value.Series4);
+                Write(binaryWriter, Value.Series5);
+                Write(binaryWriter, Value.Series6);
+                Write(binaryWriter, Value.Rotations);
+                Write(binaryWriter, Value.Series7);
+                Write(binaryWriter, Value.Series8);
+                binaryWriter.Write(Value.Reversed);  //bool
+                Write(binaryWriter, Value.DisjointSetData);
+                Write(binaryWriter, Value.DisjointSetPolylines);
+                Write(binaryWriter, Value.Tiles);
+                Write(binaryWriter, Value.TileFaceVertices);
+                Write(binaryWriter, Value.TileVertexVertices);
+                Write(binaryWriter, Value.TileEdgeVertices);
+                Write(binaryWriter, Value.TileAreas);
+                Write(binaryWriter, Value.TileEdgesPlanar);
+                Write(binaryWriter, Value.TileVerticesPlanar);
+                binaryWriter.Write(Value.Spacing);  //double
+                binaryWriter.Write(Value.Factor);  //double
 
                 writer.SetByteArray("api", stream.ToArray());
                 return base.Write(writer);
@@ -363,57 +365,57 @@ namespace Core
                 MeshData cuboid = new MeshData();
 
                 //  MESHES 
-                cuboid.A(ReadDMesh(binaryReader));
+                cuboid.Mesh = ReadDMesh(binaryReader);
 
 
                 //  SEMANTICS
 
-                cuboid.A(ReadDoublesList(binaryReader));
-                cuboid.A(ReadColorsList(binaryReader));
-                cuboid.A(ReadIntegerList(binaryReader));
-                cuboid.a(ReadIntegerList(binaryReader));
-                cuboid.B(ReadIntegerList(binaryReader));
-                cuboid.b(ReadIntegerList(binaryReader));
-                cuboid.C(ReadIntegerList(binaryReader));
-                cuboid.A(Ints2DList(binaryReader));
-                cuboid.a(Ints2DList(binaryReader));
-                cuboid.B(Ints2DList(binaryReader));
-                cuboid.b(Ints2DList(binaryReader));
-                cuboid.C(Ints2DList(binaryReader));
-                cuboid.A(binaryReader.ReadInt32());  //int
-                cuboid.A(ReadVectorsList(binaryReader));
-                cuboid.a(ReadVectorsList(binaryReader));
-                cuboid.a(ReadDoublesList(binaryReader));
-                cuboid.B(ReadDoublesList(binaryReader));
-                cuboid.c(ReadIntegerList(binaryReader));
-                cuboid.b(ReadDoublesList(binaryReader));
-                cuboid.A(binaryReader.ReadDouble());  //double
-                cuboid.a(binaryReader.ReadDouble());  //double
-                cuboid.B(binaryReader.ReadDouble());  //double
-                cuboid.b(binaryReader.ReadDouble());  //double
-                cuboid.C(binaryReader.ReadDouble());  //double
-                cuboid.c(binaryReader.ReadDouble());  //double
-                cuboid.C(ReadDoublesList(binaryReader));
-                cuboid.c(ReadDoublesList(binaryReader));
-                cuboid.D(ReadDoublesList(binaryReader));
-                cuboid.d(ReadDoublesList(binaryReader));
-                cuboid.E(ReadDoublesList(binaryReader));
-                cuboid.e(ReadDoublesList(binaryReader));
-                cuboid.F(ReadDoublesList(binaryReader));
-                cuboid.f(ReadDoublesList(binaryReader));
-                cuboid.G(ReadDoublesList(binaryReader));
-                cuboid.A(binaryReader.ReadBoolean());  //bool
-                cuboid.D(ReadIntegerList(binaryReader));
-                cuboid.c(Ints2DList(binaryReader));
-                cuboid.A(Vector3ds2DList(binaryReader));
-                cuboid.D(Ints2DList(binaryReader));
-                cuboid.d(Ints2DList(binaryReader));
-                cuboid.E(Ints2DList(binaryReader));
-                cuboid.g(ReadDoublesList(binaryReader));
-                cuboid.A(ReadBoolList(binaryReader));
-                cuboid.a(ReadBoolList(binaryReader));
-                cuboid.D(binaryReader.ReadDouble());  //double
-                cuboid.d(binaryReader.ReadDouble());  //double
+                cuboid.Weights = ReadDoublesList(binaryReader);
+                cuboid.VertexColors = ReadColorsList(binaryReader);
+                cuboid.Groups = ReadIntegerList(binaryReader);
+                cuboid.Labels = ReadIntegerList(binaryReader);
+                cuboid.Seams = ReadIntegerList(binaryReader);
+                cuboid.Holes = ReadIntegerList(binaryReader);
+                cuboid.VentUpWedgeVertices = ReadIntegerList(binaryReader);
+                cuboid.Loops = Ints2DList(binaryReader);
+                cuboid.VentFaceUpVertices = Ints2DList(binaryReader);
+                cuboid.VentFaceDownWedgeVertices = Ints2DList(binaryReader);
+                cuboid.VentFaceDownVertices = Ints2DList(binaryReader);
+                cuboid.VentFaceVertices = Ints2DList(binaryReader);
+                cuboid.Mode = binaryReader.ReadInt32();  //int
+                cuboid.Normals = ReadVectorsList(binaryReader);
+                cuboid.VentNormals = ReadVectorsList(binaryReader);
+                cuboid.Distances = ReadDoublesList(binaryReader);
+                cuboid.MaskData = ReadDoublesList(binaryReader);
+                cuboid.CardOriginalIndices = ReadIntegerList(binaryReader);
+                cuboid.PersistenceLandscape = ReadDoublesList(binaryReader);
+                cuboid.Threshold = binaryReader.ReadDouble();  //double
+                cuboid.MinRadius = binaryReader.ReadDouble();  //double
+                cuboid.MaxRadius = binaryReader.ReadDouble();  //double
+                cuboid.Saturation = binaryReader.ReadDouble();  //double
+                cuboid.Tolerance = binaryReader.ReadDouble();  //double
+                cuboid.Ratio = binaryReader.ReadDouble();  //double
+                cuboid.Series1 = ReadDoublesList(binaryReader);
+                cuboid.Series2 = ReadDoublesList(binaryReader);
+                cuboid.Series3 = ReadDoublesList(binaryReader);
+                cuboid.Series4 = ReadDoublesList(binaryReader);
+                cuboid.Series5 = ReadDoublesList(binaryReader);
+                cuboid.Series6 = ReadDoublesList(binaryReader);
+                cuboid.Rotations = ReadDoublesList(binaryReader);
+                cuboid.Series7 = ReadDoublesList(binaryReader);
+                cuboid.Series8 = ReadDoublesList(binaryReader);
+                cuboid.Reversed = binaryReader.ReadBoolean();  //bool
+                cuboid.DisjointSetData = ReadIntegerList(binaryReader);
+                cuboid.DisjointSetPolylines = Ints2DList(binaryReader);
+                cuboid.Tiles = Vector3ds2DList(binaryReader);
+                cuboid.TileFaceVertices = Ints2DList(binaryReader);
+                cuboid.TileVertexVertices = Ints2DList(binaryReader);
+                cuboid.TileEdgeVertices = Ints2DList(binaryReader);
+                cuboid.TileAreas = ReadDoublesList(binaryReader);
+                cuboid.TileEdgesPlanar = ReadBoolList(binaryReader);
+                cuboid.TileVerticesPlanar = ReadBoolList(binaryReader);
+                cuboid.Spacing = binaryReader.ReadDouble();  //double
+                cuboid.Factor = binaryReader.ReadDouble();  //double
 
                 Value = cuboid;
                 return base.Read(reader);
@@ -662,7 +664,7 @@ namespace Core
         {
             get
             {
-                return GeometryConverter.AxisBoxToBoundingBox(Value.GetBounds());
+                return GeometryConverter.AxisBoxToBoundingBox(Value.GetBounds2());
             }
         }
         public void DrawViewportWires(GH_PreviewWireArgs args)
@@ -678,7 +680,7 @@ namespace Core
                 var c = args.Material.Diffuse;
                 c = Color.FromArgb((int)(args.Material.Transparency * 255), c);
 
-                args.Pipeline.DrawMeshShaded(GeometryConverter.DMesh3ToMesh(Value.ToMesh()), args.Material);  
+                args.Pipeline.DrawMeshShaded(GeometryConverter.DMesh3ToMesh(Value.Mesh), args.Material);  
             }
         }
         #endregion

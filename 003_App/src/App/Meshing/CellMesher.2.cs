@@ -15,8 +15,8 @@ namespace App.Meshing
             EdgeIndexData state = default;
             state.Source = kind;
             state.Boundary = topology;
-            var cellFaces = state.Boundary.FaceSegments();
-            var faceVertices = state.Boundary.FacePaths();
+            var cellFaces = state.Boundary.FaceSegments;
+            var faceVertices = state.Boundary.FacePaths;
             int i = 0;
             int processed = 0;
             int f = 0;
@@ -175,11 +175,11 @@ namespace App.Meshing
                         sharedFace = face;
                         if (cell >= 0 && visited[cell] == 0)
                         {
-                            for (f = 0; f < state.Boundary.VertexFlags()[cell]; f++)
+                            for (f = 0; f < state.Boundary.VertexFlags[cell]; f++)
                             {
                                 List<int> shared = faceVertices[sharedFace];
-                                List<int> candidate = faceVertices[state.Boundary.TriangleGroups()[cell][f]];
-                                List<int> previous = faceVertices[state.Boundary.TriangleGroups()[previousCell][state.Starts[previousCell]]];
+                                List<int> candidate = faceVertices[state.Boundary.TriangleGroups[cell][f]];
+                                List<int> previous = faceVertices[state.Boundary.TriangleGroups[previousCell][state.Starts[previousCell]]];
                                 List<int> withShared = new List<int>(shared.Intersect(candidate));
                                 List<int> withPrevious = new List<int>(previous.Intersect(candidate));
                                 if (withShared.Count != 2 || withPrevious.Count != 2)
@@ -217,11 +217,11 @@ namespace App.Meshing
                                 sharedFace = face;
                                 if (cell >= 0 && visited[cell] == 0)
                                 {
-                                    for (f = 0; f < state.Boundary.VertexFlags()[cell]; f++)
+                                    for (f = 0; f < state.Boundary.VertexFlags[cell]; f++)
                                     {
                                         List<int> shared = faceVertices[sharedFace];
-                                        List<int> candidate = faceVertices[state.Boundary.TriangleGroups()[cell][f]];
-                                        List<int> previous = faceVertices[state.Boundary.TriangleGroups()[previousCell][state.Starts[previousCell]]];
+                                        List<int> candidate = faceVertices[state.Boundary.TriangleGroups[cell][f]];
+                                        List<int> previous = faceVertices[state.Boundary.TriangleGroups[previousCell][state.Starts[previousCell]]];
                                         List<int> withShared = new List<int>(shared.Intersect(candidate));
                                         List<int> withPrevious = new List<int>(previous.Intersect(candidate));
                                         if (withShared.Count != 2 || withPrevious.Count != 2)
@@ -267,11 +267,11 @@ namespace App.Meshing
                             cell = seed;
                             if (cell >= 0 && visited[cell] == 0)
                             {
-                                for (f = 0; f < state.Boundary.VertexFlags()[cell]; f++)
+                                for (f = 0; f < state.Boundary.VertexFlags[cell]; f++)
                                 {
                                     List<int> shared = faceVertices[sharedFace];
-                                    List<int> candidate = faceVertices[state.Boundary.TriangleGroups()[cell][f]];
-                                    List<int> previous = faceVertices[state.Boundary.TriangleGroups()[previousCell][state.Starts[previousCell]]];
+                                    List<int> candidate = faceVertices[state.Boundary.TriangleGroups[cell][f]];
+                                    List<int> previous = faceVertices[state.Boundary.TriangleGroups[previousCell][state.Starts[previousCell]]];
                                     List<int> withShared = new List<int>(shared.Intersect(candidate));
                                     List<int> withPrevious = new List<int>(previous.Intersect(candidate));
                                     if (withShared.Count != 2 || withPrevious.Count != 2)
@@ -305,11 +305,11 @@ namespace App.Meshing
                                     sharedFace = face;
                                     if (cell >= 0 && visited[cell] == 0)
                                     {
-                                        for (f = 0; f < state.Boundary.VertexFlags()[cell]; f++)
+                                        for (f = 0; f < state.Boundary.VertexFlags[cell]; f++)
                                         {
                                             List<int> shared = faceVertices[sharedFace];
-                                            List<int> candidate = faceVertices[state.Boundary.TriangleGroups()[cell][f]];
-                                            List<int> previous = faceVertices[state.Boundary.TriangleGroups()[previousCell][state.Starts[previousCell]]];
+                                            List<int> candidate = faceVertices[state.Boundary.TriangleGroups[cell][f]];
+                                            List<int> previous = faceVertices[state.Boundary.TriangleGroups[previousCell][state.Starts[previousCell]]];
                                             List<int> withShared = new List<int>(shared.Intersect(candidate));
                                             List<int> withPrevious = new List<int>(previous.Intersect(candidate));
                                             if (withShared.Count != 2 || withPrevious.Count != 2)
@@ -396,8 +396,8 @@ namespace App.Meshing
             var corners = new int[cellFaces.Count][];
             for (i = 0; i < cellFaces.Count; i++)
             {
-                edgeGroups[i] = state.Boundary.VertexNeighbors()[i][state.Starts[i]];
-                vertexLabels[i] = state.Boundary.EdgeFaces()[i][state.Starts[i]];
+                edgeGroups[i] = state.Boundary.VertexNeighbors[i][state.Starts[i]];
+                vertexLabels[i] = state.Boundary.EdgeFaces[i][state.Starts[i]];
                 switch (state.Source)
                 {
                     case ElementKind.Vertex:
@@ -427,8 +427,8 @@ namespace App.Meshing
                     default: throw new ArgumentOutOfRangeException(StringTable.CachedText204());
                 }
 
-                edgeWeights[i] = state.Boundary.TriangleGroups()[i][state.Starts[i]];
-                vertexOrder[i] = state.Boundary.NeighborGroups()[i][state.Starts[i]];
+                edgeWeights[i] = state.Boundary.TriangleGroups[i][state.Starts[i]];
+                vertexOrder[i] = state.Boundary.NeighborGroups[i][state.Starts[i]];
                 vertexWeights[i] = cellFaces[i][vertexGroups[i]];
                 faceWeights[i] = cellFaces[i][faceGroups[i]];
                 faceLabels[i] = cellFaces[i][faceFlags[i]];
@@ -451,24 +451,24 @@ namespace App.Meshing
             }
 
             var attributes = new AttributeStore();
-            attributes.A(blockCount);
-            attributes.A(cellBlock);
-            attributes.vp(cellRow);
-            attributes.B(cellColumn);
-            attributes.A(blockRows);
-            attributes.A(corners);
-            state.Boundary.EdgeGroups(edgeGroups);
-            state.Boundary.VertexLabels(vertexLabels);
-            state.Boundary.VertexGroups(vertexGroups);
-            state.Boundary.FaceGroups(faceGroups);
-            state.Boundary.EdgeFlags(edgeFlags);
-            state.Boundary.FaceFlags(faceFlags);
-            state.Boundary.EdgeWeights(edgeWeights);
-            state.Boundary.VertexOrder(vertexOrder);
-            state.Boundary.VertexWeights(vertexWeights);
-            state.Boundary.FaceWeights(faceWeights);
-            state.Boundary.EdgeLabels(edgeLabels);
-            state.Boundary.FaceLabels(faceLabels);
+            attributes.Count = blockCount;
+            attributes.VertexIds = cellBlock;
+            attributes.FaceIds = cellRow;
+            attributes.EdgeIds = cellColumn;
+            attributes.VertexLists = blockRows;
+            attributes.Blocks = corners;
+            state.Boundary.EdgeGroups = edgeGroups;
+            state.Boundary.VertexLabels = vertexLabels;
+            state.Boundary.VertexGroups = vertexGroups;
+            state.Boundary.FaceGroups = faceGroups;
+            state.Boundary.EdgeFlags = edgeFlags;
+            state.Boundary.FaceFlags = faceFlags;
+            state.Boundary.EdgeWeights = edgeWeights;
+            state.Boundary.VertexOrder = vertexOrder;
+            state.Boundary.VertexWeights = vertexWeights;
+            state.Boundary.FaceWeights = faceWeights;
+            state.Boundary.EdgeLabels = edgeLabels;
+            state.Boundary.FaceLabels = faceLabels;
             return (attributes, state.Boundary);
         }
 
@@ -476,10 +476,10 @@ namespace App.Meshing
         {
             var state = new AdjacencyState();
             state.Topology = topology;
-            state.TriangleGroups = attributes.F();
-            state.FaceIndicesA = state.Topology.FaceSegments();
-            state.FaceIndicesB = state.Topology.FacePaths();
-            state.Vertices = state.Topology.EdgeSegments();
+            state.TriangleGroups = attributes.VertexLists;
+            state.FaceIndicesA = state.Topology.FaceSegments;
+            state.FaceIndicesB = state.Topology.FacePaths;
+            state.Vertices = state.Topology.EdgeSegments;
             int count = state.TriangleGroups.Count;
 
             int x;

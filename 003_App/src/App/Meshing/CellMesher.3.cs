@@ -10,17 +10,17 @@ namespace App.Meshing
         {
             var lookup = new AdjacencyLookup();
             lookup.AdjacencySets = adjacency;
-            lookup.FaceNeighborLists = topology.FacePaths();
-            int groupCount = store.GetGroupCount();
-            var groups = store.GetGroups();
-            lookup.SecondaryEdges = topology.FaceLabels();
-            lookup.SecondaryVertices = topology.EdgeLabels();
-            lookup.PrimaryEdges = topology.VertexWeights();
-            lookup.PrimaryVertices = topology.FaceWeights();
-            lookup.PrimaryFaces = topology.EdgeWeights();
-            lookup.SecondaryFaces = topology.VertexOrder();
-            var groupIds = store.GetGroupIds();
-            var groupOffsets = store.GetGroupOffsets();
+            lookup.FaceNeighborLists = topology.FacePaths;
+            int groupCount = store.Count;
+            var groups = store.VertexLists;
+            lookup.SecondaryEdges = topology.FaceLabels;
+            lookup.SecondaryVertices = topology.EdgeLabels;
+            lookup.PrimaryEdges = topology.VertexWeights;
+            lookup.PrimaryVertices = topology.FaceWeights;
+            lookup.PrimaryFaces = topology.EdgeWeights;
+            lookup.SecondaryFaces = topology.VertexOrder;
+            var groupIds = store.VertexIds;
+            var groupOffsets = store.FaceIds;
             var source = groups.Select(DelegateCache.Instance.IsNonEmptyList).ToList();
             groups.Clear();
             var linkedPairs = new List<int[]>();
@@ -181,17 +181,17 @@ namespace App.Meshing
             }
 
             groupCount = groups.Count;
-            store.SetGroups(groups);
-            store.SetGroupCount(groupCount);
-            store.SetGroupIds(groupIds);
-            store.SetGroupOffsets(groupOffsets);
+            store.VertexLists = groups;
+            store.Count = groupCount;
+            store.VertexIds = groupIds;
+            store.FaceIds = groupOffsets;
             var reduced = BuildComponentGraph(lookup.AdjacencySets, ordered);
             return (store, reduced);
         }
 
         public static App.Meshing.MeshData.SetStore BuildResult(App.Meshing.MeshData.AttributeStore store, App.Meshing.MeshData.TopologyStore topology, List<HashSet<int>> adjacency, bool keepAll = true)
         {
-            MeshData data = default;
+            CellMeshData data = default;
             data.Anchor = topology;
             var result = new App.Meshing.MeshData.SetStore();
             result.VertexSets = adjacency;
@@ -206,10 +206,10 @@ namespace App.Meshing
                     }
                 }
             }
-            data.Stacks = store.GetGroups();
-            data.Rings = data.Anchor.FaceSegments();
-            data.Lanes = data.Anchor.FacePaths();
-            data.Cells = data.Anchor.EdgeSegments();
+            data.Stacks = store.VertexLists;
+            data.Rings = data.Anchor.FaceSegments;
+            data.Lanes = data.Anchor.FacePaths;
+            data.Cells = data.Anchor.EdgeSegments;
             data.Weight = 1e-06;
             foreach (int[] pair in result.FaceIndexLists)
             {
@@ -243,8 +243,8 @@ namespace App.Meshing
         public static App.Meshing.MeshData.AttributeStore GreedyOrder(App.Meshing.MeshData.AttributeStore store, App.Meshing.MeshData.TopologyStore topology, List<HashSet<int>> adjacency)
         {
             var context = new GreedyContext();
-            var groups = store.GetGroups();
-            context.ValueMatrix = topology.VertexPositions();
+            var groups = store.VertexLists;
+            context.ValueMatrix = topology.VertexPositions;
             context.ValidCount = groups.Count;
             context.Values = new double[context.ValidCount];
             for (int i = 0; i < context.ValidCount; i++)
@@ -270,22 +270,22 @@ namespace App.Meshing
                 order.Add(chosen);
                 context.Flags[chosen] = false;
             }
-            var faces = store.GetGroups();
+            var faces = store.VertexLists;
             var newFaces = new List<List<List<int>>>();
-            var newIds = new int[store.GetGroupIds().Length];
+            var newIds = new int[store.VertexIds.Length];
             for (int i = 0; i < order.Count; i++)
             {
                 int index = order[i];
                 newFaces.Add(faces[index]);
             }
-            for (int i = 0; i < store.GetGroupIds().Length; i++)
+            for (int i = 0; i < store.VertexIds.Length; i++)
             {
-                int groupId = store.GetGroupIds()[i];
+                int groupId = store.VertexIds[i];
                 newIds[i] = order.IndexOf(groupId);
             }
-            store.SetGroups(newFaces);
-            store.SetGroupIds(newIds);
-            store.SetGroupCount(newFaces.Count);
+            store.VertexLists = newFaces;
+            store.VertexIds = newIds;
+            store.Count = newFaces.Count;
             return store;
         }
     }

@@ -7,10 +7,10 @@ namespace App.Meshing
 		public static MeshData.AttributeStore Subdivide(MeshData.AttributeStore store, int level)
 		{
 			int cx = 0; int cy = 0; int cz = 0;
-			List<List<List<int>>> grid = store.GetGrid();
-			int[] xs = store.GetXs();
-			int[] ys = store.GetYs();
-			int[] zs = store.GetZs();
+			List<List<List<int>>> grid = store.VertexLists;
+			int[] xs = store.VertexIds;
+			int[] ys = store.FaceIds;
+			int[] zs = store.EdgeIds;
 			List<List<List<int>>> refined = new List<List<List<int>>>();
 			foreach (List<List<int>> plane in grid)
 			{
@@ -104,10 +104,10 @@ namespace App.Meshing
 					}
 				}
 			}
-			store.SetXs(newXs);
-			store.SetYs(newYs);
-			store.SetZs(newZs);
-			store.SetGrid(refined);
+			store.VertexIds = newXs;
+			store.FaceIds = newYs;
+			store.EdgeIds = newZs;
+			store.VertexLists = refined;
 			return store;
 		}
 	}

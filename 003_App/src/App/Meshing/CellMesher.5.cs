@@ -14,20 +14,20 @@ namespace App.Meshing
         public static (MeshData.AttributeStore, MeshData.TopologyStore) BuildMesh(MeshData.AttributeStore attributes, MeshData.TopologyStore topology, int level, bool sortByScore)
         {
             MeshState state = new MeshState();
-            List<List<List<int>>> cellGroups = attributes.GetCellGroups();
+            List<List<List<int>>> cellGroups = attributes.VertexLists;
             state.TargetValue = 0;
             state.ExpectedIndex = 0;
             state.ExpectedHit = 0;
-            state.Rows = topology.LoopSegments();
-            List<List<int>> faceNodes = topology.LoopPaths();
-            List<int> orientations = topology.ShellFlags().ToList();
-            List<int> splitFaces = topology.ShellIndices().ToList();
-            int[] levels = attributes.GetLevels();
-            state.Scores = attributes.GetSublevels();
-            int[] orders = attributes.GetOrders();
-            state.Items = topology.LoopRecords();
-            List<int> nodeIds = attributes.GetNodeIds();
-            List<Vec3> vertices = topology.VertexRecords();
+            state.Rows = topology.LoopSegments;
+            List<List<int>> faceNodes = topology.LoopPaths;
+            List<int> orientations = topology.ShellFlags.ToList();
+            List<int> splitFaces = topology.ShellIndices.ToList();
+            int[] levels = attributes.VertexIds;
+            state.Scores = attributes.FaceIds;
+            int[] orders = attributes.EdgeIds;
+            state.Items = topology.LoopRecords;
+            List<int> nodeIds = attributes.Order;
+            List<Vec3> vertices = topology.VertexRecords;
 
             int splitCount = splitFaces.Count;
             int[] cellOrientations = new int[splitCount + state.Rows.Count];
@@ -542,16 +542,16 @@ namespace App.Meshing
                 state.TargetValue++;
             }
 
-            attributes.SetCellGroups(orderedLayout);
-            topology.ShellOrder(cellOrientations);
-            topology.ColorGroups(orderedVertices);
-            topology.IndexList(orderedNodeIds);
-            topology.VertexCount(originalCells);
-            topology.EdgeCount(addedCells);
-            topology.FaceCount(cellTotal);
-            attributes.SetLevels(state.Counters);
-            attributes.SetSublevels(state.Indices);
-            attributes.SetOrders(state.Hits);
+            attributes.VertexLists = orderedLayout;
+            topology.ShellOrder = cellOrientations;
+            topology.FaceRecords = orderedVertices;
+            topology.IndexList = orderedNodeIds;
+            topology.VertexCount = originalCells;
+            topology.EdgeCount = addedCells;
+            topology.FaceCount = cellTotal;
+            attributes.VertexTags = state.Counters;
+            attributes.FaceTags = state.Indices;
+            attributes.EdgeTags = state.Hits;
             topology.IndexBuffer = parentCells;
             topology.PathBuffer = childCells;
             return (attributes, topology);

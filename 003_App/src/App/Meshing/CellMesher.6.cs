@@ -36,23 +36,23 @@ namespace App.Meshing
             int k;
             k = 0;
             List<List<List<int>>> strutGroups;
-            strutGroups = brepT.StrutGroups ();
+            strutGroups = brepT.VertexLists;
             int[] orientations;
-            orientations = strutT.ShellOrder ();
+            orientations = strutT.ShellOrder;
             List<Vec3> cellCorners;
-            cellCorners = strutT.FaceRecords ();
+            cellCorners = strutT.FaceRecords;
             List<int> cornerIndices;
-            cornerIndices = strutT.IndexList ();
+            cornerIndices = strutT.IndexList;
             List<Vec3> nodes;
-            nodes = strutT.LoopRecords ();
+            nodes = strutT.LoopRecords;
             int[] layerIds;
-            layerIds = brepT.LayerIds ();
+            layerIds = brepT.VertexTags;
             int[] columnIds;
-            columnIds = brepT.ColumnIds ();
+            columnIds = brepT.FaceTags;
             int regularCount;
-            regularCount = strutT.VertexCount ();
+            regularCount = strutT.VertexCount;
             int totalCount;
-            totalCount = strutT.FaceCount ();
+            totalCount = strutT.FaceCount;
             List<int> strutOrder;
             strutOrder = new List<int> ();
             counter.ReadOffset = 0;
@@ -478,13 +478,13 @@ namespace App.Meshing
                     }
                     edgeEnds.TargetA = orderedAxisIds[counter.ReadOffset][0];
                     edgeEnds.TargetB = orderedAxisIds[counter.ReadOffset][1];
-                    List<Duplet<int, int>> startPairs;
+                    List<Twin<int, int>> startPairs;
                     startPairs = orderedAxisIds.Select (edgeEnds.IndexOfTargetA).Where (DelegateCache.Instance.IsValidPair).ToList ();
                     List<int> startAxes;
                     startAxes = startPairs.Select (DelegateCache.Instance.PairLeft).ToList ();
                     List<int> startCorners;
                     startCorners = startPairs.Select (DelegateCache.Instance.PairRight).ToList ();
-                    List<Duplet<int, int>> endPairs;
+                    List<Twin<int, int>> endPairs;
                     endPairs = orderedAxisIds.Select (edgeEnds.IndexOfTargetB).Where (DelegateCache.Instance.IsValidPairB).ToList ();
                     List<int> endAxes;
                     endAxes = endPairs.Select (DelegateCache.Instance.PairLeftB).ToList ();
@@ -1835,7 +1835,7 @@ namespace App.Meshing
                 outlines.Add (GeometryExtensions.FromVertexSources (outlinePoints));
             }
 
-            strutT.EdgePaths (polylines);
+            strutT.PolylineCache = polylines;
             List<double> jointOffsets;
             jointOffsets = new List<double> ();
             counter.ReadOffset = 0;
@@ -2183,15 +2183,15 @@ namespace App.Meshing
                 }
             }
 
-            strutT.IndexList (outlinePaths);
-            strutT.IndexList (segmentSamples);
-            strutT.EdgePaths (fractionGroups);
+            strutT.Polylines = outlinePaths;
+            strutT.NormalGroups = segmentSamples;
+            strutT.NormalLists = fractionGroups;
             strutT.DoubleGroups = rGroups;
-            strutT.FacePaths (diameterGroups);
-            strutT.FaceSegments (tensionSGroups);
-            strutT.ColorGroups (tensionGGroups);
-            strutT.ColorLists (compSGroups);
-            strutT.WeightGroups (compGGroups);
+            strutT.UvGroups = diameterGroups;
+            strutT.UvLists = tensionSGroups;
+            strutT.ColorGroups = tensionGGroups;
+            strutT.ColorLists = compSGroups;
+            strutT.WeightGroups = compGGroups;
             return strutT;
         }
     }

@@ -49,10 +49,10 @@ public static partial class CellMesher
     {
         return data.Source switch
         {
-            ElementKind.Edge => data.Boundary.B()[index][data.Starts[index]],
-            ElementKind.Face => data.Boundary.b()[index][data.Starts[index]],
-            ElementKind.None => data.Boundary.C()[index][data.Starts[index]],
-            ElementKind.Vertex => data.Boundary.c()[index][data.Starts[index]],
+            ElementKind.Edge => data.Boundary.VertexFaces[index][data.Starts[index]],
+            ElementKind.Face => data.Boundary.FaceEdges[index][data.Starts[index]],
+            ElementKind.None => data.Boundary.FaceVertices[index][data.Starts[index]],
+            ElementKind.Vertex => data.Boundary.EdgeVertices[index][data.Starts[index]],
             _ => throw new ArgumentOutOfRangeException(StringTable.CachedText204())
         };
     }
@@ -60,10 +60,10 @@ public static partial class CellMesher
     {
         return data.Source switch
         {
-            ElementKind.Vertex => data.Boundary.b()[index][data.Starts[index]],
-            ElementKind.None => data.Boundary.B()[index][data.Starts[index]],
-            ElementKind.Face => data.Boundary.C()[index][data.Starts[index]],
-            ElementKind.Edge => data.Boundary.c()[index][data.Starts[index]],
+            ElementKind.Vertex => data.Boundary.FaceEdges[index][data.Starts[index]],
+            ElementKind.None => data.Boundary.VertexFaces[index][data.Starts[index]],
+            ElementKind.Face => data.Boundary.FaceVertices[index][data.Starts[index]],
+            ElementKind.Edge => data.Boundary.EdgeVertices[index][data.Starts[index]],
             _ => throw new ArgumentOutOfRangeException(StringTable.CachedText204())
         };
     }
@@ -71,10 +71,10 @@ public static partial class CellMesher
     {
         return data.Source switch
         {
-            ElementKind.Vertex => data.Boundary.B()[index][data.Starts[index]],
-            ElementKind.None => data.Boundary.b()[index][data.Starts[index]],
-            ElementKind.Face => data.Boundary.c()[index][data.Starts[index]],
-            ElementKind.Edge => data.Boundary.C()[index][data.Starts[index]],
+            ElementKind.Vertex => data.Boundary.VertexFaces[index][data.Starts[index]],
+            ElementKind.None => data.Boundary.FaceEdges[index][data.Starts[index]],
+            ElementKind.Face => data.Boundary.EdgeVertices[index][data.Starts[index]],
+            ElementKind.Edge => data.Boundary.FaceVertices[index][data.Starts[index]],
             _ => throw new ArgumentOutOfRangeException(StringTable.CachedText204())
         };
     }
@@ -85,97 +85,97 @@ public static partial class CellMesher
             case ElementKind.Vertex:
                 data.Ends[index] = first;
                 data.Prev[index] = second;
-                if (data.Prev[index] == data.Boundary.B()[index][data.Starts[index]])
+                if (data.Prev[index] == data.Boundary.VertexFaces[index][data.Starts[index]])
                 {
-                    data.Next[index] = data.Boundary.C()[index][data.Starts[index]];
-                    data.Parents[index] = data.Boundary.c()[index][data.Starts[index]];
+                    data.Next[index] = data.Boundary.FaceVertices[index][data.Starts[index]];
+                    data.Parents[index] = data.Boundary.EdgeVertices[index][data.Starts[index]];
                 }
-                else if (data.Prev[index] == data.Boundary.b()[index][data.Starts[index]])
+                else if (data.Prev[index] == data.Boundary.FaceEdges[index][data.Starts[index]])
                 {
-                    data.Next[index] = data.Boundary.c()[index][data.Starts[index]];
-                    data.Parents[index] = data.Boundary.C()[index][data.Starts[index]];
+                    data.Next[index] = data.Boundary.EdgeVertices[index][data.Starts[index]];
+                    data.Parents[index] = data.Boundary.FaceVertices[index][data.Starts[index]];
                 }
-                else if (data.Prev[index] == data.Boundary.c()[index][data.Starts[index]])
+                else if (data.Prev[index] == data.Boundary.EdgeVertices[index][data.Starts[index]])
                 {
-                    data.Next[index] = data.Boundary.B()[index][data.Starts[index]];
-                    data.Parents[index] = data.Boundary.b()[index][data.Starts[index]];
+                    data.Next[index] = data.Boundary.VertexFaces[index][data.Starts[index]];
+                    data.Parents[index] = data.Boundary.FaceEdges[index][data.Starts[index]];
                 }
                 else
                 {
-                    data.Next[index] = data.Boundary.b()[index][data.Starts[index]];
-                    data.Parents[index] = data.Boundary.B()[index][data.Starts[index]];
+                    data.Next[index] = data.Boundary.FaceEdges[index][data.Starts[index]];
+                    data.Parents[index] = data.Boundary.VertexFaces[index][data.Starts[index]];
                 }
                 return;
             case ElementKind.None:
                 data.Prev[index] = first;
                 data.Ends[index] = second;
-                if (data.Prev[index] == data.Boundary.B()[index][data.Starts[index]])
+                if (data.Prev[index] == data.Boundary.VertexFaces[index][data.Starts[index]])
                 {
-                    data.Next[index] = data.Boundary.C()[index][data.Starts[index]];
-                    data.Parents[index] = data.Boundary.c()[index][data.Starts[index]];
+                    data.Next[index] = data.Boundary.FaceVertices[index][data.Starts[index]];
+                    data.Parents[index] = data.Boundary.EdgeVertices[index][data.Starts[index]];
                 }
-                else if (data.Prev[index] == data.Boundary.b()[index][data.Starts[index]])
+                else if (data.Prev[index] == data.Boundary.FaceEdges[index][data.Starts[index]])
                 {
-                    data.Next[index] = data.Boundary.c()[index][data.Starts[index]];
-                    data.Parents[index] = data.Boundary.C()[index][data.Starts[index]];
+                    data.Next[index] = data.Boundary.EdgeVertices[index][data.Starts[index]];
+                    data.Parents[index] = data.Boundary.FaceVertices[index][data.Starts[index]];
                 }
-                else if (data.Prev[index] == data.Boundary.c()[index][data.Starts[index]])
+                else if (data.Prev[index] == data.Boundary.EdgeVertices[index][data.Starts[index]])
                 {
-                    data.Next[index] = data.Boundary.B()[index][data.Starts[index]];
-                    data.Parents[index] = data.Boundary.b()[index][data.Starts[index]];
+                    data.Next[index] = data.Boundary.VertexFaces[index][data.Starts[index]];
+                    data.Parents[index] = data.Boundary.FaceEdges[index][data.Starts[index]];
                 }
                 else
                 {
-                    data.Next[index] = data.Boundary.b()[index][data.Starts[index]];
-                    data.Parents[index] = data.Boundary.B()[index][data.Starts[index]];
+                    data.Next[index] = data.Boundary.FaceEdges[index][data.Starts[index]];
+                    data.Parents[index] = data.Boundary.VertexFaces[index][data.Starts[index]];
                 }
                 return;
             case ElementKind.Face:
                 data.Next[index] = first;
                 data.Parents[index] = second;
-                if (data.Next[index] == data.Boundary.C()[index][data.Starts[index]])
+                if (data.Next[index] == data.Boundary.FaceVertices[index][data.Starts[index]])
                 {
-                    data.Prev[index] = data.Boundary.B()[index][data.Starts[index]];
-                    data.Ends[index] = data.Boundary.b()[index][data.Starts[index]];
+                    data.Prev[index] = data.Boundary.VertexFaces[index][data.Starts[index]];
+                    data.Ends[index] = data.Boundary.FaceEdges[index][data.Starts[index]];
                 }
-                else if (data.Next[index] == data.Boundary.c()[index][data.Starts[index]])
+                else if (data.Next[index] == data.Boundary.EdgeVertices[index][data.Starts[index]])
                 {
-                    data.Prev[index] = data.Boundary.b()[index][data.Starts[index]];
-                    data.Ends[index] = data.Boundary.B()[index][data.Starts[index]];
+                    data.Prev[index] = data.Boundary.FaceEdges[index][data.Starts[index]];
+                    data.Ends[index] = data.Boundary.VertexFaces[index][data.Starts[index]];
                 }
-                else if (data.Next[index] == data.Boundary.B()[index][data.Starts[index]])
+                else if (data.Next[index] == data.Boundary.VertexFaces[index][data.Starts[index]])
                 {
-                    data.Prev[index] = data.Boundary.c()[index][data.Starts[index]];
-                    data.Ends[index] = data.Boundary.C()[index][data.Starts[index]];
+                    data.Prev[index] = data.Boundary.EdgeVertices[index][data.Starts[index]];
+                    data.Ends[index] = data.Boundary.FaceVertices[index][data.Starts[index]];
                 }
                 else
                 {
-                    data.Prev[index] = data.Boundary.C()[index][data.Starts[index]];
-                    data.Ends[index] = data.Boundary.c()[index][data.Starts[index]];
+                    data.Prev[index] = data.Boundary.FaceVertices[index][data.Starts[index]];
+                    data.Ends[index] = data.Boundary.EdgeVertices[index][data.Starts[index]];
                 }
                 return;
             case ElementKind.Edge:
                 data.Parents[index] = first;
                 data.Next[index] = second;
-                if (data.Next[index] == data.Boundary.C()[index][data.Starts[index]])
+                if (data.Next[index] == data.Boundary.FaceVertices[index][data.Starts[index]])
                 {
-                    data.Prev[index] = data.Boundary.B()[index][data.Starts[index]];
-                    data.Ends[index] = data.Boundary.b()[index][data.Starts[index]];
+                    data.Prev[index] = data.Boundary.VertexFaces[index][data.Starts[index]];
+                    data.Ends[index] = data.Boundary.FaceEdges[index][data.Starts[index]];
                 }
-                else if (data.Next[index] == data.Boundary.c()[index][data.Starts[index]])
+                else if (data.Next[index] == data.Boundary.EdgeVertices[index][data.Starts[index]])
                 {
-                    data.Prev[index] = data.Boundary.b()[index][data.Starts[index]];
-                    data.Ends[index] = data.Boundary.B()[index][data.Starts[index]];
+                    data.Prev[index] = data.Boundary.FaceEdges[index][data.Starts[index]];
+                    data.Ends[index] = data.Boundary.VertexFaces[index][data.Starts[index]];
                 }
-                else if (data.Next[index] == data.Boundary.B()[index][data.Starts[index]])
+                else if (data.Next[index] == data.Boundary.VertexFaces[index][data.Starts[index]])
                 {
-                    data.Prev[index] = data.Boundary.c()[index][data.Starts[index]];
-                    data.Ends[index] = data.Boundary.C()[index][data.Starts[index]];
+                    data.Prev[index] = data.Boundary.EdgeVertices[index][data.Starts[index]];
+                    data.Ends[index] = data.Boundary.FaceVertices[index][data.Starts[index]];
                 }
                 else
                 {
-                    data.Prev[index] = data.Boundary.C()[index][data.Starts[index]];
-                    data.Ends[index] = data.Boundary.c()[index][data.Starts[index]];
+                    data.Prev[index] = data.Boundary.FaceVertices[index][data.Starts[index]];
+                    data.Ends[index] = data.Boundary.EdgeVertices[index][data.Starts[index]];
                 }
                 return;
             default:
@@ -300,17 +300,17 @@ public static partial class CellMesher
 
         return graph;
     }
-    private static bool FindOverlappingTrianglePair(int cellIndex, int ringIndex, out int first, out int second, ref MeshData mesh)
+    private static bool FindOverlappingTrianglePair(int cellIndex, int ringIndex, out int first, out int second, ref CellMeshData mesh)
     {
         first = -1;
         second = -1;
         foreach (int lane in new int[5]
         {
-            mesh.Anchor.m()[cellIndex],
-            mesh.Anchor.L()[cellIndex],
-            mesh.Anchor.l()[cellIndex],
-            mesh.Anchor.k()[cellIndex],
-            mesh.Anchor.K()[cellIndex]
+            mesh.Anchor.VertexOrder[cellIndex],
+            mesh.Anchor.VertexWeights[cellIndex],
+            mesh.Anchor.FaceWeights[cellIndex],
+            mesh.Anchor.EdgeLabels[cellIndex],
+            mesh.Anchor.FaceLabels[cellIndex]
         }.Distinct())
         {
             List<int> corners = mesh.Lanes[lane];
@@ -384,7 +384,7 @@ public static partial class CellMesher
 
         return false;
     }
-    private static List<CountersB> FindOverlapRecords(int firstStack, int secondStack, ref MeshData mesh)
+    private static List<CountersB> FindOverlapRecords(int firstStack, int secondStack, ref CellMeshData mesh)
     {
         List<CountersB> records = new List<CountersB>();
         for (int i = 0; i < mesh.Stacks[firstStack].Count; i++)

@@ -55,17 +55,17 @@ public static partial class CellMesher
             return new HashSet<int>(q.Value);
         }
 
-        internal bool HasEntries(Duo<int, List<int>> q)
+        internal bool HasEntries(Twin<int, List<int>> q)
         {
             return q.Second().Count > 0;
         }
 
-        internal int KeyOfEntry(Duo<int, List<int>> q)
+        internal int KeyOfEntry(Twin<int, List<int>> q)
         {
             return q.First();
         }
 
-        internal IEnumerable<int> EntryItems(Duo<int, List<int>> q)
+        internal IEnumerable<int> EntryItems(Twin<int, List<int>> q)
         {
             return q.Second();
         }
@@ -360,32 +360,32 @@ public static partial class CellMesher
             return q.Length;
         }
 
-        internal bool IsValidPair(Duplet<int, int> q)
+        internal bool IsValidPair(Twin<int, int> q)
         {
             return !(q.Second() == -1);
         }
 
-        internal int PairLeft(Duplet<int, int> q)
+        internal int PairLeft(Twin<int, int> q)
         {
             return q.First();
         }
 
-        internal int PairRight(Duplet<int, int> q)
+        internal int PairRight(Twin<int, int> q)
         {
             return q.Second();
         }
 
-        internal bool IsValidPairB(Duplet<int, int> q)
+        internal bool IsValidPairB(Twin<int, int> q)
         {
             return !(q.Second() == -1);
         }
 
-        internal int PairLeftB(Duplet<int, int> q)
+        internal int PairLeftB(Twin<int, int> q)
         {
             return q.First();
         }
 
-        internal int PairRightB(Duplet<int, int> q)
+        internal int PairRightB(Twin<int, int> q)
         {
             return q.Second();
         }
@@ -452,14 +452,14 @@ public static partial class CellMesher
         public int TargetA;
         public int TargetB;
 
-        internal Duplet<int, int> IndexOfTargetA(List<int> k, int l)
+        internal Twin<int, int> IndexOfTargetA(List<int> k, int l)
         {
-            return new Duplet<int, int>(l, k.IndexOf(TargetA));
+            return new Twin<int, int>(l, k.IndexOf(TargetA));
         }
 
-        internal Duplet<int, int> IndexOfTargetB(List<int> k, int l)
+        internal Twin<int, int> IndexOfTargetB(List<int> k, int l)
         {
-            return new Duplet<int, int>(l, k.IndexOf(TargetB));
+            return new Twin<int, int>(l, k.IndexOf(TargetB));
         }
     }
 
@@ -608,11 +608,11 @@ public static partial class CellMesher
             {
                 var cells = new int[]
                 {
-                    Topology.VertexOrder()[face],
-                    Topology.VertexWeights()[face],
-                    Topology.FaceWeights()[face],
-                    Topology.EdgeLabels()[face],
-                    Topology.FaceLabels()[face]
+                    Topology.VertexOrder[face],
+                    Topology.VertexWeights[face],
+                    Topology.FaceWeights[face],
+                    Topology.EdgeLabels[face],
+                    Topology.FaceLabels[face]
                 };
 
                 foreach (int cell in cells.Distinct())
@@ -829,9 +829,9 @@ public static partial class CellMesher
     {
         public List<int> SharedFilter;
 
-        internal Duo<int, List<int>> BuildFaceRecord(List<int> k, int l)
+        internal Twin<int, List<int>> BuildFaceRecord(List<int> k, int l)
         {
-            return new Duo<int, List<int>>(l, k.Intersect(SharedFilter).ToList());
+            return new Twin<int, List<int>>(l, k.Intersect(SharedFilter).ToList());
         }
     }
 
@@ -901,7 +901,7 @@ public static partial class CellMesher
 
         internal bool AllNeighborsExcluded(int k)
         {
-            return MeshHolderRef.SourceGraph.FacePaths()[k].All(ExcludedSet.Contains);
+            return MeshHolderRef.SourceGraph.FacePaths[k].All(ExcludedSet.Contains);
         }
     }
 }

@@ -70,16 +70,16 @@ namespace App.Meshing
 
 
             var man = new TopologyStore();
-            man.IndexList(Vertices1);
-            man.IndexList(Splits1);
-            man.EdgePaths(Nodes1);
-            man.EdgePaths(Vertices2);
-            man.FacePaths(Splits2Unique);
-            man.FaceSegments(Nodes2);
-            man.SelectionFlags(dedup.FirstIndexTable);
-            man.SelectionOrder(dedup.SecondIndexTable);
-            man.ShellOffsets(Enumerable.Range(0, Nodes1Len).ToArray());
-            man.ShellCounts(Enumerable.Range(0, Nodes1Len).ToArray());
+            man.VertexSegments = Vertices1;
+            man.VertexPaths = Splits1;
+            man.EdgePaths = Nodes1;
+            man.EdgeSegments = Vertices2;
+            man.FacePaths = Splits2Unique;
+            man.FaceSegments = Nodes2;
+            man.SelectionFlags = dedup.FirstIndexTable;
+            man.SelectionOrder = dedup.SecondIndexTable;
+            man.ShellOffsets = Enumerable.Range(0, Nodes1Len).ToArray();
+            man.ShellCounts = Enumerable.Range(0, Nodes1Len).ToArray();
 
             return man;
         }
@@ -87,9 +87,9 @@ namespace App.Meshing
         public static TopologyStore AssignPatches(TopologyStore mMdl, List<double> anglecutoffs)
         {
             var tables = new PatchTables();
-            var Element2Nodes = mMdl.FaceSegments();
-            tables.SampleGroups = mMdl.FacePaths();
-            tables.SamplePoints = mMdl.EdgeSegments();
+            var Element2Nodes = mMdl.FaceSegments;
+            tables.SampleGroups = mMdl.FacePaths;
+            tables.SamplePoints = mMdl.EdgeSegments;
 
             var Node2Av3s = new double[Element2Nodes.Count, 3];
             var Node2Tets = new int[Element2Nodes.Count];
@@ -273,7 +273,7 @@ namespace App.Meshing
                     }
 
                     var array = tables.AngleDeltasA
-                        .Select<double, Couple<double, int>>((a, b) => DelegateCache.Instance.MakePair(a, b))
+                        .Select<double, Twin<double, int>>((a, b) => DelegateCache.Instance.MakePair(a, b))
                         .Where(a => DelegateCache.Instance.PairIsNonNegative(a))
                         .Select(a => DelegateCache.Instance.PairIndex(a))
                         .ToArray();
@@ -294,7 +294,7 @@ namespace App.Meshing
                     }
 
                     var array3 = tables.AngleDeltasB
-                        .Select<double, Couple<double, int>>((a, b) => DelegateCache.Instance.MakeDoublePair2(a, b))
+                        .Select<double, Twin<double, int>>((a, b) => DelegateCache.Instance.MakeDoublePair2(a, b))
                         .Where(a => DelegateCache.Instance.PairIsNonNegativeCopy(a))
                         .Select(a => DelegateCache.Instance.PairIndexCopy(a))
                         .Where(q => pair.IsAllowedIndex(q))
@@ -326,21 +326,21 @@ namespace App.Meshing
                 }
             }
 
-            mMdl.VertexNeighbors(contingency);
-            mMdl.EdgeFaces(tables.NeighborsB);
-            mMdl.VertexFaces(Node2Tet2cs2tOppPInds);
-            mMdl.FaceEdges(Node2Tet2csOppPInds);
-            mMdl.FaceVertices(Node2Tet2cs12s);
-            mMdl.EdgeVertices(Node2Tet2cs1Inds);
-            mMdl.TriangleGroups(tables.NeighborsA);
-            mMdl.NeighborGroups(tables.NeighborsC);
-            mMdl.BoundaryLoops(Node2Tet2cs21);
-            mMdl.HoleLoops(Node2Tet2csXPFInds);
-            mMdl.ShellLists(Node2Tet2cs3PFInds);
-            mMdl.ComponentLists(Node2Tet2cs22);
-            mMdl.VertexFlags(Node2Tets);
-            mMdl.FaceOrder(Node2Tet1cts);
-            mMdl.VertexPositions(Node2Av3s);
+            mMdl.VertexNeighbors = contingency;
+            mMdl.EdgeFaces = tables.NeighborsB;
+            mMdl.VertexFaces = Node2Tet2cs2tOppPInds;
+            mMdl.FaceEdges = Node2Tet2csOppPInds;
+            mMdl.FaceVertices = Node2Tet2cs12s;
+            mMdl.EdgeVertices = Node2Tet2cs1Inds;
+            mMdl.TriangleGroups = tables.NeighborsA;
+            mMdl.NeighborGroups = tables.NeighborsC;
+            mMdl.BoundaryLoops = Node2Tet2cs21;
+            mMdl.HoleLoops = Node2Tet2csXPFInds;
+            mMdl.ShellLists = Node2Tet2cs3PFInds;
+            mMdl.ComponentLists = Node2Tet2cs22;
+            mMdl.VertexFlags = Node2Tets;
+            mMdl.FaceOrder = Node2Tet1cts;
+            mMdl.VertexPositions = Node2Av3s;
             return mMdl;
         }
     }

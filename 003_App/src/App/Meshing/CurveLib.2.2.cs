@@ -1,7 +1,6 @@
 using g4;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json.Linq;
-using SharpGLTF.Materials;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -279,7 +279,7 @@ namespace App.Meshing
     MeshModel.MeshSession session, List<PolyLine3d> polylines, bool orient = false,
     bool reverse = false, bool orientOption = false)
             {
-                DMesh3 mesh = session.Mesh();
+                DMesh3 mesh = session.Mesh;
 
                 DMeshAABBTree3 tree = new DMeshAABBTree3(mesh, false);
                 tree.Build();
@@ -326,7 +326,7 @@ namespace App.Meshing
 
                 if (polylines.Count == 1)
                 {
-                    var vertexValues = session.Vertices().Select(vertex => vertex.z).ToList();
+                    var vertexValues = session.VentNormals.Select(vertex => vertex.z).ToList();
                     var averages = CurveLib.VertexAverages(mesh, vertexValues);
 
                     var interpolated = InterpolateVertexValues(mesh, averages, polylines[0], Enumerable.Repeat(1.0, polylines[0].VertexCount).ToList()).Item1
@@ -478,8 +478,8 @@ namespace App.Meshing
                             }
                         }
                         var polylineSet = new MeshModel.PolyLineSet();
-                        polylineSet.SetPolyline(polylines[i]);
-                        polylineSet.SetValues(lengths[i]);
+                        polylineSet.Outline = polylines[i];
+                        polylineSet.Values1 = lengths[i];
                     }
                 }
 

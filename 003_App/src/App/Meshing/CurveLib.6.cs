@@ -137,12 +137,12 @@ namespace App.Meshing {
                             Vector3d pa = Mesh.GetVertex(va);
                             Vector3d pb = Mesh.GetVertex(vb);
                             crossings.Add(new EdgeCrossing {
-                                Level = level,
-                                Ratio = t,
+                                Value = level,
+                                Parameter = t,
                                 Position = t * pa + (1 - t) * pb,
-                                Edge = edgeId,
-                                TriangleA = ta,
-                                TriangleB = tb
+                                EdgeId = edgeId,
+                                StartId = ta,
+                                EndId = tb
                             });
                         }
                     }
@@ -446,7 +446,7 @@ namespace App.Meshing {
                 public SegmentSet VisitedSet;
 
                 internal bool IsIncident(EdgeCrossing crossing) {
-                    return (crossing.TriangleA == Level || crossing.TriangleB == Level) && !VisitedSet.Visited.Contains(crossing);
+                    return (crossing.StartId == Level || crossing.EndId == Level) && !VisitedSet.Visited.Contains(crossing);
                 }
             }
 

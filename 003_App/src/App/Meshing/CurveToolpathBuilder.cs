@@ -20,7 +20,7 @@ public class CurveToolpathBuilder
         };
 
         var bb = new List<PolyLine3d>();
-        var pline = new List<DCurve3>();
+        var pline = lines;
 
         if (norm && curv)
         {

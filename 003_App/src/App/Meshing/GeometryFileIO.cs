@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using g4;
 using MathNet.Numerics.LinearAlgebra;
-using SharpGLTF.Scenes;
 using Newtonsoft.Json;
 using Annotations;
 
@@ -104,7 +103,7 @@ namespace App.Meshing
                 // Erase all previous existing content
                 File.WriteAllText(fpath, string.Empty);
             }
-            var gldata = CurveLib.PolylineTools.AverageBoundsPoint(polylines);
+            var gldata = CurveLib.PolylineTools.ToRecords(polylines);
             string json = JsonConvert.SerializeObject(gldata, Newtonsoft.Json.Formatting.Indented);
             File.WriteAllText(fpath, json);
         }
@@ -208,7 +207,7 @@ namespace App.Meshing
             */
             var data = File.ReadAllText(filepath);
             var polylinedata = JsonConvert.DeserializeObject<List<TraceData.Layer>>(data);
-            var result = CurveLib.PolylineTools.AverageBoundsPoint(polylinedata);
+            var result = CurveLib.PolylineTools.ToPolylines(polylinedata);
             return result;
         }
 

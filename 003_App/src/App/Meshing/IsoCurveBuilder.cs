@@ -15,54 +15,54 @@ namespace App.Meshing
         {
             MeshTransforms.Rotate(mesh, Vector3d.Zero, rotation);
             MeshModel.MeshSession session = new MeshModel.MeshSession();
-            session.Mesh(mesh);
-            session.A(rotation);
+            session.Mesh = mesh;
+            session.Rotation = rotation;
             return session;
         }
 
         public static MeshModel.MeshSession CreateRotatedInputWithValues(DMesh3 mesh, Quaterniond rotation, List<double> values)
         {
             MeshModel.MeshSession session = CreateRotatedInput(mesh, rotation);
-            session.A(values);
+            session.Weights = values;
             return session;
         }
 
         public static MeshModel.MeshSession CreateInputFromSettings(DMesh3 mesh, Quaterniond rotation, List<double> values, TraceData.Grid grid)
         {
             MeshModel.MeshSession session = CreateRotatedInputWithValues(mesh, rotation, values);
-            session.A(grid.Faces);
-            session.d(grid.Edges);
-            session.D(grid.Vertices);
-            session.A(grid.Flags);
-            session.D(grid.Loops);
-            session.A(grid.Count);
-            session.vi(ToVectors(grid.Ranges));
-            session.G(grid.Offsets);
-            session.vi(grid.Lower);
-            session.B(grid.Upper);
+            session.Loops = grid.Faces;
+            session.TileVertexVertices = grid.Edges;
+            session.DisjointSetData = grid.Vertices;
+            session.TileEdgesPlanar = grid.Flags;
+            session.TileFaceVertices = grid.Loops;
+            session.Mode = grid.Count;
+            session.VentNormals = ToVectors(grid.Ranges);
+            session.Series8 = grid.Offsets;
+            session.MinRadius = grid.Lower;
+            session.MaxRadius = grid.Upper;
             return session;
         }
 
         public static TraceData.Grid ExportSettings(MeshModel.MeshSession session, List<List<int>> triangles, List<int> borders)
         {
-            ClassifyEdgeIndices(session.U(), session.W(), out List<int> caseOne, out List<int> caseZero, out List<int> caseTwo, out List<int> caseThree, out List<int> caseFour);
+            ClassifyEdgeIndices(session.DisjointSetData, session.TileVertexVertices, out List<int> caseOne, out List<int> caseZero, out List<int> caseTwo, out List<int> caseThree, out List<int> caseFour);
             List<double> weights = ComputeLevelValues(session);
             return new TraceData.Grid
             {
-                Faces = session.Loops(),
-                Edges = session.W(),
-                Vertices = session.U(),
-                Flags = session.x(),
-                Loops = session.v(),
-                Count = session.Mode(),
+                Faces = session.Loops,
+                Edges = session.TileVertexVertices,
+                Vertices = session.DisjointSetData,
+                Flags = session.TileEdgesPlanar,
+                Loops = session.TileFaceVertices,
+                Count = session.Mode,
                 Ids = caseZero,
                 Order = caseOne,
                 Ranks = caseFour,
-                Ranges = ToRanges(session.J()),
+                Ranges = ToRanges(session.VentNormals),
                 Weights = weights,
-                Offsets = session.s(),
-                Lower = session.MinRadius(),
-                Upper = session.MaxRadius(),
+                Offsets = session.Series8,
+                Lower = session.MinRadius,
+                Upper = session.MaxRadius,
                 Triangles = triangles,
                 Borders = borders,
             };
@@ -96,16 +96,16 @@ namespace App.Meshing
         public static List<double> ComputeLevelValues(MeshModel.MeshSession session)
         {
             List<double> values = new List<double>();
-            List<Vector3d> normals = session.J();
+            List<Vector3d> normals = session.VentNormals;
             if (normals == null || normals.Count == 0)
             {
-                normals = session.Normals();
+                normals = session.Normals;
                 if (normals == null || normals.Count == 0)
                 {
                     return values;
                 }
             }
-            values = MeshSolver.ClassifyMeshRegions(session.Mesh(), normals, true).Item1;
+            values = MeshSolver.ClassifyMeshRegions(session.Mesh, normals, true).Item1;
             double range = values.Max() - values.Min();
             values = CurveLib.NormalizeMinMax(0.0, range, values);
             return values;
@@ -155,10 +155,10 @@ namespace App.Meshing
 
         public static void RunSmoothingPass(MeshModel.MeshSession session, MeshModel.Options options)
         {
-            DMesh3 originalMesh = new DMesh3(session.Mesh(), false, true, true, true);
-            session.Rotation();
-            _ = new List<double>(session.Weights());
-            List<Vector3d> normals = new List<Vector3d>(session.J());
+            DMesh3 originalMesh = new DMesh3(session.Mesh, false, true, true, true);
+            _ = session.Rotation;
+            _ = new List<double>(session.Weights);
+            List<Vector3d> normals = new List<Vector3d>(session.VentNormals);
             if (originalMesh.VertexCount == 0)
             {
                 throw new Exception(StringTable.CachedText167());
@@ -166,26 +166,26 @@ namespace App.Meshing
 
             double maxDistance2;
 
-            if (session.Loops().Count == 0 || session.Mode() == -1)
+            if (session.Loops.Count == 0 || session.Mode == -1)
             {
                 List<int> startVertices = new List<int>();
                 Random random = new Random();
                 startVertices.Add(random.Next(0, originalMesh.VertexCount));
-                maxDistance2 = MeshSolver.ComputeNormalizedFieldExcept(session.NativeHandle(), startVertices).Max();
+                maxDistance2 = MeshSolver.ComputeNormalizedFieldExcept(session.NativeHandle, startVertices).Max();
             }
             else
             {
                 // choose the border with the largest distance (compute per-border)
                 bool closedFound = false;
                 double bestMax = 0.0;
-                for (int bi = 0; bi < session.h().Count; bi++)
+                for (int bi = 0; bi < session.VentFaceVertices.Count; bi++)
                 {
-                    List<int> btype = session.h()[bi];
+                    List<int> btype = session.VentFaceVertices[bi];
                     bool bclosed = (btype[0] == 3 || btype[0] == 4);
                     // prefer closed borders; otherwise consider all borders
                     if (!closedFound || bclosed)
                     {
-                        List<double> geoB = MeshSolver.ComputeNormalizedFieldExcept(session.NativeHandle(), session.Loops()[bi]);
+                        List<double> geoB = MeshSolver.ComputeNormalizedFieldExcept(session.NativeHandle, session.Loops[bi]);
                         double mb = geoB.Max();
                         if (bclosed)
                         {
@@ -200,24 +200,24 @@ namespace App.Meshing
                 maxDistance2 = bestMax;
             }
 
-            session.c(maxDistance2);
-            _ = new List<int>(session.Groups());
-            _ = new List<int>(session.Labels());
-            _ = new List<int>(session.Seams());
-            session.N();
-            session.n();
+            session.Ratio = maxDistance2;
+            _ = new List<int>(session.Groups);
+            _ = new List<int>(session.Labels);
+            _ = new List<int>(session.Seams);
+            _ = session.Saturation;
+            _ = session.Tolerance;
 
             List<double> ni = MeshSolver.ClassifyMeshRegions(originalMesh, normals, true).Item1;
 
             List<double> modifiedDistancesForRange = new List<double>(ni);
-            for (int i_normal = 0; i_normal < session.U().Count; i_normal++)
+            for (int i_normal = 0; i_normal < session.DisjointSetData.Count; i_normal++)
             {
-                if (session.x()[i_normal])
+                if (session.TileEdgesPlanar[i_normal])
                 {
-                    int normalVal = session.U()[i_normal];
+                    int normalVal = session.DisjointSetData[i_normal];
                     if (normalVal == 0 || normalVal == 1 || normalVal == 3)
                     {
-                        List<int> vertexIndices = session.v()[i_normal];
+                        List<int> vertexIndices = session.TileFaceVertices[i_normal];
                         if (vertexIndices != null && vertexIndices.Count > 0)
                         {
                             // Average the values of these vertices
@@ -238,11 +238,11 @@ namespace App.Meshing
                 }
             }
 
-            List<int> fixedVertexList = session.v()
+            List<int> fixedVertexList = session.TileFaceVertices
             .SelectMany(x => x)
             .Distinct()
             .ToList();
-            session.c(fixedVertexList);
+            session.CardOriginalIndices = fixedVertexList;
 
             double maximumDistance = ni.Max();
             double minimalDistance = ni.Min();
@@ -250,7 +250,7 @@ namespace App.Meshing
 
             List<double> rangeFilledNewValuesList = CurveLib.NormalizeMinMax(0.0, range, modifiedDistancesForRange); // Normalize to [0, range]
 
-            ValueTuple<List<double>, List<double>> currentValuesAndGeodesicDistances = MeshSolver.ComputeWeightedField(originalMesh, normals, rangeFilledNewValuesList, fixedVertexList, null, options.iJ, options.ii);
+            ValueTuple<List<double>, List<double>> currentValuesAndGeodesicDistances = MeshSolver.ComputeWeightedField(originalMesh, normals, rangeFilledNewValuesList, fixedVertexList, null, options.Interval, options.Epsilon);
             List<double> finalValues = currentValuesAndGeodesicDistances.Item1;
 
             ValueTuple<List<double>, double> Result2 = NormalAngleMetrics.ComputeAngleDeviations(originalMesh, finalValues);
@@ -259,10 +259,10 @@ namespace App.Meshing
             List<double> newValues = CurveLib.PolylineTools.AreaWeightedVertexScalars(originalMesh, ui2);
             List<double> zHeightRange = CurveLib.NormalizeMinMax(0.0, range, finalValues);
 
-            session.vi(zHeightRange);
-            session.B(newValues);
-            session.c(fixedVertexList);
-            session.A(maxDeviation);
+            session.Distances = zHeightRange;
+            session.MaskData = newValues;
+            session.CardOriginalIndices = fixedVertexList;
+            session.Threshold = maxDeviation;
         }
 
         public static double InterpolateValueAtPoint(DMesh3 mesh, List<double> values, Vector3d point)
@@ -300,7 +300,7 @@ namespace App.Meshing
                     Vector3d A = originalMesh.GetVertex(a);
                     Vector3d B = originalMesh.GetVertex(b);
                     Vector3d P = A + t * (B - A);
-                    edgeHits.Add(new MeshModel.Sample() { ip = isoValue, iQ = t, iq = P, iR = eid, ir = tL, iS = tR, @is = a, iT = b });
+                    edgeHits.Add(new MeshModel.Sample() { Value1 = isoValue, Value2 = t, Position = P, Index1 = eid, Index2 = tL, Index3 = tR, Index4 = a, Index5 = b });
                 }
             }
             // Build fragments from hits.
@@ -318,7 +318,7 @@ namespace App.Meshing
                 Vector3d dirToP = fr.GetTangent(0);
                 double dOut = Vector3d.Dot(outwardDir, dirToP);
                 if (dOut < 0) { GeometryExtensions.Reverse(fr); }
-                var cap = (GeometryExtensions.IsClosed(fr, 0.0001) ? MeshModel.GroupKind.Closed : MeshModel.GroupKind.None);
+                var cap = (GeometryExtensions.IsClosed(fr, 0.0001) ? MeshModel.GroupKind.Leaf : MeshModel.GroupKind.None);
                 if (cap == MeshModel.GroupKind.None && addCaps) { continue; }
                 outputEdges.Add(new MeshModel.Group(GeometryExtensions.ToVertexList(fr), cap, isoValue));
             }
@@ -327,22 +327,22 @@ namespace App.Meshing
             {
                 Vector3d referenceVertex = referenceInside.Value;
                 List<MeshModel.Group> filteredOutput = outputEdges
-                .Where(edge => edge.tJ.Vertices.Any(v => (v - referenceVertex).Length < minCapPolylineLength))
+                .Where(edge => edge.Curve.Vertices.Any(v => (v - referenceVertex).Length < minCapPolylineLength))
                 .ToList();
 
-                List<Vector3d> retainedVertices = filteredOutput.SelectMany(edge => edge.tJ.Vertices).ToList();
-                edgeHits = edgeHits.Where(hit => retainedVertices.Any(v => (v - hit.iq).Length < 0.05)).ToList();
+                List<Vector3d> retainedVertices = filteredOutput.SelectMany(edge => edge.Curve.Vertices).ToList();
+                edgeHits = edgeHits.Where(hit => retainedVertices.Any(v => (v - hit.Position).Length < 0.05)).ToList();
 
                 outputEdges = filteredOutput;
             }
 
             MeshModel.Registry fullContourList = new MeshModel.Registry();
-            fullContourList.A(isoValue);
+            fullContourList.Spacing = isoValue;
             foreach (MeshModel.Group edge in outputEdges)
             {
-                fullContourList.A(edge);
+                fullContourList.Add(edge);
             }
-            fullContourList.A(edgeHits);
+            fullContourList.Samples = edgeHits;
             packedHirarchy.Add(fullContourList);
             return packedHirarchy;
         }
@@ -356,8 +356,8 @@ namespace App.Meshing
 
             foreach (var h in edgeHits)
             {
-                if (h.ir != -1) { if (!byVert.ContainsKey(h.ir)) { byVert[h.ir] = new List<MeshModel.Sample>(); } byVert[h.ir].Add(h); }
-                if (h.iS != -1) { if (!byVert.ContainsKey(h.iS)) { byVert[h.iS] = new List<MeshModel.Sample>(); } byVert[h.iS].Add(h); }
+                if (h.Index2 != -1) { if (!byVert.ContainsKey(h.Index2)) { byVert[h.Index2] = new List<MeshModel.Sample>(); } byVert[h.Index2].Add(h); }
+                if (h.Index3 != -1) { if (!byVert.ContainsKey(h.Index3)) { byVert[h.Index3] = new List<MeshModel.Sample>(); } byVert[h.Index3].Add(h); }
             }
 
             foreach (var h in edgeHits)
@@ -366,17 +366,17 @@ namespace App.Meshing
                 var poly = new List<Vector3d>();
                 var polyVerts = new List<int>();
                 used.Add(h);
-                poly.Add(h.iq);
-                polyVerts.Add(h.ir != -1 ? h.ir : h.iS);
+                poly.Add(h.Position);
+                polyVerts.Add(h.Index2 != -1 ? h.Index2 : h.Index3);
 
                 // Walk forward from h's right side
-                if (h.iS != -1) { ExtendChain(h.iS, h, byVert, used, poly, polyVerts, true); }
+                if (h.Index3 != -1) { ExtendChain(h.Index3, h, byVert, used, poly, polyVerts, true); }
                 // Walk backward from h's left side
-                if (h.ir != -1) { ExtendChain(h.ir, h, byVert, used, poly, polyVerts, false); }
+                if (h.Index2 != -1) { ExtendChain(h.Index2, h, byVert, used, poly, polyVerts, false); }
 
                 int first = polyVerts.First();
                 int last = polyVerts.Last();
-                if (first != -1 && last != -1 && (first == last || (byVert.ContainsKey(first) && byVert[first].Any(c => (c.ir == last || c.iS == last) && !used.Contains(c)))))
+                if (first != -1 && last != -1 && (first == last || (byVert.ContainsKey(first) && byVert[first].Any(c => (c.Index2 == last || c.Index3 == last) && !used.Contains(c)))))
                 {
                     Vector3d firstPos = poly.First();
                     poly.Add(firstPos); // add again to close the polyline
@@ -405,15 +405,15 @@ namespace App.Meshing
 
                 used.Add(next);
                 // Determine the other side of the chosen hit
-                int nextVertex = (next.ir == current) ? next.iS : next.ir;
+                int nextVertex = (next.Index2 == current) ? next.Index3 : next.Index2;
                 if (forward)
                 {
-                    poly.Add(next.iq);
+                    poly.Add(next.Position);
                     polyVerts.Add(nextVertex);
                 }
                 else
                 {
-                    poly.Insert(0, next.iq);
+                    poly.Insert(0, next.Position);
                     polyVerts.Insert(0, nextVertex);
                 }
                 if (nextVertex == -1) break;
@@ -510,10 +510,10 @@ namespace App.Meshing
             {
                 int nearestCurve = -1;
                 double minimumDistance = double.MaxValue;
-                Vector3d point = hit.iq;
+                Vector3d point = hit.Position;
                 for (int index = 0; index < curves.Count; index++)
                 {
-                    double distance = SquaredDistanceToPolyline(curves[index].tJ, point);
+                    double distance = SquaredDistanceToPolyline(curves[index].Curve, point);
                     if (distance < minimumDistance)
                     {
                         minimumDistance = distance;
@@ -527,11 +527,11 @@ namespace App.Meshing
             }
             for (int index = 0; index < curves.Count; index++)
             {
-                PolyLine3d reference = curves[index].tJ;
+                PolyLine3d reference = curves[index].Curve;
                 List<MeshModel.Sample> assigned = nearestHits[index];
                 if (assigned.Count > 1)
                 {
-                    assigned.Sort((x, y) => ArcLengthParameterAt(reference, x.iq).CompareTo(ArcLengthParameterAt(reference, y.iq)));
+                    assigned.Sort((x, y) => ArcLengthParameterAt(reference, x.Position).CompareTo(ArcLengthParameterAt(reference, y.Position)));
                 }
             }
             return nearestHits;
@@ -621,13 +621,13 @@ namespace App.Meshing
             {
                 foreach (MeshModel.Sample hit in hitsPerContour[c])
                 {
-                    if (working.IsEdge(hit.iR))
+                    if (working.IsEdge(hit.Index1))
                     {
-                        if (!edgeToHits.TryGetValue(hit.iR, out List<(int, Vector3d)> lst))
+                        if (!edgeToHits.TryGetValue(hit.Index1, out List<(int, Vector3d)> lst))
                         {
-                            edgeToHits[hit.iR] = lst = new List<(int, Vector3d)>();
+                            edgeToHits[hit.Index1] = lst = new List<(int, Vector3d)>();
                         }
-                        lst.Add((c, hit.iq));
+                        lst.Add((c, hit.Position));
                     }
                 }
             }
@@ -1146,12 +1146,12 @@ namespace App.Meshing
 
         public static List<MeshModel.Registry> ExtractIsoContoursFromInput(MeshModel.MeshSession session, MeshModel.Options options)
         {
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true, true, true);
-            _ = new List<double>(session.Weights());
-            session.Rotation();
-            List<double> list = new List<double>(session.j());
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true, true, true);
+            _ = new List<double>(session.Weights);
+            _ = session.Rotation;
+            List<double> list = new List<double>(session.Distances);
             _ = list.Max();
-            int levelCount = ComputeLevelCount(session, options.iG).Item1;
+            int levelCount = ComputeLevelCount(session, options.Scale).Item1;
             return GenerateContourLevels(mesh, list, levelCount, false, 0.05, true, true);
         }
 
@@ -1185,7 +1185,7 @@ namespace App.Meshing
                         double t = Math.Clamp(valueB / (valueB - valueA), 0.0, 1.0);
                         Vector3d pointA = mesh.GetVertex(edge.a);
                         Vector3d pointB = mesh.GetVertex(edge.b);
-                        hits.Add(new MeshModel.Sample() { ip = level, iQ = t, iq = t * pointA + (1.0 - t) * pointB, iR = eid, ir = edge.c, iS = edge.d });
+                        hits.Add(new MeshModel.Sample() { Value1 = level, Value2 = t, Position = t * pointA + (1.0 - t) * pointB, Index1 = eid, Index2 = edge.c, Index3 = edge.d });
                     }
                 }
                 List<PolyLine3d> fragments = JoinPolylines(ChainCrossingsIntoPolylines(hits), 0.001);
@@ -1201,28 +1201,28 @@ namespace App.Meshing
                     {
                         GeometryExtensions.Reverse(fragment);
                     }
-                    MeshModel.GroupKind kind = GeometryExtensions.IsClosed(fragment, 0.0001) ? MeshModel.GroupKind.Closed : MeshModel.GroupKind.None;
+                    MeshModel.GroupKind kind = GeometryExtensions.IsClosed(fragment, 0.0001) ? MeshModel.GroupKind.Leaf : MeshModel.GroupKind.None;
                     if (!(kind == MeshModel.GroupKind.None && capFilter))
                     {
                         groups.Add(new MeshModel.Group(GeometryExtensions.ToVertexList(fragment), kind, level));
                     }
                 }
                 MeshModel.Registry registry = new MeshModel.Registry();
-                registry.A(level);
+                registry.Spacing = level;
                 foreach (MeshModel.Group group in groups)
                 {
-                    registry.A(group);
+                    registry.Add(group);
                 }
                 resultBag.Add(registry);
             });
-            return resultBag.OrderBy(registry => registry.a()).ToList();
+            return resultBag.OrderBy(registry => registry.Spacing).ToList();
         }
 
         public static (int, List<double>) ComputeLevelCount(MeshModel.MeshSession session, double scale = 1.0)
         {
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true, true, true);
-            List<double> list = new List<double>(session.j());
-            List<double> list2 = new List<double>(session.Weights());
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true, true, true);
+            List<double> list = new List<double>(session.Distances);
+            List<double> list2 = new List<double>(session.Weights);
             if (list2.Count == 1)
             {
                 List<double> list3 = new List<double>();
@@ -1241,10 +1241,10 @@ namespace App.Meshing
             {
                 double value = list2[l];
                 MeshModel.Triple sample = EvaluateSampleAt(value);
-                list5.Add(value / sample.JJ);
+                list5.Add(value / sample.Second);
             }
             _ = list5.Average();
-            double num2 = session.j().Max() - session.j().Min() + 1.0;
+            double num2 = session.Distances.Max() - session.Distances.Min() + 1.0;
             double num3 = list.Min();
             double step = (list.Max() - num3) / (num2 - 1.0);
             for (int m = 0; (double)m < num2; m++)
@@ -1301,13 +1301,13 @@ namespace App.Meshing
             List<MeshModel.Chain> list = new List<MeshModel.Chain>();
             Dictionary<int, MeshModel.Chain> dictionary = new Dictionary<int, MeshModel.Chain>();
             List<AxisAlignedBox3d> meshBounds = meshes.Select(m => m.GetBounds().Expanded(tolerance)).ToList();
-            List<MeshModel.Group> allGroups = registries.SelectMany(registry => registry.B()).ToList();
+            List<MeshModel.Group> allGroups = registries.SelectMany(registry => registry.Groups).ToList();
             double toleranceSquared = tolerance * tolerance;
             foreach (MeshModel.Group item in allGroups)
             {
-                if (item?.tJ?.Vertices == null || item.tJ.Vertices.Count == 0) continue;
+                if (item?.Curve?.Vertices == null || item.Curve.Vertices.Count == 0) continue;
 
-                ReadOnlyCollection<Vector3d> fq = item.tJ.Vertices;
+                ReadOnlyCollection<Vector3d> fq = item.Curve.Vertices;
                 Vector3d pStart = fq[0];
                 Vector3d pEnd = fq[fq.Count - 1];
 
@@ -1337,7 +1337,7 @@ namespace App.Meshing
                 {
                     // Open curve: isolate it in its own chain.
                     MeshModel.Chain eachFragOneSetOfEdgelists = new MeshModel.Chain(list.Count);
-                    eachFragOneSetOfEdgelists.A(item, false);
+                    eachFragOneSetOfEdgelists.Add(item, false);
                     list.Add(eachFragOneSetOfEdgelists);
                     if (containsOnMesh)
                     {
@@ -1354,12 +1354,12 @@ namespace App.Meshing
                         list.Add(fragWithMultEdges);
                         dictionary[meshIndex] = fragWithMultEdges;
                     }
-                    fragWithMultEdges.A(item, false);
+                    fragWithMultEdges.Add(item, false);
                 }
                 else
                 {
                     MeshModel.Chain itemOffMesh = new MeshModel.Chain(list.Count);
-                    itemOffMesh.A(item, false);
+                    itemOffMesh.Add(item, false);
                     list.Add(itemOffMesh);
                 }
             }
@@ -1374,7 +1374,7 @@ namespace App.Meshing
                 return new List<MeshModel.Chain>();
             }
             List<Annotations.Triple<MeshModel.Chain, double, int>> list = chains
-                .Select((chain, index) => new Annotations.Triple<MeshModel.Chain, double, int>(chain, chain.a().Count > 0 ? chain.a().Min(group => group.B()) : double.NaN, index))
+                .Select((chain, index) => new Annotations.Triple<MeshModel.Chain, double, int>(chain, chain.Members.Count > 0 ? chain.Members.Min(group => group.Value) : double.NaN, index))
                 .ToList();
             list.Sort((x, y) =>
             {
@@ -1405,9 +1405,9 @@ namespace App.Meshing
         public static List<MeshModel.Group> ChainCrossingsIntoPolylines(List<MeshModel.Chain> chains)
         {
             List<MeshModel.Group> list = new List<MeshModel.Group>();
-            foreach (MeshModel.Chain chain in chains.OrderBy(c => c.A()))
+            foreach (MeshModel.Chain chain in chains.OrderBy(c => c.Id))
             {
-                foreach (MeshModel.Group item in chain.a())
+                foreach (MeshModel.Group item in chain.Members)
                 {
                     list.Add(item);
                 }
@@ -1418,37 +1418,37 @@ namespace App.Meshing
         public static (List<MeshModel.Group>, List<List<MeshModel.Sample>>, List<double>, List<Vector3d>) BuildContourLayers(MeshModel.MeshSession session, MeshModel.Options options, DMeshAABBTree3 spatialIndex)
         {
             List<Vector3d> seedPoints = new List<Vector3d>();
-            if (options?.@if != null)
+            if (options?.Points != null)
             {
-                foreach (Annotations.Vec3 item in options.@if)
+                foreach (Annotations.Vec3 item in options.Points)
                 {
                     seedPoints.Add(new Vector3d(item.X, item.Y, item.Z));
                 }
             }
-            session.A(MeshSolver.BuildWeightedIndices(session.Mesh(), session.j()));
+            session.Markers = MeshSolver.BuildWeightedIndices(session.Mesh, session.Distances);
 
             // Values of explicit contour markers.
-            List<double> markerValues = session.T()
-                .Where(marker => marker.Group == 2 || marker.Group == 3)
-                .Select(marker => marker.Weight)
+            List<double> markerValues = session.Markers
+                .Where(marker => marker.Kind == 2 || marker.Kind == 3)
+                .Select(marker => marker.Value)
                 .Distinct()
                 .OrderBy(value => value)
                 .ToList();
 
             // Positions of explicit contour markers.
-            List<Vector3d> markerPoints = session.T()
-                .Where(marker => (marker.Group == 2 || marker.Group == 3) && session.Mesh().IsVertex(marker.Index))
-                .OrderBy(marker => marker.Weight)
-                .Select(marker => session.Mesh().GetVertex(marker.Index))
+            List<Vector3d> markerPoints = session.Markers
+                .Where(marker => (marker.Kind == 2 || marker.Kind == 3) && session.Mesh.IsVertex(marker.Vertex))
+                .OrderBy(marker => marker.Value)
+                .Select(marker => session.Mesh.GetVertex(marker.Vertex))
                 .ToList();
 
-            double halfWidth = options.iH;
+            double halfWidth = options.Tolerance;
             double capRadius = 5.0;
 
             List<MeshModel.Group> list4 = new List<MeshModel.Group>();
             List<List<MeshModel.Sample>> list5 = new List<List<MeshModel.Sample>>();
             List<double> list6 = new List<double>();
-            List<Vector3d> surfacePoints = MeshSolver.ClassifyMeshRegions(session.Mesh(), session.j(), true).Item1;
+            List<Vector3d> surfacePoints = MeshSolver.ClassifyMeshRegions(session.Mesh, session.Distances, true).Item1;
 
             // unify explicit and seeded isovalues into one set
             var entries = new List<(double iso, Vector3d preferPoint)>();
@@ -1461,7 +1461,7 @@ namespace App.Meshing
 
             foreach (Vector3d item2 in seedPoints)
             {
-                double baseIso = InterpolateValueAtPoint(session.Mesh(), session.j(), item2);
+                double baseIso = InterpolateValueAtPoint(session.Mesh, session.Distances, item2);
                 entries.Add((baseIso, item2));
             }
 
@@ -1470,14 +1470,14 @@ namespace App.Meshing
                 double isoLower = baseIso - halfWidth;
                 double isoHigher = baseIso + halfWidth;
 
-                List<MeshModel.Registry> hitsHigh = ExtractIsoContours(session.Mesh(), session.j(), isoLower, spatialIndex, surfacePoints, addCaps: true, endpointTol: 0.05, referenceInside: ySeed, minCapPolylineLength: capRadius);
-                List<MeshModel.Registry> hitsLow = ExtractIsoContours(session.Mesh(), session.j(), isoHigher, spatialIndex, surfacePoints, addCaps: true, endpointTol: 0.05, referenceInside: ySeed, minCapPolylineLength: capRadius);
+                List<MeshModel.Registry> hitsHigh = ExtractIsoContours(session.Mesh, session.Distances, isoLower, spatialIndex, surfacePoints, addCaps: true, endpointTol: 0.05, referenceInside: ySeed, minCapPolylineLength: capRadius);
+                List<MeshModel.Registry> hitsLow = ExtractIsoContours(session.Mesh, session.Distances, isoHigher, spatialIndex, surfacePoints, addCaps: true, endpointTol: 0.05, referenceInside: ySeed, minCapPolylineLength: capRadius);
 
                 // pick the family with more contour polylines
                 MeshModel.Registry hitsHighFirst = hitsHigh.FirstOrDefault();
                 MeshModel.Registry hitsLowFirst = hitsLow.FirstOrDefault();
 
-                MeshModel.Registry useFirstFamily = (hitsLowFirst != null && (hitsHighFirst == null || hitsLowFirst.B().Count > hitsHighFirst.B().Count))
+                MeshModel.Registry useFirstFamily = (hitsLowFirst != null && (hitsHighFirst == null || hitsLowFirst.Groups.Count > hitsHighFirst.Groups.Count))
                     ? hitsLowFirst : hitsHighFirst;
 
                 if (useFirstFamily == null)
@@ -1486,8 +1486,8 @@ namespace App.Meshing
                 }
                 double isoUsed = ReferenceEquals(useFirstFamily, hitsLowFirst) ? isoHigher : isoLower;
                 // Returned contours contain open and closed curves
-                List<MeshModel.Group> polylines = useFirstFamily.B();
-                List<MeshModel.Sample> hpoints = useFirstFamily.A();
+                List<MeshModel.Group> polylines = useFirstFamily.Groups;
+                List<MeshModel.Sample> hpoints = useFirstFamily.Samples;
                 // assign every retained hit to its nearest polyline
                 List<List<MeshModel.Sample>> hitsPerEdge = AssignCrossingsToCurves(polylines, hpoints);
 
@@ -1504,18 +1504,18 @@ namespace App.Meshing
 
         public static List<MeshModel.PolyLineSet> BuildToolpathLayers(MeshModel.MeshSession session, List<MeshModel.Chain> chains, MeshModel.Options options)
         {
-            DMesh3 dMesh = new DMesh3(session.Mesh(), false, true, true, true);
-            List<double> weights = new List<double>(session.Weights());
-            session.Rotation();
+            DMesh3 dMesh = new DMesh3(session.Mesh, false, true, true, true);
+            List<double> weights = new List<double>(session.Weights);
+            _ = session.Rotation;
             List<MeshModel.PolyLineSet> list = new List<MeshModel.PolyLineSet>();
             foreach (MeshModel.Chain item in chains)
             {
-                if (item.C() == 1)
+                if (item.State == 1)
                 {
                     MeshModel.PolyLineSet layer = new MeshModel.PolyLineSet();
-                    List<PolyLine3d> curves = item.a().Select(group => group.tJ).ToList();
-                    layer.A(curves);
-                    (PolyLine3d path, List<double> pathWeights) = ResamplePolylineChain(curves, true, true, false, true, true, options.ih, options.iI);
+                    List<PolyLine3d> curves = item.Members.Select(group => group.Curve).ToList();
+                    layer.Polylines = curves;
+                    (PolyLine3d path, List<double> pathWeights) = ResamplePolylineChain(curves, true, true, false, true, true, options.Iterations, options.Passes);
                     List<double> pathScores = NormalAngleMetrics.ScorePolyline(path).Item1;
                     (List<double> sampled, List<double> secondary, List<double> sampledWeights) = CurveLib.PolylineTools.InterpolateVertexValues(dMesh, weights, path, pathWeights);
                     List<double> sampleScores = NormalAngleMetrics.ScoreSamples(sampledWeights, sampled).Item1;
@@ -1527,7 +1527,7 @@ namespace App.Meshing
                         weightMidpoints.Add((sampledWeights[l] + sampledWeights[l + 1]) / 2.0);
                     }
                     List<double> scaledScores = CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, pathScores);
-                    List<Vector3d> normals = session.J();
+                    List<Vector3d> normals = session.VentNormals;
                     List<double> angles = new List<double>();
                     Vector3d zAx = new Vector3d(0, 0, 1);
                     foreach (Vector3d r in normals)
@@ -1544,20 +1544,20 @@ namespace App.Meshing
                         middleValuesDirection.Add((pathAngles[l] + pathAngles[l + 1]) / 2.0);
                     }
                     List<double> fullAngle = CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, middleValuesDirection);
-                    layer.A(path);
-                    layer.A(pathWeights);
-                    layer.C(secondary);
-                    layer.H(scoreMidpoints);
-                    layer.I(scaledScores);
-                    layer.J(fullAngle);
-                    layer.i(middleValuesDirection);
-                    layer.h(weightMidpoints);
-                    layer.j(sampledWeights);
+                    layer.Outline = path;
+                    layer.Values1 = pathWeights;
+                    layer.Values5 = secondary;
+                    layer.Values14 = scoreMidpoints;
+                    layer.Values16 = scaledScores;
+                    layer.Values18 = fullAngle;
+                    layer.Values17 = middleValuesDirection;
+                    layer.Values15 = weightMidpoints;
+                    layer.Values19 = sampledWeights;
                     list.Add(layer);
                 }
                 else
                 {
-                    List<PolyLine3d> curves = item.a().Select(group => group.tJ).ToList();
+                    List<PolyLine3d> curves = item.Members.Select(group => group.Curve).ToList();
                     (List<PolyLine3d> profiles, List<List<double>> profileWeights) = ComputeOffsetProfiles(session, curves, true, false, true);
                     for (int index = 0; index < profiles.Count; index++)
                     {
@@ -1574,7 +1574,7 @@ namespace App.Meshing
                             weightMidpoints.Add((sampledWeights[l] + sampledWeights[l + 1]) / 2.0);
                         }
                         List<double> scaledScores = CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, pathScores);
-                        List<Vector3d> normals = session.J();
+                        List<Vector3d> normals = session.VentNormals;
                         List<double> angles = new List<double>();
                         Vector3d zAx = new Vector3d(0, 0, 1);
                         foreach (Vector3d r in normals)
@@ -1592,16 +1592,16 @@ namespace App.Meshing
                         }
                         List<double> fullAngle = CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, middleValuesDirection);
                         MeshModel.PolyLineSet layer = new MeshModel.PolyLineSet();
-                        layer.A(path);
-                        layer.A(new List<PolyLine3d> { path });
-                        layer.A(pathWeights);
-                        layer.C(secondary);
-                        layer.H(scoreMidpoints);
-                        layer.I(scaledScores);
-                        layer.J(fullAngle);
-                        layer.i(middleValuesDirection);
-                        layer.h(weightMidpoints);
-                        layer.j(sampledWeights);
+                        layer.Outline = path;
+                        layer.Polylines = new List<PolyLine3d> { path };
+                        layer.Values1 = pathWeights;
+                        layer.Values5 = secondary;
+                        layer.Values14 = scoreMidpoints;
+                        layer.Values16 = scaledScores;
+                        layer.Values18 = fullAngle;
+                        layer.Values17 = middleValuesDirection;
+                        layer.Values15 = weightMidpoints;
+                        layer.Values19 = sampledWeights;
                         list.Add(layer);
                     }
                 }
@@ -1832,7 +1832,7 @@ namespace App.Meshing
 
         public static (List<PolyLine3d>, List<List<double>>) ComputeOffsetProfiles(MeshModel.MeshSession session, List<PolyLine3d> curves, bool joinCurves = false, bool reverseCurves = false, bool simplify = false)
         {
-            DMesh3 mesh = session.Mesh();
+            DMesh3 mesh = session.Mesh;
             if (curves == null || curves.Count == 0)
             {
                 throw new ArgumentException(StringTable.CachedText217());
@@ -1860,7 +1860,7 @@ namespace App.Meshing
             }
             if (curves.Count == 1)
             {
-                List<double> normalLengths = session.J().Select(v => v.Length).ToList();
+                List<double> normalLengths = session.VentNormals.Select(v => v.Length).ToList();
                 List<double> vertexLengths = CurveLib.VertexAverages(mesh, normalLengths);
                 List<double> inverseLengths = CurveLib.PolylineTools.InterpolateVertexValues(mesh, vertexLengths, curves[0], Enumerable.Repeat(1.0, curves[0].VertexCount).ToList()).Item1
                     .Select(value => value > 1e-08 ? 1.0 / value : 1.0)
@@ -1947,7 +1947,7 @@ namespace App.Meshing
 
         public static MeshModel.PolyLineSet SmoothLayer(MeshModel.PolyLineSet layer)
         {
-            List<PolyLine3d> curves = layer.Polylines();
+            List<PolyLine3d> curves = layer.Polylines;
             OffsetPolyLines offsetter = new OffsetPolyLines();
             List<PolyLine3d> offsetCurves = offsetter.OffsetCurves(curves, 2.0, 10.0, true);
             (PolyLine3d path, List<double> pathWeights) = ResamplePolylineChain(offsetCurves, true, true, false, false, false, 1, 1);
@@ -1979,21 +1979,21 @@ namespace App.Meshing
                 inverseMidpoints.Add((inverseWeights[index] + inverseWeights[index + 1]) / 2.0);
             }
             MeshModel.PolyLineSet result = new MeshModel.PolyLineSet();
-            result.C(scaledWeights);
-            result.A(path);
-            result.A(offsetCurves);
-            result.A(pathWeights);
-            result.a(constantValues);
-            result.H(scoreMidpoints);
-            result.h(inverseMidpoints);
-            result.j(inverseWeights);
+            result.Values5 = scaledWeights;
+            result.Outline = path;
+            result.Polylines = offsetCurves;
+            result.Values1 = pathWeights;
+            result.Values2 = constantValues;
+            result.Values14 = scoreMidpoints;
+            result.Values15 = inverseMidpoints;
+            result.Values19 = inverseWeights;
             return result;
         }
 
         public static MeshModel.PolyLineSet ExtendLayerToNearestSeed(MeshModel.MeshSession session, MeshModel.PolyLineSet layer)
         {
-            DMesh3 dMesh = new DMesh3(session.Mesh(), false, true, true, true);
-            List<double> weights = new List<double>(session.Weights());
+            DMesh3 dMesh = new DMesh3(session.Mesh, false, true, true, true);
+            List<double> weights = new List<double>(session.Weights);
             PolyLine3d path = new PolyLine3d();
             List<double> halfValues = new List<double>();
             List<double> pathValues = new List<double>();
@@ -2001,11 +2001,11 @@ namespace App.Meshing
             List<double> scaledValues = new List<double>();
             List<double> midpoints = new List<double>();
             List<List<int>> seedGroups = new List<List<int>>();
-            for (int index = 0; index < session.U().Count; index++)
+            for (int index = 0; index < session.DisjointSetData.Count; index++)
             {
-                if (session.U()[index] == 0)
+                if (session.DisjointSetData[index] == 0)
                 {
-                    List<int> group = session.W()[index];
+                    List<int> group = session.TileVertexVertices[index];
                     if (group != null && group.Count > 0)
                     {
                         seedGroups.Add(group);
@@ -2014,7 +2014,7 @@ namespace App.Meshing
             }
             if (seedGroups.Count != 0)
             {
-                PolyLine3d lastCurve = layer.Polylines().Last();
+                PolyLine3d lastCurve = layer.Polylines.Last();
                 int nearestVertex = -1;
                 double nearestDistance = double.MaxValue;
                 foreach (List<int> group in seedGroups)
@@ -2051,12 +2051,12 @@ namespace App.Meshing
                 }
             }
             MeshModel.PolyLineSet result = new MeshModel.PolyLineSet();
-            result.C(pathValues);
-            result.A(path);
-            result.A(halfValues);
-            result.H(constantValues);
-            result.j(scaledValues);
-            result.h(midpoints);
+            result.Values5 = pathValues;
+            result.Outline = path;
+            result.Values1 = halfValues;
+            result.Values14 = constantValues;
+            result.Values19 = scaledValues;
+            result.Values15 = midpoints;
             return result;
         }
 

@@ -12,7 +12,7 @@ public static class MeshConverter
         g4.MeshTransforms.Rotate(mesh, Vector3d.Zero, globalOrientation);
         MeshModel.MeshSession meshInfo = new MeshModel.MeshSession();
         meshInfo.Mesh = mesh;
-        meshInfo.A(globalOrientation);
+        meshInfo.Rotation = globalOrientation;
         return meshInfo;
     }
 
@@ -23,7 +23,7 @@ public static class MeshConverter
     )
     {
         var meshInfo = FromMesh(mesh, globalOrientation);
-        meshInfo.A(volumeFractions);
+        meshInfo.Weights = volumeFractions;
         return meshInfo;
     }
 
@@ -38,20 +38,20 @@ public static class MeshConverter
         TraceData.Grid meshInfoHolder)
     {
         var meshInfo = FromMeshWithValues(mesh, globalOrientation, volumeFractions);
-        meshInfo.D(trashBeamWidths is { } && trashBeamWidths.Any<double>() ? trashBeamWidths : meshInfo.p());
-        meshInfo.d(trashBeamHeights is { } && trashBeamHeights.Any<double>() ? trashBeamHeights : meshInfo.Q());
-        meshInfo.E(trashVertexBeamWidths is { } && trashVertexBeamWidths.Any<double>() ? trashVertexBeamWidths : meshInfo.q());
-        meshInfo.e(trashVertexBeamHeights is { } && trashVertexBeamHeights.Any<double>() ? trashVertexBeamHeights : meshInfo.R());
-        meshInfo.A(meshInfoHolder.Faces);
-        meshInfo.d(meshInfoHolder.Edges);
-        meshInfo.D(meshInfoHolder.Vertices);
-        meshInfo.A(meshInfoHolder.Flags);
-        meshInfo.D(meshInfoHolder.Loops);
-        meshInfo.A(meshInfoHolder.Count);
-        meshInfo.vi(ToRVectors(meshInfoHolder.Ranges));
-        meshInfo.G(meshInfoHolder.Offsets);
-        meshInfo.vi(meshInfoHolder.Lower);
-        meshInfo.B(meshInfoHolder.Upper);
+        meshInfo.Series3 = trashBeamWidths is { } && trashBeamWidths.Any<double>() ? trashBeamWidths : meshInfo.Series3;
+        meshInfo.Series4 = trashBeamHeights is { } && trashBeamHeights.Any<double>() ? trashBeamHeights : meshInfo.Series4;
+        meshInfo.Series5 = trashVertexBeamWidths is { } && trashVertexBeamWidths.Any<double>() ? trashVertexBeamWidths : meshInfo.Series5;
+        meshInfo.Series6 = trashVertexBeamHeights is { } && trashVertexBeamHeights.Any<double>() ? trashVertexBeamHeights : meshInfo.Series6;
+        meshInfo.Loops = meshInfoHolder.Faces;
+        meshInfo.TileVertexVertices = meshInfoHolder.Edges;
+        meshInfo.DisjointSetData = meshInfoHolder.Vertices;
+        meshInfo.TileEdgesPlanar = meshInfoHolder.Flags;
+        meshInfo.TileFaceVertices = meshInfoHolder.Loops;
+        meshInfo.Mode = meshInfoHolder.Count;
+        meshInfo.VentNormals = ToRVectors(meshInfoHolder.Ranges);
+        meshInfo.Series8 = meshInfoHolder.Offsets;
+        meshInfo.MinRadius = meshInfoHolder.Lower;
+        meshInfo.MaxRadius = meshInfoHolder.Upper;
         return meshInfo;
     }
 
@@ -65,24 +65,24 @@ public static class MeshConverter
         var meshInfo = new MeshModel.PolyLineSet();
         meshInfo.Polylines = ToPolyLines(meshInfoPart.Layers);
         meshInfo.Outline = ToPolyLine(meshInfoPart.ActiveLayer);
-        meshInfo.A(meshInfoPart.Heights);
-        meshInfo.C(meshInfoPart.Widths);
-        meshInfo.c(meshInfoPart.Depths);
-        meshInfo.D(meshInfoPart.Offsets);
-        meshInfo.d(meshInfoPart.Normals);
-        meshInfo.E(meshInfoPart.Tangents);
-        meshInfo.e(meshInfoPart.Samples);
-        meshInfo.F(meshInfoPart.Ranges);
-        meshInfo.f(meshInfoPart.Ids);
-        meshInfo.G(meshInfoPart.Labels);
-        meshInfo.H(meshInfoPart.Lows);
-        meshInfo.h(meshInfoPart.Highs);
-        meshInfo.I(meshInfoPart.Starts);
-        meshInfo.i(meshInfoPart.Ends);
-        meshInfo.J(meshInfoPart.Mids);
-        meshInfo.j(meshInfoPart.Spans);
-        meshInfo.a(meshInfoPart.Scale);
-        meshInfo.K(meshInfoPart.Extras);
+        meshInfo.Values1 = meshInfoPart.Heights;
+        meshInfo.Values5 = meshInfoPart.Widths;
+        meshInfo.Values6 = meshInfoPart.Depths;
+        meshInfo.Values7 = meshInfoPart.Offsets;
+        meshInfo.Values8 = meshInfoPart.Normals;
+        meshInfo.Values9 = meshInfoPart.Tangents;
+        meshInfo.Values10 = meshInfoPart.Samples;
+        meshInfo.Values11 = meshInfoPart.Ranges;
+        meshInfo.Values12 = meshInfoPart.Ids;
+        meshInfo.Values13 = meshInfoPart.Labels;
+        meshInfo.Values14 = meshInfoPart.Lows;
+        meshInfo.Values15 = meshInfoPart.Highs;
+        meshInfo.Values16 = meshInfoPart.Starts;
+        meshInfo.Values17 = meshInfoPart.Ends;
+        meshInfo.Values18 = meshInfoPart.Mids;
+        meshInfo.Values19 = meshInfoPart.Spans;
+        meshInfo.Scale = meshInfoPart.Scale;
+        meshInfo.VertexFactors = meshInfoPart.Extras;
         return meshInfo;
     }
 
@@ -90,7 +90,7 @@ public static class MeshConverter
     {
         return new MeshModel.Options()
         {
-            iG = length, ie = useStrongLimitsForBorders, iF = adjustUnderSide, ij = printOnlySurface,
+            Scale = length, FlagA = useStrongLimitsForBorders, FlagB = adjustUnderSide, FlagC = printOnlySurface,
         };
     }
 
@@ -105,13 +105,13 @@ public static class MeshConverter
     )
     {
         var fusionManufacturingSettings = new MeshModel.Tuning(true);
-        fusionManufacturingSettings.E(nozzleDiameter);
-        fusionManufacturingSettings.A(underhangPenalty);
-        fusionManufacturingSettings.a(maximumSlopeAcceptanceInDegrees);
-        fusionManufacturingSettings.B(maximumStairAcceptanceInMm);
-        fusionManufacturingSettings.b(initialPlateIndent);
-        fusionManufacturingSettings.C(initialPlateHeight);
-        fusionManufacturingSettings.vl(beamWidthModifiers);
+        fusionManufacturingSettings.Angle = nozzleDiameter;
+        fusionManufacturingSettings.Primary = underhangPenalty;
+        fusionManufacturingSettings.Secondary = maximumSlopeAcceptanceInDegrees;
+        fusionManufacturingSettings.FactorA = maximumStairAcceptanceInMm;
+        fusionManufacturingSettings.FactorB = initialPlateIndent;
+        fusionManufacturingSettings.FactorC = initialPlateHeight;
+        fusionManufacturingSettings.FactorD = beamWidthModifiers;
         return fusionManufacturingSettings;
     }
 
@@ -152,22 +152,22 @@ public static class MeshConverter
         List<int> triangleIndicesWithUnderhang;
         List<int> triangleIndicesWithStair;
         List<int> triangleIndicesWithSlopeLimitation;
-        PartitionIndices(meshInfo.U(), meshInfo.W(), out index1, out index2, out triangleIndicesWithUnderhang, out triangleIndicesWithStair, out triangleIndicesWithSlopeLimitation);
+        PartitionIndices(meshInfo.DisjointSetData, meshInfo.TileVertexVertices, out index1, out index2, out triangleIndicesWithUnderhang, out triangleIndicesWithStair, out triangleIndicesWithSlopeLimitation);
         List<double> volumeFractions = IsoCurveBuilder.ComputeLevelValues(meshInfo);
         return new TraceData.Grid()
         {
             Faces = meshInfo.Loops,
-            Edges = meshInfo.W(),
-            Vertices = meshInfo.U(),
-            Flags = meshInfo.x(),
-            Loops = meshInfo.v(),
+            Edges = meshInfo.TileVertexVertices,
+            Vertices = meshInfo.DisjointSetData,
+            Flags = meshInfo.TileEdgesPlanar,
+            Loops = meshInfo.TileFaceVertices,
             Count = meshInfo.Mode,
             Ids = index2,
             Order = index1,
             Ranks = triangleIndicesWithSlopeLimitation,
-            Ranges = ToDataRVectors(meshInfo.J()),
+            Ranges = ToDataRVectors(meshInfo.VentNormals),
             Weights = volumeFractions,
-            Offsets = meshInfo.s(),
+            Offsets = meshInfo.Series8,
             Lower = meshInfo.MinRadius,
             Upper = meshInfo.MaxRadius,
         };
@@ -180,7 +180,7 @@ public static class MeshConverter
         {
             TraceData.Model2 meshInfoPart = new TraceData.Model2()
             {
-                Layers = ToDataPolyLines(meshInfo.Polylines), ActiveLayer = ToDataPolyLine(meshInfo.Outline), Heights = meshInfo.b(), Widths = meshInfo.d(), Depths = meshInfo.E(), Offsets = meshInfo.e(), Normals = meshInfo.F(), Tangents = meshInfo.f(), Samples = meshInfo.G(), Ranges = meshInfo.g(), Ids = meshInfo.H(), Labels = meshInfo.h(), Weights = meshInfo.I(), Threshold = meshInfo.i(), Lows = meshInfo.J(), Highs = meshInfo.j(), Starts = meshInfo.K(), Ends = meshInfo.k(), Mids = meshInfo.L(), Spans = meshInfo.l(), Scale = meshInfo.M(), Extras = meshInfo.m(),
+                Layers = ToDataPolyLines(meshInfo.Polylines), ActiveLayer = ToDataPolyLine(meshInfo.Outline), Heights = meshInfo.Values1, Widths = meshInfo.Values5, Depths = meshInfo.Values6, Offsets = meshInfo.Values7, Normals = meshInfo.Values8, Tangents = meshInfo.Values9, Samples = meshInfo.Values10, Ranges = meshInfo.Values11, Ids = meshInfo.Values12, Labels = meshInfo.Values13, Weights = meshInfo.AngleScores, Threshold = meshInfo.AngleScore, Lows = meshInfo.Values14, Highs = meshInfo.Values15, Starts = meshInfo.Values16, Ends = meshInfo.Values17, Mids = meshInfo.Values18, Spans = meshInfo.Values19, Scale = meshInfo.Scale, Extras = meshInfo.VertexFactors,
             };
             meshInfoParts.Add(meshInfoPart);
         }
@@ -237,7 +237,7 @@ public static class MeshConverter
     public static List<double> ComputeNormalizedValues(MeshModel.MeshSession meshInfo)
     {
         var volumeFractions = new List<double>();
-        var vertices = meshInfo.J();
+        var vertices = meshInfo.VentNormals;
         if (vertices == null || vertices.Count == 0)
         {
             vertices = meshInfo.Normals;

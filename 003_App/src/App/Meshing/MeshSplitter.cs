@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using g4;
-using gs;
 
 namespace App.Meshing
 {

@@ -210,13 +210,13 @@ namespace App.Meshing
 			bridges = new List<double>();
 			for (int i = 0; i < currentNormals.Count; ++i)
 			{
-				double bridge = widthMin + (widthMax - widthMin) / (conjunction[i].MaxAngle - conjunction[i].MinAngle) *
-					(currentNormals[i] - conjunction[i].MinAngle);
+				double bridge = widthMin + (widthMax - widthMin) / (conjunction[i].Third - conjunction[i].First) *
+					(currentNormals[i] - conjunction[i].First);
 				bridge = Math.Exp(-1.0d / Math.Pow(bridge, 2.0d));
 
 				sumBridge += bridge;
-				var item = (currentNormals[i] - conjunction[i].MinAngle) /
-					(conjunction[i].MaxAngle - conjunction[i].MinAngle);
+				var item = (currentNormals[i] - conjunction[i].First) /
+					(conjunction[i].Third - conjunction[i].First);
 				bridges.Add(item);
 			}
 
@@ -255,13 +255,13 @@ namespace App.Meshing
 
 			for (int i = 0; i < fedNormals.Count; ++i)
 			{
-				double bridge = widthMin + (widthMax - widthMin) / (conjunction[i].MaxAngle - conjunction[i].MinAngle) *
-					(fedNormals[i] - conjunction[i].MinAngle);
+				double bridge = widthMin + (widthMax - widthMin) / (conjunction[i].Third - conjunction[i].First) *
+					(fedNormals[i] - conjunction[i].First);
 				bridge = Math.Exp(-1.0d / Math.Pow(bridge, 2.0d));
 
 				sumBridge += bridge;
-				var item = (fedNormals[i] - conjunction[i].MinAngle) /
-					(conjunction[i].MaxAngle - conjunction[i].MinAngle);
+				var item = (fedNormals[i] - conjunction[i].First) /
+					(conjunction[i].Third - conjunction[i].First);
 				bridges.Add(item);
 			}
 

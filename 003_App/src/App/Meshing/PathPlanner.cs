@@ -11,7 +11,7 @@ namespace App.Meshing
 
         public static void GenerateFillPaths(MeshModel.MeshSession session, double angleThreshold = 45.0)
         {
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true);
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true);
             Vector3d up = new Vector3d(0, 0, 1);
             List<List<int>> loopTriangles = CurveLib.PolylineTools.GetBoundaryLoopTriangles(mesh);
             List<List<Line3d>> loopLines = CurveLib.PolylineTools.GetBoundaryEdgeLoopLines(mesh);
@@ -116,7 +116,7 @@ namespace App.Meshing
             AxisAlignedBox3d bounds = mesh.CachedBounds;
             double averageEdge = bounds.DiagonalLength / Math.Sqrt(mesh.TriangleCount);
             double width = 2 * averageEdge;
-            session.SetStripWidth(width);
+            session.Factor = width;
             Vector3d[] positions = mesh.Vertices().ToArray();
             for (int s = 0; s < segmentVertices.Count; s++)
             {
@@ -128,26 +128,26 @@ namespace App.Meshing
                     if (segmentType == 0)
                     {
                         AddOffsetStrip(session, points, width);
-                        session.StripWidths().Add(width);
+                        session.TileAreas.Add(width);
                     }
                     else if (segmentType == 1)
                     {
                         AddInwardStrip(session, points, width);
-                        session.StripWidths().Add(width);
+                        session.TileAreas.Add(width);
                     }
                 }
             }
-            session.SetSeams(new List<List<int>>());
-            session.SetSeams(segmentVertices);
-            HashSet<int> loopSet = new HashSet<int>(session.Loops().SelectMany(x => x));
+            session.TileVertexVertices = new List<List<int>>();
+            session.TileVertexVertices = segmentVertices;
+            HashSet<int> loopSet = new HashSet<int>(session.Loops.SelectMany(x => x));
             List<List<int>> filteredVertices = new List<List<int>>();
             List<bool> loopFlags = new List<bool>();
-            for (int s = 0; s < session.StripTypes().Count; s++)
+            for (int s = 0; s < session.DisjointSetData.Count; s++)
             {
-                int stripType = session.StripTypes()[s];
-                List<int> stripVertices = session.StripVertices()[s];
+                int stripType = session.DisjointSetData[s];
+                List<int> stripVertices = session.TileVertexVertices[s];
                 if ((stripType == 0 || stripType == 1 || stripType == 3)
-                    && stripVertices != null && session.StripLoopContacts()[s])
+                    && stripVertices != null && session.TileEdgesPlanar[s])
                 {
                     stripVertices = stripVertices.Where(v => loopSet.Contains(v)).ToList();
                     filteredVertices.Add(stripVertices);
@@ -159,8 +159,8 @@ namespace App.Meshing
                     loopFlags.Add(false);
                 }
             }
-            session.SetLoopFlags(loopFlags);
-            session.SetLoopVertices(filteredVertices);
+            session.TileVerticesPlanar = loopFlags;
+            session.TileEdgeVertices = filteredVertices;
         }
         
         private static List<int> RotateToLargestGap(List<int> loop, List<int> order)
@@ -224,26 +224,26 @@ namespace App.Meshing
         }
         public static void GenerateContourPaths(MeshModel.MeshSession session, double angleThreshold = 45.0)
         {
-            if (session.ReferenceNormals() == null || session.ReferenceNormals().Count == 0)
+            if (session.VentNormals == null || session.VentNormals.Count == 0)
             {
                 throw new InvalidOperationException(App.Text.StringTable.CachedText163());
             }
-            DMesh3 mesh = session.Mesh();
+            DMesh3 mesh = session.Mesh;
             Vector3d up = new Vector3d(0, 0, 1);
             
             List<Vector3d> triangleNormals = CurveLib.PolylineTools.GetTriangleNormals(mesh);
             List<List<int>> loopTriangles = CurveLib.PolylineTools.GetBoundaryLoopTriangles(mesh);
             List<List<Line3d>> loopLines = CurveLib.PolylineTools.GetBoundaryEdgeLoopLines(mesh);
             List<List<int>> loopVertices = CurveLib.PolylineTools.GetMeshBoundaryLoops(mesh);
-            session.SetGroups(new List<List<int>>());
-            session.SetStripDirections(new List<List<Vector3d>>());
-            session.SetSeams(new List<List<int>>());
-            session.SetHoles(new List<List<int>>());
-            session.SetStripTypes(new List<int>());
-            session.SetStripWidths(new List<double>());
-            session.SetStripLoopContacts(new List<bool>());
-            session.SetLoopFlags(new List<bool>());
-            session.SetLoopVertices(new List<List<int>>());
+            session.DisjointSetPolylines = new List<List<int>>();
+            session.Tiles = new List<List<Vector3d>>();
+            session.TileVertexVertices = new List<List<int>>();
+            session.TileFaceVertices = new List<List<int>>();
+            session.DisjointSetData = new List<int>();
+            session.TileAreas = new List<double>();
+            session.TileEdgesPlanar = new List<bool>();
+            session.TileVerticesPlanar = new List<bool>();
+            session.TileEdgeVertices = new List<List<int>>();
             
             List<List<int>> groups = new List<List<int>>();
             List<List<int>> segmentVertices = new List<List<int>>();
@@ -333,7 +333,7 @@ namespace App.Meshing
                                     if (fromEdge.Length > 1e-12) fromEdge.Normalize();
                                     Vector3d awayFromEdge = binormal;
                                     if (Vector3d.Dot(awayFromEdge, fromEdge) < 0) awayFromEdge = -awayFromEdge;
-                                    Vector3d reference = session.ReferenceNormals()[tri];
+                                    Vector3d reference = session.VentNormals[tri];
                                     if (reference.Length < 1e-12) continue;
                                     reference.Normalize();
                                     double towardAngle = Vector3d.AngleD(reference, towardEdge);
@@ -414,7 +414,7 @@ namespace App.Meshing
             AxisAlignedBox3d bounds = mesh.CachedBounds;
             double averageEdge = bounds.DiagonalLength / Math.Sqrt(mesh.TriangleCount);
             double width = 2 * averageEdge;
-            session.SetStripWidth(width);
+            session.Factor = width;
             Vector3d[] positions = mesh.Vertices().ToArray();
             for (int s = 0; s < segmentVertices.Count; s++)
             {
@@ -426,25 +426,25 @@ namespace App.Meshing
                     if (segmentType == 0)
                     {
                         AddOffsetStrip(session, points, width);
-                        session.StripWidths().Add(width);
+                        session.TileAreas.Add(width);
                     }
                     else if (segmentType == 1)
                     {
                         AddInwardStrip(session, points, width);
-                        session.StripWidths().Add(width);
+                        session.TileAreas.Add(width);
                     }
                 }
             }
-            session.SetSeams(segmentVertices);
-            HashSet<int> loopSet = new HashSet<int>(session.Loops().SelectMany(x => x));
+            session.TileVertexVertices = segmentVertices;
+            HashSet<int> loopSet = new HashSet<int>(session.Loops.SelectMany(x => x));
             List<List<int>> filteredVertices = new List<List<int>>();
             List<bool> loopFlags = new List<bool>();
-            for (int s = 0; s < session.StripTypes().Count; s++)
+            for (int s = 0; s < session.DisjointSetData.Count; s++)
             {
-                int stripType = session.StripTypes()[s];
-                List<int> stripVertices = session.StripVertices()[s];
+                int stripType = session.DisjointSetData[s];
+                List<int> stripVertices = session.TileVertexVertices[s];
                 if ((stripType == 0 || stripType == 1 || stripType == 3)
-                    && stripVertices != null && session.StripLoopContacts()[s])
+                    && stripVertices != null && session.TileEdgesPlanar[s])
                 {
                     stripVertices = stripVertices.Where(v => loopSet.Contains(v)).ToList();
                     filteredVertices.Add(stripVertices);
@@ -456,8 +456,8 @@ namespace App.Meshing
                     loopFlags.Add(false);
                 }
             }
-            session.SetLoopFlags(loopFlags);
-            session.SetLoopVertices(filteredVertices);
+            session.TileVerticesPlanar = loopFlags;
+            session.TileEdgeVertices = filteredVertices;
         }
         
         public static void AddOffsetStrip(MeshModel.MeshSession session, List<Vector3d> points, double width)
@@ -465,8 +465,8 @@ namespace App.Meshing
             PolyLine3d polyline = GeometryExtensions.FromVertexSources(points);
             List<Vector3d> directions = new List<Vector3d>();
             List<int> triangles = new List<int>();
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true);
-            HashSet<int> loopSet = new HashSet<int>(session.Loops().SelectMany(x => x));
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true);
+            HashSet<int> loopSet = new HashSet<int>(session.Loops.SelectMany(x => x));
             Vector3d[] centroids = new Vector3d[mesh.MaxTriangleID];
             Vector3d[] normals = new Vector3d[mesh.MaxTriangleID];
             foreach (int tid in mesh.TriangleIndices())
@@ -481,7 +481,7 @@ namespace App.Meshing
             DCurve3 curve = CurveMeshQueries.PolylineToCurve(polyline);
             List<int> regionVertices = new List<int>();
             List<int> curveVertices = new List<int>();
-            double tolerance = session.CurveTolerance();
+            double tolerance = session.Spacing;
             List<(int VertexId, int SegIndex, double DistToOriginCurve)> ordered = new List<(int, int, double)>();
             foreach (int vid in mesh.VertexIndices())
             {
@@ -504,7 +504,7 @@ namespace App.Meshing
             });
             curveVertices = ordered.Select(p => p.VertexId).ToList();
             bool touchesLoop = curveVertices.Any(v => loopSet.Contains(v));
-            session.StripLoopContacts().Add(touchesLoop);
+            session.TileEdgesPlanar.Add(touchesLoop);
             HashSet<int> stripTriangles = new HashSet<int>();
             foreach (int vid in regionVertices)
             {
@@ -559,11 +559,11 @@ namespace App.Meshing
                     triangles.Add(tid);
                 }
             }
-            session.StripRegionVertices().Add(regionVertices);
-            session.StripVertices().Add(curveVertices);
-            session.StripTriangles().Add(triangles);
-            session.StripDirections().Add(directions);
-            session.StripTypes().Add(0);
+            session.TileFaceVertices.Add(regionVertices);
+            session.TileVertexVertices.Add(curveVertices);
+            session.DisjointSetPolylines.Add(triangles);
+            session.Tiles.Add(directions);
+            session.DisjointSetData.Add(0);
         }
         
         public static void AddInwardStrip(MeshModel.MeshSession session, List<Vector3d> points, double width)
@@ -571,8 +571,8 @@ namespace App.Meshing
             PolyLine3d polyline = GeometryExtensions.FromVertexSources(points);
             List<Vector3d> directions = new List<Vector3d>();
             List<int> triangles = new List<int>();
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true);
-            HashSet<int> loopSet = new HashSet<int>(session.Loops().SelectMany(x => x));
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true);
+            HashSet<int> loopSet = new HashSet<int>(session.Loops.SelectMany(x => x));
             Vector3d[] centroids = new Vector3d[mesh.MaxTriangleID];
             Vector3d[] normals = new Vector3d[mesh.MaxTriangleID];
             foreach (int tid in mesh.TriangleIndices())
@@ -587,7 +587,7 @@ namespace App.Meshing
             DCurve3 curve = CurveMeshQueries.PolylineToCurve(polyline);
             List<int> regionVertices = new List<int>();
             List<int> curveVertices = new List<int>();
-            double tolerance = session.CurveTolerance();
+            double tolerance = session.Spacing;
             List<(int VertexId, int SegIndex, double DistToOriginCurve)> ordered = new List<(int, int, double)>();
             foreach (int vid in mesh.VertexIndices())
             {
@@ -610,7 +610,7 @@ namespace App.Meshing
             });
             curveVertices = ordered.Select(p => p.VertexId).ToList();
             bool touchesLoop = curveVertices.Any(v => loopSet.Contains(v));
-            session.StripLoopContacts().Add(touchesLoop);
+            session.TileEdgesPlanar.Add(touchesLoop);
             HashSet<int> stripTriangles = new HashSet<int>();
             foreach (int vid in regionVertices)
             {
@@ -665,18 +665,18 @@ namespace App.Meshing
                     triangles.Add(tid);
                 }
             }
-            session.StripRegionVertices().Add(regionVertices);
-            session.StripVertices().Add(curveVertices);
-            session.StripTriangles().Add(triangles);
-            session.StripDirections().Add(directions);
-            session.StripTypes().Add(1);
+            session.TileFaceVertices.Add(regionVertices);
+            session.TileVertexVertices.Add(curveVertices);
+            session.DisjointSetPolylines.Add(triangles);
+            session.Tiles.Add(directions);
+            session.DisjointSetData.Add(1);
         }
         
         public static void AddPointRadial(MeshModel.MeshSession session, Vector3d point, double radius)
         {
             List<Vector3d> directions = new List<Vector3d>();
             List<int> triangles = new List<int>();
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true);
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true);
             
             int nearest = -1;
             double nearestDistSq = double.MaxValue;
@@ -712,19 +712,19 @@ namespace App.Meshing
                 directions.Add(toPoint); triangles.Add(tid);
             }
             
-            session.StripRegionVertices().Add(regionVertices);
-            session.StripVertices().Add(new List<int> { nearest });
-            session.StripTriangles().Add(triangles);
-            session.StripDirections().Add(directions);
-            session.StripTypes().Add(0);
-            session.StripLoopContacts().Add(false);
+            session.TileFaceVertices.Add(regionVertices);
+            session.TileVertexVertices.Add(new List<int> { nearest });
+            session.DisjointSetPolylines.Add(triangles);
+            session.Tiles.Add(directions);
+            session.DisjointSetData.Add(0);
+            session.TileEdgesPlanar.Add(false);
         }
         
         public static void AddPointRadialReversed(MeshModel.MeshSession session, Vector3d point, double radius)
         {
             List<Vector3d> directions = new List<Vector3d>();
             List<int> triangles = new List<int>();
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true);
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true);
             
             int nearest = -1;
             double nearestDistSq = double.MaxValue;
@@ -759,12 +759,12 @@ namespace App.Meshing
                 directions.Add(fromPoint); triangles.Add(tid);
             }
             
-            session.StripRegionVertices().Add(regionVertices);
-            session.StripVertices().Add(new List<int> { nearest });
-            session.StripTriangles().Add(triangles);
-            session.StripDirections().Add(directions);
-            session.StripTypes().Add(1);
-            session.StripLoopContacts().Add(false);
+            session.TileFaceVertices.Add(regionVertices);
+            session.TileVertexVertices.Add(new List<int> { nearest });
+            session.DisjointSetPolylines.Add(triangles);
+            session.Tiles.Add(directions);
+            session.DisjointSetData.Add(1);
+            session.TileEdgesPlanar.Add(false);
         }
         
         public static void AddTangentStrip(MeshModel.MeshSession session, List<Vector3d> points, double width)
@@ -772,8 +772,8 @@ namespace App.Meshing
             PolyLine3d polyline = GeometryExtensions.FromVertexSources(points);
             List<Vector3d> directions = new List<Vector3d>();
             List<int> triangles = new List<int>();
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true);
-            HashSet<int> loopSet = new HashSet<int>(session.Loops().SelectMany(x => x));
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true);
+            HashSet<int> loopSet = new HashSet<int>(session.Loops.SelectMany(x => x));
             Vector3d[] centroids = new Vector3d[mesh.MaxTriangleID];
             Vector3d[] normals = new Vector3d[mesh.MaxTriangleID];
             foreach (int tid in mesh.TriangleIndices())
@@ -793,7 +793,7 @@ namespace App.Meshing
             if (sign == 0) sign = 1;
             List<int> regionVertices = new List<int>();
             List<int> curveVertices = new List<int>();
-            double tolerance = session.CurveTolerance();
+            double tolerance = session.Spacing;
             List<(int VertexId, int SegIndex, double DistToOriginCurve)> ordered = new List<(int, int, double)>();
             foreach (int vid in mesh.VertexIndices())
             {
@@ -809,7 +809,7 @@ namespace App.Meshing
             });
             curveVertices = ordered.Select(p => p.VertexId).ToList();
             bool touchesLoop = curveVertices.Any(v => loopSet.Contains(v));
-            session.StripLoopContacts().Add(touchesLoop);
+            session.TileEdgesPlanar.Add(touchesLoop);
             HashSet<int> stripTriangles = new HashSet<int>();
             foreach (int vid in regionVertices)
             {
@@ -827,11 +827,11 @@ namespace App.Meshing
                 directions.Add(projected);
                 triangles.Add(tid);
             }
-            session.StripRegionVertices().Add(regionVertices);
-            session.StripVertices().Add(curveVertices);
-            session.StripTriangles().Add(triangles);
-            session.StripDirections().Add(directions);
-            session.StripTypes().Add(2);
+            session.TileFaceVertices.Add(regionVertices);
+            session.TileVertexVertices.Add(curveVertices);
+            session.DisjointSetPolylines.Add(triangles);
+            session.Tiles.Add(directions);
+            session.DisjointSetData.Add(2);
         }
         
         public static void AddCrossStrip(MeshModel.MeshSession session, List<Vector3d> points, double width)
@@ -840,8 +840,8 @@ namespace App.Meshing
             List<Vector3d> leftDirections = new List<Vector3d>();
             List<Vector3d> rightDirections = new List<Vector3d>();
             List<int> triangles = new List<int>();
-            DMesh3 mesh = new DMesh3(session.Mesh(), false, true);
-            HashSet<int> loopSet = new HashSet<int>(session.Loops().SelectMany(x => x));
+            DMesh3 mesh = new DMesh3(session.Mesh, false, true);
+            HashSet<int> loopSet = new HashSet<int>(session.Loops.SelectMany(x => x));
             Vector3d[] centroids = new Vector3d[mesh.MaxTriangleID];
             Vector3d[] normals = new Vector3d[mesh.MaxTriangleID];
             foreach (int tid in mesh.TriangleIndices())
@@ -861,7 +861,7 @@ namespace App.Meshing
             if (sign == 0) sign = 1;
             List<int> regionVertices = new List<int>();
             List<int> curveVertices = new List<int>();
-            double tolerance = session.CurveTolerance();
+            double tolerance = session.Spacing;
             List<(int VertexId, int SegIndex, double DistToOriginCurve)> ordered = new List<(int, int, double)>();
             foreach (int vid in mesh.VertexIndices())
             {
@@ -877,7 +877,7 @@ namespace App.Meshing
             });
             curveVertices = ordered.Select(p => p.VertexId).ToList();
             bool touchesLoop = curveVertices.Any(v => loopSet.Contains(v));
-            session.StripLoopContacts().Add(touchesLoop);
+            session.TileEdgesPlanar.Add(touchesLoop);
             HashSet<int> stripTriangles = new HashSet<int>();
             foreach (int vid in regionVertices)
             {
@@ -907,11 +907,11 @@ namespace App.Meshing
             {
                 directions.Add(useRight ? rightDirections[i] : leftDirections[i]);
             }
-            session.StripRegionVertices().Add(regionVertices);
-            session.StripVertices().Add(curveVertices);
-            session.StripTriangles().Add(triangles);
-            session.StripDirections().Add(directions);
-            session.StripTypes().Add(3);
+            session.TileFaceVertices.Add(regionVertices);
+            session.TileVertexVertices.Add(curveVertices);
+            session.DisjointSetPolylines.Add(triangles);
+            session.Tiles.Add(directions);
+            session.DisjointSetData.Add(3);
         }
         
         /// <summary>
@@ -920,7 +920,7 @@ namespace App.Meshing
         public static void AddAllStrips(MeshModel.MeshSession session, List<List<Vector3d>> offsetPaths, List<List<Vector3d>> inwardPaths, List<List<Vector3d>> tangentPaths, List<List<Vector3d>> crossPaths)
         {
             int index = 0;
-            List<double> widths = session.StripWidths();
+            List<double> widths = session.TileAreas;
             foreach (List<Vector3d> path in offsetPaths)
             {
                 double width = widths[index];
@@ -975,14 +975,14 @@ namespace App.Meshing
         
         public static void ApplyRegionFilters(MeshModel.MeshSession session, List<bool> flags)
         {
-            HashSet<int> loopSet = new HashSet<int>(session.Loops().SelectMany(x => x));
+            HashSet<int> loopSet = new HashSet<int>(session.Loops.SelectMany(x => x));
             List<List<int>> filteredVertices = new List<List<int>>();
-            for (int s = 0; s < session.StripTypes().Count; s++)
+            for (int s = 0; s < session.DisjointSetData.Count; s++)
             {
-                int stripType = session.StripTypes()[s];
-                List<int> stripVertices = session.StripVertices()[s];
+                int stripType = session.DisjointSetData[s];
+                List<int> stripVertices = session.TileVertexVertices[s];
                 if ((stripType == 0 || stripType == 1 || stripType == 3)
-                    && stripVertices != null && session.StripLoopContacts()[s])
+                    && stripVertices != null && session.TileEdgesPlanar[s])
                 {
                     stripVertices = stripVertices.Where(v => loopSet.Contains(v)).ToList();
                     filteredVertices.Add(stripVertices);
@@ -994,8 +994,8 @@ namespace App.Meshing
                     flags[s] = false;
                 }
             }
-            session.SetLoopFlags(flags);
-            session.SetLoopVertices(filteredVertices);
+            session.TileVerticesPlanar = flags;
+            session.TileEdgeVertices = filteredVertices;
         }
     }
 

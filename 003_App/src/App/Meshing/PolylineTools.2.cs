@@ -59,8 +59,8 @@ namespace App.Meshing
                         Parameter = t,
                         Position = p,
                         EdgeId = edgeId,
-                        TriangleA = triangleA,
-                        TriangleB = triangleB,
+                        StartId = triangleA,
+                        EndId = triangleB,
                         VertexA = vertexA,
                         VertexB = vertexB
                     });

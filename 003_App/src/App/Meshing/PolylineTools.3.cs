@@ -25,14 +25,14 @@ namespace App.Meshing
                 {
                     foreach (var crossing in crossings[crossingIdx])
                     {
-                        if (cutter.Mesh.IsEdge(crossing.OD))
+                        if (cutter.Mesh.IsEdge(crossing.EdgeId))
                         {
-                            if (!hitsByEdge.TryGetValue(crossing.OD, out var hits))
+                            if (!hitsByEdge.TryGetValue(crossing.EdgeId, out var hits))
                             {
-                                hitsByEdge[crossing.OD] = hits = [];
+                                hitsByEdge[crossing.EdgeId] = hits = [];
                             }
 
-                            hits.Add((crossingIdx, crossing.Oc));
+                            hits.Add((crossingIdx, crossing.Position));
                         }
                     }
                 }
@@ -135,7 +135,7 @@ namespace App.Meshing
                                 var segment = only.Value[0];
                                 var (edgeAStart, edgeAEnd) = snapshot.VertexMap[firstEdge];
                                 var (edgeBStart, edgeBEnd) = snapshot.VertexMap[secondEdge];
-                                var shared = a(edgeAStart, edgeAEnd, edgeBStart, edgeBEnd);
+                                var shared = SharedVertex2(edgeAStart, edgeAEnd, edgeBStart, edgeBEnd);
                                 if (shared == -1) throw new Exception("cross_tri: Could not determine shared vertex!");
                                 var farA = edgeAStart == shared ? edgeAEnd : edgeAStart;
                                 var farB = edgeBStart == shared ? edgeBEnd : edgeBStart;
@@ -163,7 +163,7 @@ namespace App.Meshing
                                     var chainSegments = segments[keys[0]];
                                     var (edgeAStart, edgeAEnd) = snapshot.VertexMap[firstEdge];
                                     var (edgeBStart, edgeBEnd) = snapshot.VertexMap[secondEdge];
-                                    var shared = a(edgeAStart, edgeAEnd, edgeBStart, edgeBEnd);
+                                    var shared = SharedVertex2(edgeAStart, edgeAEnd, edgeBStart, edgeBEnd);
                                     if (shared == -1) throw new Exception("cross_tri: Could not determine shared vertex!");
                                     var farA = edgeAStart == shared ? edgeAEnd : edgeAStart;
                                     var farB = edgeBStart == shared ? edgeBEnd : edgeBStart;
@@ -208,8 +208,8 @@ namespace App.Meshing
                                     var secondSegments = segments[keys[1]];
                                     cutter.SplitSegments(firstSegments, keys[0].Item1, out var firstA, out var firstB, out var firstIds, ref snapshot);
                                     cutter.SplitSegments(secondSegments, keys[1].Item1, out var secondA, out var secondB, out var secondIds, ref snapshot);
-                                    var firstShared = a(snapshot.VertexMap[keys[0].Item1].Item1, snapshot.VertexMap[keys[0].Item1].Item2, snapshot.VertexMap[keys[0].Item2].Item1, snapshot.VertexMap[keys[0].Item2].Item2);
-                                    var secondShared = a(snapshot.VertexMap[keys[1].Item1].Item1, snapshot.VertexMap[keys[1].Item1].Item2, snapshot.VertexMap[keys[1].Item2].Item1, snapshot.VertexMap[keys[1].Item2].Item2);
+                                    var firstShared = SharedVertex2(snapshot.VertexMap[keys[0].Item1].Item1, snapshot.VertexMap[keys[0].Item1].Item2, snapshot.VertexMap[keys[0].Item2].Item1, snapshot.VertexMap[keys[0].Item2].Item2);
+                                    var secondShared = SharedVertex2(snapshot.VertexMap[keys[1].Item1].Item1, snapshot.VertexMap[keys[1].Item1].Item2, snapshot.VertexMap[keys[1].Item2].Item1, snapshot.VertexMap[keys[1].Item2].Item2);
                                     var opposite = snapshot.Index.a + snapshot.Index.b + snapshot.Index.c - firstShared - secondShared;
                                     var commonEdge = keys[0].Item1 == keys[1].Item1 || keys[0].Item1 == keys[1].Item2 ? keys[0].Item1 : keys[0].Item2 == keys[1].Item1 || keys[0].Item2 == keys[1].Item2 ? keys[0].Item2 : -1;
                                     if (commonEdge == -1)
@@ -392,7 +392,7 @@ namespace App.Meshing
                 {
                     var best = -1;
                     var bestDist = double.MaxValue;
-                    var point = crossing.Oc;
+                    var point = crossing.Position;
                     for (var n = 0; n < nodes.Count; n++)
                     {
                         var dist = DistanceSqrToPolyline(nodes[n].Shape, point);
@@ -599,7 +599,7 @@ namespace App.Meshing
                     foreach (var eid in boundary)
                     {
                         var edge = mesh.GetEdge(eid);
-                        boundarySet.Add(A(edge.a, edge.b));
+                        boundarySet.Add(OrderedPair(edge.a, edge.b));
                     }
 
                     var affectedVerts = new HashSet<int>();
@@ -613,7 +613,7 @@ namespace App.Meshing
                         var edge = result.GetEdge(eid);
                         var origA = indexBuffer.Indices[edge.a];
                         var origB = indexBuffer.Indices[edge.b];
-                        if (!boundarySet.Contains(A(origA, origB)))
+                        if (!boundarySet.Contains(OrderedPair(origA, origB)))
                         {
                             continue;
                         }
@@ -626,7 +626,7 @@ namespace App.Meshing
                     foreach (var oldV in affectedVerts)
                     {
                         var newV = result.AppendVertex(result.GetVertex(oldV));
-                        A(newV, ref indexBuffer);
+                        EnsureCapacity(newV, ref indexBuffer);
                         indexBuffer.Indices[newV] = indexBuffer.Indices[oldV];
                         oldToNew[oldV] = newV;
                         values.Add(values[oldV]);

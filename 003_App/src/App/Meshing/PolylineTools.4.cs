@@ -40,7 +40,8 @@ namespace App.Meshing
                         oghSetOfNormalizedLoopVertPairs.Add(EdgeKey(edge.a, edge.b));
                     }
                     double volDiffBetweenGhProjLassoAndReprojLasso = oghFlipLoopVolumeDiff[oghFlipIterOverLoops];
-                    int oghTriIdxGrowingRegion = FindSeedTriangle(oghSetOfNormalizedLoopVertPairs, volDiffBetweenGhProjLassoAndReprojLasso, IghMesh, IghOrigLinearToCurVolatileVertTag);
+                    CutterState state = new CutterState { Indices = IghOrigLinearToCurVolatileVertTag, Mesh = IghMesh, Values = x };
+                    int oghTriIdxGrowingRegion = FindSeedTriangle(oghSetOfNormalizedLoopVertPairs, volDiffBetweenGhProjLassoAndReprojLasso, ref state);
                     if (oghTriIdxGrowingRegion != -1)
                     {
                         HashSet<int> oghGrowingLoopTriNeighDistanceHashSet = new HashSet<int>();
@@ -107,7 +108,7 @@ namespace App.Meshing
                         foreach (int oldVertID in oghGrowingLoopVerts)
                         {
                             int newVertID = IghMesh.AppendVertex(IghMesh.GetVertex(oldVertID));
-                            PrepareNewVertex(newVertID, IghMesh);
+                            EnsureCapacity(newVertID, ref state);
                             // Copia il mapping inverse nella lista
                             if (oldVertID < IghOrigLinearToCurVolatileVertTag.Count)
                             {
@@ -155,11 +156,12 @@ namespace App.Meshing
                     }
                 }
 
+                DuplicateState duplicates = new DuplicateState { Ids = IghOrigTriToCurTri, Mesh = IghMesh, IdMap = v.VertexIndices().ToDictionary(j => j) };
                 for (int oghFlipIterOverLoops = 0; oghFlipIterOverLoops < w.Count; oghFlipIterOverLoops++)
                 {
                     List<int> oghFlipOneLoop = w[oghFlipIterOverLoops];
                     if (oghFlipOneLoop == null || oghFlipOneLoop.Count == 0) continue;
-                    var oghOneLoopTriIndexVectors = SubsetTriangleScalars(v, oghFlipOneLoop);
+                    var oghOneLoopTriIndexVectors = GroupConnectedEdges(v, oghFlipOneLoop);
 
 
                     for (int oghTriIndexVectorCompID = 0; oghTriIndexVectorCompID < oghOneLoopTriIndexVectors.Count; oghTriIndexVectorCompID++)
@@ -176,7 +178,7 @@ namespace App.Meshing
                         }
                         if (oghSetOfNormalizedLoopVertPairs.Count == 0) continue;
 
-                        int oghTriIdxGrowingRegion = FindSeedTriangle(oghSetOfNormalizedLoopVertPairs, IghMesh, IghOrigTriToCurTri);
+                        int oghTriIdxGrowingRegion = FindSeedTriangle(oghSetOfNormalizedLoopVertPairs, ref duplicates);
                         if (oghTriIdxGrowingRegion != -1)
                         {
                             HashSet<int> oghGrowingLoopTriNeighDistanceHashSet = new HashSet<int>();
@@ -246,7 +248,7 @@ namespace App.Meshing
                             foreach (int oldVertID in oghGrowingLoopVertsAlt)
                             {
                                 int newVertID = IghMesh.AppendVertex(IghMesh.GetVertex(oldVertID));
-                                PrepareNewVertex(newVertID, IghMesh);
+                                EnsureCapacity(newVertID, ref duplicates);
                                 // Copia il mapping inverse nella lista
                                 if (oldVertID < IghOrigTriToCurTri.Count)
                                 {
@@ -350,7 +352,7 @@ namespace App.Meshing
                     var currGhPolyLineSegPoints = new List<g4.Vector3d>();
                     var currGhPolyLineSegVertIDs = new List<int>();
                     visited.Add(oghEdge);
-                    currGhPolyLineSegPoints.Add(oghEdge.Point);
+                    currGhPolyLineSegPoints.Add(oghEdge.Position);
                     currGhPolyLineSegVertIDs.Add(oghEdge.StartId != -1 ? oghEdge.StartId : oghEdge.EndId);
 
                     // Grow in both directions
@@ -367,7 +369,7 @@ namespace App.Meshing
                     int startVert = currGhPolyLineSegVertIDs.First();
                     int endVert = currGhPolyLineSegVertIDs.Last();
 
-                    if (startVert != -1 && endVert != -1 && (startVert == endVert || (vertexToEdges.ContainsKey(startVert) && vertexToEdges[startVert].Any(e => IsIncident(e, endVert, visited)))))
+                    if (startVert != -1 && endVert != -1 && (startVert == endVert || (vertexToEdges.ContainsKey(startVert) && vertexToEdges[startVert].Any(new ChainWalker { Level = endVert, VisitedSet = new SegmentSet { Visited = visited } }.IsIncident))))
                     {
                         g4.Vector3d firstGhPolylineSegementVert = currGhPolyLineSegPoints.First();
                         currGhPolyLineSegPoints.Add(firstGhPolylineSegementVert);
@@ -401,12 +403,12 @@ namespace App.Meshing
                     int nextVert = next.StartId == v ? next.EndId : next.StartId;
                     if (au)
                     {
-                        z.Add(next.Point);
+                        z.Add(next.Position);
                         at.Add(nextVert);
                     }
                     else
                     {
-                        z.Insert(0, next.Point);
+                        z.Insert(0, next.Position);
                         at.Insert(0, nextVert);
                     }
                     if (nextVert == -1)
@@ -465,7 +467,7 @@ namespace App.Meshing
                         MeshModel.PolyLineSet ghLoopKeyFrame = new MeshModel.PolyLineSet();
                         var meshCurves = meshOrCompCurves.GetNodes().Select(gw => gw.Shape).ToList();
                         ghLoopKeyFrame.Polylines = meshCurves;
-                        var processedLoop = ComputeWeightsFromPolylines(meshCurves, true, true, false, true, true, x.SampleCount, x.SmoothingPasses);
+                        var processedLoop = ComputeWeightsFromPolylines(meshCurves, true, true, false, true, true, x.Iterations, x.Passes);
                         g4.PolyLine3d currLasso = processedLoop.Item1;
                         List<double> volDiffPerPoint = processedLoop.Item2;
                         List<double> angleRangesForCurrLassoPathPoints = ScoreSegmentAngles(currLasso).Item1;
@@ -486,7 +488,7 @@ namespace App.Meshing
 
                         List<double> mediumSliceRangeNormalized = CurveLib.RescaleLinear(-90, 90, 0, 1, angleRangesForCurrLassoPathPoints);
 
-                        List<Vector3d> PolyLinePointVec = v.Directions;
+                        List<Vector3d> PolyLinePointVec = v.VentNormals;
                         List<double> normalAnglePerLineSegment = new List<double>();
                         Vector3d essenceNormalVert = new Vector3d(0, 0, 1);
 
@@ -510,14 +512,14 @@ namespace App.Meshing
 
                         ghLoopKeyFrame.Outline = currLasso;
 
-                        ghLoopKeyFrame.VolumeDiffs = volDiffPerPoint;
-                        ghLoopKeyFrame.ClosestWeights = closestLoopToMeshPointsWeights;
-                        ghLoopKeyFrame.RegionMeans = mediumSliceAngle;
-                        ghLoopKeyFrame.AngleRangesNormalized = mediumSliceRangeNormalized;
-                        ghLoopKeyFrame.VolumeRangesNormalized = newLoopVolDiffClosestRangeNormalized;
-                        ghLoopKeyFrame.VolumeRangeMeans = newLosesClosestWeightPerPointC6b;
-                        ghLoopKeyFrame.DistanceMeans = oneOverDissNoSqrt;
-                        ghLoopKeyFrame.Distances = oglLaplaceDistFromOriginalCurFrame;
+                        ghLoopKeyFrame.Values1 = volDiffPerPoint;
+                        ghLoopKeyFrame.Values5 = closestLoopToMeshPointsWeights;
+                        ghLoopKeyFrame.Values14 = mediumSliceAngle;
+                        ghLoopKeyFrame.Values16 = mediumSliceRangeNormalized;
+                        ghLoopKeyFrame.Values18 = newLoopVolDiffClosestRangeNormalized;
+                        ghLoopKeyFrame.Values17 = newLosesClosestWeightPerPointC6b;
+                        ghLoopKeyFrame.Values15 = oneOverDissNoSqrt;
+                        ghLoopKeyFrame.Values19 = oglLaplaceDistFromOriginalCurFrame;
                         oghLoopKeyFramesList.Add(ghLoopKeyFrame);
                     }
                     else
@@ -548,7 +550,7 @@ namespace App.Meshing
                                 meanDists.Add((closestDist[j] + closestDist[j + 1]) / 2);
                             }
                             List<double> normalizedRanges = CurveLib.RescaleLinear(-90, 90, 0, 1, angleRangesForCurrLassoPathPoints);
-                            List<Vector3d> polyLinePointsVec = v.Directions;
+                            List<Vector3d> polyLinePointsVec = v.VentNormals;
                             List<double> angleBetVertNormals = new List<double>();
                             Vector3d referenceNormalVert = new Vector3d(0, 0, 1);
                             foreach (Vector3d normalsPointsOfLineSegment in polyLinePointsVec)
@@ -570,14 +572,14 @@ namespace App.Meshing
                             MeshModel.PolyLineSet meshKeyFrame = new MeshModel.PolyLineSet();
                             meshKeyFrame.Outline = currLasso;
                             meshKeyFrame.Polylines = new List<g4.PolyLine3d> { currLasso };
-                            meshKeyFrame.VolumeDiffs = currLassoVolChanges;
-                            meshKeyFrame.ClosestWeights = cldPolyLineLoopPathPointsWeight;
-                            meshKeyFrame.RegionMeans = meanWeights;
-                            meshKeyFrame.AngleRangesNormalized = normalizedRanges;
-                            meshKeyFrame.VolumeRangesNormalized = corrCenterDistAngleNorm;
-                            meshKeyFrame.VolumeRangeMeans = corrCenterDistAngle;
-                            meshKeyFrame.DistanceMeans = meanDists;
-                            meshKeyFrame.Distances = closestDist;
+                            meshKeyFrame.Values1 = currLassoVolChanges;
+                            meshKeyFrame.Values5 = cldPolyLineLoopPathPointsWeight;
+                            meshKeyFrame.Values14 = meanWeights;
+                            meshKeyFrame.Values16 = normalizedRanges;
+                            meshKeyFrame.Values18 = corrCenterDistAngleNorm;
+                            meshKeyFrame.Values17 = corrCenterDistAngle;
+                            meshKeyFrame.Values15 = meanDists;
+                            meshKeyFrame.Values19 = closestDist;
                             oghLoopKeyFramesList.Add(meshKeyFrame);
                         }
                     }

@@ -40,7 +40,7 @@ namespace App.Meshing
                 if (v > w) (v, w) = (w, v);
                 return (v, w);
             }
-            internal static (int, int) OrderedEdgeKey(int v, int w) {
+            internal static (int, int) EdgeKey(int v, int w) {
                 if (v > w) (v, w) = (w, v);
                 return (v, w);
             }
@@ -57,7 +57,7 @@ namespace App.Meshing
                         var av = w.Indices[at.b];
 
                         if (au < 0 || av < 0) continue;
-                        if (!contourPairsOrig.Contains(OrderedEdgeKey(au, av)))
+                        if (!contourPairsOrig.Contains(EdgeKey(au, av)))
                             continue;
 
                         var aw = at.c;
@@ -89,7 +89,7 @@ namespace App.Meshing
                 if (v < w.Ids.Count) return;
                 w.Ids.AddRange(Enumerable.Repeat(-1, v - w.Ids.Count + 1));
             }
-            internal static (int, int) SortedPair(int v, int w) {
+            internal static (int, int) UndirectedEdgeKey(int v, int w) {
                 if (v > w) (v, w) = (w, v);
                 return (v, w);
             }
@@ -126,7 +126,7 @@ namespace App.Meshing
 
                     if (y < 0 || z < 0) continue;
 
-                    if (false == contourPairsOrig.Contains(SortedPair(y, z)))
+                    if (false == contourPairsOrig.Contains(UndirectedEdgeKey(y, z)))
                         continue;
 
                     int at = x.c;
@@ -214,14 +214,14 @@ namespace App.Meshing
             static GridCell GridCellOf(g4.Vector3d v, ref GridTolerance w) { return new GridCell((int)Math.Floor(v.x / w.Value), (int)Math.Floor(v.y / w.Value), (int)Math.Floor(v.z / w.Value)); }
             public class BoundaryEdge
             {
-                public g4.Vector3d PointA, PointB;
-                public int IndexA, IndexB;
+                public g4.Vector3d StartPoint, EndPoint;
+                public int StartVertex, EndVertex;
             }
             public class EdgeCrossing
             {
-                public double ValueA, ValueB;
-                public g4.Vector3d Point;
-                public int IndexA, IndexB, IndexC, IndexD, IndexE;
+                public double Value, Parameter;
+                public g4.Vector3d Position;
+                public int EdgeId, StartId, EndId, VertexA, VertexB;
             }
             public static class GraphStitching
             {

@@ -505,9 +505,9 @@ namespace App.Meshing
                 if (points == null || points.Count == 0)
                     return Vec3.Zero;
 
-                var x = points.Average(p => p.x);
-                var y = points.Average(p => p.y);
-                var z = points.Average(p => p.z);
+                var x = points.Average(p => p.X);
+                var y = points.Average(p => p.Y);
+                var z = points.Average(p => p.Z);
 
                 return new Vec3(x, y, z);
             }
@@ -775,7 +775,7 @@ namespace App.Meshing
                 ist.Heights.Sort();
                 ist.Results = new ConcurrentBag<TraceData.Graph>();
                 Parallel.For(0, ist.Heights.Count, ist.BuildContours);
-                return ist.Results.OrderBy(graph => graph.Height).ToList();
+                return ist.Results.OrderBy(graph => graph.GetTolerance()).ToList();
             }
         }
     }

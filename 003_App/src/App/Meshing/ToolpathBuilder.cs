@@ -388,7 +388,7 @@ namespace App.Meshing
             foreach (var raft in initialRaft)
                 raftPolyLines.Add(raft.Item1);
 
-            var rafForSerialization = CurveLib.PolylineTools.AverageBoundsPoint(raftPolyLines);
+            var rafForSerialization = CurveLib.PolylineTools.ToRecords(raftPolyLines);
 
 
             return rafForSerialization;
@@ -414,7 +414,7 @@ namespace App.Meshing
             MeshTransforms.Rotate(mesh, new Vector3d(0, 0, 0), rot);
 
             (PolyLine3d stencilTimeLapse1, List<double> progresionalDistances) = CurveLib.PolylineTools.ComputeWeightsFromPolylines(
-                CurveLib.PolylineTools.AverageBoundsPoint(rafJob), true, true, false, false, false, 1, 1);
+                CurveLib.PolylineTools.ToPolylines(rafJob), true, true, false, false, false, 1, 1);
 
             var (lengthsStenciltimeLapse1, maxStencilDistance) = CurveLib.PolylineTools.ScoreSegmentAngles(stencilTimeLapse1);
 
@@ -453,7 +453,7 @@ namespace App.Meshing
         // Creates the brim data for the G-code output from the given layers
         public static TraceData.Sensor BuildBrimData(List<TraceData.Layer> brimJob)
         {
-            var firstBrimJob = CurveLib.PolylineTools.AverageBoundsPoint(brimJob);
+            var firstBrimJob = CurveLib.PolylineTools.ToPolylines(brimJob);
 
             var brimPolygon = new OffsetPolyLines().OffsetCurves(firstBrimJob, 2, 10, true);
             var (brimStencil, brimLengths) = CurveLib.PolylineTools.ComputeWeightsFromPolylines(brimPolygon, true, true, false, false, false, 1, 1);
@@ -645,9 +645,9 @@ namespace App.Meshing
 
         public static void RefineMesh(MeshModel.MeshSession session)
         {
-            var mesh = CurveLib.PolylineTools.PrepareNormalizedMesh(session.Mesh());
+            var mesh = CurveLib.PolylineTools.PrepareNormalizedMesh(session.Mesh);
 
-            session.Mesh(mesh);
+            session.Mesh = mesh;
 
         }
 
@@ -655,11 +655,11 @@ namespace App.Meshing
         {
 
 
-            var (mesh, edgeLengths) = CurveLib.PolylineTools.FillOpenHoles(session.Mesh(), false);
+            var (mesh, edgeLengths) = CurveLib.PolylineTools.FillOpenHoles(session.Mesh, false);
             GeometryExtensions.FlipOrientation(mesh);
             mesh = CurveLib.PolylineTools.PrepareNormalizedMesh(mesh);
 
-            session.Mesh(mesh);
+            session.Mesh = mesh;
             session.SetWeights(edgeLengths);
         }
 
@@ -667,13 +667,13 @@ namespace App.Meshing
         public static void PlanLayerPaths(MeshModel.MeshSession session)
         {
 
-            var mesh = new DMesh3(session.Mesh());
+            var mesh = new DMesh3(session.Mesh);
 
-            Quaterniond rot = session.Rotation();
-            List<double> vertexIndices = new List<double>(session.Weights());
-            List<int> initialDistances = new List<int>(session.Groups());
-            List<int> currentDistances = new List<int>(session.Labels());
-            List<int> listToAdd = new List<int>(session.Seams());
+            Quaterniond rot = session.Rotation;
+            List<double> vertexIndices = new List<double>(session.Weights);
+            List<int> initialDistances = new List<int>(session.Groups);
+            List<int> currentDistances = new List<int>(session.Labels);
+            List<int> listToAdd = new List<int>(session.Seams);
 
 
             List<int> nozzle = new List<int>();
@@ -705,9 +705,9 @@ namespace App.Meshing
                 }
             }
 
-            session.SetRegionLabels(outY);
-            session.SetRegionLoops(outline);
-            session.SetSinkIndex(sinkIndex);
+            session.VentFaceVertices = outY;
+            session.VentFaceDownVertices = outline;
+            session.Mode = sinkIndex;
 
 
             List<List<int>> fixedOutline = [];
@@ -723,33 +723,33 @@ namespace App.Meshing
                     fixedOutline.Add(boundaryLoops[i]);
                     fixedBoundary.Add(boundary[i]);
                     fixedSource.Add((o != 3) ? 1 : 0);
-                    session.SinkFlags().Add(true);
+                    session.TileEdgesPlanar.Add(true);
                 }
             }
-            session.SetSinkLoops(fixedOutline);
-            session.SetSinkBoundaries(fixedBoundary);
-            session.SetSinkTypes(fixedSource);
+            session.TileVertexVertices = fixedOutline;
+            session.DisjointSetPolylines = fixedBoundary;
+            session.DisjointSetData = fixedSource;
 
 
-            session.SetDistances(new List<double>());
-            session.SetGroups(new List<int>());
+            session.Distances = new List<double>();
+            session.CardOriginalIndices = new List<int>();
 
 
 
-            for (var i = 0; i < session.RegionTypes().Count; i++)
+            for (var i = 0; i < session.DisjointSetData.Count; i++)
             {
-                var value = session.RegionTypes()[i];
-                var item = session.RegionVertices()[i];
+                var value = session.DisjointSetData[i];
+                var item = session.TileVertexVertices[i];
 
                 if (value == 0 || value == 1)
                 {
                     if (item is not null)
                     {
-                        session.SinkVertices().Add(item);
+                        session.TileFaceVertices.Add(item);
 
                         if (item.Count > 1)
                         {
-                            session.FixedVertices().AddRange(item);
+                            session.CardOriginalIndices.AddRange(item);
                         }
 
                     }
@@ -759,7 +759,7 @@ namespace App.Meshing
 
 
 
-            var boundaryPointer = session.NativeHandle();
+            var boundaryPointer = session.NativeHandle;
             if (boundaryPointer == IntPtr.Zero)
             {
                 throw new Exception(StringTable.CachedText168());
@@ -777,12 +777,12 @@ namespace App.Meshing
 
             List<Vector3d> sinkPoints = CurveLib.PolylineTools.NormalizeWeights(CurveLib.PolylineTools.RescaleVertexNormals(mesh, fnocGridPlan, vertexIndices, 1));
 
-            session.SetLoops(boundaryLoops);
-            session.SetGridPoints(localizationGridPlan);
-            session.SetSinkIndices(sinkIndexes);
-            session.SetSourceIndices(sourceIndexes);
-            session.SetRealSources(realSourceVertices);
-            session.SetSinkPoints(sinkPoints);
+            session.Loops = boundaryLoops;
+            session.Normals = localizationGridPlan;
+            session.Groups = sinkIndexes;
+            session.Labels = sourceIndexes;
+            session.Seams = realSourceVertices;
+            session.VentNormals = sinkPoints;
 
         }
 
@@ -790,10 +790,10 @@ namespace App.Meshing
         public static void ComputeLayerHeights(MeshModel.MeshSession session, MeshModel.Options options)
         {
 
-            var mesh = new DMesh3(session.Mesh());
+            var mesh = new DMesh3(session.Mesh);
 
-            Quaterniond rot = session.Rotation();
-            List<Vector3d> soutsInput = new List<Vector3d>(session.SinkPoints());
+            Quaterniond rot = session.Rotation;
+            List<Vector3d> soutsInput = new List<Vector3d>(session.VentNormals);
 
             if (mesh.VertexCount == 0)
             {
@@ -804,7 +804,7 @@ namespace App.Meshing
 
             double maxSource = 0;
 
-            if (session.Loops().Count == 0 || session.Mode() == -1)
+            if (session.Loops.Count == 0 || session.Mode == -1)
             {
                 // Pick a random source vertex if there is no outline
                 List<int> sourceIndices = new List<int>();
@@ -812,7 +812,7 @@ namespace App.Meshing
                 Random rand = new Random();
                 sourceIndices.Add(rand.Next(0, mesh.VertexCount));
 
-                maxSource = MeshSolver.ComputeNormalizedFieldExcept(session.NativeHandle(), sourceIndices).Max();
+                maxSource = MeshSolver.ComputeNormalizedFieldExcept(session.NativeHandle, sourceIndices).Max();
             }
             else
             {
@@ -821,9 +821,9 @@ namespace App.Meshing
                 var GreatestMaxSource = 0.0d;
 
                 // Iterate through the outlines
-                for (var i = 0; i < session.RegionLabels().Count; i++)
+                for (var i = 0; i < session.VentFaceVertices.Count; i++)
                 {
-                    var currentOutline = session.RegionLabels()[i];
+                    var currentOutline = session.VentFaceVertices[i];
 
                     //Does the boundary have a sink?
                     var isSink = currentOutline[0] == 3 || currentOutline[0] == 4;
@@ -831,7 +831,7 @@ namespace App.Meshing
 
                     if (!hasSink || isSink)
                     {
-                        var indexSource = MeshSolver.ComputeNormalizedFieldExcept(session.NativeHandle(), session.Loops()[i]);
+                        var indexSource = MeshSolver.ComputeNormalizedFieldExcept(session.NativeHandle, session.Loops[i]);
                         var maxSourceCurrentOutline = indexSource.Max();
 
                         if (isSink)
@@ -851,25 +851,25 @@ namespace App.Meshing
 
 
 
-            session.SetMaxSource(maxSource);
+            session.Ratio = maxSource;
 
-            session.ResetState();
-            session.ResetCache();
+            _ = session.Saturation;
+            _ = session.Tolerance;
 
             List<double> linearAmplified = MeshSolver.ClassifyMeshRegions(mesh, soutsInput, true).Item1;
 
 
             var lengthsAmplified = new List<double>(linearAmplified);
 
-            for (var i = 0; i < session.RegionTypes().Count; i++)
+            for (var i = 0; i < session.DisjointSetData.Count; i++)
             {
-                if (session.SinkFlags()[i])
+                if (session.TileEdgesPlanar[i])
                 {
-                    var value = session.RegionTypes()[i];
+                    var value = session.DisjointSetData[i];
 
                     if (value == 0 || value == 1 || value == 3)
                     {
-                        var item = session.SinkVertices()[i];
+                        var item = session.TileFaceVertices[i];
 
                         if (item is not null && item.Count != 0)
                         {
@@ -894,13 +894,13 @@ namespace App.Meshing
                 }
             }
 
-            List<int> sinksIndices = session.SinkVertices()
+            List<int> sinksIndices = session.TileFaceVertices
                 .SelectMany(i => i)
                 .Distinct()
                 .ToList();
 
 
-            session.SetGroups(sinksIndices);
+            session.CardOriginalIndices = sinksIndices;
 
 
 
@@ -921,20 +921,20 @@ namespace App.Meshing
             var setMaxHeat = CurveLib.NormalizeMinMax(0, XYZDifference, geodesicDistances);
 
 
-            session.SetHeatField(setMaxHeat);
-            session.SetHeatValues(heatValues);
+            session.Distances = setMaxHeat;
+            session.MaskData = heatValues;
 
-            session.SetGroups(sinksIndices);
-            session.SetMaxHeat(maxHeat);
+            session.CardOriginalIndices = sinksIndices;
+            session.Threshold = maxHeat;
         }
 
 
         public static (int, List<double>) ComputeLayerCount(MeshModel.MeshSession session, double scale = 1)
         {
-            var field = new List<double>(session.HeatField());
+            var field = new List<double>(session.Distances);
             var levels = new List<double>();
 
-            double layerCount = session.HeatField().Max() - session.HeatField().Min() + 1;
+            double layerCount = session.Distances.Max() - session.Distances.Min() + 1;
             double minValue = field.Min();
             double step = (field.Max() - minValue) / (layerCount - 1);
 
@@ -949,13 +949,13 @@ namespace App.Meshing
 
         public static List<TraceData.Graph> BuildPathSegments(MeshModel.MeshSession session, MeshModel.Options options)
         {
-            var mesh = new DMesh3(session.Mesh());
-            Quaterniond rot = session.Rotation();
-            var field = new List<double>(session.HeatField());
+            var mesh = new DMesh3(session.Mesh);
+            Quaterniond rot = session.Rotation;
+            var field = new List<double>(session.Distances);
 
             MeshTransforms.Rotate(mesh, new Vector3d(), rot);
 
-            var (layerCount, _) = ComputeLayerCount(session, options.LayerScale);
+            var (layerCount, _) = ComputeLayerCount(session, options.Scale);
 
             return CurveLib.PolylineTools.SampleSurfacePoints(mesh, field, layerCount, false, 0.05, true, true);
         }
@@ -963,13 +963,13 @@ namespace App.Meshing
 
         public static void AssignLayerPaths(MeshModel.MeshSession session, MeshModel.PolyLineSet layer, MeshModel.Options options)
         {
-            var mesh = new DMesh3(session.Mesh());
-            Quaterniond rot = session.Rotation();
-            var field = new List<double>(session.HeatField());
+            var mesh = new DMesh3(session.Mesh);
+            Quaterniond rot = session.Rotation;
+            var field = new List<double>(session.Distances);
 
             MeshTransforms.Rotate(mesh, new Vector3d(), rot);
 
-            var (layerCount, _) = ComputeLayerCount(session, options.LayerScale);
+            var (layerCount, _) = ComputeLayerCount(session, options.Scale);
 
             var sections = CurveLib.PolylineTools.SimplifyAll(CurveLib.PolylineTools.OrientAndAlign(
                 CurveLib.PolylineTools.ExtractIsoPolylinesParallel(mesh, field, layerCount, false, 0.05, true),
@@ -982,19 +982,19 @@ namespace App.Meshing
                 polylines.Add(section.Item1);
             }
 
-            layer.SetPolylines(polylines);
+            layer.Polylines = polylines;
         }
 
 
         public static void ComputeLayerProfile(MeshModel.MeshSession session, MeshModel.PolyLineSet layer)
         {
-            var mesh = new DMesh3(session.Mesh());
-            var weights = new List<double>(session.Weights());
-            Quaterniond rot = session.Rotation();
+            var mesh = new DMesh3(session.Mesh);
+            var weights = new List<double>(session.Weights);
+            Quaterniond rot = session.Rotation;
 
             MeshTransforms.Rotate(mesh, new Vector3d(), rot);
 
-            var (polyline, segmentLengths) = CurveLib.PolylineTools.ComputeWeightsFromPolylines(layer.Polylines(), true, true, false, false, false, 1, 1);
+            var (polyline, segmentLengths) = CurveLib.PolylineTools.ComputeWeightsFromPolylines(layer.Polylines, true, true, false, false, false, 1, 1);
 
             var (interpolated, gains, baselines) = CurveLib.PolylineTools.InterpolateVertexValues(mesh, weights, polyline, segmentLengths);
 
@@ -1008,20 +1008,20 @@ namespace App.Meshing
                 baselineMidpoints.Add((baselines[i] + baselines[i + 1]) / 2);
             }
 
-            layer.SetOutline(polyline);
-            layer.SetLengths(segmentLengths);
-            layer.SetRates(gains);
-            layer.SetChannel7(weightMidpoints);
-            layer.SetChannel8(baselineMidpoints);
-            layer.SetWeights(baselines);
-            layer.SetTotal(total);
+            layer.Outline = polyline;
+            layer.Values1 = segmentLengths;
+            layer.Values5 = gains;
+            layer.Values14 = weightMidpoints;
+            layer.Values15 = baselineMidpoints;
+            layer.Values19 = baselines;
+            layer.Scale = total;
         }
 
 
         //Build the brim around the given layer
         public static MeshModel.PolyLineSet OffsetLayer(MeshModel.PolyLineSet layer)
         {
-            var polylines = layer.Polylines();
+            var polylines = layer.Polylines;
 
             OffsetPolyLines makeBrim = new OffsetPolyLines();
 
@@ -1062,14 +1062,14 @@ namespace App.Meshing
             }
 
             var brimBPD = new MeshModel.PolyLineSet();
-            brimBPD.SetRates(progressiveHeat);
-            brimBPD.SetOutline(brimOutline);
-            brimBPD.SetPolylines(offsets);
-            brimBPD.SetLengths(segmentLengths);
-            brimBPD.SetWidths(widths);
-            brimBPD.SetChannel7(weightMidpoints);
-            brimBPD.SetChannel8(inverseMidpoints);
-            brimBPD.SetWeights(inverseLengths);
+            brimBPD.Values5 = progressiveHeat;
+            brimBPD.Outline = brimOutline;
+            brimBPD.Polylines = offsets;
+            brimBPD.Values1 = segmentLengths;
+            brimBPD.Values2 = widths;
+            brimBPD.Values14 = weightMidpoints;
+            brimBPD.Values15 = inverseMidpoints;
+            brimBPD.Values19 = inverseLengths;
 
             return brimBPD;
         }
@@ -1077,11 +1077,11 @@ namespace App.Meshing
 
         public static MeshModel.PolyLineSet CreateStartLayer(MeshModel.MeshSession session, MeshModel.PolyLineSet outline)
         {
-            var mesh = new DMesh3(session.Mesh());
+            var mesh = new DMesh3(session.Mesh);
 
-            var hots = new List<double>(session.Weights());
+            var hots = new List<double>(session.Weights);
 
-            List<int> faults = new List<int>(session.Groups());
+            List<int> faults = new List<int>(session.Groups);
 
 
 
@@ -1096,7 +1096,7 @@ namespace App.Meshing
             if (faults.Count != 0)
             {
 
-                var dSer = outline.Polylines().Last();
+                var dSer = outline.Polylines.Last();
 
                 var sost = faults[0];
 
@@ -1146,12 +1146,12 @@ namespace App.Meshing
 
 
             MeshModel.PolyLineSet brimBPD = new MeshModel.PolyLineSet();
-            brimBPD.SetRates(fretis);
-            brimBPD.SetOutline(stintyVort);
-            brimBPD.SetLengths(steres);
-            brimBPD.SetChannel7(reques);
-            brimBPD.SetWeights(hersd1);
-            brimBPD.SetChannel8(hers);
+            brimBPD.Values5 = fretis;
+            brimBPD.Outline = stintyVort;
+            brimBPD.Values1 = steres;
+            brimBPD.Values14 = reques;
+            brimBPD.Values19 = hersd1;
+            brimBPD.Values15 = hers;
             return brimBPD;
         }
 
@@ -1159,20 +1159,20 @@ namespace App.Meshing
 
         public static (string thermalGrid, TraceData.Tile toolheadMovements) GenerateLayerGcode(List<MeshModel.PolyLineSet> cords, GCodeGenerator.PrintStrategy currentAxisPositions, MeshModel.Tuning tuning)
         {
-            var firstColumns = cords.Select(b => b.Channel3()).ToList();
-            var secondColumns = cords.Select(b => b.Channel4()).ToList();
-            var thirdColumns = cords.Select(b => b.Channel5()).ToList();
-            var fourthColumns = cords.Select(b => b.Channel6()).ToList();
-            var midpoints = cords.Select(b => b.Channel7()).ToList();
-            var weights = cords.Select(b => b.Channel9()).ToList();
-            var outsData = cords.Select(b => b.Outline()).ToList();
+            var firstColumns = cords.Select(b => b.Values8).ToList();
+            var secondColumns = cords.Select(b => b.Values9).ToList();
+            var thirdColumns = cords.Select(b => b.Values10).ToList();
+            var fourthColumns = cords.Select(b => b.Values11).ToList();
+            var midpoints = cords.Select(b => b.Values12).ToList();
+            var weights = cords.Select(b => b.Values5).ToList();
+            var outsData = cords.Select(b => b.Outline).ToList();
 
-            double layerLength = tuning.LayerLength();
-            double materialVolume = tuning.MaterialVolume();
-            double materialArea = tuning.MaterialArea();
-            double contactPoints = tuning.ContactPoints();
-            double shapeOffset = tuning.ShapeOffset();
-            double zHopHeight = tuning.ZHopHeight();
+            double layerLength = tuning.Primary;
+            double materialVolume = tuning.Secondary;
+            double materialArea = tuning.FactorA;
+            double contactPoints = tuning.FactorB;
+            double shapeOffset = tuning.FactorC;
+            double zHopHeight = tuning.FactorD;
 
 
             var dictatesOrderedPolyData = new List<List<List<double>>>();
@@ -1228,12 +1228,12 @@ namespace App.Meshing
 
         public static void SetLayerFills(MeshModel.MeshSession session)
         {
-            var mesh = session.Mesh();
+            var mesh = session.Mesh;
 
             List<double> field;
-            if (session.HeatField() != null)
+            if (session.Distances != null)
             {
-                field = session.HeatField();
+                field = session.Distances;
             }
             else
             {
@@ -1241,7 +1241,7 @@ namespace App.Meshing
             }
 
             var markers = MeshSolver.BuildWeightedIndices(mesh, field);
-            session.SetMarkers(markers);
+            session.Markers = markers;
         }
 
 

@@ -22,7 +22,7 @@ namespace App.Meshing;
 
             List<Vector3d> constrainedDirections = new List<Vector3d>();
             List<Vector3d> dirMonDirections = new List<Vector3d>();
-            model.DirectionFaces = new List<int>();
+            model.Holes = new List<int>();
             if (allAmbigouos && !useGaussian) {
                 // if all triangles are ambigouos (i.e., no faulty triangles detected),
                 // the area-weighted average direction is smoothed over all triangles.
@@ -30,7 +30,7 @@ namespace App.Meshing;
                 List<Vector3d> smoothed = ComputeSmoothDirections(model, colorCoding);
                 constrainedDirections = new List<Vector3d>(NormalizeByArea(model, smoothed));
 
-                model.DirectionFaces = Enumerable.Range(0, constrainedDirections.Count).ToList();
+                model.Holes = Enumerable.Range(0, constrainedDirections.Count).ToList();
 
             } else {
                 // if some triangles are faulty, we start from the smoothed directions of these triangles.
@@ -66,7 +66,7 @@ namespace App.Meshing;
                 }
             }
 
-            model.DirectionVectors = constrainedDirections;
+            model.VentNormals = constrainedDirections;
         }
 
 
@@ -94,7 +94,7 @@ namespace App.Meshing;
 
             List<Vector3d> smoothed = SmoothVectors(mesh, flipped, stillAligned);
             List<int> steep = FindTrianglesAboveAngle(mesh, angleThreshold, smoothed);
-            List<int> seeded = model.SeedTriangles.SelectMany(tris => tris).ToList();
+            List<int> seeded = model.DisjointSetPolylines.SelectMany(tris => tris).ToList();
             steep = steep.Where(tid => !seeded.Contains(tid)).ToList();
             List<Vector3d> resmoothed = SmoothVectors(mesh, smoothed, steep);
             touchedFaces.UnionWith(steep);
@@ -109,8 +109,8 @@ namespace App.Meshing;
             List<Vector3d> result = NormalizeByArea(model, finalDirections);
 
             touchedFaces.ExceptWith(pinnedFaces);
-            model.DirectionFaces = pinnedFaces.ToList();
-            model.RefinedFaces = touchedFaces.ToList();
+            model.Holes = pinnedFaces.ToList();
+            model.VentUpWedgeVertices = touchedFaces.ToList();
             return result;
         }
 
@@ -122,11 +122,11 @@ namespace App.Meshing;
         /// <param name="directions"></param>
         /// <returns></returns>
         public static List<Vector3d> ComputeSmoothDirections(MeshModel.MeshSession model, List<Vector3d> directions) {
-            double radius = model.SeedRadius;
+            double radius = model.Spacing;
             var mesh = new DMesh3(model.Mesh, false, true, true, true);
             var loopVertices = new HashSet<int>(model.Loops.SelectMany(loop => loop));
             var (_, vertexTriangles, _, _, _) = MeshSolver.ExtractAdjacencyLists(mesh);
-            List<Vector3d> trianglePoints = CurveLib.PolylineTools.AreaWeightedVertexScalars(mesh, mesh.TriangleIndices().ToList());
+            List<Vector3d> trianglePoints = CurveLib.PolylineTools.GetTriangleCentroids(mesh, mesh.TriangleIndices().ToList());
             Vector3d[] vertices = mesh.Vertices().ToArray();
             var result = new List<Vector3d>(directions);
 
@@ -143,9 +143,9 @@ namespace App.Meshing;
             int added = 0;
             if (middleVertices.Count > 0 || startVertices.Count > 0) {
                 foreach (int seed in middleVertices) {
-                    bool known = model.SeedKinds
-                        .Select((kind, idx) => new Pair<int, int>(kind, model.SeedVertices[idx].FirstOrDefault()))
-                        .Any(pair => pair.First == 0 && pair.Second == seed);
+                    bool known = model.DisjointSetData
+                        .Select((kind, idx) => new Twin<int, int>(kind, model.TileVertexVertices[idx].FirstOrDefault()))
+                        .Any(pair => pair.First() == 0 && pair.Second() == seed);
                     if (known) continue;
 
                     added++;
@@ -169,21 +169,21 @@ namespace App.Meshing;
                         seedDirections.Add(dir);
                     }
 
-                    model.SeedOnLoop.Add(loopVertices.Contains(seed));
-                    model.SeedTriangles.Add(seedTriangles);
-                    model.SeedKinds.Add(0);
-                    model.SeedDirections.Add(seedDirections);
-                    model.SeedVertices.Add(new List<int> { seed });
-                    model.SeedNeighborhoods.Add(neighborhood);
-                    model.SeedRadii.Add(radius);
-                    model.SeedFlags.Add(false);
-                    model.SeedExtraVertices.Add(new List<int>());
+                    model.TileEdgesPlanar.Add(loopVertices.Contains(seed));
+                    model.DisjointSetPolylines.Add(seedTriangles);
+                    model.DisjointSetData.Add(0);
+                    model.Tiles.Add(seedDirections);
+                    model.TileVertexVertices.Add(new List<int> { seed });
+                    model.TileFaceVertices.Add(neighborhood);
+                    model.TileAreas.Add(radius);
+                    model.TileVerticesPlanar.Add(false);
+                    model.TileEdgeVertices.Add(new List<int>());
                 }
 
                 foreach (int seed in startVertices) {
-                    bool known = model.SeedKinds
-                        .Select((kind, idx) => new Pair<int, int>(kind, model.SeedVertices[idx].FirstOrDefault()))
-                        .Any(pair => pair.First == 1 && pair.Second == seed);
+                    bool known = model.DisjointSetData
+                        .Select((kind, idx) => new Twin<int, int>(kind, model.TileVertexVertices[idx].FirstOrDefault()))
+                        .Any(pair => pair.First() == 1 && pair.Second() == seed);
                     if (known) continue;
 
                     added++;
@@ -207,24 +207,24 @@ namespace App.Meshing;
                         seedDirections.Add(dir);
                     }
 
-                    model.SeedOnLoop.Add(loopVertices.Contains(seed));
-                    model.SeedTriangles.Add(seedTriangles);
-                    model.SeedKinds.Add(1);
-                    model.SeedDirections.Add(seedDirections);
-                    model.SeedVertices.Add(new List<int> { seed });
-                    model.SeedNeighborhoods.Add(neighborhood);
-                    model.SeedRadii.Add(radius);
-                    model.SeedFlags.Add(false);
-                    model.SeedExtraVertices.Add(new List<int>());
+                    model.TileEdgesPlanar.Add(loopVertices.Contains(seed));
+                    model.DisjointSetPolylines.Add(seedTriangles);
+                    model.DisjointSetData.Add(1);
+                    model.Tiles.Add(seedDirections);
+                    model.TileVertexVertices.Add(new List<int> { seed });
+                    model.TileFaceVertices.Add(neighborhood);
+                    model.TileAreas.Add(radius);
+                    model.TileVerticesPlanar.Add(false);
+                    model.TileEdgeVertices.Add(new List<int>());
                 }
 
                 if (added > 0) {
                     var allDirections = new List<Vector3d>();
                     var allTriangles = new List<int>();
                     var weights = new List<double>();
-                    for (int s = 0; s < model.SeedTriangles.Count; s++) {
-                        List<int> tris = model.SeedTriangles[s];
-                        List<Vector3d> dirs = model.SeedDirections[s];
+                    for (int s = 0; s < model.DisjointSetPolylines.Count; s++) {
+                        List<int> tris = model.DisjointSetPolylines[s];
+                        List<Vector3d> dirs = model.Tiles[s];
                         if (tris.Count != dirs.Count) {
                             throw new InvalidOperationException(
                                 $"{StringTable.CachedText189()}{s}{StringTable.CachedText190()}{tris.Count}{StringTable.CachedText191()}{StringTable.CachedText192()}{s}{StringTable.CachedText190()}{dirs.Count}{StringTable.CachedText193()}");
@@ -239,15 +239,15 @@ namespace App.Meshing;
             }
 
             foreach (int seed in endVertices) {
-                model.SeedOnLoop.Add(loopVertices.Contains(seed));
-                model.SeedTriangles.Add(new List<int>());
-                model.SeedKinds.Add(4);
-                model.SeedDirections.Add(new List<Vector3d>());
-                model.SeedVertices.Add(new List<int> { seed });
-                model.SeedNeighborhoods.Add(new List<int>());
-                model.SeedRadii.Add(radius);
-                model.SeedFlags.Add(false);
-                model.SeedExtraVertices.Add(new List<int>());
+                model.TileEdgesPlanar.Add(loopVertices.Contains(seed));
+                model.DisjointSetPolylines.Add(new List<int>());
+                model.DisjointSetData.Add(4);
+                model.Tiles.Add(new List<Vector3d>());
+                model.TileVertexVertices.Add(new List<int> { seed });
+                model.TileFaceVertices.Add(new List<int>());
+                model.TileAreas.Add(radius);
+                model.TileVerticesPlanar.Add(false);
+                model.TileEdgeVertices.Add(new List<int>());
             }
 
             return result;
@@ -602,15 +602,15 @@ namespace App.Meshing;
         /// <param name="model"></param>
         public static void RemoveDuplicateLayers(MeshModel.MeshSession model) {
             var duplicates = new HashSet<int>();
-            for (int first = 0; first < model.SeedVertices.Count; first++) {
-                for (int second = first + 1; second < model.SeedVertices.Count; second++) {
-                    List<int> firstVertices = model.SeedVertices[first];
-                    List<int> secondVertices = model.SeedVertices[second];
+            for (int first = 0; first < model.TileVertexVertices.Count; first++) {
+                for (int second = first + 1; second < model.TileVertexVertices.Count; second++) {
+                    List<int> firstVertices = model.TileVertexVertices[first];
+                    List<int> secondVertices = model.TileVertexVertices[second];
                     bool firstSingle = firstVertices != null && firstVertices.Count == 1;
                     bool secondSingle = secondVertices != null && secondVertices.Count == 1;
                     if (firstSingle && secondSingle) {
                         bool sameVertex = firstVertices[0] == secondVertices[0];
-                        bool sameKind = model.SeedKinds[first] == model.SeedKinds[second];
+                        bool sameKind = model.DisjointSetData[first] == model.DisjointSetData[second];
                         if (sameVertex & sameKind) {
                             duplicates.Add(second);
                         }
@@ -623,15 +623,15 @@ namespace App.Meshing;
             }
 
             foreach (int idx in duplicates.OrderByDescending(idx => idx)) {
-                model.SeedKinds.RemoveAt(idx);
-                model.SeedTriangles.RemoveAt(idx);
-                model.SeedDirections.RemoveAt(idx);
-                model.SeedVertices.RemoveAt(idx);
-                model.SeedNeighborhoods.RemoveAt(idx);
-                model.SeedExtraVertices.RemoveAt(idx);
-                model.SeedOnLoop.RemoveAt(idx);
-                model.SeedFlags.RemoveAt(idx);
-                model.SeedRadii.RemoveAt(idx);
+                model.DisjointSetData.RemoveAt(idx);
+                model.DisjointSetPolylines.RemoveAt(idx);
+                model.Tiles.RemoveAt(idx);
+                model.TileVertexVertices.RemoveAt(idx);
+                model.TileFaceVertices.RemoveAt(idx);
+                model.TileEdgeVertices.RemoveAt(idx);
+                model.TileEdgesPlanar.RemoveAt(idx);
+                model.TileVerticesPlanar.RemoveAt(idx);
+                model.TileAreas.RemoveAt(idx);
             }
         }
 
@@ -641,12 +641,12 @@ namespace App.Meshing;
         /// </summary>
         /// <param name="model"></param>
         public static void RemoveSharedVertices(MeshModel.MeshSession model) {
-            for (int first = 0; first < model.SeedExtraVertices.Count; first++) {
-                for (int second = first + 1; second < model.SeedExtraVertices.Count; second++) {
-                    List<int> shared = model.SeedExtraVertices[first].Intersect(model.SeedExtraVertices[second]).ToList();
+            for (int first = 0; first < model.TileEdgeVertices.Count; first++) {
+                for (int second = first + 1; second < model.TileEdgeVertices.Count; second++) {
+                    List<int> shared = model.TileEdgeVertices[first].Intersect(model.TileEdgeVertices[second]).ToList();
                     if (shared.Count > 0) {
-                        model.SeedExtraVertices[first] = model.SeedExtraVertices[first].Except(shared).ToList();
-                        model.SeedExtraVertices[second] = model.SeedExtraVertices[second].Except(shared).ToList();
+                        model.TileEdgeVertices[first] = model.TileEdgeVertices[first].Except(shared).ToList();
+                        model.TileEdgeVertices[second] = model.TileEdgeVertices[second].Except(shared).ToList();
                     }
                 }
             }
@@ -662,7 +662,7 @@ namespace App.Meshing;
                 throw new ArgumentNullException(StringTable.CachedText194());
             }
 
-            model.DistinctVertices = model.SeedExtraVertices
+            model.CardOriginalIndices = model.TileEdgeVertices
                 .SelectMany(vids => vids ?? Enumerable.Empty<int>())
                 .Distinct()
                 .ToList();
@@ -676,17 +676,17 @@ namespace App.Meshing;
         public static void TrimBoundaryTriangles(MeshModel.MeshSession model) {
             var mesh = new DMesh3(model.Mesh, false, true, true, true);
             var toRemove = new Dictionary<int, HashSet<int>>();
-            for (int s = 0; s < model.SeedTriangles.Count; s++) {
+            for (int s = 0; s < model.DisjointSetPolylines.Count; s++) {
                 toRemove[s] = new HashSet<int>();
             }
 
-            for (int first = 0; first < model.SeedTriangles.Count; first++) {
-                for (int second = first + 1; second < model.SeedTriangles.Count; second++) {
-                    List<int> shared = model.SeedTriangles[first].Intersect(model.SeedTriangles[second]).ToList();
+            for (int first = 0; first < model.DisjointSetPolylines.Count; first++) {
+                for (int second = first + 1; second < model.DisjointSetPolylines.Count; second++) {
+                    List<int> shared = model.DisjointSetPolylines[first].Intersect(model.DisjointSetPolylines[second]).ToList();
                     if (shared.Count == 0) continue;
 
-                    var firstVertices = new HashSet<int>(model.SeedVertices[first]);
-                    var secondVertices = new HashSet<int>(model.SeedVertices[second]);
+                    var firstVertices = new HashSet<int>(model.TileVertexVertices[first]);
+                    var secondVertices = new HashSet<int>(model.TileVertexVertices[second]);
 
                     foreach (int tid in shared) {
                         Index3i tri = mesh.GetTriangle(tid);
@@ -715,20 +715,20 @@ namespace App.Meshing;
                 }
             }
 
-            for (int s = 0; s < model.SeedTriangles.Count; s++) {
+            for (int s = 0; s < model.DisjointSetPolylines.Count; s++) {
                 if (toRemove[s].Count == 0) continue;
 
                 var keptTriangles = new List<int>();
                 var keptDirections = new List<Vector3d>();
-                for (int k = 0; k < model.SeedTriangles[s].Count; k++) {
-                    int tid = model.SeedTriangles[s][k];
+                for (int k = 0; k < model.DisjointSetPolylines[s].Count; k++) {
+                    int tid = model.DisjointSetPolylines[s][k];
                     if (!toRemove[s].Contains(tid)) {
                         keptTriangles.Add(tid);
-                        keptDirections.Add(model.SeedDirections[s][k]);
+                        keptDirections.Add(model.Tiles[s][k]);
                     }
                 }
-                model.SeedTriangles[s] = keptTriangles;
-                model.SeedDirections[s] = keptDirections;
+                model.DisjointSetPolylines[s] = keptTriangles;
+                model.Tiles[s] = keptDirections;
             }
         }
 
@@ -744,9 +744,9 @@ namespace App.Meshing;
             var triangleIds = new List<int>();
             var weights = new List<double>();
 
-            for (int s = 0; s < model.SeedTriangles.Count; s++) {
-                List<int> tris = model.SeedTriangles[s];
-                List<Vector3d> dirs = model.SeedDirections[s];
+            for (int s = 0; s < model.DisjointSetPolylines.Count; s++) {
+                List<int> tris = model.DisjointSetPolylines[s];
+                List<Vector3d> dirs = model.Tiles[s];
                 if (tris.Count != dirs.Count) {
                     throw new InvalidOperationException(
                         $"{StringTable.CachedText189()}{s}{StringTable.CachedText190()}{tris.Count}{StringTable.CachedText191()}{StringTable.CachedText192()}{s}{StringTable.CachedText190()}{dirs.Count}{StringTable.CachedText193()}");

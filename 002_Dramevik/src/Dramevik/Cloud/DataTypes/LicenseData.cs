@@ -36,7 +36,8 @@ namespace Dramevik.Cloud.DataTypes
         {
             Commercial,
             NonCommercial,
-            None
+            None,
+            SelfHostedBasic
         }
     }
 
