@@ -589,8 +589,8 @@ namespace Grasshopper.Kernel
 
         public int AddNumberParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
         public int AddNumberParameter(string name, string nick, string description, GH_ParamAccess access, double defaultValue) => Add(name, nick, description, access, defaultValue);
-        public int AddIntegerParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
-        public int AddIntegerParameter(string name, string nick, string description, GH_ParamAccess access, int defaultValue) => Add(name, nick, description, access, defaultValue);
+        public int AddIntegerParameter(string name, string nick, string description, GH_ParamAccess access) => AddParameter(new Parameters.Param_Integer { Name = name, NickName = nick, Description = description, Access = access });
+        public int AddIntegerParameter(string name, string nick, string description, GH_ParamAccess access, int defaultValue) => AddParameter(new Parameters.Param_Integer { Name = name, NickName = nick, Description = description, Access = access, Default = defaultValue });
         public int AddTextParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
         public int AddTextParameter(string name, string nick, string description, GH_ParamAccess access, string defaultValue) => Add(name, nick, description, access, defaultValue);
         public int AddBooleanParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);

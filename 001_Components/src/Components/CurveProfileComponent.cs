@@ -88,7 +88,7 @@ public class CurveProfileComponent : LicensedComponent
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString214()}{num1}{StringTable.GetString488()}");
               return;
             }
-            if (inputDramevikPoly.b() == null || inputDramevikPoly.b().Count != inputDramevikPoly.a().VertexCount)
+            if (inputDramevikPoly.d() == null || inputDramevikPoly.d().Count != inputDramevikPoly.a().VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString490()}");
               return;
@@ -109,7 +109,7 @@ public class CurveProfileComponent : LicensedComponent
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString493()}");
               return;
             }
-            if (inputDramevikPoly.d() != null && inputDramevikPoly.d().Count > 0 && inputDramevikPoly.d().Count != count1)
+            if (inputDramevikPoly.b() != null && inputDramevikPoly.b().Count > 0 && inputDramevikPoly.b().Count != count1)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString494()}");
               return;
@@ -122,12 +122,12 @@ public class CurveProfileComponent : LicensedComponent
             }
             polyList.Add(inputDramevikPoly.O());
             curveList.Add(CurveConverter.PolylineToCurve(inputDramevikPoly.a()));
-            weightLists.Add(new List<double>((IEnumerable<double>) inputDramevikPoly.b()));
+            weightLists.Add(new List<double>((IEnumerable<double>) inputDramevikPoly.d()));
             overrideLists.Add(inputDramevikPoly.D() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.D()) : new List<double>());
             startFractionLists.Add(inputDramevikPoly.E() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.E()) : new List<double>());
             scaleFactorLists.Add(inputDramevikPoly.h() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.h()) : new List<double>());
             offsetLists.Add(inputDramevikPoly.e() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.e()) : new List<double>());
-            segmentFactorLists.Add(inputDramevikPoly.d() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.d()) : new List<double>());
+            segmentFactorLists.Add(inputDramevikPoly.b() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.b()) : new List<double>());
             firstChannelLists.Add(inputDramevikPoly.F() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.F()) : new List<double>());
             secondChannelLists.Add(inputDramevikPoly.f() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.f()) : new List<double>());
             thirdChannelLists.Add(inputDramevikPoly.G() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.G()) : new List<double>());
@@ -241,12 +241,12 @@ public class CurveProfileComponent : LicensedComponent
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Warning, $"{StringTable.GetString489()}{num1}{StringTable.GetString504()}");
               if (!flag2 & hasLabels)
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Warning, $"{StringTable.GetString489()}{num1}{StringTable.GetString505()}");
-              if (amVar.b() == null || amVar.b().Count != vertices.Count)
+              if (amVar.d() == null || amVar.d().Count != vertices.Count)
               {
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, StringTable.GetString506());
                 return;
               }
-              List<double> flrList = new List<double>((IEnumerable<double>) amVar.b());
+              List<double> flrList = new List<double>((IEnumerable<double>) amVar.d());
               List<double> ddflList = !flag1 ? (List<double>) null : new List<double>((IEnumerable<double>) amVar.D());
               List<double> csfractList = (List<double>) null;
               if (amVar.E() != null && amVar.E().Count == vertices.Count)
@@ -283,9 +283,9 @@ public class CurveProfileComponent : LicensedComponent
                   esFractList = new List<double>((IEnumerable<double>) lockeEsFracs);
               }
               List<double> nsFFactors = (List<double>) null;
-              if (amVar.d() != null && amVar.d().Count == count4)
+              if (amVar.b() != null && amVar.b().Count == count4)
               {
-                nsFFactors = new List<double>((IEnumerable<double>) amVar.d());
+                nsFFactors = new List<double>((IEnumerable<double>) amVar.b());
               }
               else
               {
@@ -460,7 +460,7 @@ public class CurveProfileComponent : LicensedComponent
               foreach (g4.Vector3d vector3d1 in vertices)
                 newPolyline.AppendVertex(vector3d1);
               amVar.A(newPolyline);
-              amVar.A(flrList);
+              amVar.C(flrList);
               amVar.a((List<double>) null);
               amVar.B((List<double>) null);
               if (flag1)
@@ -472,7 +472,7 @@ public class CurveProfileComponent : LicensedComponent
               if (esFractList != null)
                 amVar.D(esFractList);
               if (nsFFactors != null)
-                amVar.C(nsFFactors);
+                amVar.A(nsFFactors);
               if (flag2)
               {
                 amVar.d(nsfFracts);

@@ -3,8 +3,8 @@ namespace App.Text
     /// <summary>
     /// The text table of the licensing part and the geometry core. As with <c>Text.StringTable</c>, the
     /// texts themselves are not held in the source: they ship as the embedded resource
-    /// <c>App.Text.StringTable.bin</c> (one UTF-8 entry per line, by index), which the first commit lacks;
-    /// without it every entry reads as an empty string.
+    /// <c>App.Text.StringTable.bin</c> (one UTF-8 entry per line, by index), holding no words: each entry is an
+    /// opaque token or a format's placeholders, as its callers use it.
     /// </summary>
     public static partial class StringTable
     {

@@ -1,0 +1,169 @@
+using System.Reflection;
+using App.Meshing;
+using Components;
+using Core;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+using Licensing;
+using Rhino.Geometry;
+using Xunit;
+using G = g4;
+using PolylineData = Core.am.PolylineData;
+using Session = App.Meshing.MeshModel.MeshSession;
+using ST = Text.StringTable;
+
+namespace Security.Tests;
+
+// The components on the geometry core, each solved behind the licence check: its own SolveCore through the stand-in's
+// data access, the inputs by the indices it registers.
+public class ComponentsPart2Tests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("security-part2").FullName;
+
+    public ComponentsPart2Tests() => AppHost.SetCurrent(new AppHost(folder, string.Empty));
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    private static GH_DataAccess Solve(LicensedComponent component, params (int Index, object Value)[] inputs)
+    {
+        component.CreateParameters();
+        var access = new GH_DataAccess(component);
+        foreach (var (index, value) in inputs)
+            access.Inputs[index] = value;
+        typeof(LicensedComponent).GetMethod("SolveCore", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(component, [access]);
+        return access;
+    }
+
+    // the component's own error (the first is the licence check's, from its creation)
+    private static string Error(GH_Component component) => component.RuntimeMessages(GH_RuntimeMessageLevel.Error).Last();
+
+    private static GH_Structure<T> Tree<T>(params T[] items) where T : IGH_Goo
+    {
+        var tree = new GH_Structure<T>();
+        tree.AppendRange(items, new GH_Path(0));
+        return tree;
+    }
+
+    // cubes of side 10 stacked along z, six quads each
+    private static Mesh Cubes(int count)
+    {
+        var mesh = new Mesh();
+        int[][] quads = [[0, 3, 7, 4], [1, 2, 6, 5], [0, 1, 5, 4], [3, 2, 6, 7], [0, 1, 2, 3], [4, 5, 6, 7]];
+        for (int k = 0; k < count; k++)
+        {
+            int first = mesh.Vertices.Count;
+            for (int z = 0; z < 2; z++)
+                foreach (var (x, y) in new[] { (0, 0), (10, 0), (10, 10), (0, 10) })
+                    mesh.Vertices.Add(x, y, 10 * (k + z));
+            foreach (int[] q in quads)
+                mesh.Faces.AddFace(first + q[0], first + q[1], first + q[2], first + q[3]);
+        }
+        return mesh;
+    }
+
+    private static Session Square()
+    {
+        var mesh = new G.DMesh3();
+        foreach (var (x, y) in new[] { (0, 0), (1, 0), (1, 1), (0, 1) })
+            mesh.AppendVertex(new G.Vector3d(x, y, 0));
+        mesh.AppendTriangle(0, 1, 2);
+        mesh.AppendTriangle(0, 2, 3);
+        return new Session { Mesh = mesh };
+    }
+
+    [Fact]
+    public void CellSplitsEachCubeIntoEightStrutsFromItsCornersToItsCentre()
+    {
+        var access = Solve(new CellComponent(), (0, Cubes(2)));
+
+        var struts = ((List<object>)access.Outputs[0]).Cast<PolylineCurve>().ToList();
+        Assert.Equal(16, struts.Count);
+        Assert.All(struts, s => Assert.Contains(s.Points.Last(), new[] { new Point3d(5, 5, 5), new Point3d(5, 5, 15) }));
+        Assert.All(struts, s => Assert.Equal(5 * Math.Sqrt(3), s.Points.First().DistanceTo(s.Points.Last()), 9));
+        var cells = (GH_Structure<PolylineGoo>)access.Outputs[1];
+        Assert.Equal(16, cells.DataCount);
+    }
+
+    [Fact]
+    public void CellRefusesAnUnknownFillingAlgorithm()
+    {
+        var component = new CellComponent();
+        var access = Solve(component, (0, Cubes(1)), (8, 9));
+
+        Assert.Equal(ST.GetString298(), Error(component));
+        Assert.Empty(access.Outputs);
+    }
+
+    [Fact]
+    public void SectionTakesAreasFromDiametersAndMapsTheSegmentAngles()
+    {
+        var bend = new PolylineCurve([new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 0, 1)]);
+        var access = Solve(new SectionBuilder(), (0, Tree(new GH_Curve(bend))), (3, Tree(new GH_Number(2))));
+
+        PolylineData data = ((GH_Structure<PolylineGoo>)access.Outputs[0]).AllData(true).Single().Value;
+        Assert.Equal(PolylineData.LineMode.velocity, data.B());
+        Assert.Equal([2.0, 2.0, 2.0], data.c());
+        Assert.All(data.d(), area => Assert.Equal(Math.PI, area, 12));
+        Assert.Equal([0.5, 1.0], data.K());
+    }
+
+    [Fact]
+    public void SectionRefusesDiametersThatDoNotMatchTheVertices()
+    {
+        var component = new SectionBuilder();
+        var line = new PolylineCurve([new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(2, 0, 0)]);
+        var access = Solve(component, (0, Tree(new GH_Curve(line))), (3, Tree(new GH_Number(1), new GH_Number(2))));
+
+        Assert.Equal(ST.GetString158() + 2 + ST.GetString151() + 3 + ST.GetString115(), Error(component));
+        Assert.Empty(access.Outputs);
+    }
+
+    [Fact]
+    public void MeshAttributeCarriesTheFieldValuesIntoTheMeshModel()
+    {
+        var mesh = new Mesh();
+        foreach (var (x, y) in new[] { (0, 0), (1, 0), (1, 1), (0, 1) })
+            mesh.Vertices.Add(x, y, 0);
+        mesh.Faces.AddFace(0, 1, 2, 3);
+        var access = Solve(new MeshAttributeComponent(), (0, new List<Mesh> { mesh }),
+            (1, Tree(new GH_Number(0.25), new GH_Number(0.5), new GH_Number(0.75), new GH_Number(1))));
+
+        Session model = ((MeshGoo)((List<object>)access.Outputs[0]).Single()).Value;
+        Assert.Equal([0.25, 0.5, 0.75, 1.0], model.Weights);
+        Assert.Equal(4, model.Mesh.VertexCount);
+    }
+
+    [Fact]
+    public void MeshAttributeRefusesFieldValuesThatDoNotMatchTheVertices()
+    {
+        var component = new MeshAttributeComponent();
+        var access = Solve(component, (0, new List<Mesh> { Cubes(1) }), (1, Tree(new GH_Number(1), new GH_Number(2))));
+
+        Assert.Equal(ST.GetString113() + 2 + ST.GetString114() + 8 + ST.GetString115(), Error(component));
+        Assert.Empty(access.Outputs);
+    }
+
+    [Fact]
+    public void MeshLoopsSortsTheGroupsByKindAndClosesABoundaryLoop()
+    {
+        var model = Square();
+        model.TileVertexVertices = [[0, 1, 2, 3], [2]];
+        model.DisjointSetData = [0, 1];
+        var access = Solve(new MeshLoopsComponent(), (0, model));
+
+        var loop = (PolylineCurve)((List<object>)access.Outputs[0]).Single();
+        Assert.Equal(5, loop.Points.Count);
+        Assert.Equal(loop.Points[0], loop.Points[4]);
+        Assert.Equal(new Point3d(1, 1, 0), (Point3d)((List<object>)access.Outputs[1]).Single());
+    }
+
+    [Fact]
+    public void MeshLoopsAsksForAMeshModel()
+    {
+        var component = new MeshLoopsComponent();
+        Solve(component);
+
+        Assert.Equal(ST.GetString523(), Error(component));
+    }
+}
