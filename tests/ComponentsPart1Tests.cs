@@ -380,6 +380,17 @@ public class ComponentsPart1Tests : IDisposable
     }
 
     [Fact]
+    public void ColoredMeshMapsTheWeightsOntoTheGradientInItsFirstMode()
+    {
+        var component = new ColoredMeshComponent();
+        var model = SquareModel();
+        model.Distances = [0, 1, 2, 3];
+        Solve(component, new List<MeshModel.MeshSession> { model });
+        Assert.Empty(Warnings(component));
+        Assert.Equal(4, component.OutputMesh.VertexColors.Select(c => c.ToArgb()).Distinct().Count());
+    }
+
+    [Fact]
     public void MeshDataGivesTheModelsMeshAndValuesByItem()
     {
         var component = new MeshDataComponent();

@@ -1,5 +1,4 @@
 using System.Reflection;
-using App.Meshing;
 using Components;
 using Core;
 using Grasshopper.Kernel;
@@ -70,6 +69,23 @@ public class ComponentsPart2Tests : IDisposable
         mesh.AppendTriangle(0, 1, 2);
         mesh.AppendTriangle(0, 2, 3);
         return new Session { Mesh = mesh };
+    }
+
+    // an open tube of radius 1 round the z axis, rings of eight vertices at z = 0 .. 3: its weights one, its field the height
+    private static Session Tube()
+    {
+        var mesh = new G.DMesh3();
+        for (int z = 0; z < 4; z++)
+            for (int i = 0; i < 8; i++)
+                mesh.AppendVertex(new G.Vector3d(Math.Cos(i * Math.PI / 4), Math.Sin(i * Math.PI / 4), z));
+        for (int z = 0; z < 3; z++)
+            for (int i = 0; i < 8; i++)
+            {
+                int a = 8 * z + i, b = 8 * z + (i + 1) % 8;
+                mesh.AppendTriangle(a, b, b + 8);
+                mesh.AppendTriangle(a, b + 8, a + 8);
+            }
+        return new Session { Mesh = mesh, Weights = Enumerable.Repeat(1.0, 32).ToList(), Distances = Enumerable.Range(0, 32).Select(v => (double)(v / 8)).ToList() };
     }
 
     [Fact]
@@ -165,5 +181,62 @@ public class ComponentsPart2Tests : IDisposable
         Solve(component);
 
         Assert.Equal(ST.GetString523(), Error(component));
+    }
+
+    [Fact]
+    public void MeshBuilderGivesEveryTriangleADirection()
+    {
+        var tube = Tube();
+        var access = Solve(new MeshBuilder(), (0, tube));
+
+        Session built = ((MeshGoo)access.Outputs[0]).Value;
+        Assert.Equal(tube.Mesh.TriangleCount, built.VentNormals.Count);
+        Assert.All(built.VentNormals, v => Assert.True(v.Length > 0));
+        double edge = tube.Mesh.CachedBounds.DiagonalLength / Math.Sqrt(tube.Mesh.TriangleCount);
+        Assert.Equal(edge * 0.1, built.Spacing, 12);
+    }
+
+    [Fact]
+    public void MeshBuilderRefusesInfluencesThatDoNotMatchThePoints()
+    {
+        var component = new MeshBuilder();
+        var access = Solve(component, (0, Tube()), (1, new List<object> { new Point3d(1, 0, 1) }), (7, new List<double> { 1, 2 }));
+
+        Assert.Equal(ST.GetString701() + 1 + ST.GetString702() + 2 + ST.GetString054(), Error(component));
+        Assert.Empty(access.Outputs);
+    }
+
+    [Fact]
+    public void PolylineMeshWindsOnePathUpTheFieldsLevels()
+    {
+        var access = Solve(new PolylineMeshComponent(), (0, new List<Session> { Tube() }));
+
+        Assert.Single((List<object>)access.Outputs[0]);
+        var layers = ((GH_Structure<PolylineGoo>)access.Outputs[1]).AllData(true).Select(goo => goo.Value.a()).ToList();
+        var path = layers.Single().Vertices.ToList();
+        // one path on the tube, from the level half way up its first ring to the level half way down its last, rising all along
+        Assert.All(path, v => Assert.Equal(1, Math.Sqrt(v.x * v.x + v.y * v.y), 6));
+        Assert.Equal(0.5, path.First().z, 9);
+        Assert.Equal(2.5, path.Last().z, 9);
+        Assert.True(path.Zip(path.Skip(1)).All(p => p.Second.z >= p.First.z - 1e-9));
+    }
+
+    [Fact]
+    public void PolylineMeshAsksForMeshModels()
+    {
+        var component = new PolylineMeshComponent();
+        Solve(component);
+
+        Assert.Equal(ST.GetString353(), Error(component));
+    }
+
+    [Fact]
+    public void MachineSelectorNeedsASelfHostedLicence()
+    {
+        var component = new MachineSelectorComponent();
+        var access = Solve(component);
+
+        Assert.Equal(ST.GetString565(), Error(component));
+        Assert.Empty(access.Outputs);
     }
 }

@@ -630,6 +630,7 @@ EXPORT Region *OptimizeScalar(const double *vertices, int vertexSize, const int 
     TriGeo *g = tri_geo(&m);
     unsigned char *fixed = alloc(m.nv, 1);
     for (int i = 0; i < fixedCount; i++) if (fixedVertices[i] >= 0 && fixedVertices[i] < m.nv) fixed[fixedVertices[i]] = 1;
+    if (fixedCount == 0 && m.nv > 0) fixed[0] = 1; /* with nothing held, the fit is only known up to a constant: hold the first vertex */
     Region *r = alloc(1, sizeof(Region));
     r->low = alloc(m.nv, sizeof(double));
     r->high = alloc(m.nt, sizeof(double));
