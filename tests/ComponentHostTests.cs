@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using Components;
 using Core;
 using Core.am;
@@ -9,6 +8,7 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Text;
 using Xunit;
+using static Security.Tests.ComponentRunner;
 
 namespace Security.Tests;
 
@@ -20,16 +20,6 @@ public class ComponentHostTests : IDisposable
     public ComponentHostTests() => Licensing.AppHost.SetCurrent(new Licensing.AppHost(folder, string.Empty));
 
     public void Dispose() => Directory.Delete(folder, true);
-
-    // Behind the licence check: the component's own SolveCore on the inputs given by index.
-    private static GH_DataAccess SolveCore(LicensedComponent component, params object[] inputs)
-    {
-        component.CreateParameters();
-        var access = new GH_DataAccess(component);
-        for (int i = 0; i < inputs.Length; i++) access.Inputs[i] = inputs[i];
-        typeof(LicensedComponent).GetMethod("SolveCore", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(component, [access]);
-        return access;
-    }
 
     [Fact]
     public void EveryComponentIsCreatedWithItsOwnGuid()
@@ -57,7 +47,7 @@ public class ComponentHostTests : IDisposable
     public void WeightsAreNormalisedByName()
     {
         var component = new WeightNormalizer();
-        var access = SolveCore(component, 1.0, 1.0, 2.0, 4.0);
+        var access = Solve(component, 1.0, 1.0, 2.0, 4.0);
         var text = (string)access.Outputs[0];
         Assert.Equal(string.Format(CultureInfo.InvariantCulture, StringTable.GetString617(), 0.125, 0.125, 0.25, 0.5), text);
         Assert.Contains("0.125", text);
@@ -67,7 +57,7 @@ public class ComponentHostTests : IDisposable
     public void NegativeWeightIsAnError()
     {
         var component = new WeightNormalizer();
-        var access = SolveCore(component, 1.0, -1.0, 2.0, 4.0);
+        var access = Solve(component, 1.0, -1.0, 2.0, 4.0);
         Assert.Contains(component.RuntimeMessages(GH_RuntimeMessageLevel.Error), m => m.Contains("-1"));
         Assert.Empty(access.Outputs);
     }
@@ -80,7 +70,7 @@ public class ComponentHostTests : IDisposable
         data.C(new List<double> { 1, 2, 3, 4 }); // the fifth stored list, which d() reads
         var tree = new GH_Structure<IGH_Goo>();
         tree.Append(new PolylineGoo(data), new GH_Path(0));
-        var access = SolveCore(new PolylineDecomposer(), tree);
+        var access = Solve(new PolylineDecomposer(), tree);
         var curves = (GH_Structure<GH_Curve>)access.Outputs[0];
         var curve = curves.AllData(true).Single().Value;
         Assert.Equal(4, curve.Points.Count);

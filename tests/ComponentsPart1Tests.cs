@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Globalization;
-using System.Reflection;
 using App.Meshing;
 using Components;
 using Core;
@@ -12,6 +11,7 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Text;
 using Xunit;
+using static Security.Tests.ComponentRunner;
 using Rg = Rhino.Geometry;
 
 namespace Security.Tests;
@@ -35,21 +35,6 @@ public class ComponentsPart1Tests : IDisposable
         mesh.AppendTriangle(0, 2, 3);
         return mesh;
     }
-
-    // Behind the licence check: the component's parameters, then its own PreSolve and SolveCore on the inputs given by index.
-    private static GH_DataAccess Solve(LicensedComponent component, params object[] inputs)
-    {
-        component.CreateParameters();
-        var access = new GH_DataAccess(component);
-        for (int i = 0; i < inputs.Length; i++)
-            if (inputs[i] != null) access.Inputs[i] = inputs[i];
-        Call(component, "PreSolve");
-        Call(component, "SolveCore", access);
-        return access;
-    }
-
-    private static void Call(LicensedComponent component, string method, params object[] arguments) =>
-        typeof(LicensedComponent).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(component, arguments);
 
     private static IList<string> Errors(GH_Component component) => component.RuntimeMessages(GH_RuntimeMessageLevel.Error);
 
