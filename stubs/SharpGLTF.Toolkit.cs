@@ -1,7 +1,5 @@
 // Small working replacement for the part of SharpGLTF.Toolkit that the project calls (no registry here serves the
 // Toolkit): the With* helpers that fill a mesh primitive and a node, and GetVertices, written on SharpGLTF.Core, which is served.
-// Of the Toolkit's SharpGLTF.Scenes namespace the project names the namespace alone (GeometryFileIO.cs: `using
-// SharpGLTF.Scenes;`) and calls none of its builders, so it is declared here without members.
 using System;
 using System.Collections.Generic;
 using System.Numerics;
@@ -69,8 +67,4 @@ namespace SharpGLTF.Schema2
             return node;
         }
     }
-}
-
-namespace SharpGLTF.Scenes
-{
 }
