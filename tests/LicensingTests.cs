@@ -93,4 +93,31 @@ public class LicensingTests : IDisposable
         Assert.True(registration.HasPendingLicenses());
         Assert.Equal(LicenseData.LicenseType.Commercial, registration.PendingLicenseType);
     }
+
+    [Fact]
+    public void ForgedUserLicenceBesideAValidOrganisationLicenceGivesNoInternalAccessAndNoTerm()
+    {
+        var key = LicenseSigner.GenerateKeyPair();
+        var host = new AppHost(folder, key.PublicKey_PEM);
+        AppHost.SetCurrent(host);
+        var registration = host.AppState();
+        string uuid = host.Logger().Values().RegistrationUUID;
+
+        Assert.True(registration.ApplySignedLicenses(new SignedLicenseSet
+        {
+            UserLicense = LicenseSigner.Sign(new LicenseData
+            {
+                RegistrationUUID = uuid,
+                IsUserInternalToGALBEVIK = true,
+                HasAssemblyExpirationOverride = true,
+                AssemblyExpirationOverrideDateUTC = DateTime.UtcNow.AddDays(-1),
+            }, LicenseSigner.GenerateKeyPair()).License,
+            OrganizationLicenses = [LicenseSigner.Sign(new LicenseData { RegistrationUUID = uuid, Type = LicenseData.LicenseType.Commercial, OrganizationID = "org" }, key).License],
+        }));
+
+        Assert.False(registration.CurrentLicenseSet.UserLicense.IsValid());
+        Assert.False(registration.HasInternalUserAccess());
+        Assert.False(host.Telemetry().HasExpiration());
+        Assert.False(host.Telemetry().b());
+    }
 }

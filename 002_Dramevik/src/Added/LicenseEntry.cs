@@ -46,7 +46,7 @@ internal sealed partial class LicenseEntry
 
     internal bool IsValid() => valid;
 
-    internal LicenseData Data() => data;
+    internal LicenseData Data() => valid ? data : LicenseData.Empty;
 
     internal LicenseData.LicenseType LicenseType() => valid ? data.Type : LicenseData.LicenseType.None;
 }

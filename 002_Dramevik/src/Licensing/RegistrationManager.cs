@@ -264,16 +264,16 @@ internal sealed partial class RegistrationManager : IDisposable
 
     internal bool HasInternalUserAccess()
     {
-        if (!CurrentLicenseSet.UserLicense.Data().IsUserInternalToRLP &&
-            !CurrentLicenseSet.OrganizationLicenses.Any(o => o.Data().IsUserInternalToRLP) && 
-            !PendingLicenseSet.UserLicense.Data().IsUserInternalToRLP)
+        if (!CurrentLicenseSet.UserLicense.Data().IsUserInternalToGALBEVIK &&
+            !CurrentLicenseSet.OrganizationLicenses.Any(o => o.Data().IsUserInternalToGALBEVIK) && 
+            !PendingLicenseSet.UserLicense.Data().IsUserInternalToGALBEVIK)
         {
             // the last check may lead to false positivies, but it's quite safe (even if the user
             // may blame us for the lack of the beta features sometimes)
             // since the user is unlikely to apply the config license
             // with the internal license for everyone
 
-            return PendingLicenseSet.OrganizationLicenses.Any(o => o.Data().IsUserInternalToRLP);
+            return PendingLicenseSet.OrganizationLicenses.Any(o => o.Data().IsUserInternalToGALBEVIK);
         }
 
         return true;

@@ -8,7 +8,7 @@ namespace Dramevik.Cloud.DataTypes
     {
         internal static LicenseData Empty = new LicenseData { IsSet = false };
 
-        public bool IsUserInternalToRLP { get; init; }
+        public bool IsUserInternalToGALBEVIK { get; init; }
         public bool HasLicenseExpiration { get; init; }
         public bool HasAssemblyExpirationOverride { get; init; }
         public bool AssemblyExpirationIsOverriddenToNeverExpire { get; init; }
