@@ -127,10 +127,13 @@ public class GeometryCoreTests
         Assert.Equal(2, welded.TriangleCount);
     }
 
-    [Fact]
-    public void MeshFileReadsBackTheSame()
+    [Theory]
+    [InlineData(".obj")]
+    [InlineData(".off")]
+    [InlineData(".mesh")]
+    public void MeshFileReadsBackTheSame(string extension)
     {
-        string path = TempFile(".obj");
+        string path = TempFile(extension);
         DMesh3 mesh = Tetrahedron(2);
         try
         {
@@ -142,6 +145,29 @@ public class GeometryCoreTests
         {
             File.Delete(path);
         }
+    }
+
+    [Theory]
+    [InlineData(Mode.Zero)]
+    [InlineData(Mode.One)]
+    [InlineData(Mode.Two)]
+    public void MeshDocumentReadsBackItsModeCommentsAndObjectInfos(Mode mode)
+    {
+        var document = new MeshDocument();
+        document.Comments().Add("first comment");
+        document.ObjInfos().Add("info 1");
+        document.SetPositions([(0, 0, 0), (1, 0, 0), (0, 1, 0.5)]);
+        document.SetIndices(new List<List<int>> { new() { 0, 1, 2 } });
+        var stream = new MemoryStream();
+        document.Save(stream, mode);
+
+        stream.Position = 0;
+        var read = new MeshDocument(stream);
+
+        Assert.Equal(["first comment"], read.Comments());
+        Assert.Equal(["info 1"], read.ObjInfos());
+        Assert.Equal(document.GetPositions(App.Text.StringTable.CachedText14()), read.GetPositions(App.Text.StringTable.CachedText14()));
+        Assert.Equal([0, 1, 2], Assert.Single(read.GetIndices<int>()));
     }
 
     private static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), "geometry-core-" + Guid.NewGuid().ToString("N") + extension);
