@@ -31,7 +31,7 @@ namespace Rhino.Collections
 namespace Rhino.Commands
 {
     /// <summary>Holds the namespace the plug-in imports (VertexColorComponent.cs); the plug-in uses none of its members.</summary>
-    public enum Result { Success }
+    public enum Result { }
 }
 
 namespace Rhino.DocObjects
@@ -62,7 +62,7 @@ namespace Rhino.Render
     /// <summary>A render texture made from a bitmap; the stand-in renders nothing and keeps the bitmap.</summary>
     public class RenderTexture
     {
-        public enum TextureGeneration { Allow, Disallow }
+        public enum TextureGeneration { Disallow }
 
         private readonly Bitmap bitmap;
 
@@ -269,8 +269,6 @@ namespace Rhino.Geometry
         private readonly List<Color> colors = new();
 
         public int Count => colors.Count;
-
-        public Color this[int index] => colors[index];
 
         public void Clear() => colors.Clear();
 
@@ -583,9 +581,6 @@ namespace Grasshopper.Kernel.Data
 {
     public interface IGH_Structure
     {
-        int PathCount { get; }
-
-        int DataCount { get; }
     }
 
     public partial class GH_Structure<T> : IGH_Structure where T : Types.IGH_Goo

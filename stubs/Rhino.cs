@@ -131,7 +131,7 @@ namespace Rhino.Geometry
 
     public abstract class SpaceMorph { }
 
-    public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot }
+    public enum CurveKnotStyle { Uniform, Chord }
 
     public partial class Curve
     {
@@ -592,7 +592,6 @@ namespace Grasshopper.Kernel
         public int AddIntegerParameter(string name, string nick, string description, GH_ParamAccess access) => AddParameter(new Parameters.Param_Integer { Name = name, NickName = nick, Description = description, Access = access });
         public int AddIntegerParameter(string name, string nick, string description, GH_ParamAccess access, int defaultValue) => AddParameter(new Parameters.Param_Integer { Name = name, NickName = nick, Description = description, Access = access, Default = defaultValue });
         public int AddTextParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
-        public int AddTextParameter(string name, string nick, string description, GH_ParamAccess access, string defaultValue) => Add(name, nick, description, access, defaultValue);
         public int AddBooleanParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
         public int AddBooleanParameter(string name, string nick, string description, GH_ParamAccess access, bool defaultValue) => Add(name, nick, description, access, defaultValue);
         public int AddColourParameter(string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
@@ -611,7 +610,6 @@ namespace Grasshopper.Kernel
 
         /// <summary>Turns the parameter's preview off.</summary>
         public void HideParameter(int index) => Params[index].Hidden = true;
-        public int AddParameter(IGH_Param param, string name, string nick, string description, GH_ParamAccess access) => Add(name, nick, description, access);
     }
 
     public interface IGH_Param
@@ -626,9 +624,7 @@ namespace Grasshopper.Kernel
     {
         bool GetData<T>(int index, ref T destination);
         bool GetData<T>(string name, ref T destination);
-        bool GetDataList<T>(int index, List<T> list);
         bool GetDataList<T>(string name, List<T> list);
-        bool GetDataTree<T>(int index, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo;
         bool GetDataTree<T>(string name, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo;
         bool SetData(int index, object data);
         bool SetData(string name, object data);
@@ -673,9 +669,9 @@ namespace Grasshopper.Kernel
 
         public bool GetData<T>(string name, ref T destination) => GetData(In(name), ref destination);
 
-        public bool GetDataList<T>(int index, List<T> list)
+        public bool GetDataList<T>(string name, List<T> list)
         {
-            if (Input(index) is not IEnumerable values) return false;
+            if (Input(In(name)) is not IEnumerable values) return false;
             foreach (var value in values)
             {
                 if (TryCast(value, out T item)) list.Add(item);
@@ -683,17 +679,14 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool GetDataList<T>(string name, List<T> list) => GetDataList(In(name), list);
-
-        public bool GetDataTree<T>(int index, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo
+        public bool GetDataTree<T>(string name, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo
         {
             // an input that nothing feeds hands in an empty tree
+            int index = In(name);
             object value = Input(index);
             tree = value as Data.GH_Structure<T> ?? (value == null && index >= 0 ? new Data.GH_Structure<T>() : null);
             return tree != null;
         }
-
-        public bool GetDataTree<T>(string name, out Data.GH_Structure<T> tree) where T : Types.IGH_Goo => GetDataTree(In(name), out tree);
 
         public bool SetData(int index, object data) { Outputs[index] = data; return true; }
 

@@ -82,8 +82,6 @@ namespace g4
         List<string> SupportedExtensions { get; }
 
         IOReadResult ReadFile(string filename, IMeshBuilder builder, ReadOptions options, ParsingMessagesHandler messages);
-
-        IOReadResult ReadFile(Stream stream, IMeshBuilder builder, ReadOptions options, ParsingMessagesHandler messages);
     }
 
     public class WriteOptions

@@ -26,7 +26,7 @@ namespace g4
 
     /// <summary>The optional parts of a mesh.</summary>
     [Flags]
-    public enum MeshComponents { None = 0, VertexNormals = 1, VertexColors = 2, VertexUVs = 4, FaceGroups = 8 }
+    public enum MeshComponents { VertexNormals = 1, VertexColors = 2, VertexUVs = 4, FaceGroups = 8 }
 
     /// <summary>The outcome of a mesh edit.</summary>
     public enum MeshResult
@@ -55,8 +55,6 @@ namespace g4
 
         public T this[int i] { get => items[i]; set => items[i] = value; }
 
-        public void Add(T value) => items.Add(value);
-
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -64,15 +62,10 @@ namespace g4
 
     public interface IMesh
     {
-        int VertexCount { get; }
-        int TriangleCount { get; }
         int MaxVertexID { get; }
-        int MaxTriangleID { get; }
         bool HasVertexColors { get; }
         bool HasVertexNormals { get; }
         bool HasVertexUVs { get; }
-        bool IsVertex(int id);
-        bool IsTriangle(int id);
         Vector3d GetVertex(int id);
         Vector3f GetVertexNormal(int id);
         Vector3f GetVertexColor(int id);

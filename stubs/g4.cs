@@ -114,8 +114,6 @@ namespace g4
     public struct Vector2d
     {
         public double x, y;
-
-        public Vector2d(double x, double y) { this.x = x; this.y = y; }
     }
 
     public struct Index2i

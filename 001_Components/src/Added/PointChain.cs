@@ -8,12 +8,6 @@ namespace Core.aG
         private readonly List<ChainPoint> points;
         private readonly bool closed;
 
-        public PointChain(List<ChainPoint> points, bool closed)
-        {
-            this.points = points;
-            this.closed = closed;
-        }
-
         public List<ChainPoint> A() => points;
 
         public bool a() => closed;
@@ -23,13 +17,6 @@ namespace Core.aG
     public readonly struct ChainPoint
     {
         private readonly double x, y, z;
-
-        public ChainPoint(double x, double y, double z)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-        }
 
         public double A() => x;
 

@@ -151,11 +151,6 @@ namespace Text
         public static string GetString521() => Strings[521] ?? DecodeAndCache(521, 14274, 8);
         public static string GetString522() => Strings[522] ?? DecodeAndCache(522, 14282, 8);
         public static string GetString523() => Strings[523] ?? DecodeAndCache(523, 14290, 8);
-        public static string GetString524() => Strings[524] ?? DecodeAndCache(524, 14298, 8);
-        public static string GetString525() => Strings[525] ?? DecodeAndCache(525, 14306, 8);
-        public static string GetString526() => Strings[526] ?? DecodeAndCache(526, 14314, 8);
-        public static string GetString527() => Strings[527] ?? DecodeAndCache(527, 14322, 8);
-        public static string GetString528() => Strings[528] ?? DecodeAndCache(528, 14330, 8);
         public static string GetString529() => Strings[529] ?? DecodeAndCache(529, 14338, 8);
         public static string GetString530() => Strings[530] ?? DecodeAndCache(530, 14346, 8);
         public static string GetString531() => Strings[531] ?? DecodeAndCache(531, 14354, 8);
@@ -327,7 +322,6 @@ namespace Text
         public static string GetString697() => Strings[697] ?? DecodeAndCache(697, 15906, 8);
         public static string GetString698() => Strings[698] ?? DecodeAndCache(698, 15914, 8);
         public static string GetString699() => Strings[699] ?? DecodeAndCache(699, 15922, 8);
-        public static string GetString700() => Strings[700] ?? DecodeAndCache(700, 15930, 8);
         public static string GetString701() => Strings[701] ?? DecodeAndCache(701, 15938, 8);
         public static string GetString702() => Strings[702] ?? DecodeAndCache(702, 15946, 8);
         public static string GetString703() => Strings[703] ?? DecodeAndCache(703, 15954, 8);

@@ -1,5 +1,4 @@
 namespace Utility
 {
     // The namespace that PrivacySetting.cs imports; the first commit holds none of its classes.
-    internal static class UtilityNamespace { }
 }

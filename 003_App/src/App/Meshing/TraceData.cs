@@ -49,15 +49,13 @@ public static partial class TraceData
 	/// </summary>
 	public class Graph : MeshModel.Registry, IEnumerable<Node>
 	{
-		public List<CurveLib.PolylineTools.EdgeCrossing> Regions { get; private set; } = new List<CurveLib.PolylineTools.EdgeCrossing>();
-
 		public void SetTolerance(double level) => this.Spacing = level;
 
 		public double GetTolerance() => this.Spacing;
 
 		public void AddNode(Node node) => this.Add(node);
 
-		public void SetRegions(List<CurveLib.PolylineTools.EdgeCrossing> crossings) => this.Regions = crossings;
+		public void SetRegions(List<CurveLib.PolylineTools.EdgeCrossing> crossings) { }
 
 		public IEnumerable<Node> GetRoots() => this.LeafGroups.OfType<Node>();
 
@@ -250,9 +248,7 @@ public static partial class TraceData
 
 		public List<Scale3> GetChannels() => this.channels;
 		public void SetChannels(List<Scale3> value) => this.channels = value;
-		public bool GetIsLocked() => this.isLocked;
 		public void SetIsLocked(bool value) => this.isLocked = value;
-		public bool GetIsHidden() => this.isHidden;
 		public void SetIsHidden(bool value) => this.isHidden = value;
 	}
 
