@@ -563,7 +563,7 @@ namespace Components
             for (int i = 0; i < origMesh.Polylines.Count; i++)
             {
                 MeshCellComponents nStruct;
-                nStruct.Polyline = Core.PlaneUtilities.A((from a in origMesh.Polylines[i].Vertices select a).ToList());
+                nStruct.Polyline = App.Meshing.GeometryExtensions.FromVertexSources((from a in origMesh.Polylines[i].Vertices select a).ToList());
                 var neighBarBeamsAttributesO = (from a in (i < origMesh.NormalGroups.Count ? origMesh.NormalGroups[i] : new List<double>()) select a).ToList();
                 var neighBarBeamsAttributesOD = MatchVertexCount((from a in (i < origMesh.UvGroups.Count ? origMesh.UvGroups[i] : new List<double>()) select a).ToList(), ref nStruct);
                 var neighBarBeamsAttributesForceCrease = MatchVertexCount((from a in (i < origMesh.NormalLists.Count ? origMesh.NormalLists[i] : new List<double>()) select a).ToList(), ref nStruct);

@@ -166,7 +166,7 @@ namespace Components
             }
 
             // 检查是否需要闭合
-            if (PlaneUtilities.A(polyLine, 0.0001) && result.Count > 1)
+            if (App.Meshing.GeometryExtensions.IsClosed(polyLine, 0.0001) && result.Count > 1)
             {
                 // 确保闭合
                 result.Add(result[0]);

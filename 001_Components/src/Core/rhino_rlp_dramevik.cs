@@ -338,7 +338,7 @@ namespace Core
                 vertices.Add(new g4.Vector3d(br.ReadDouble(), br.ReadDouble(), br.ReadDouble()));
             }
 
-            return PlaneUtilities.A(vertices);
+            return App.Meshing.GeometryExtensions.FromVertexSources(vertices);
         }
 
         private static void WritePolylines(BinaryWriter bw, List<g4.PolyLine3d> polylines)
