@@ -212,7 +212,7 @@ namespace App.Meshing
                         int counter = state.Counters[member];
                         int index = state.Indices[member];
                         int hit = state.Hits[member];
-                        foreach (int child in childCells[member].Select(state.ShiftByRowCountAlt).ToList())
+                        foreach (int child in childCells[member].Select(state.ShiftByRowCount).ToList())
                         {
                             if (splitSides[child - state.Rows.Count] == splitSides[state.TargetValue - state.Rows.Count])
                             {
@@ -226,7 +226,7 @@ namespace App.Meshing
                     }
                     List<int> raised = state.Counters.Select(DelegateCache.Instance.MakePairC).Where(filter.IsRowInRangeAtOrAbove).Select(DelegateCache.Instance.PairFirstC).ToList();
                     raised.ForEach(state.BumpCounter);
-                    flagged.ForEach(state.BumpCounterAt);
+                    flagged.ForEach(state.BumpCounter);
                 }
                 if (splitSides[state.TargetValue - state.Rows.Count] == 1)
                 {
@@ -236,8 +236,8 @@ namespace App.Meshing
                     {
                         if (state.Counters[state.ExpectedHit] > state.Counters[filter.Start])
                         {
-                            List<int> shifted = childCells[state.ExpectedHit].Select(state.ShiftByRowCountCell).ToList();
-                            List<int> matches = shifted.Where(state.HasFlag).ToList();
+                            List<int> shifted = childCells[state.ExpectedHit].Select(state.ShiftByRowCount).ToList();
+                            List<int> matches = shifted.Where(state.IsFlagged).ToList();
                             flagged.AddRange(matches);
                         }
                         state.ExpectedHit++;
@@ -247,7 +247,7 @@ namespace App.Meshing
                         int counter = state.Counters[member];
                         int index = state.Indices[member];
                         int hit = state.Hits[member];
-                        foreach (int child in childCells[member].Select(state.ShiftByRowCountPos).ToList())
+                        foreach (int child in childCells[member].Select(state.ShiftByRowCount).ToList())
                         {
                             if (splitSides[child - state.Rows.Count] == splitSides[state.TargetValue - state.Rows.Count])
                             {
@@ -260,8 +260,8 @@ namespace App.Meshing
                         }
                     }
                     List<int> raised = state.Counters.Select(DelegateCache.Instance.MakePairE).Where(filter.IsRowInRangeAbove).Select(DelegateCache.Instance.PairFirstD).ToList();
-                    raised.ForEach(state.BumpCounterOnce);
-                    flagged.ForEach(state.BumpCounterTwice);
+                    raised.ForEach(state.BumpCounter);
+                    flagged.ForEach(state.BumpCounter);
                 }
                 else if (splitSides[state.TargetValue - state.Rows.Count] == 2)
                 {
@@ -269,8 +269,8 @@ namespace App.Meshing
                     List<int> flagged = new List<int>();
                     foreach (int member in following)
                     {
-                        List<int> shifted = childCells[member].Select(state.ShiftByRowCountCursor).ToList();
-                        List<int> matches = shifted.Where(state.HasFlagSet).ToList();
+                        List<int> shifted = childCells[member].Select(state.ShiftByRowCount).ToList();
+                        List<int> matches = shifted.Where(state.IsFlagged).ToList();
                         flagged.AddRange(matches);
                     }
                     foreach (int member in cellGroups[groupIndex][filter.Threshold].ToList())
@@ -278,7 +278,7 @@ namespace App.Meshing
                         int counter = state.Counters[member];
                         int index = state.Indices[member];
                         int hit = state.Hits[member];
-                        foreach (int child in childCells[member].Select(state.ShiftByRowCountCol).ToList())
+                        foreach (int child in childCells[member].Select(state.ShiftByRowCount).ToList())
                         {
                             if (splitSides[child - state.Rows.Count] == splitSides[state.TargetValue - state.Rows.Count])
                             {
@@ -305,8 +305,8 @@ namespace App.Meshing
                     List<int> flagged = new List<int>();
                     foreach (int member in following)
                     {
-                        List<int> shifted = childCells[member].Select(state.ShiftByRowCountRow).ToList();
-                        List<int> matches = shifted.Where(state.HasFlagMark).ToList();
+                        List<int> shifted = childCells[member].Select(state.ShiftByRowCount).ToList();
+                        List<int> matches = shifted.Where(state.IsFlagged).ToList();
                         flagged.AddRange(matches);
                     }
                     foreach (int member in cellGroups[groupIndex][filter.Threshold].ToList())
@@ -314,7 +314,7 @@ namespace App.Meshing
                         int counter = state.Counters[member];
                         int index = state.Indices[member];
                         int hit = state.Hits[member];
-                        foreach (int child in childCells[member].Select(state.ShiftByRowCountBase).ToList())
+                        foreach (int child in childCells[member].Select(state.ShiftByRowCount).ToList())
                         {
                             if (splitSides[child - state.Rows.Count] == splitSides[state.TargetValue - state.Rows.Count])
                             {
@@ -355,8 +355,8 @@ namespace App.Meshing
                     List<int> flagged = new List<int>();
                     foreach (int member in siblings)
                     {
-                        List<int> shifted = childCells[member].Select(state.ShiftByRowCountValue).ToList();
-                        List<int> matches = shifted.Where(state.HasFlagBit).ToList();
+                        List<int> shifted = childCells[member].Select(state.ShiftByRowCount).ToList();
+                        List<int> matches = shifted.Where(state.IsFlagged).ToList();
                         flagged.AddRange(matches);
                     }
                     pending[state.TargetValue - state.Rows.Count] = 1;
@@ -365,7 +365,7 @@ namespace App.Meshing
                     state.Indices[state.TargetValue] = index;
                     state.Hits[state.TargetValue] = hit;
                     siblings.ForEach(state.BumpHit);
-                    flagged.ForEach(state.BumpHitAt);
+                    flagged.ForEach(state.BumpHit);
                 }
             }
 

@@ -34,21 +34,6 @@ public static partial class CellMesher
             return q.Second();
         }
 
-        internal Twin<double, int> MakeDoublePair2(double q, int r)
-        {
-            return new Twin<double, int>(q, r);
-        }
-
-        internal bool PairIsNonNegativeCopy(Twin<double, int> q)
-        {
-            return q.First() >= 0;
-        }
-
-        internal int PairIndexCopy(Twin<double, int> q)
-        {
-            return q.Second();
-        }
-
         internal double QuintValueAsDouble(Sextet<int, int, int, int, int, double> q)
         {
             return q.Sixth();

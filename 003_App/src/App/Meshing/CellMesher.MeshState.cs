@@ -45,27 +45,11 @@ public static partial class CellMesher
 
         // the cells added on the faces of a cell are numbered after the cells that were there before
         internal int ShiftByRowCount(int k) => k + Rows.Count;
-        internal int ShiftByRowCountAlt(int k) => k + Rows.Count;
-        internal int ShiftByRowCountCell(int k) => k + Rows.Count;
-        internal int ShiftByRowCountPos(int k) => k + Rows.Count;
-        internal int ShiftByRowCountCursor(int k) => k + Rows.Count;
-        internal int ShiftByRowCountCol(int k) => k + Rows.Count;
-        internal int ShiftByRowCountRow(int k) => k + Rows.Count;
-        internal int ShiftByRowCountBase(int k) => k + Rows.Count;
-        internal int ShiftByRowCountValue(int k) => k + Rows.Count;
 
         internal bool IsFlagged(int k) => Flags[k] == 1;
-        internal bool HasFlag(int k) => Flags[k] == 1;
-        internal bool HasFlagSet(int k) => Flags[k] == 1;
-        internal bool HasFlagMark(int k) => Flags[k] == 1;
-        internal bool HasFlagBit(int k) => Flags[k] == 1;
 
         internal void BumpCounter(int k) => Counters[k]++;
-        internal void BumpCounterAt(int k) => Counters[k]++;
-        internal void BumpCounterOnce(int k) => Counters[k]++;
-        internal void BumpCounterTwice(int k) => Counters[k]++;
         internal void BumpHit(int k) => Hits[k]++;
-        internal void BumpHitAt(int k) => Hits[k]++;
     }
 
     private sealed class Candidate

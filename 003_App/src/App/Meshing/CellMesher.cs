@@ -294,9 +294,9 @@ namespace App.Meshing
                     }
 
                     var array3 = tables.AngleDeltasB
-                        .Select<double, Twin<double, int>>((a, b) => DelegateCache.Instance.MakeDoublePair2(a, b))
-                        .Where(a => DelegateCache.Instance.PairIsNonNegativeCopy(a))
-                        .Select(a => DelegateCache.Instance.PairIndexCopy(a))
+                        .Select<double, Twin<double, int>>((a, b) => DelegateCache.Instance.MakePair(a, b))
+                        .Where(a => DelegateCache.Instance.PairIsNonNegative(a))
+                        .Select(a => DelegateCache.Instance.PairIndex(a))
                         .Where(q => pair.IsAllowedIndex(q))
                         .ToArray();
                     if (array3.Length == 0)
