@@ -41,7 +41,7 @@ namespace App.Meshing
                 }
                 if (orient)
                 {
-                    polylines = OrientAndAlign(polylines, true, orientOption);
+                    polylines = IsoCurveBuilder.JoinAndOrientPolylines(polylines, true, orientOption);
                 }
 
                 foreach (var polyline in polylines)
@@ -301,7 +301,7 @@ namespace App.Meshing
 
                 if (orient)
                 {
-                    polylines = OrientAndAlign(polylines, true, orientOption);
+                    polylines = IsoCurveBuilder.JoinAndOrientPolylines(polylines, true, orientOption);
                 }
 
                 // 0과 1 사이의 값을 가지는 폴리라인으로 변환

@@ -76,7 +76,7 @@ public class OffsetPolyLines
 			resultList.Add(ss);
 		}
 
-		return CurveLib.PolylineTools.OrientAndAlign(comb, true, false);
+		return IsoCurveBuilder.JoinAndOrientPolylines(comb, true, false);
 	}
 
 	public List<PolyLine3d> OffsetCurves(
@@ -157,7 +157,7 @@ public class OffsetPolyLines
 			adjustedLines.Add(item);
 		}
 
-		resultLines = CurveLib.PolylineTools.OrientAndAlign(combined_Ls, true, false);
+		resultLines = IsoCurveBuilder.JoinAndOrientPolylines(combined_Ls, true, false);
 		return resultLines;
 	}
 }

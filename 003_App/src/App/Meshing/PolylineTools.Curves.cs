@@ -10,15 +10,6 @@ namespace App.Meshing
         public partial class PolylineTools
         {
             /// <summary>
-            /// Joins and orients a stack of curves the way <see cref="IsoCurveBuilder.JoinAndOrientPolylines"/> does:
-            /// each curve starts next to the previous one's start and runs the same way, the lowest first if asked.
-            /// </summary>
-            public static List<PolyLine3d> OrientAndAlign(List<PolyLine3d> curves, bool lowestFirst = false, bool simplify = false)
-            {
-                return IsoCurveBuilder.JoinAndOrientPolylines(curves, lowestFirst, simplify);
-            }
-
-            /// <summary>
             /// The angle between a vector and a plane (0 when the vector lies in the plane), in radians or degrees.
             /// </summary>
             public static double AngleToPlane(Vector3d vector, Plane3d plane, bool radians = true)

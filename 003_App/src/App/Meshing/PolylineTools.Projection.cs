@@ -21,7 +21,7 @@ namespace App.Meshing
                 for (int i = 0; i < curves.Count; i++)
                 {
                     DCurve3 curve = curves[i];
-                    if (curve == null || curve.VertexCount == 0)
+                    if (curve == null || curve.VertexCount == 0 || mesh.TriangleCount == 0)
                     {
                         continue;
                     }
@@ -42,16 +42,10 @@ namespace App.Meshing
                     var projected = new PolyLine3d();
                     foreach (Vector3d sample in samples)
                     {
-                        int tid = spatial.FindNearestTriangle(sample);
-                        if (tid < 0)
+                        Vector3d nearest = CurveMeshQueries.NearestMeshPoint(mesh, spatial, sample);
+                        if (nearest.Distance(sample) <= radius)
                         {
-                            continue;
-                        }
-
-                        DistPoint3Triangle3 nearest = MeshQueries.TriangleDistance(mesh, tid, sample);
-                        if (Math.Sqrt(nearest.DistanceSquared) <= radius)
-                        {
-                            projected.AppendVertex(nearest.TriangleClosest);
+                            projected.AppendVertex(nearest);
                         }
                     }
 

@@ -379,7 +379,7 @@ namespace App.Meshing
 
             Console.WriteLine($"{StringTable.CachedText171()}{rafStart}");
 
-            var initialRaft = CurveLib.PolylineTools.SimplifyAll(CurveLib.PolylineTools.OrientAndAlign(
+            var initialRaft = CurveLib.PolylineTools.SimplifyAll(IsoCurveBuilder.JoinAndOrientPolylines(
                                            CurveLib.PolylineTools.ExtractIsoPolylinesParallel(mesh, localizationData.Starts, rafStart, false, 0.05, true),
                                            true, true),
                                            0.05);
@@ -971,7 +971,7 @@ namespace App.Meshing
 
             var (layerCount, _) = ComputeLayerCount(session, options.Scale);
 
-            var sections = CurveLib.PolylineTools.SimplifyAll(CurveLib.PolylineTools.OrientAndAlign(
+            var sections = CurveLib.PolylineTools.SimplifyAll(IsoCurveBuilder.JoinAndOrientPolylines(
                 CurveLib.PolylineTools.ExtractIsoPolylinesParallel(mesh, field, layerCount, false, 0.05, true),
                 true, true),
                 0.05);
