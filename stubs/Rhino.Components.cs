@@ -204,26 +204,6 @@ namespace Rhino.Geometry
 
         /// <summary>The weights of the face's corners A, B, C, D at the point.</summary>
         public double[] T { get; set; } = new double[4];
-
-        /// <summary>The point of the triangle abc nearest to p, with its barycentric weights of a, b and c.</summary>
-        internal static (Point3d Point, double U, double V, double W) ClosestOnTriangle(Point3d p, Point3d a, Point3d b, Point3d c)
-        {
-            double Dot(double[] x, double[] y) => x[0] * y[0] + x[1] * y[1] + x[2] * y[2];
-            double[] Sub(Point3d x, Point3d y) => new[] { x.X - y.X, x.Y - y.Y, x.Z - y.Z };
-            (Point3d, double, double, double) At(double u, double v, double w) =>
-                (new Point3d(u * a.X + v * b.X + w * c.X, u * a.Y + v * b.Y + w * c.Y, u * a.Z + v * b.Z + w * c.Z), u, v, w);
-            double[] ab = Sub(b, a), ac = Sub(c, a), ap = Sub(p, a), bp = Sub(p, b), cp = Sub(p, c);
-            double d1 = Dot(ab, ap), d2 = Dot(ac, ap), d3 = Dot(ab, bp), d4 = Dot(ac, bp), d5 = Dot(ab, cp), d6 = Dot(ac, cp);
-            if (d1 <= 0 && d2 <= 0) return At(1, 0, 0);
-            if (d3 >= 0 && d4 <= d3) return At(0, 1, 0);
-            if (d6 >= 0 && d5 <= d6) return At(0, 0, 1);
-            double vc = d1 * d4 - d3 * d2, vb = d5 * d2 - d1 * d6, va = d3 * d6 - d5 * d4;
-            if (vc <= 0 && d1 >= 0 && d3 <= 0) { double v = d1 / (d1 - d3); return At(1 - v, v, 0); }
-            if (vb <= 0 && d2 >= 0 && d6 <= 0) { double w = d2 / (d2 - d6); return At(1 - w, 0, w); }
-            if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) { double w = (d4 - d3) / ((d4 - d3) + (d5 - d6)); return At(0, 1 - w, w); }
-            double denom = 1 / (va + vb + vc);
-            return At(va * denom, vb * denom, vc * denom);
-        }
     }
 
     public partial class MeshVertexList

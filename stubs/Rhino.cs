@@ -415,6 +415,7 @@ namespace Rhino.Geometry
         /// weights of the face's corners A, B, C, D there.</summary>
         public MeshPoint ClosestMeshPoint(Point3d point, double maximumDistance)
         {
+            g4.Vector3d V(Point3d x) => new(x.X, x.Y, x.Z);
             var result = new MeshPoint();
             double best = double.MaxValue;
             for (int i = 0; i < Faces.Count; i++)
@@ -422,13 +423,15 @@ namespace Rhino.Geometry
                 var f = Faces[i];
                 foreach (var (a, b, c, corner) in f.IsQuad ? new[] { (f.A, f.B, f.C, 1), (f.A, f.C, f.D, 2) } : new[] { (f.A, f.B, f.C, 1) })
                 {
-                    var (p, u, v, w) = MeshPoint.ClosestOnTriangle(point, Vertices[a], Vertices[b], Vertices[c]);
+                    var t = new g4.Triangle3d(V(Vertices[a]), V(Vertices[b]), V(Vertices[c]));
+                    var q = g4.MeshQueries.ClosestOnTriangle(V(point), t.V0, t.V1, t.V2);
+                    var (p, bc) = (new Point3d(q.x, q.y, q.z), t.BarycentricCoords(q));
                     double d = p.DistanceTo(point);
                     if (d >= best || (maximumDistance > 0 && d > maximumDistance)) continue;
                     best = d;
                     result.FaceIndex = i;
                     result.Point = p;
-                    result.T = corner == 1 ? new[] { u, v, w, 0 } : new[] { u, 0, v, w };
+                    result.T = corner == 1 ? new[] { bc.x, bc.y, bc.z, 0 } : new[] { bc.x, 0, bc.y, bc.z };
                 }
             }
             return result;

@@ -38,7 +38,7 @@ namespace g4
             return best;
         }
 
-        private static Vector3d ClosestOnTriangle(Vector3d p, Vector3d a, Vector3d b, Vector3d c)
+        internal static Vector3d ClosestOnTriangle(Vector3d p, Vector3d a, Vector3d b, Vector3d c)
         {
             Vector3d n = (b - a).Cross(c - a);
             if (n.LengthSquared > 0)
