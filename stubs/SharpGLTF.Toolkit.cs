@@ -68,3 +68,6 @@ namespace SharpGLTF.Schema2
         }
     }
 }
+
+// The Toolkit's namespace that GeometryFileIO.cs imports; the project calls none of its builders.
+namespace SharpGLTF.Scenes { public class SceneBuilder { } }

@@ -475,3 +475,6 @@ namespace g4
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
+
+// The gs G-code library's namespace, which MeshSplitter.cs imports; the project calls none of its members.
+namespace gs { public static class GCodeUtil { } }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using g4;
 using MathNet.Numerics.LinearAlgebra;
+using SharpGLTF.Scenes;
 using Newtonsoft.Json;
 using Annotations;
 

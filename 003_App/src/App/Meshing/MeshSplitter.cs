@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using g4;
+using gs;
 
 namespace App.Meshing
 {
