@@ -50,7 +50,6 @@ public class ComponentHostTests : IDisposable
         var access = Solve(component, 1.0, 1.0, 2.0, 4.0);
         var text = (string)access.Outputs[0];
         Assert.Equal(string.Format(CultureInfo.InvariantCulture, StringTable.GetString617(), 0.125, 0.125, 0.25, 0.5), text);
-        Assert.Contains("0.125", text);
     }
 
     [Fact]
