@@ -2,6 +2,7 @@ using System.Globalization;
 using Components;
 using Core;
 using Core.am;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using g4;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
@@ -66,8 +67,8 @@ public class ComponentHostTests : IDisposable
     public void PolylineIsTakenApart()
     {
         var data = new PolylineData();
-        data.A(new PolyLine3d([new Vector3d(0, 0, 0), new Vector3d(1, 0, 0), new Vector3d(1, 1, 0), new Vector3d(0, 1, 2)]));
-        data.C(new List<double> { 1, 2, 3, 4 }); // the fifth stored list, which d() reads
+        data.Outline = new PolyLine3d([new Vector3d(0, 0, 0), new Vector3d(1, 0, 0), new Vector3d(1, 1, 0), new Vector3d(0, 1, 2)]);
+        data.Values5 = new List<double> { 1, 2, 3, 4 };
         var tree = new GH_Structure<IGH_Goo>();
         tree.Append(new PolylineGoo(data), new GH_Path(0));
         var access = Solve(new PolylineDecomposer(), tree);

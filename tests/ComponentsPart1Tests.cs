@@ -4,6 +4,7 @@ using App.Meshing;
 using Components;
 using Core;
 using Core.am;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using g4;
 using GH_IO.Serialization;
 using Grasshopper.Kernel;
@@ -47,13 +48,13 @@ public class ComponentsPart1Tests : IDisposable
     private static PolylineData Path(bool channels = true)
     {
         var data = new PolylineData();
-        data.A(new PolyLine3d([new Vector3d(0, 0, 0), new Vector3d(2, 0, 0), new Vector3d(2, 1, 0)]));
+        data.Outline = new PolyLine3d([new Vector3d(0, 0, 0), new Vector3d(2, 0, 0), new Vector3d(2, 1, 0)]);
         if (channels)
         {
-            data.d(new List<double> { 1, 0 });
-            data.E(new List<double> { 0, 1 });
-            data.e(new List<double> { 0, 1 });
-            data.F(new List<double> { 0, 1 });
+            data.Values8 = new List<double> { 1, 0 };
+            data.Values9 = new List<double> { 0, 1 };
+            data.Values10 = new List<double> { 0, 1 };
+            data.Values11 = new List<double> { 0, 1 };
         }
         return data;
     }
@@ -205,7 +206,7 @@ public class ComponentsPart1Tests : IDisposable
     {
         var component = new PolylineComponent();
         var data = Path();
-        data.a(new List<double> { 10, 20 });
+        data.Values2 = new List<double> { 10, 20 };
         var outputs = Solve(component, data).Outputs;
 
         Assert.Equal([new Rg.Point3d(0, 0, 0), new Rg.Point3d(2, 0, 0), new Rg.Point3d(2, 1, 0)], ((Rg.PolylineCurve)outputs[0]).Points);
@@ -226,8 +227,8 @@ public class ComponentsPart1Tests : IDisposable
 
         Assert.Equal([new GH_Path(0, 3), new GH_Path(1, 3)], copies.Paths);
         var moved = ((PolylineGoo)copies.get_Branch(new GH_Path(1, 3)).Single()).Value;
-        Assert.Equal(new Vector3d(9, 1, 0), moved.a().End);
-        Assert.Equal([1.0, 0], moved.F());
+        Assert.Equal(new Vector3d(9, 1, 0), moved.Outline.End);
+        Assert.Equal([1.0, 0], moved.Values8);
 
         Assert.Empty(Solve(component, tree, 0).Outputs);
         Assert.Contains(StringTable.GetString081(), Errors(component));
@@ -397,21 +398,21 @@ public class ComponentsPart1Tests : IDisposable
     {
         var component = new CurveProfileComponent();
         var data = new PolylineData();
-        data.A(new PolyLine3d([new Vector3d(0, 0, 0), new Vector3d(10, 0, 0)]));
-        data.C(new List<double> { 1, 3 });
+        data.Outline = new PolyLine3d([new Vector3d(0, 0, 0), new Vector3d(10, 0, 0)]);
+        data.Values5 = new List<double> { 1, 3 };
         var polylines = new GH_Structure<IGH_Goo>();
         polylines.Append(new PolylineGoo(data), new GH_Path(0));
         var trajectories = new GH_Structure<GH_Curve>();
         trajectories.Append(new GH_Curve(new Rg.PolylineCurve([new Rg.Point3d(4, 0, 0), new Rg.Point3d(4, 5, 0)])), new GH_Path(0));
 
         var result = ((PolylineGoo)((GH_Structure<IGH_Goo>)Solve(component, polylines, trajectories).Outputs[0]).AllData(true).Single()).Value;
-        Assert.Equal([0.0, 4, 4, 4, 4, 4, 10], result.a().Vertices.Select(v => v.x));
-        Assert.Equal([0.0, 0, 0, 5, 0, 0, 0], result.a().Vertices.Select(v => v.y));
+        Assert.Equal([0.0, 4, 4, 4, 4, 4, 10], result.Outline.Vertices.Select(v => v.x));
+        Assert.Equal([0.0, 0, 0, 5, 0, 0, 0], result.Outline.Vertices.Select(v => v.y));
         double dot = Math.PI * 0.25 * 0.5;
-        Assert.Equal([1, 1.8, dot, dot, dot, 1.8, 3], result.d().Select(v => Math.Round(v, 9)), new RoundedEquality());
-        Assert.Equal(CurveLib.RescaleLinear(-90, 90, 0, 1, NormalAngleMetrics.ScorePolyline(result.a()).Item1), result.K());
+        Assert.Equal([1, 1.8, dot, dot, dot, 1.8, 3], result.Values5.Select(v => Math.Round(v, 9)), new RoundedEquality());
+        Assert.Equal(CurveLib.RescaleLinear(-90, 90, 0, 1, NormalAngleMetrics.ScorePolyline(result.Outline).Item1), result.Values16);
 
-        data.C(new List<double> { 1 });
+        data.Values5 = new List<double> { 1 };
         polylines.Clear();
         polylines.Append(new PolylineGoo(data), new GH_Path(0));
         Solve(component, polylines, trajectories);

@@ -8,7 +8,7 @@ using Licensing;
 using Rhino.Geometry;
 using Xunit;
 using G = g4;
-using PolylineData = Core.am.PolylineData;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using Session = App.Meshing.MeshModel.MeshSession;
 using ST = Text.StringTable;
 
@@ -118,10 +118,10 @@ public class ComponentsPart2Tests : IDisposable
         var access = Solve(new SectionBuilder(), (0, Tree(new GH_Curve(bend))), (3, Tree(new GH_Number(2))));
 
         PolylineData data = ((GH_Structure<PolylineGoo>)access.Outputs[0]).AllData(true).Single().Value;
-        Assert.Equal(PolylineData.LineMode.velocity, data.B());
-        Assert.Equal([2.0, 2.0, 2.0], data.c());
-        Assert.All(data.d(), area => Assert.Equal(Math.PI, area, 12));
-        Assert.Equal([0.5, 1.0], data.K());
+        Assert.Equal(Core.am.LineMode.velocity, data.Kind);
+        Assert.Equal([2.0, 2.0, 2.0], data.Values3);
+        Assert.All(data.Values5, area => Assert.Equal(Math.PI, area, 12));
+        Assert.Equal([0.5, 1.0], data.Values16);
     }
 
     [Fact]
@@ -212,7 +212,7 @@ public class ComponentsPart2Tests : IDisposable
         var access = Solve(new PolylineMeshComponent(), (0, new List<Session> { Tube() }));
 
         Assert.Single((List<object>)access.Outputs[0]);
-        var layers = ((GH_Structure<PolylineGoo>)access.Outputs[1]).AllData(true).Select(goo => goo.Value.a()).ToList();
+        var layers = ((GH_Structure<PolylineGoo>)access.Outputs[1]).AllData(true).Select(goo => goo.Value.Outline).ToList();
         var path = layers.Single().Vertices.ToList();
         // one path on the tube, from the level half way up its first ring to the level half way down its last, rising all along
         Assert.All(path, v => Assert.Equal(1, Math.Sqrt(v.x * v.x + v.y * v.y), 6));

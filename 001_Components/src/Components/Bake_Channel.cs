@@ -83,16 +83,16 @@ namespace Components
 
                 for (int itemIdx = 0; itemIdx < curveGooList.Count; itemIdx++)
                 {
-                    Core.am.PolylineData polylineData = (curveGooList[itemIdx] as PolylineGoo)?.Value;
+                    App.Meshing.MeshModel.PolyLineSet polylineData = (curveGooList[itemIdx] as PolylineGoo)?.Value;
                     if (polylineData == null) { continue; }
-                    if (polylineData.a() == null || polylineData.a().VertexCount < 2)
+                    if (polylineData.Outline == null || polylineData.Outline.VertexCount < 2)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{StringTable.GetString082()}{path}{StringTable.GetString083()}{itemIdx}{StringTable.GetString084()}");
                         return;
                     }
 
                     anyVertexInAnyCurveProcessed = true;
-                    foreach (var v in CurveConverter.PolylineToCurve(polylineData.a()).Vertices)
+                    foreach (var v in CurveConverter.PolylineToCurve(polylineData.Outline).Vertices)
                     {
                         processedMinX = System.Math.Min(processedMinX, v.x); processedMaxX = System.Math.Max(processedMaxX, v.x);
                         processedMinY = System.Math.Min(processedMinY, v.y); processedMaxY = System.Math.Max(processedMaxY, v.y);
@@ -151,19 +151,19 @@ namespace Components
 
                             for (int itemIndex = 0; itemIndex < curveGooList.Count; itemIndex++)
                             {
-                                Core.am.PolylineData originalData = (curveGooList[itemIndex] as PolylineGoo)?.Value;
+                                App.Meshing.MeshModel.PolyLineSet originalData = (curveGooList[itemIndex] as PolylineGoo)?.Value;
 
                                 if (originalData != null)
                                 {
-                                    Core.am.PolylineData newTranslatedData = originalData.O();
-                                    DCurve3 originalG4Curve = CurveConverter.PolylineToCurve(newTranslatedData.a());
+                                    App.Meshing.MeshModel.PolyLineSet newTranslatedData = originalData.Copy();
+                                    DCurve3 originalG4Curve = CurveConverter.PolylineToCurve(newTranslatedData.Outline);
 
                                     PolyLine3d translatedG4Curve = new PolyLine3d();
                                     foreach (var vertex in originalG4Curve.Vertices)
                                     {
                                         translatedG4Curve.AppendVertex(vertex + overallTranslationToApply);
                                     }
-                                    newTranslatedData.A(translatedG4Curve);
+                                    newTranslatedData.Outline = translatedG4Curve;
                                     outputStructure.Append(new PolylineGoo(newTranslatedData), outputBranchPath);
                                 }
                             }

@@ -6,6 +6,7 @@ using Rhino.Geometry;
 using Grasshopper.Kernel;
 using Core;
 using Core.am;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using Text;
 
 namespace Components
@@ -16,7 +17,7 @@ namespace Components
     public class ColoredLinesComponent : LicensedComponent
     {
         #region Fields & Properties
-        private PolylineData.LineMode _dataMode;
+        private PolylineData.ProfileKind _dataMode;
 
         private System.Collections.Generic.List<Line> SlicedLines = new System.Collections.Generic.List<Line>();
 
@@ -58,7 +59,7 @@ namespace Components
 
             if (!DA.GetDataList(StringTable.GetString733(), objectsInStream) || objectsInStream.Count == 0)
             {
-                _dataMode = PolylineData.LineMode.Unspecified;
+                _dataMode = LineMode.Unspecified;
                 SlicedLines = null;
                 _lineIndices.Clear();
                 _slicedColors.Clear();
@@ -66,20 +67,20 @@ namespace Components
                 return;
             }
 
-            var modes = Enumerable.ToList(Enumerable.Distinct(Enumerable.Select(Enumerable.Where(objectsInStream, vObj => vObj != null), vObj => vObj.B())));
+            var modes = Enumerable.ToList(Enumerable.Distinct(Enumerable.Select(Enumerable.Where(objectsInStream, vObj => vObj != null), vObj => vObj.Kind)));
 
-            _dataMode = modes.Count == 1 ? modes[0] : PolylineData.LineMode.Unspecified;
+            _dataMode = modes.Count == 1 ? modes[0] : LineMode.Unspecified;
 
             if (!IsModeValid(_mode))
             {
-                _mode = _dataMode == PolylineData.LineMode.Extended ? StringTable.GetString736() :
-                        _dataMode == PolylineData.LineMode.Standard ? StringTable.GetString727() : _mode;
+                _mode = _dataMode == LineMode.Extended ? StringTable.GetString736() :
+                        _dataMode == LineMode.Standard ? StringTable.GetString727() : _mode;
                 Message = _mode.ToUpper();
             }
 
             foreach (var vObj in objectsInStream)
             {
-                if (vObj != null && vObj.a() != null)
+                if (vObj != null && vObj.Outline != null)
                 {
                     var currentColors = new System.Collections.Generic.List<Color>();
                     System.Collections.Generic.List<Line> currentLines = new System.Collections.Generic.List<Line>();
@@ -88,53 +89,53 @@ namespace Components
                     {
                         case string m when m == StringTable.GetString727():
                             currentColors = MeshColourizer.ColourFacesByGradientD(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Outline);
                             break;
 
                         case string m when m == StringTable.GetString739():
                             currentColors = MeshColourizer.ColourFacesByGradientC(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Outline);
                             break;
 
                         case string m when m == StringTable.GetString737():
                             currentColors = MeshColourizer.ColourFacesByRange(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Outline);
                             break;
 
                         case string m when m == StringTable.GetString736():
                             currentColors = MeshColourizer.ColourFacesByNormalised(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Outline);
                             break;
 
                         case string m when m == StringTable.GetString740():
                             currentColors = MeshColourizer.ColourFacesByCount(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Outline);
                             break;
 
                         case string m when m == StringTable.GetString738():
                             currentColors = MeshColourizer.ColourFacesByDisplacement(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Outline);
                             break;
 
                         case string m when m == StringTable.GetString715():
                             {
-                                currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
+                                currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Outline);
                                 int lineCount = currentLines.Count;
 
-                                if (vObj.F() != null && vObj.F().Count > 0 &&
-                                    vObj.f() != null && vObj.f().Count > 0 &&
-                                    vObj.G() != null && vObj.G().Count > 0 &&
-                                    vObj.g() != null && vObj.g().Count > 0)
+                                if (vObj.Values8 != null && vObj.Values8.Count > 0 &&
+                                    vObj.Values9 != null && vObj.Values9.Count > 0 &&
+                                    vObj.Values10 != null && vObj.Values10.Count > 0 &&
+                                    vObj.Values11 != null && vObj.Values11.Count > 0)
                                 {
                                     var blue = Color.Blue;
                                     var red = Color.Red;
                                     currentColors = new System.Collections.Generic.List<Color>(lineCount);
                                     for (int i = 0; i < lineCount; i++)
                                     {
-                                        double A = vObj.F()[i];
-                                        double AE = vObj.f()[i];
-                                        double EE = vObj.G()[i];
-                                        double E = vObj.g()[i];
+                                        double A = vObj.Values8[i];
+                                        double AE = vObj.Values9[i];
+                                        double EE = vObj.Values10[i];
+                                        double E = vObj.Values11[i];
 
                                         double sSum = A + AE;
                                         double uSum = EE + E;
@@ -155,7 +156,7 @@ namespace Components
                         default:
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, StringTable.GetString718() + _mode + StringTable.GetString054());
                             currentColors = MeshColourizer.ColourFacesByGradientD(vObj);
-                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.a());
+                            currentLines = GeometryConverter.PolyLine3dSegmentsToLines(vObj.Outline);
                             break;
                     }
 
@@ -298,10 +299,10 @@ namespace Components
         /// </summary>
         private bool IsModeValid(string modeName)
         {
-            if (_dataMode == PolylineData.LineMode.Unspecified)
+            if (_dataMode == LineMode.Unspecified)
                 return true;
 
-            if (_dataMode == PolylineData.LineMode.Extended)
+            if (_dataMode == LineMode.Extended)
             {
                 return modeName == StringTable.GetString738() ||
                        modeName == StringTable.GetString740() ||
@@ -310,7 +311,7 @@ namespace Components
                        modeName == StringTable.GetString715();
             }
 
-            if (_dataMode == PolylineData.LineMode.Standard)
+            if (_dataMode == LineMode.Standard)
             {
                 return modeName == StringTable.GetString727() ||
                        modeName == StringTable.GetString736() ||

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Core;
 using Core.am;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using ColorChannels = App.Meshing.MeshModel.WeightSet;
 using CurveConverter = App.Meshing.CurveMeshQueries;
 using g4;
@@ -83,55 +84,55 @@ public class CurveProfileComponent : LicensedComponent
           PolylineData inputDramevikPoly = (goo as PolylineGoo)?.Value;
           if (inputDramevikPoly != null)
           {
-            if (inputDramevikPoly.a() == null || inputDramevikPoly.a().VertexCount < 2)
+            if (inputDramevikPoly.Outline == null || inputDramevikPoly.Outline.VertexCount < 2)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString214()}{num1}{StringTable.GetString488()}");
               return;
             }
-            if (inputDramevikPoly.d() == null || inputDramevikPoly.d().Count != inputDramevikPoly.a().VertexCount)
+            if (inputDramevikPoly.Values5 == null || inputDramevikPoly.Values5.Count != inputDramevikPoly.Outline.VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString490()}");
               return;
             }
-            if (inputDramevikPoly.D() != null && inputDramevikPoly.D().Count > 0 && inputDramevikPoly.D().Count != inputDramevikPoly.a().VertexCount)
+            if (inputDramevikPoly.Values4 != null && inputDramevikPoly.Values4.Count > 0 && inputDramevikPoly.Values4.Count != inputDramevikPoly.Outline.VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString491()}");
               return;
             }
-            if (inputDramevikPoly.E() != null && inputDramevikPoly.E().Count > 0 && inputDramevikPoly.E().Count != inputDramevikPoly.a().VertexCount)
+            if (inputDramevikPoly.Values6 != null && inputDramevikPoly.Values6.Count > 0 && inputDramevikPoly.Values6.Count != inputDramevikPoly.Outline.VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString492()}");
               return;
             }
-            int count1 = Math.Max(0, inputDramevikPoly.a().VertexCount - 1);
-            if (inputDramevikPoly.e() != null && inputDramevikPoly.e().Count > 0 && inputDramevikPoly.e().Count != inputDramevikPoly.a().VertexCount)
+            int count1 = Math.Max(0, inputDramevikPoly.Outline.VertexCount - 1);
+            if (inputDramevikPoly.Values7 != null && inputDramevikPoly.Values7.Count > 0 && inputDramevikPoly.Values7.Count != inputDramevikPoly.Outline.VertexCount)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString493()}");
               return;
             }
-            if (inputDramevikPoly.b() != null && inputDramevikPoly.b().Count > 0 && inputDramevikPoly.b().Count != count1)
+            if (inputDramevikPoly.Values1 != null && inputDramevikPoly.Values1.Count > 0 && inputDramevikPoly.Values1.Count != count1)
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString494()}");
               return;
             }
-            bool hasChannels = (inputDramevikPoly.F() != null && inputDramevikPoly.F().Count > 0) || (inputDramevikPoly.f() != null && inputDramevikPoly.f().Count > 0) || (inputDramevikPoly.G() != null && inputDramevikPoly.G().Count > 0) || (inputDramevikPoly.g() != null && inputDramevikPoly.g().Count > 0);
-            if (hasChannels && (inputDramevikPoly.F() == null || inputDramevikPoly.F().Count != inputDramevikPoly.a().VertexCount || inputDramevikPoly.f() == null || inputDramevikPoly.f().Count != inputDramevikPoly.a().VertexCount || inputDramevikPoly.G() == null || inputDramevikPoly.G().Count != inputDramevikPoly.a().VertexCount || inputDramevikPoly.g() == null || inputDramevikPoly.g().Count != inputDramevikPoly.a().VertexCount))
+            bool hasChannels = (inputDramevikPoly.Values8 != null && inputDramevikPoly.Values8.Count > 0) || (inputDramevikPoly.Values9 != null && inputDramevikPoly.Values9.Count > 0) || (inputDramevikPoly.Values10 != null && inputDramevikPoly.Values10.Count > 0) || (inputDramevikPoly.Values11 != null && inputDramevikPoly.Values11.Count > 0);
+            if (hasChannels && (inputDramevikPoly.Values8 == null || inputDramevikPoly.Values8.Count != inputDramevikPoly.Outline.VertexCount || inputDramevikPoly.Values9 == null || inputDramevikPoly.Values9.Count != inputDramevikPoly.Outline.VertexCount || inputDramevikPoly.Values10 == null || inputDramevikPoly.Values10.Count != inputDramevikPoly.Outline.VertexCount || inputDramevikPoly.Values11 == null || inputDramevikPoly.Values11.Count != inputDramevikPoly.Outline.VertexCount))
             {
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString489()}{num1}{StringTable.GetString495()}");
               return;
             }
-            polyList.Add(inputDramevikPoly.O());
-            curveList.Add(CurveConverter.PolylineToCurve(inputDramevikPoly.a()));
-            weightLists.Add(new List<double>((IEnumerable<double>) inputDramevikPoly.d()));
-            overrideLists.Add(inputDramevikPoly.D() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.D()) : new List<double>());
-            startFractionLists.Add(inputDramevikPoly.E() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.E()) : new List<double>());
-            scaleFactorLists.Add(inputDramevikPoly.h() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.h()) : new List<double>());
-            offsetLists.Add(inputDramevikPoly.e() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.e()) : new List<double>());
-            segmentFactorLists.Add(inputDramevikPoly.b() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.b()) : new List<double>());
-            firstChannelLists.Add(inputDramevikPoly.F() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.F()) : new List<double>());
-            secondChannelLists.Add(inputDramevikPoly.f() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.f()) : new List<double>());
-            thirdChannelLists.Add(inputDramevikPoly.G() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.G()) : new List<double>());
-            fourthChannelLists.Add(inputDramevikPoly.g() != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.g()) : new List<double>());
+            polyList.Add(inputDramevikPoly.Copy());
+            curveList.Add(CurveConverter.PolylineToCurve(inputDramevikPoly.Outline));
+            weightLists.Add(new List<double>((IEnumerable<double>) inputDramevikPoly.Values5));
+            overrideLists.Add(inputDramevikPoly.Values4 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values4) : new List<double>());
+            startFractionLists.Add(inputDramevikPoly.Values6 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values6) : new List<double>());
+            scaleFactorLists.Add(inputDramevikPoly.Values13 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values13) : new List<double>());
+            offsetLists.Add(inputDramevikPoly.Values7 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values7) : new List<double>());
+            segmentFactorLists.Add(inputDramevikPoly.Values1 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values1) : new List<double>());
+            firstChannelLists.Add(inputDramevikPoly.Values8 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values8) : new List<double>());
+            secondChannelLists.Add(inputDramevikPoly.Values9 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values9) : new List<double>());
+            thirdChannelLists.Add(inputDramevikPoly.Values10 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values10) : new List<double>());
+            fourthChannelLists.Add(inputDramevikPoly.Values11 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values11) : new List<double>());
           }
         }
         List<Grasshopper.Kernel.Types.GH_Curve> aaList2 = new List<Grasshopper.Kernel.Types.GH_Curve>();
@@ -232,26 +233,26 @@ public class CurveProfileComponent : LicensedComponent
             if (index5 >= 0)
             {
               PolylineData amVar = polyList[index5];
-              g4.DCurve3 hostCurve = CurveConverter.PolylineToCurve(amVar.a());
+              g4.DCurve3 hostCurve = CurveConverter.PolylineToCurve(amVar.Outline);
               List<g4.Vector3d> vertices = new List<g4.Vector3d>(hostCurve.Vertices);
               bool closed = hostCurve.Closed;
-              bool flag1 = amVar.D() != null && amVar.D().Count == vertices.Count;
-              bool flag2 = amVar.F() != null && amVar.F().Count == vertices.Count && amVar.f() != null && amVar.f().Count == vertices.Count && amVar.G() != null && amVar.G().Count == vertices.Count && amVar.g() != null && amVar.g().Count == vertices.Count;
+              bool flag1 = amVar.Values4 != null && amVar.Values4.Count == vertices.Count;
+              bool flag2 = amVar.Values8 != null && amVar.Values8.Count == vertices.Count && amVar.Values9 != null && amVar.Values9.Count == vertices.Count && amVar.Values10 != null && amVar.Values10.Count == vertices.Count && amVar.Values11 != null && amVar.Values11.Count == vertices.Count;
               if (!flag1 & hasDotStrides)
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Warning, $"{StringTable.GetString489()}{num1}{StringTable.GetString504()}");
               if (!flag2 & hasLabels)
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Warning, $"{StringTable.GetString489()}{num1}{StringTable.GetString505()}");
-              if (amVar.d() == null || amVar.d().Count != vertices.Count)
+              if (amVar.Values5 == null || amVar.Values5.Count != vertices.Count)
               {
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, StringTable.GetString506());
                 return;
               }
-              List<double> flrList = new List<double>((IEnumerable<double>) amVar.d());
-              List<double> ddflList = !flag1 ? (List<double>) null : new List<double>((IEnumerable<double>) amVar.D());
+              List<double> flrList = new List<double>((IEnumerable<double>) amVar.Values5);
+              List<double> ddflList = !flag1 ? (List<double>) null : new List<double>((IEnumerable<double>) amVar.Values4);
               List<double> csfractList = (List<double>) null;
-              if (amVar.E() != null && amVar.E().Count == vertices.Count)
+              if (amVar.Values6 != null && amVar.Values6.Count == vertices.Count)
               {
-                csfractList = new List<double>((IEnumerable<double>) amVar.E());
+                csfractList = new List<double>((IEnumerable<double>) amVar.Values6);
               }
               else
               {
@@ -260,9 +261,9 @@ public class CurveProfileComponent : LicensedComponent
                   csfractList = new List<double>((IEnumerable<double>) lockeCsfs);
               }
               List<double> csfList = (List<double>) null;
-              if (amVar.h() != null && amVar.h().Count == vertices.Count)
+              if (amVar.Values13 != null && amVar.Values13.Count == vertices.Count)
               {
-                csfList = new List<double>((IEnumerable<double>) amVar.h());
+                csfList = new List<double>((IEnumerable<double>) amVar.Values13);
               }
               else
               {
@@ -272,9 +273,9 @@ public class CurveProfileComponent : LicensedComponent
               }
               int count4 = Math.Max(0, vertices.Count - 1);
               List<double> esFractList = (List<double>) null;
-              if (amVar.e() != null && amVar.e().Count == vertices.Count)
+              if (amVar.Values7 != null && amVar.Values7.Count == vertices.Count)
               {
-                esFractList = new List<double>((IEnumerable<double>) amVar.e());
+                esFractList = new List<double>((IEnumerable<double>) amVar.Values7);
               }
               else
               {
@@ -283,9 +284,9 @@ public class CurveProfileComponent : LicensedComponent
                   esFractList = new List<double>((IEnumerable<double>) lockeEsFracs);
               }
               List<double> nsFFactors = (List<double>) null;
-              if (amVar.b() != null && amVar.b().Count == count4)
+              if (amVar.Values1 != null && amVar.Values1.Count == count4)
               {
-                nsFFactors = new List<double>((IEnumerable<double>) amVar.b());
+                nsFFactors = new List<double>((IEnumerable<double>) amVar.Values1);
               }
               else
               {
@@ -294,10 +295,10 @@ public class CurveProfileComponent : LicensedComponent
                 if (lockeNsfFactors != null && lockeNsfFactors.Count == num6)
                   nsFFactors = new List<double>((IEnumerable<double>) lockeNsfFactors);
               }
-              List<double> nsfFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.F()) : (List<double>) null;
-              List<double> wettingSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.f()) : (List<double>) null;
-              List<double> weCsFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.G()) : (List<double>) null;
-              List<double> csSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.g()) : (List<double>) null;
+              List<double> nsfFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.Values8) : (List<double>) null;
+              List<double> wettingSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.Values9) : (List<double>) null;
+              List<double> weCsFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.Values10) : (List<double>) null;
+              List<double> csSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.Values11) : (List<double>) null;
               g4.DCurve3 closestEmitterGeom = curveList[index5];
               List<double> closetEmitterFlows = weightLists[index5];
               closestEmitterGeom.DistanceSquared(vector3d, out int segmentIndex, out double segmentT);
@@ -459,35 +460,35 @@ public class CurveProfileComponent : LicensedComponent
               g4.PolyLine3d newPolyline = new g4.PolyLine3d();
               foreach (g4.Vector3d vector3d1 in vertices)
                 newPolyline.AppendVertex(vector3d1);
-              amVar.A(newPolyline);
-              amVar.C(flrList);
-              amVar.a((List<double>) null);
-              amVar.B((List<double>) null);
+              amVar.Outline = newPolyline;
+              amVar.Values5 = flrList;
+              amVar.Values2 = (List<double>) null;
+              amVar.Values3 = (List<double>) null;
               if (flag1)
-                amVar.b(ddflList);
+                amVar.Values4 = ddflList;
               if (csfractList != null)
-                amVar.c(csfractList);
+                amVar.Values6 = csfractList;
               if (csfList != null)
-                amVar.G(csfList);
+                amVar.Values13 = csfList;
               if (esFractList != null)
-                amVar.D(esFractList);
+                amVar.Values7 = esFractList;
               if (nsFFactors != null)
-                amVar.A(nsFFactors);
+                amVar.Values1 = nsFFactors;
               if (flag2)
               {
-                amVar.d(nsfFracts);
-                amVar.E(wettingSFracts);
-                amVar.e(weCsFracts);
-                amVar.F(csSFracts);
+                amVar.Values8 = nsfFracts;
+                amVar.Values9 = wettingSFracts;
+                amVar.Values10 = weCsFracts;
+                amVar.Values11 = csSFracts;
               }
             }
           }
         }
         foreach (PolylineData dramevikPoly in polyList)
         {
-          List<double> values = App.Meshing.NormalAngleMetrics.ScorePolyline(dramevikPoly.a()).Item1;
+          List<double> values = App.Meshing.NormalAngleMetrics.ScorePolyline(dramevikPoly.Outline).Item1;
           List<double> objList = App.Meshing.CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, values);
-          dramevikPoly.I(objList);
+          dramevikPoly.Values16 = objList;
           oDramevikPolies.Append((Grasshopper.Kernel.Types.IGH_Goo) new PolylineGoo(dramevikPoly), path);
         }
       }

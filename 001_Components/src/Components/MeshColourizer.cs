@@ -2,6 +2,7 @@
 
 using Core;
 using Core.am;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using MeshData = App.Meshing.MeshModel.MeshSession;
 using Grasshopper.GUI.Gradient;
 
@@ -361,81 +362,81 @@ public static class MeshColourizer {
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByRange( PolylineData? data ) {
         GH_Gradient gradient = CreateLightToDarkGradient();
-        var values = data?.H();
+        var values = data?.Values12;
         return MapValuesToSegmentColours(data, values, gradient, ColourRanges.RangeAMin, ColourRanges.RangeAMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByValues( PolylineData? data ) {
         GH_Gradient gradient = CreatePurpleToLightGradient();
-        var values = data?.E();
+        var values = data?.Values6;
         return MapValuesToSegmentColours(data, values, gradient, ColourRanges.RangeBMin, ColourRanges.RangeBMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByLoad( PolylineData? data ) {
         GH_Gradient gradient = CreatePurpleToPaleGradient();
-        var values = data?.e();
+        var values = data?.Values7;
         return MapValuesToSegmentColours(data, values, gradient, ColourRanges.RangeCMin, ColourRanges.RangeCMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByStress( PolylineData? data ) {
         GH_Gradient gradient = CreateAlphaFadeGradient();
-        var values = data?.h();
+        var values = data?.Values13;
         return MapValuesToSegmentColours(data, values, gradient, ColourRanges.RangeGMin, ColourRanges.RangeGMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByNormalised( PolylineData? data ) {
         GH_Gradient gradient = CreateBandedRedGradient();
-        var values = data?.K();
+        var values = data?.Values16;
         return MapValuesToSegmentColours(data, values, gradient, 0.0, 1.0);
     }
     
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByGradientC( PolylineData? data ) {
         GH_Gradient gradient = CreateBandedOrangeGradient();
-        var values = data?.L();
+        var values = data?.Values18;
         return MapValuesToSegmentColours(data, values, gradient, 0.0, 1.0);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByGradientD( PolylineData? data ) {
         GH_Gradient gradient = CreatePurpleMagentaGradient();
-        var values = data?.J();
+        var values = data?.Values14;
         return MapValuesToSegmentColours(data, values, gradient, 0.0, 1.0);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByCount( PolylineData? data ) {
-        if (data?.c() == null || data.c().Count == 0) {
+        if (data?.Values3 == null || data.Values3.Count == 0) {
             return new System.Collections.Generic.List<System.Drawing.Color>();
         }
 
-        return MapValuesToSegmentColours(data, data.c(), CachedWhiteBlueGradient, ColourRanges.RangeJMin, ColourRanges.RangeJMax);
+        return MapValuesToSegmentColours(data, data.Values3, CachedWhiteBlueGradient, ColourRanges.RangeJMin, ColourRanges.RangeJMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByDisplacement( PolylineData? data ) {
-        if (data?.D() == null || data.D().Count == 0) {
+        if (data?.Values4 == null || data.Values4.Count == 0) {
             return new System.Collections.Generic.List<System.Drawing.Color>();
         }
 
-        return MapValuesToSegmentColours(data, data.D(), CachedWhiteRedGradient, ColourRanges.RangeKMin, ColourRanges.RangeKMax);
+        return MapValuesToSegmentColours(data, data.Values4, CachedWhiteRedGradient, ColourRanges.RangeKMin, ColourRanges.RangeKMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByMarkers( PolylineData? data ) {
         GH_Gradient gradient = CreateLightToDarkGradient();
-        var values = data?.m();
+        var values = data?.VertexFactors;
         return MapValuesToSegmentColours(data, values, gradient, ColourRanges.RangeDMin, ColourRanges.RangeDMax);
     }
 
     public static System.Collections.Generic.List<System.Drawing.Color> ColourFacesByAveraged( PolylineData? data ) {
         GH_Gradient gradient = CreateHeatGradient();
-        var values = App.Meshing.PolyLineExtensions.CumulativeLengths(data!.a());
+        var values = App.Meshing.PolyLineExtensions.CumulativeLengths(data!.Outline);
         return MapValuesToSegmentColours(data, values, gradient, System.Linq.Enumerable.Min(values), System.Linq.Enumerable.Max(values));
     }
 
     private static System.Collections.Generic.List<System.Drawing.Color> MapValuesToSegmentColours( PolylineData? data, 
         System.Collections.Generic.List<double>? values, GH_Gradient? gradient, double min, double max ) {
-        if (data == null || data.a() == null || values == null || gradient == null || values.Count == 0) {
+        if (data == null || data.Outline == null || values == null || gradient == null || values.Count == 0) {
             return new System.Collections.Generic.List<System.Drawing.Color>();
         }
 
-        int vertexCount = data.a().VertexCount;
+        int vertexCount = data.Outline.VertexCount;
 
         int segmentCount = vertexCount - 1;
 

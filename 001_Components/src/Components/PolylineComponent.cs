@@ -5,6 +5,7 @@ using System.Linq;
 using g4;
 using Core;
 using Core.am;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using Text;
 
 namespace Components
@@ -60,7 +61,7 @@ namespace Components
             }
 
             // Convert 'Vectors' on `Polyline` to Grasshopper 'Point3d'
-            Polyline _tempPLine = new Polyline(hat.a().Vertices.ToList().ConvertAll(f => new Point3d(f.x, f.y, f.z)));
+            Polyline _tempPLine = new Polyline(hat.Outline.Vertices.ToList().ConvertAll(f => new Point3d(f.x, f.y, f.z)));
             DA.SetData(0, new PolylineCurve(_tempPLine));
             DA.SetData(1, _tempPLine.IsClosed);
 
@@ -69,8 +70,8 @@ namespace Components
             if (hat.GetTeleportVertices() != null)
                 DA.SetDataList(3, hat.GetTeleportVertices().ConvertAll(f => new Rhino.Geometry.Vector3d(f.x, f.y, f.z)));
 
-            if (hat.C() != null)
-                DA.SetDataList(4, hat.C());
+            if (hat.Values2 != null)
+                DA.SetDataList(4, hat.Values2);
             if (hat.GetTapers() != null)
                 DA.SetDataList(5, hat.GetTapers());
             if (hat.GetColors() != null)

@@ -8,6 +8,7 @@ using Rhino.Geometry;
 using g4;
 using Core;
 using Core.am;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using Vector3d = g4.Vector3d;
 using Text;
 namespace Components
@@ -63,7 +64,7 @@ namespace Components
                         PolylineData data = ((GH_Goo<PolylineData>)polylineGoo).Value;
                         if (data != null)
                         {
-                            if (data.a() == null || data.a().VertexCount == 0)
+                            if (data.Outline == null || data.Outline.VertexCount == 0)
                             {
                                 this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, StringTable.GetString467());
                                 return;
@@ -73,7 +74,7 @@ namespace Components
                                 try
                                 {
                                     Polyline polyline = new Polyline();
-                                    foreach (Vector3d vector3d in data.a())
+                                    foreach (Vector3d vector3d in data.Outline)
                                         polyline.Add(new Point3d(vector3d.x, vector3d.y, vector3d.z));
                                     if (polyline.Count < 2)
                                         this.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, StringTable.GetString468());
@@ -85,11 +86,11 @@ namespace Components
                                     return;
                                 }
                                 List<PolylineCurve> outsidePolylines = new List<PolylineCurve>();
-                                if (data.A() != null && data.A().Count > 0)
+                                if (data.Polylines != null && data.Polylines.Count > 0)
                                 {
                                     try
                                     {
-                                        foreach (PolyLine3d polyLine3d in data.A())
+                                        foreach (PolyLine3d polyLine3d in data.Polylines)
                                         {
                                             if (polyLine3d == null || polyLine3d.VertexCount == 0)
                                             {
@@ -114,21 +115,21 @@ namespace Components
                                 }
                                 else
                                     this.AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, StringTable.GetString472());
-                                if (data.d() != null)
-                                    ghStructure2.AppendRange(data.d().Select(f => new GH_Number(f)), path2);
-                                if (data.C() != null)
-                                    ghStructure3.AppendRange(data.C().Select(f => new GH_Number(f)), path2);
-                                if (data.c() != null)
-                                    ghStructure4.AppendRange(data.c().Select(f => new GH_Number(f)), path2);
-                                if (data.D() != null)
-                                    ghStructure5.AppendRange(data.D().Select(f => new GH_Number(f)), path2);
+                                if (data.Values5 != null)
+                                    ghStructure2.AppendRange(data.Values5.Select(f => new GH_Number(f)), path2);
+                                if (data.Values2 != null)
+                                    ghStructure3.AppendRange(data.Values2.Select(f => new GH_Number(f)), path2);
+                                if (data.Values3 != null)
+                                    ghStructure4.AppendRange(data.Values3.Select(f => new GH_Number(f)), path2);
+                                if (data.Values4 != null)
+                                    ghStructure5.AppendRange(data.Values4.Select(f => new GH_Number(f)), path2);
                                 string text;
-                                switch (data.B())
+                                switch (data.Kind)
                                 {
-                                    case PolylineData.LineMode.B:
+                                    case LineMode.B:
                                         text = StringTable.GetString030();
                                         break;
-                                    case PolylineData.LineMode.f:
+                                    case LineMode.f:
                                         text = StringTable.GetString473();
                                         break;
                                     default:
@@ -136,26 +137,26 @@ namespace Components
                                         break;
                                 }
                                 ghStructure6.Append(new GH_String(text), path2);
-                                if (data.H() != null)
-                                    ghStructure7.AppendRange(data.H().Select(f => new GH_Number(f)), path2);
+                                if (data.Values12 != null)
+                                    ghStructure7.AppendRange(data.Values12.Select(f => new GH_Number(f)), path2);
                                 List<string> values1 = new List<string>();
-                                int count = data.F().Count;
+                                int count = data.Values8.Count;
                                 for (int index2 = 0; index2 < count; ++index2)
                                 {
-                                    double num1 = data.F()[index2];
-                                    double num2 = data.f()[index2];
-                                    double num3 = data.G()[index2];
-                                    double num4 = data.g()[index2];
+                                    double num1 = data.Values8[index2];
+                                    double num2 = data.Values9[index2];
+                                    double num3 = data.Values10[index2];
+                                    double num4 = data.Values11[index2];
                                     values1.Add($"{num1.ToString(StringTable.GetString446())}{StringTable.GetString447()}{num2.ToString(StringTable.GetString446())}{StringTable.GetString447()}{num3.ToString(StringTable.GetString446())}{StringTable.GetString447()}{num4.ToString(StringTable.GetString446())}");
                                 }
-                                if (data.F() != null)
+                                if (data.Values8 != null)
                                     ghStructure8.AppendRange(values1.Select(f => new GH_String(f)), path2);
-                                if (data.l() != null)
-                                    ghStructure9.AppendRange(data.l().Select(f => new GH_Number(f)), path2);
-                                if (data.I() != null)
-                                    ghStructure10.AppendRange(data.I().Select(f => new GH_Number(f)), path2);
-                                if (data.k() != null)
-                                    ghStructure11.AppendRange(data.k().Select(f => new GH_Number(f)), path2);
+                                if (data.Values19 != null)
+                                    ghStructure9.AppendRange(data.Values19.Select(f => new GH_Number(f)), path2);
+                                if (data.AngleScores != null)
+                                    ghStructure10.AppendRange(data.AngleScores.Select(f => new GH_Number(f)), path2);
+                                if (data.Values17 != null)
+                                    ghStructure11.AppendRange(data.Values17.Select(f => new GH_Number(f)), path2);
                             }
                         }
                     }

@@ -15,7 +15,7 @@ using Rhino.Geometry;
 using g4;
 
 using MeshData = App.Meshing.MeshModel.MeshSession;
-using PolylineData = Core.am.PolylineData;
+using PolylineData = App.Meshing.MeshModel.PolyLineSet;
 using MeshSettings = App.Meshing.MeshModel.Options;
 using Segment = App.Meshing.MeshModel.Sample;
 using Loop = App.Meshing.MeshModel.Group;
@@ -382,7 +382,7 @@ namespace Components
 
 
                 timer.Restart();
-                polylines = App.Meshing.IsoCurveBuilder.BuildToolpathLayers(mesh, mergedContours, settings).ConvertAll<PolylineData>(layer => layer);
+                polylines = App.Meshing.IsoCurveBuilder.BuildToolpathLayers(mesh, mergedContours, settings);
                 timer.Stop();
 
                 if (debug)
@@ -394,53 +394,53 @@ namespace Components
                 {
                     List<double> profileB = new List<double>();
 
-                    profileB = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Weights, polylines[j].a(), polylines[j].b()).Item1;
+                    profileB = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Weights, polylines[j].Outline, polylines[j].Values1).Item1;
 
                     List<double> profileR = new List<double>();
 
-                    profileR = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Rotations, polylines[j].a(), polylines[j].b()).Item1;
+                    profileR = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Rotations, polylines[j].Outline, polylines[j].Values1).Item1;
 
                     List<double> profileP = new List<double>();
 
-                    profileP = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series3, polylines[j].a(), polylines[j].b()).Item1;
+                    profileP = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series3, polylines[j].Outline, polylines[j].Values1).Item1;
 
 
                     List<double> profileUpperQ = new List<double>();
 
-                    profileUpperQ = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series4, polylines[j].a(), polylines[j].b()).Item1;
+                    profileUpperQ = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series4, polylines[j].Outline, polylines[j].Values1).Item1;
 
                     List<double> profileQ = new List<double>();
 
-                    profileQ = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series5, polylines[j].a(), polylines[j].b()).Item1;
+                    profileQ = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series5, polylines[j].Outline, polylines[j].Values1).Item1;
 
                     List<double> profileUpperR = new List<double>();
 
-                    profileUpperR = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series6, polylines[j].a(), polylines[j].b()).Item1;
+                    profileUpperR = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series6, polylines[j].Outline, polylines[j].Values1).Item1;
 
                     List<double> profileS = new List<double>();
 
-                    profileS = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series8, polylines[j].a(), polylines[j].b()).Item1;
+                    profileS = ProfileMath.InterpolateVertexValues(mesh.Mesh, mesh.Series8, polylines[j].Outline, polylines[j].Values1).Item1;
 
 
 
                     if (profileS.Count == 0)
                     {
-                        profileS = Enumerable.Repeat(1.0, polylines[j].a().Count()).ToList();
+                        profileS = Enumerable.Repeat(1.0, polylines[j].Outline.Count()).ToList();
                     }
 
-                    polylines[j].d(profileP);
+                    polylines[j].Values8 = profileP;
 
-                    polylines[j].E(profileUpperQ);
+                    polylines[j].Values9 = profileUpperQ;
 
-                    polylines[j].e(profileQ);
+                    polylines[j].Values10 = profileQ;
 
-                    polylines[j].F(profileUpperR);
+                    polylines[j].Values11 = profileUpperR;
 
-                    polylines[j].f(profileR);
+                    polylines[j].Values12 = profileR;
 
-                    polylines[j].K(profileS);
+                    polylines[j].VertexFactors = profileS;
 
-                    polylines[j].a(profileB);
+                    polylines[j].Values2 = profileB;
                 }
 
 
@@ -456,16 +456,16 @@ namespace Components
 
                 if (leadOut != null)
                 {
-                    PolyLine3d leadOutLine = leadOut.a();
-                    App.Meshing.GeometryExtensions.AppendVertices(lastPolyline.a(), leadOutLine.Vertices, false);
-                    lastPolyline.d().AddRange(leadOut.d());
-                    lastPolyline.h().AddRange(ProfileMath.FillPerVertex(leadOutLine, 1.0));
-                    lastPolyline.F().AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.5));
-                    lastPolyline.f().AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.5));
-                    lastPolyline.G().AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.0));
-                    lastPolyline.g().AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.0));
-                    lastPolyline.H().AddRange(leadOut.H());
-                    lastPolyline.b().AddRange(Enumerable.Repeat(1.0, leadOutLine.VertexCount).ToList());
+                    PolyLine3d leadOutLine = leadOut.Outline;
+                    App.Meshing.GeometryExtensions.AppendVertices(lastPolyline.Outline, leadOutLine.Vertices, false);
+                    lastPolyline.Values5.AddRange(leadOut.Values5);
+                    lastPolyline.Values13.AddRange(ProfileMath.FillPerVertex(leadOutLine, 1.0));
+                    lastPolyline.Values8.AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.5));
+                    lastPolyline.Values9.AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.5));
+                    lastPolyline.Values10.AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.0));
+                    lastPolyline.Values11.AddRange(ProfileMath.FillPerVertex(leadOutLine, 0.0));
+                    lastPolyline.Values12.AddRange(leadOut.Values12);
+                    lastPolyline.Values1.AddRange(Enumerable.Repeat(1.0, leadOutLine.VertexCount).ToList());
                 }
 
 
@@ -480,14 +480,14 @@ namespace Components
 
                 foreach (PolylineData polyline in allPolylines)
                 {
-                    polyline.A(PolylineData.LineMode.Cut);
+                    polyline.Kind = Core.am.LineMode.Cut;
                 }
 
                 meshTree.Append(new MeshGoo(mesh), path);
 
                 polylineTree.AppendRange(allPolylines.Select(polyline => new PolylineGoo(polyline)), path);
 
-                previewPolylines.AddRange(allPolylines.Select(polyline => new Polyline(polyline.a().Vertices.Select(vertex => new Point3d(vertex.x, vertex.y, vertex.z)))));
+                previewPolylines.AddRange(allPolylines.Select(polyline => new Polyline(polyline.Outline.Vertices.Select(vertex => new Point3d(vertex.x, vertex.y, vertex.z)))));
 
                 if (debug)
                 {

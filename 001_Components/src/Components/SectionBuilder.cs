@@ -109,10 +109,10 @@ namespace Components
                         }
                     }
 
-                    global::Core.am.PolylineData newData = new global::Core.am.PolylineData();
-                    newData.A(points);
-                    newData.C(areas);
-                    global::Core.am.PolylineData data = newData;
+                    global::App.Meshing.MeshModel.PolyLineSet newData = new global::App.Meshing.MeshModel.PolyLineSet();
+                    newData.Outline = points;
+                    newData.Values5 = areas;
+                    global::App.Meshing.MeshModel.PolyLineSet data = newData;
                     List<double> thicknesses = DataTreeConverter.GetDoubleItems(thicknessTree, itemPath, count, totalCount, Text.StringTable.GetString091(), out bool hasThicknesses);
                     if (hasThicknesses)
                     {
@@ -126,7 +126,7 @@ namespace Components
                             return;
                         }
 
-                        data.a(thicknesses);
+                        data.Values2 = thicknesses;
                     }
 
                     List<double> diameters = DataTreeConverter.GetDoubleItems(diameterTree, itemPath, count, totalCount, Text.StringTable.GetString141(), out bool hasDiameters);
@@ -153,7 +153,7 @@ namespace Components
                             }
 
                             diameters = System.Linq.Enumerable.ToList<double>(System.Linq.Enumerable.Select<double, double>(areas, (double d) => 2.0 * System.Math.Sqrt(d / System.Math.PI)));
-                            data.B(diameters);
+                            data.Values3 = diameters;
                         }
                     }
                     else
@@ -180,10 +180,10 @@ namespace Components
                             return;
                         }
 
-                        data.B(diameters);
+                        data.Values3 = diameters;
                         AddRuntimeMessage(global::Grasshopper.Kernel.GH_RuntimeMessageLevel.Remark, Text.StringTable.GetString159());
                         areas = System.Linq.Enumerable.ToList<double>(System.Linq.Enumerable.Select<double, double>(diameters, (double d) => System.Math.PI * System.Math.Pow(d / 2.0, 2.0)));
-                        data.C(areas);
+                        data.Values5 = areas;
                     }
 
                     List<string> colorValues = DataTreeConverter.GetDoubleItems(colorTree, itemPath, count, totalCount, Text.StringTable.GetString095(), out bool hasColors);
@@ -220,10 +220,10 @@ namespace Components
                             return;
                         }
 
-                        data.d(channelA);
-                        data.E(channelB);
-                        data.e(channelC);
-                        data.F(channelD);
+                        data.Values8 = channelA;
+                        data.Values9 = channelB;
+                        data.Values10 = channelC;
+                        data.Values11 = channelD;
                     }
 
                     List<double> extraValues = DataTreeConverter.GetDoubleItems(extraTree, itemPath, count, totalCount, Text.StringTable.GetString093(), out bool hasExtraValues);
@@ -239,11 +239,11 @@ namespace Components
                         }
                     }
 
-                    data.f(extraValues);
+                    data.Values12 = extraValues;
                     (List<double>, double) frames = global::App.Meshing.NormalAngleMetrics.ScorePolyline(points);
                     List<double> angles = frames.Item1;
                     List<double> mappedAngles = global::App.Meshing.CurveLib.RescaleLinear(-90.0, 90.0, 0.0, 1.0, angles);
-                    data.I(mappedAngles);
+                    data.Values16 = mappedAngles;
                     if (hasAreas && hasThicknesses)
                     {
                         List<double> ratios = System.Linq.Enumerable.ToList<double>(System.Linq.Enumerable.Zip<double, double, double>(areas, thicknesses, (double area, double th) => area / th));
@@ -265,23 +265,23 @@ namespace Components
                             segmentAngles.Add((derivedAngles[j] + derivedAngles[j + 1]) / 2.0);
                         }
 
-                        data.A(ratios);
-                        data.h(segmentValues);
-                        data.j(derived);
-                        data.H(segmentAngles);
+                        data.Values1 = ratios;
+                        data.Values15 = segmentValues;
+                        data.Values19 = derived;
+                        data.Values14 = segmentAngles;
                     }
 
                     if (hasThicknesses)
                     {
-                        data.A(global::Core.am.PolylineData.LineMode.thickness);
+                        data.Kind = global::Core.am.LineMode.thickness;
                     }
                     else if (hasDiameters)
                     {
-                        data.A(global::Core.am.PolylineData.LineMode.velocity);
+                        data.Kind = global::Core.am.LineMode.velocity;
                     }
                     else
                     {
-                        data.A(global::Core.am.PolylineData.LineMode.area);
+                        data.Kind = global::Core.am.LineMode.area;
                     }
 
                     output.Append(new global::Core.PolylineGoo(data), path);

@@ -43,23 +43,23 @@ namespace Core
     #endregion
 
     #region Polyline Geometry
-    public class PolylineGoo : GH_GeometricGoo<am.PolylineData>, IGH_PreviewData, IGH_BakeAwareData
+    public class PolylineGoo : GH_GeometricGoo<App.Meshing.MeshModel.PolyLineSet>, IGH_PreviewData, IGH_BakeAwareData
     {
         #region Constructors
         public PolylineGoo()
         {
-            this.Value = new am.PolylineData();
+            this.Value = new App.Meshing.MeshModel.PolyLineSet();
         }
 
-        public PolylineGoo(am.PolylineData b)
+        public PolylineGoo(App.Meshing.MeshModel.PolyLineSet b)
         {
             if (b == null)
             {
-                this.Value = new am.PolylineData();
+                this.Value = new App.Meshing.MeshModel.PolyLineSet();
                 return;
             }
 
-            this.Value = b.O();
+            this.Value = b.Copy();
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace Core
             }
             else
             {
-                return new PolylineGoo(this.Value.O());
+                return new PolylineGoo(this.Value.Copy());
             }
         }
         #endregion
@@ -92,7 +92,7 @@ namespace Core
                     return false;
                 }
 
-                return this.Value.N();
+                return this.Value.IsClosed();
             }
         }
 
@@ -120,7 +120,7 @@ namespace Core
         #region Bounding Box Methods
         public override Rhino.Geometry.BoundingBox Boundingbox
         {
-            get { return GeometryConverter.AxisBoxToBoundingBox(this.Value.n()); }
+            get { return GeometryConverter.AxisBoxToBoundingBox(this.Value.Bounds()); }
         }
 
         public override Rhino.Geometry.BoundingBox GetBoundingBox(Rhino.Geometry.Transform xform)
@@ -139,12 +139,12 @@ namespace Core
                 return false;
             }
 
-            if (this.Value.N() == false)
+            if (this.Value.IsClosed() == false)
             {
                 return false;
             }
 
-            doc.Objects.AddPolyline(GeometryConverter.PolyLine3dToPolyline(this.Value.a()));
+            doc.Objects.AddPolyline(GeometryConverter.PolyLine3dToPolyline(this.Value.Outline));
             return true;
         }
 
@@ -155,7 +155,7 @@ namespace Core
 
         public override bool CastTo<Q>(out Q target)
         {
-            if (typeof(Q).IsAssignableFrom(typeof(am.PolylineData)))
+            if (typeof(Q).IsAssignableFrom(typeof(App.Meshing.MeshModel.PolyLineSet)))
             {
                 if (this.Value == null)
                 {
@@ -170,7 +170,7 @@ namespace Core
 
             if (typeof(Q).IsAssignableFrom(typeof(GH_Curve)))
             {
-                target = (Q)(object)new GH_Curve(GeometryConverter.PolyLine3dToPolyline(this.Value.a()).ToPolylineCurve());
+                target = (Q)(object)new GH_Curve(GeometryConverter.PolyLine3dToPolyline(this.Value.Outline).ToPolylineCurve());
                 return true;
             }
 
@@ -180,17 +180,17 @@ namespace Core
 
         public override bool CastFrom(object source)
         {
-            am.PolylineData source2 = source as am.PolylineData;
+            App.Meshing.MeshModel.PolyLineSet source2 = source as App.Meshing.MeshModel.PolyLineSet;
             if (source2 != null)
             {
-                this.Value = source2.O();
+                this.Value = source2.Copy();
                 return true;
             }
 
             PolylineGoo source3 = source as PolylineGoo;
             if (source3 != null)
             {
-                this.Value = source3.Value?.O();
+                this.Value = source3.Value?.Copy();
                 return true;
             }
 
@@ -210,30 +210,30 @@ namespace Core
             {
                 using (var bw = new BinaryWriter(stream))
                 {
-                    WritePolyline(bw, this.Value.a());
-                    bw.Write((int)this.Value.B());
-                    WritePolylines(bw, this.Value.A());
-                    WriteDoubles(bw, this.Value.b());
-                    WriteDoubles(bw, this.Value.C());
-                    WriteDoubles(bw, this.Value.c());
-                    WriteDoubles(bw, this.Value.D());
-                    WriteDoubles(bw, this.Value.d());
-                    WriteDoubles(bw, this.Value.E());
-                    WriteDoubles(bw, this.Value.e());
-                    WriteDoubles(bw, this.Value.F());
-                    WriteDoubles(bw, this.Value.f());
-                    WriteDoubles(bw, this.Value.G());
-                    WriteDoubles(bw, this.Value.g());
-                    WriteDoubles(bw, this.Value.H());
-                    WriteDoubles(bw, this.Value.h());
-                    WriteDoubles(bw, this.Value.J());
-                    WriteDoubles(bw, this.Value.j());
-                    WriteDoubles(bw, this.Value.K());
-                    WriteDoubles(bw, this.Value.k());
-                    WriteDoubles(bw, this.Value.L());
-                    WriteDoubles(bw, this.Value.l());
-                    bw.Write(this.Value.M());
-                    WriteDoubles(bw, this.Value.m());
+                    WritePolyline(bw, this.Value.Outline);
+                    bw.Write((int)this.Value.Kind);
+                    WritePolylines(bw, this.Value.Polylines);
+                    WriteDoubles(bw, this.Value.Values1);
+                    WriteDoubles(bw, this.Value.Values2);
+                    WriteDoubles(bw, this.Value.Values3);
+                    WriteDoubles(bw, this.Value.Values4);
+                    WriteDoubles(bw, this.Value.Values5);
+                    WriteDoubles(bw, this.Value.Values6);
+                    WriteDoubles(bw, this.Value.Values7);
+                    WriteDoubles(bw, this.Value.Values8);
+                    WriteDoubles(bw, this.Value.Values9);
+                    WriteDoubles(bw, this.Value.Values10);
+                    WriteDoubles(bw, this.Value.Values11);
+                    WriteDoubles(bw, this.Value.Values12);
+                    WriteDoubles(bw, this.Value.Values13);
+                    WriteDoubles(bw, this.Value.Values14);
+                    WriteDoubles(bw, this.Value.Values15);
+                    WriteDoubles(bw, this.Value.Values16);
+                    WriteDoubles(bw, this.Value.Values17);
+                    WriteDoubles(bw, this.Value.Values18);
+                    WriteDoubles(bw, this.Value.Values19);
+                    bw.Write(this.Value.Scale);
+                    WriteDoubles(bw, this.Value.VertexFactors);
                     writer.SetByteArray(StringTable.GetString021(), stream.ToArray());
 
                     return base.Write(writer);
@@ -245,7 +245,7 @@ namespace Core
         {
             if (!reader.ItemExists(StringTable.GetString021()))
             {
-                this.Value = new am.PolylineData();
+                this.Value = new App.Meshing.MeshModel.PolyLineSet();
                 return base.Read(reader);
             }
 
@@ -253,32 +253,32 @@ namespace Core
             {
                 using (var br = new BinaryReader(stream))
                 {
-                    am.PolylineData data = new am.PolylineData();
+                    App.Meshing.MeshModel.PolyLineSet data = new App.Meshing.MeshModel.PolyLineSet();
 
-                    data.A(ReadPolyline(br));
-                    data.A((am.PolylineData.LineMode)br.ReadInt32());
-                    data.A(ReadPolylines(br));
-                    data.A(ReadDoubles(br));
-                    data.a(ReadDoubles(br));
-                    data.B(ReadDoubles(br));
-                    data.b(ReadDoubles(br));
-                    data.C(ReadDoubles(br));
-                    data.c(ReadDoubles(br));
-                    data.D(ReadDoubles(br));
-                    data.d(ReadDoubles(br));
-                    data.E(ReadDoubles(br));
-                    data.e(ReadDoubles(br));
-                    data.F(ReadDoubles(br));
-                    data.f(ReadDoubles(br));
-                    data.G(ReadDoubles(br));
-                    data.H(ReadDoubles(br));
-                    data.h(ReadDoubles(br));
-                    data.I(ReadDoubles(br));
-                    data.i(ReadDoubles(br));
-                    data.J(ReadDoubles(br));
-                    data.j(ReadDoubles(br));
-                    data.a(br.ReadDouble());
-                    data.K(ReadDoubles(br));
+                    data.Outline = ReadPolyline(br);
+                    data.Kind = (App.Meshing.MeshModel.PolyLineSet.ProfileKind)br.ReadInt32();
+                    data.Polylines = ReadPolylines(br);
+                    data.Values1 = ReadDoubles(br);
+                    data.Values2 = ReadDoubles(br);
+                    data.Values3 = ReadDoubles(br);
+                    data.Values4 = ReadDoubles(br);
+                    data.Values5 = ReadDoubles(br);
+                    data.Values6 = ReadDoubles(br);
+                    data.Values7 = ReadDoubles(br);
+                    data.Values8 = ReadDoubles(br);
+                    data.Values9 = ReadDoubles(br);
+                    data.Values10 = ReadDoubles(br);
+                    data.Values11 = ReadDoubles(br);
+                    data.Values12 = ReadDoubles(br);
+                    data.Values13 = ReadDoubles(br);
+                    data.Values14 = ReadDoubles(br);
+                    data.Values15 = ReadDoubles(br);
+                    data.Values16 = ReadDoubles(br);
+                    data.Values17 = ReadDoubles(br);
+                    data.Values18 = ReadDoubles(br);
+                    data.Values19 = ReadDoubles(br);
+                    data.Scale = br.ReadDouble();
+                    data.VertexFactors = ReadDoubles(br);
 
                     this.Value = data;
 
@@ -381,7 +381,7 @@ namespace Core
 
         public Rhino.Geometry.BoundingBox ClippingBox
         {
-            get { return GeometryConverter.AxisBoxToBoundingBox(this.Value.n()); }
+            get { return GeometryConverter.AxisBoxToBoundingBox(this.Value.Bounds()); }
         }
 
         public void DrawViewportWires(GH_PreviewWireArgs args)
@@ -402,7 +402,7 @@ namespace Core
             {
                 var c = material.Diffuse;
                 c = System.Drawing.Color.FromArgb((int)(material.Transparency * 255), c);
-                pipeline.DrawPolyline(GeometryConverter.PolyLine3dToPolyline(this.Value.a()), System.Drawing.Color.Black);
+                pipeline.DrawPolyline(GeometryConverter.PolyLine3dToPolyline(this.Value.Outline), System.Drawing.Color.Black);
             }
         }
         #endregion

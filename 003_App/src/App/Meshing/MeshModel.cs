@@ -609,8 +609,8 @@ public class MeshModel
 			copy.Outline = new PolyLine3d(this.Outline);
 			copy.Kind = this.Kind;
 			copy.Values1 = new List<double>(this.Values1);
-			copy.Values2 = new List<double>(this.Values2);
-			copy.Values3 = new List<double>(this.Values3);
+			copy.Values2 = this.Values2 != null ? new List<double>(this.Values2) : null;
+			copy.Values3 = this.Values3 != null ? new List<double>(this.Values3) : null;
 			copy.Values4 = new List<double>(this.Values4);
 			copy.Values5 = new List<double>(this.Values5);
 			copy.Values6 = new List<double>(this.Values6);
