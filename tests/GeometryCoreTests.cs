@@ -135,11 +135,21 @@ public class GeometryCoreTests
     {
         string path = TempFile(extension);
         DMesh3 mesh = Tetrahedron(2);
+        if (extension == ".mesh")
+        {
+            mesh.EnableVertexColors(new Vector3f(0.25f, 0.5f, 1));
+            mesh.SetVertexColor(3, new Vector3f(1, 0, 0));
+        }
         try
         {
             GeometryFileIO.SaveMesh(mesh, path);
 
-            AssertSameTriangles(mesh, GeometryFileIO.LoadMesh(path));
+            DMesh3 read = GeometryFileIO.LoadMesh(path);
+            AssertSameTriangles(mesh, read);
+            if (extension == ".mesh")
+            {
+                Assert.Equal(mesh.ColorsBuffer.ToArray(), read.ColorsBuffer?.ToArray());
+            }
         }
         finally
         {

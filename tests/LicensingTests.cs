@@ -111,11 +111,14 @@ public class LicensingTests : IDisposable
                 IsUserInternalToGALBEVIK = true,
                 HasAssemblyExpirationOverride = true,
                 AssemblyExpirationOverrideDateUTC = DateTime.UtcNow.AddDays(-1),
+                HasLicenseExpiration = true,
+                LicenseExpirationUTC = DateTime.UtcNow.AddDays(30),
             }, LicenseSigner.GenerateKeyPair()).License,
             OrganizationLicenses = [LicenseSigner.Sign(new LicenseData { RegistrationUUID = uuid, Type = LicenseData.LicenseType.Commercial, OrganizationID = "org" }, key).License],
         }));
 
         Assert.False(registration.CurrentLicenseSet.UserLicense.IsValid());
+        Assert.False(registration.CurrentLicenseSet.UserLicense.Term().HasEndDate());
         Assert.False(registration.HasInternalUserAccess());
         Assert.False(host.Telemetry().HasExpiration());
         Assert.False(host.Telemetry().b());

@@ -28,8 +28,7 @@ public class PolylineGooTests
     public void WrittenGooReadsBackWithEveryListInItsPlace()
     {
         var chunk = new GH_Chunk();
-        // the value as it is: the goo's copy (PolyLineSet.Copy) keeps neither the scale nor the vertex factors
-        Assert.True(new PolylineGoo { Value = Sample() }.Write(chunk));
+        Assert.True(new PolylineGoo(Sample()).Write(chunk));
 
         var read = new PolylineGoo();
         Assert.True(read.Read(chunk));

@@ -280,15 +280,12 @@ static void conjugate_gradients(Operator op, const void *ctx, int n, const doubl
     free(r); free(p); free(q);
 }
 
-/* The fit of a vertex scalar's triangle gradients to a triangle field, sum of w_t A_t |grad f - X_t|^2 (w_t the
-   mean of its corners' weights, one weight per vertex), plus gw times each group's spread about its mean; fixed
-   vertices keep their values. */
+/* The fit of a vertex scalar's triangle gradients to a triangle field, sum of w_t A_t |grad f - X_t|^2,
+   plus gw times each group's spread about its mean; fixed vertices keep their values. */
 typedef struct {
     const Mesh *m; const TriGeo *g; const double *w; const unsigned char *fixed;
     double gw; const int *group; const int *groupStart; int groups;
 } Fit;
-
-static double tri_weight(const Fit *f, int t) { const int *c = f->m->t + 3 * t; return f->w ? (f->w[c[0]] + f->w[c[1]] + f->w[c[2]]) / 3 : 1; }
 
 static void fit_apply(const void *ctx, const double *x, double *y)
 {
@@ -297,7 +294,7 @@ static void fit_apply(const void *ctx, const double *x, double *y)
     memset(y, 0, sizeof(double) * m->nv);
     for (int t = 0; t < m->nt; t++) {
         if (f->g[t].area <= 0) continue;
-        double grad[3] = { 0, 0, 0 }, s = f->g[t].area * tri_weight(f, t);
+        double grad[3] = { 0, 0, 0 }, s = f->g[t].area * (f->w ? f->w[t] : 1);
         for (int k = 0; k < 3; k++) {
             int v = m->t[3 * t + k];
             double xv = f->fixed && f->fixed[v] ? 0 : x[v];
@@ -323,7 +320,7 @@ static void fit_solve(Fit *f, const double *X, double sign, double *x, int maxit
     double *b = alloc(m->nv, sizeof(double)), *ax = alloc(m->nv, sizeof(double)), *dx = alloc(m->nv, sizeof(double));
     for (int t = 0; t < m->nt; t++) {
         if (f->g[t].area <= 0) continue;
-        double s = sign * f->g[t].area * tri_weight(f, t);
+        double s = sign * f->g[t].area * (f->w ? f->w[t] : 1);
         for (int k = 0; k < 3; k++) b[m->t[3 * t + k]] += s * dot3(f->g[t].g[k], X + 3 * t);
     }
     const unsigned char *fixed = f->fixed;
@@ -627,7 +624,7 @@ EXPORT double *ParameterizeVectorField(const double *vertexPositions, int vertex
    kept. Low: the scalar; High: each triangle's remaining misfit |grad f - X|. */
 EXPORT Region *OptimizeScalar(const double *vertices, int vertexSize, const int *triangles, int triangleSize,
                               const double *field, const double *initial, const int *fixedVertices, int fixedCount,
-                              int maxIterations, double tolerance, const double *vertexWeights)
+                              int maxIterations, double tolerance, const double *triangleWeights)
 {
     Mesh m = make_mesh(vertices, vertexSize, triangles, triangleSize);
     TriGeo *g = tri_geo(&m);
@@ -639,7 +636,7 @@ EXPORT Region *OptimizeScalar(const double *vertices, int vertexSize, const int 
     r->high = alloc(m.nt, sizeof(double));
     r->lowCount = m.nv; r->highCount = m.nt;
     memcpy(r->low, initial, sizeof(double) * m.nv);
-    Fit f = { &m, g, vertexWeights, fixed, 0, NULL, NULL, 0 };
+    Fit f = { &m, g, triangleWeights, fixed, 0, NULL, NULL, 0 };
     fit_solve(&f, field, 1, r->low, maxIterations, tolerance);
     for (int t = 0; t < m.nt; t++) {
         double gr[3], d[3];

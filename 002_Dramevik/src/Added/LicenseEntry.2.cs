@@ -41,7 +41,7 @@ internal sealed partial class LicenseEntry
 
     internal bool HasOwnTerm() => valid && data.HasLicenseExpiration;
 
-    internal LicenseTerm Term() => new(data);
+    internal LicenseTerm Term() => new(Data());
 
     internal static string LicenseTypeToText(LicenseData.LicenseType type) => type.ToString();
 }

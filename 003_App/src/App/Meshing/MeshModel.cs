@@ -627,6 +627,8 @@ public class MeshModel
 			copy.Values16 = this.Values16 != null ? new List<double>(this.Values16) : null;
 			copy.Values17 = new List<double>(this.Values17);
 			copy.Values18 = new List<double>(this.Values18);
+			copy.Scale = this.Scale;
+			copy.VertexFactors = new List<double>(this.VertexFactors);
 			return copy;
 		}
 

@@ -510,8 +510,8 @@ namespace App.Meshing
 
             if (weights == null || (weights.Count != mesh.VertexCount))
             {
-                weights = new(new double[mesh.VertexCount]);
-                for (int i = 0; i < mesh.VertexCount; i++)
+                weights = new(new double[cosVec.Count]);
+                for (int i = 0; i < cosVec.Count; i++)
                 {
                     weights[i] = 1;
                 }
