@@ -321,6 +321,8 @@ namespace Rhino.Geometry
 
         public int TopologyVertexIndex(int vertexIndex) => topologyIndex[vertexIndex];
 
+        public int[] MeshVertexIndices(int topologyVertexIndex) => Enumerable.Range(0, topologyIndex.Length).Where(v => topologyIndex[v] == topologyVertexIndex).ToArray();
+
         public int[] ConnectedFaces(int topologyVertexIndex) => faces[topologyVertexIndex].ToArray();
     }
 

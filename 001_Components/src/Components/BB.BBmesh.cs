@@ -82,7 +82,6 @@ namespace Components
                 }
 
                 // 初始化顶点颜色
-                mesh.VertexColors.Clear();
                 List<Color> vertexColors = new List<Color>(mesh.Vertices.Count);
 
                 // 遍历每个顶点，找到关联的面并计算平均颜色
@@ -372,8 +371,8 @@ namespace Components
                     if (baseMesh.TopologyEdges.GetConnectedFaces(edgeIndex).Length == 1)
                     {
                         Rhino.IndexPair edgeVertices = baseMesh.TopologyEdges.GetTopologyVertices(edgeIndex);
-                        int start = edgeVertices.I;
-                        int end = edgeVertices.J;
+                        int start = baseMesh.TopologyVertices.MeshVertexIndices(edgeVertices.I)[0];
+                        int end = baseMesh.TopologyVertices.MeshVertexIndices(edgeVertices.J)[0];
 
                         // 创建侧面
                         result.Faces.AddFace(start, end, end + offset, start + offset);
@@ -579,6 +578,11 @@ namespace Components
                     scalars = displacement.Item2;
                 }
 
+                if (scalars == null || scalars.Count == 0)
+                {
+                    scalars = new List<double>(new double[vertexCount]);
+                }
+
                 // 2. 处理顶点颜色
                 if (sourceColors == null || sourceColors.Count == 0)
                 {
@@ -688,6 +692,11 @@ namespace Components
                     scalars = MeshColourizer.ColourVerticesByDisplacement(data).Item2;
                 }
 
+                if (scalars == null || scalars.Count == 0)
+                {
+                    scalars = new List<double>(new double[dmesh.VertexCount]);
+                }
+
                 // 1. 处理颜色
                 if (colors == null || colors.Count == 0)
                 {
@@ -792,6 +801,7 @@ namespace Components
                 {
                     // 所有顶点的纹理坐标设为同一值
                     var defaultUV = new Point2f(0.5f, 0.5f);
+                    mesh.TextureCoordinates.Clear();
                     for (int i = 0; i < mesh.Vertices.Count; i++)
                     {
                         mesh.TextureCoordinates.Add(defaultUV);
