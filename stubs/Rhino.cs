@@ -899,6 +899,8 @@ namespace Grasshopper.Kernel.Data
 
         public GH_Path AppendElement(int index) => new(Indices.Append(index).ToArray());
 
+        public GH_Path PrependElement(int index) => new(Indices.Prepend(index).ToArray());
+
         public bool Equals(GH_Path other) => other != null && Indices.SequenceEqual(other.Indices);
 
         public override bool Equals(object obj) => Equals(obj as GH_Path);

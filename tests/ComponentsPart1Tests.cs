@@ -230,6 +230,12 @@ public class ComponentsPart1Tests : IDisposable
         Assert.Equal(new Vector3d(9, 1, 0), moved.Outline.End);
         Assert.Equal([1.0, 0], moved.Values8);
 
+        // branches that differ only in a later index stay apart
+        var nested = new GH_Structure<IGH_Goo>();
+        nested.Append(new PolylineGoo(Path()), new GH_Path(0, 0));
+        nested.Append(new PolylineGoo(Path()), new GH_Path(0, 1));
+        Assert.Equal([new GH_Path(0, 0, 0), new GH_Path(0, 0, 1)], ((GH_Structure<IGH_Goo>)Solve(component, nested, 1, 1, 1, 5.0).Outputs[0]).Paths);
+
         Assert.Empty(Solve(component, tree, 0).Outputs);
         Assert.Contains(StringTable.GetString081(), Errors(component));
     }

@@ -147,7 +147,7 @@ namespace Components
 
                             GH_Path originalPath = tree.Paths[pathIndex];
                             int originalBranchId = originalPath.Indices.Length > 0 ? originalPath.Indices[0] : pathIndex;
-                            GH_Path outputBranchPath = new GH_Path(globalInstenceCounter, originalBranchId);
+                            GH_Path outputBranchPath = originalPath.Indices.Length > 0 ? originalPath.PrependElement(globalInstenceCounter) : new GH_Path(globalInstenceCounter, originalBranchId);
 
                             for (int itemIndex = 0; itemIndex < curveGooList.Count; itemIndex++)
                             {
