@@ -263,6 +263,12 @@ public class ComponentsPart1Tests : IDisposable
         var joined = (Rg.Mesh)outputs[0];
         Assert.Equal((16, 12), (joined.Vertices.Count, joined.Faces.Count));
         Assert.Equal(2, ((List<object>)outputs[1]).Count);
+        // each cuboid is wound one way: every edge is met once in each direction
+        foreach (Rg.Mesh cuboid in (List<object>)outputs[1])
+        {
+            var edges = cuboid.Faces.SelectMany(f => new[] { (f.A, f.B), (f.B, f.C), (f.C, f.D), (f.D, f.A) }).ToList();
+            Assert.All(edges, e => Assert.Single(edges, o => o == (e.Item2, e.Item1)));
+        }
         Assert.Equal([2], ((List<object>)outputs[2]).Cast<int>());
         Assert.Equal([2, 1, 0], ((List<object>)outputs[3]).Cast<int>());
         Assert.Equal(10, ((List<object>)outputs[4]).Count);

@@ -314,12 +314,12 @@ namespace Components {
 				result.Vertices.Add(corner);
 			}
 
-			result.Faces.AddFace(0, 1, 2, 3);
+			result.Faces.AddFace(0, 3, 2, 1);
 			result.Faces.AddFace(4, 5, 6, 7);
 			result.Faces.AddFace(0, 1, 5, 4);
 			result.Faces.AddFace(2, 3, 7, 6);
 			result.Faces.AddFace(1, 2, 6, 5);
-			result.Faces.AddFace(0, 3, 7, 4);
+			result.Faces.AddFace(0, 4, 7, 3);
 
 			result.Normals.ComputeNormals();
 			result.Compact();
