@@ -412,6 +412,7 @@ public class ComponentsPart1Tests : IDisposable
         var data = new PolylineData();
         data.Outline = new PolyLine3d([new Vector3d(0, 0, 0), new Vector3d(10, 0, 0)]);
         data.Values5 = new List<double> { 1, 3 };
+        data.Values1 = new List<double> { 2 };
         var polylines = new GH_Structure<IGH_Goo>();
         polylines.Append(new PolylineGoo(data), new GH_Path(0));
         var trajectories = new GH_Structure<GH_Curve>();
@@ -423,6 +424,8 @@ public class ComponentsPart1Tests : IDisposable
         double dot = Math.PI * 0.25 * 0.5;
         Assert.Equal([1, 1.8, dot, dot, dot, 1.8, 3], result.Values5.Select(v => Math.Round(v, 9)), new RoundedEquality());
         Assert.Equal(CurveLib.RescaleLinear(-90, 90, 0, 1, NormalAngleMetrics.ScorePolyline(result.Outline).Item1), result.Values16);
+        // one segment factor for each of the six segments
+        Assert.Equal([2.0, 0, 0, 0, 0, 2], result.Values1);
 
         data.Values5 = new List<double> { 1 };
         polylines.Clear();

@@ -319,9 +319,9 @@ public class CurveProfileComponent : LicensedComponent
                   index7 = Math.Max(0, num9);
                 }
                 double num10 = nsFFactors[index7];
-                List<double> collection = new List<double>(indexList.Count + 2);
+                List<double> collection = new List<double>(indexList.Count + 3);
                 collection.Add(num10);
-                collection.AddRange((IEnumerable<double>) Enumerable.Repeat<double>(0.0, indexList.Count));
+                collection.AddRange((IEnumerable<double>) Enumerable.Repeat<double>(0.0, indexList.Count + 1));
                 collection.Add(num10);
                 nsFFactors.RemoveAt(index7);
                 nsFFactors.InsertRange(index7, (IEnumerable<double>) collection);
