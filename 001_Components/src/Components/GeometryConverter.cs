@@ -370,7 +370,12 @@ namespace Components
 
             foreach (var polylineData in polyLines)
             {
-                var mesh = Rhino.Geometry.Mesh.CreateFromClosedPolyline(PolyLine3dToPolylineDirect(polylineData));
+                var polyline = PolyLine3dToPolylineDirect(polylineData);
+                if (polyline.Count > 1 && !polyline[0].Equals(polyline[polyline.Count - 1]))
+                {
+                    polyline.Add(polyline[0]);
+                }
+                var mesh = Rhino.Geometry.Mesh.CreateFromClosedPolyline(polyline);
 
                 // 使用Rhino的Ngon功能创建平面表面
                 mesh.Ngons.AddPlanarNgons(1.7976931348623158e+307);
@@ -561,7 +566,7 @@ namespace Components
                 {
                     // 选择首尾点以及一些中间点来创建一个采样更稀疏的曲线
                     List<Point3d> reducedPoints = new List<Point3d>();
-                    for (int i = 0; i < points.Count; i += 2) // 取每隔一个点
+                    for (int i = 0; i < points.Count - 1; i += 2) // 取每隔一个点
                     {
                         reducedPoints.Add(points[i]);
                     }
