@@ -342,7 +342,10 @@ namespace Components
                 using (var stream = assembly.GetManifestResourceStream(_iconResourceKey))
                 {
                     if (stream != null)
-                        icon = new Bitmap(stream);
+                    {
+                        using (var source = new Bitmap(stream))
+                            icon = new Bitmap(source);
+                    }
                 }
 
                 return icon;
