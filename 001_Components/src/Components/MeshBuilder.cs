@@ -202,7 +202,7 @@ namespace Components
             if (mr.Mesh==null)
             {
                 this.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, StringTable.GetString703());
-                DA.SetData(StringTable.GetString003(), new MeshGoo(liveData));
+                DA.SetData(StringTable.GetString337(), new MeshGoo(liveData));
                 return;
             }
             _isosphericalMesh = mr.Mesh;
