@@ -322,10 +322,10 @@ namespace Components
 				{
 					this.mesh_output_list.Add(slice_data.Mesh);
 
-					this.projections_points = slice_data.Points;
-					this.projections_colors = slice_data.PointColors;
-					this.end_pt_curves = slice_data.CurvePointLists;
-					this.end_pt_curves_colors = slice_data.CurveColors;
+					this.projections_points.AddRange(slice_data.Points);
+					this.projections_colors.AddRange(slice_data.PointColors);
+					this.end_pt_curves.AddRange(slice_data.CurvePointLists);
+					this.end_pt_curves_colors.AddRange(slice_data.CurveColors);
 
 					output.Add(new MeshGoo(global_sender_obj));
 				}
