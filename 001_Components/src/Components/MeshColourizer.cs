@@ -329,7 +329,6 @@ public static class MeshColourizer {
         if (values.Count != vertexCount) {
             if (values.Count == data.Mesh.TriangleCount) {
                 var vertexValues = App.Meshing.CurveLib.PolylineTools.AreaWeightedVertexScalars( data.Mesh, values );
-                values.Clear();
                 values = vertexValues;
             }
             else {
