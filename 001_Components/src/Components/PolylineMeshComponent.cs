@@ -445,6 +445,12 @@ namespace Components
 
 
 
+                if (polylines.Count == 0)
+                {
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Mesh " + i + " produced no polylines.");
+                    continue;
+                }
+
                 var firstPolyline = polylines.First();
 
                 var lastPolyline = polylines.Last();
