@@ -73,7 +73,7 @@ namespace Components
                 System.Reflection.Assembly executingAssembly =
                     System.Reflection.Assembly.GetExecutingAssembly();
                  using (var stream = executingAssembly.GetManifestResourceStream($"{StringTable.GetString058()}"))
-                 {return stream == null ? null : new System.Drawing.Bitmap(stream);}
+                 {if (stream == null) return null; using (var loaded = new System.Drawing.Bitmap(stream)) { return new System.Drawing.Bitmap(loaded); }}
             }
         }
 
