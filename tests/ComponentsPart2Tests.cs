@@ -133,6 +133,10 @@ public class ComponentsPart2Tests : IDisposable
 
         Assert.Equal(ST.GetString158() + 2 + ST.GetString151() + 3 + ST.GetString115(), Error(component));
         Assert.Empty(access.Outputs);
+
+        access = Solve(component, (0, Tree(new GH_Curve(line))), (3, Tree(new GH_Number(2))), (4, Tree(new GH_Number(1), new GH_Number(2))));
+        Assert.Equal(ST.GetString118() + 2 + ST.GetString151() + 3 + ST.GetString115(), Error(component));
+        Assert.Empty(access.Outputs);
     }
 
     [Fact]

@@ -236,6 +236,7 @@ namespace Components
                         else if (extraValues.Count != polyline.Count)
                         {
                             AddRuntimeMessage(global::Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, Text.StringTable.GetString118() + extraValues.Count + Text.StringTable.GetString151() + polyline.Count + Text.StringTable.GetString115());
+                            return;
                         }
                     }
 
