@@ -318,10 +318,10 @@ namespace Components
 		        else
 		        {
 			        previewMeshes.Add(coloredMesh.Mesh);
-			        previewPoints = coloredMesh.Points;
-			        previewPointColors = coloredMesh.PointColors;
-			        previewPolylines = coloredMesh.CurvePointLists;
-			        previewPolylineColors = coloredMesh.CurveColors;
+			        previewPoints.AddRange(coloredMesh.Points);
+			        previewPointColors.AddRange(coloredMesh.PointColors);
+			        previewPolylines.AddRange(coloredMesh.CurvePointLists);
+			        previewPolylineColors.AddRange(coloredMesh.CurveColors);
 			        results.Add(new MeshGoo(meshData));
 		        }
 	        }
