@@ -149,6 +149,9 @@ public class GeometryCoreTests
             if (extension == ".mesh")
             {
                 Assert.Equal(mesh.ColorsBuffer.ToArray(), read.ColorsBuffer?.ToArray());
+                // under glTF's vertex colour attribute, where other loaders look for them
+                using var file = File.OpenRead(path);
+                Assert.NotNull(SharpGLTF.Schema2.ModelRoot.ReadGLB(file).LogicalMeshes[0].Primitives[0].GetVertexAccessor("COLOR_0"));
             }
         }
         finally

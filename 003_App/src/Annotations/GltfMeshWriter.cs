@@ -57,7 +57,7 @@ namespace Annotations
 
                 if (normals.Count > 0) { meshPrimitive = meshPrimitive.WithVertexAccessor("NORMAL", normals); }
 
-                if (colors.Count > 0) { meshPrimitive = meshPrimitive.WithVertexAccessor("COLOR", colors); }
+                if (colors.Count > 0) { meshPrimitive = meshPrimitive.WithVertexAccessor("COLOR_0", colors); }
 
                 meshPrimitive = meshPrimitive.WithIndicesAccessor(PrimitiveType.TRIANGLES, indices);
 
