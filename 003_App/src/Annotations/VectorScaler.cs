@@ -54,7 +54,7 @@ public class VectorScaler
         {
             var scale = extents[i].Height / values[i];
             var dir = vectors[i];
-            d1.Add(dir * (scale / dir.Length));//单纯缩放
+            d1.Add(dir.Length > 0 ? dir * (scale / dir.Length) : dir);//单纯缩放
         }
 
         return ("Calculated scaled directions[" + string.Join(StringTable.CachedText106(), d1.Select(v => $@"{StringTable.CachedText235()}{v.x}{StringTable.CachedText36()}{v.y}{StringTable.CachedText36()}{v.z}{StringTable.CachedText236()}")), d1);
