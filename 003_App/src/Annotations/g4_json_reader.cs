@@ -138,7 +138,7 @@ public class ValueColumn<T> : Annotations.ColumnSerializerBase
                 int b = int.Parse(tokens[tokenIndex]);
                 Items.Add((T)Convert.ChangeType(b, typeof(T)));
             } else
-                Items.Add((T)Convert.ChangeType(tokens[tokenIndex], typeof(T)));
+                Items.Add((T)Convert.ChangeType(tokens[tokenIndex], typeof(T), System.Globalization.CultureInfo.InvariantCulture));
             tokenIndex++;
         }
 
