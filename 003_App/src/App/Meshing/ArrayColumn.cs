@@ -89,7 +89,7 @@ namespace App.Meshing
                 }
                 else
                 {
-                    this.Values.Add((T)System.Convert.ChangeType(words[wordIndex], typeof(T)));
+                    this.Values.Add((T)System.Convert.ChangeType(words[wordIndex], typeof(T), System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 wordIndex++;
