@@ -127,9 +127,9 @@ namespace App.Meshing
                 var records = FindConnectedComponents(trimmed).Select(factory.BuildFaceRecord).Where(DelegateCache.Instance.HasEntries).ToList();
                 foreach (int member in records.SelectMany(DelegateCache.Instance.EntryItems).Distinct().ToList())
                 {
-                    graph[hub].Remove(member);
+                    if (graph.ContainsKey(hub)) { graph[hub].Remove(member); }
                     graph[member].Remove(hub);
-                    if (graph[hub].Count == 0) { graph.Remove(hub); }
+                    if (graph.ContainsKey(hub) && graph[hub].Count == 0) { graph.Remove(hub); }
                     if (graph[member].Count == 0) { graph.Remove(member); }
                 }
             }
