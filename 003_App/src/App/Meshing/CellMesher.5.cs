@@ -514,7 +514,7 @@ namespace App.Meshing
                 }
                 int[] previousIndices = state.Indices.Clone() as int[];
                 state.TargetValue = 0;
-                while (state.TargetValue < state.Rows.Count)
+                while (state.TargetValue < state.Indices.Length)
                 {
                     state.Indices[state.TargetValue] = ranks[state.Counters[state.TargetValue]][previousIndices[state.TargetValue]];
                     state.TargetValue++;
