@@ -188,10 +188,7 @@ namespace App.Meshing
             public static List<Vector3d> RescaleVertexNormals(DMesh3 p, List<Vector3d> unit_v, List<double> d, double intense = 1d)
             {
                 List<Vector3d> norms=new List<Vector3d>();
-                foreach (var unit in unit_v)
-                {
-                    unit.Normalize();
-                }
+                unit_v = unit_v.Select(n => n.Normalized).ToList();
                 //判断是否挤出
                 if (p.VertexCount!=d.Count || d.Distinct().Count()==1)
                 {
@@ -523,12 +520,13 @@ namespace App.Meshing
                             bounds_lst.Sort((t1, t2) => t1.Item2.CompareTo(t2.Item2));
                             bounds_lstsp = bounds_lst.Select(n => n.Item1).ToList();
                             bounds_lstsp.Reverse();
-                            while (GeometryExtensions.GetEulerCharacteristic(new_mesh) != data_check / 2 && bounds_lstsp.Count> 0)
+                            while (GeometryExtensions.GetEulerCharacteristic(cache_mesh) != data_check / 2 && bounds_lstsp.Count> 0)
                             {
                                 EdgeLoop inn = bounds_lstsp[0];
                                 bounds_lstsp.RemoveAt(0);
 
                                 SimpleHoleFiller hl = new SimpleHoleFiller(cache_mesh, inn);
+                                hl.Fill();
                             }
 
                         }
