@@ -92,10 +92,10 @@ namespace App.Meshing {
                     }
                 }
 
-                var contour = polylines.OrderByDescending(x => GeometryExtensions.GetLength(x)).First();
+                var contour = polylines.OrderByDescending(x => GeometryExtensions.GetLength(x)).FirstOrDefault();
 
                 var curves = new List<g4.PolyLine3d>();
-                if (contour.Count() > 3 && GeometryExtensions.GetLength(contour) >= angleCnstr)
+                if (contour != null && contour.Count() > 3 && GeometryExtensions.GetLength(contour) >= angleCnstr)
                 {
                     GeometryExtensions.CloseLoop(contour);
 
@@ -280,7 +280,7 @@ namespace App.Meshing {
             /// <returns>gemometry mesh</returns>
             public static g4.DMesh3 CreateCylinderMesh(bool isCapped) {
                 var mesh = new g4.DMesh3(true);
-                if (!isCapped)
+                if (isCapped)
                 {
                     var gen = new g4.CappedCylinderGenerator();
                     gen.Generate();
