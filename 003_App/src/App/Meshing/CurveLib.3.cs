@@ -63,7 +63,7 @@ public partial class CurveLib {
                     }
                 }
 
-                if (bg/bj.Sum() >= 0.05) {
+                if (bg/bj.Sum() >= w) {
                     bk = Enumerable.Repeat(1, bd.Count).ToList();
                     bl = Enumerable.Repeat(1, be.Count).ToList();
                     bm = Enumerable.Repeat(1, bf.Count).ToList();
@@ -167,7 +167,7 @@ public partial class CurveLib {
                     }
                 }
 
-                if (bh/bk.Sum() >= 0.05) {
+                if (bh/bk.Sum() >= x) {
                     bl = Enumerable.Repeat(1, be.Count).ToList();
                 }
                 else {
@@ -399,9 +399,10 @@ public partial class CurveLib {
                 do {
                     az = false;
                     foreach (var bb in au.ToList()) {
+                        var bc = aw;
                         if (CurveLib.PolylineTools.TryAppendLine(ref aw, bb, x)) {
                             au.Remove(bb);
-                            ax.Add(at[bb]);
+                            ax.Insert(ReferenceEquals(bc, aw) ? ax.Count : 0, at[bb]);
                             az = true;
                             break;
                         }
@@ -489,7 +490,7 @@ public partial class CurveLib {
                                         ax.AppendVertex(bl);
                                     else
                                         GeometryExtensions.InsertVertex(ax, 0, bl);
-                                    ay.Add(w[bh]);
+                                    ay.Insert(bd ? ay.Count : 0, w[bh]);
                                     bb.Enqueue((bl, bd));
                                     break;
                                 }
@@ -499,7 +500,7 @@ public partial class CurveLib {
                                         ax.AppendVertex(bk);
                                     else
                                         GeometryExtensions.InsertVertex(ax, 0, bk);
-                                    ay.Add(w[bh]);
+                                    ay.Insert(bd ? ay.Count : 0, w[bh]);
                                     bb.Enqueue((bk, bd));
                                     break;
                                 }
