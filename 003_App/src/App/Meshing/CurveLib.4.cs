@@ -264,7 +264,6 @@ namespace App.Meshing
                             }
                         }
 
-                        endWeights.Reverse();
                         weights.AddRange(endWeights);
                         offsetVectors.AddRange(endVectors);
                     }
@@ -443,8 +442,6 @@ namespace App.Meshing
 
                                 var backward = point - previousPoint;
 
-                                var forwardLength = forward.Length;
-                                var backwardLength = backward.Length;
                                 var tangent = current.GetTangent(k);
                                 var plane = new Plane3d(tangent, point); // 지정된 segment 의 수직평면
 
@@ -464,6 +461,8 @@ namespace App.Meshing
                                     backward = point - projected;
                                 }
 
+                                var forwardLength = forward.Length;
+                                var backwardLength = backward.Length;
                                 var forwardAngle = AngleToPlane(forward, plane, true);
                                 var forwardSlant = forwardLength / Math.Cos(forwardAngle);
                                 var forwardMean = (forwardLength + forwardSlant) / 2.0;
