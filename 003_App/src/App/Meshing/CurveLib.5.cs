@@ -23,7 +23,7 @@ namespace App.Meshing
 
                         foreach (var p in temp1)
                         {
-                            if (p[0] != p[p.Count - 1] && path[0] == path[path.Count - 1])
+                            if (p[0] != p[p.Count - 1] && path[0][0] == path[0][path[0].Count - 1])
                             {
 
                                 var a = p[0];
@@ -45,7 +45,7 @@ namespace App.Meshing
                         var temp1 = Clipper.SimplifyPaths(temp, 0.25, true);
                         foreach (var p in temp1)
                         {
-                            if (p[0] != p[p.Count - 1] && path[0] == path[path.Count - 1])
+                            if (p[0] != p[p.Count - 1] && path[0][0] == path[0][path[0].Count - 1])
                             {
                                 var a = p[0];
                                 p.Add(a);
@@ -71,7 +71,7 @@ namespace App.Meshing
 
                         foreach (var p in temp1)
                         {
-                            if (p[0] != p[p.Count - 1] && path[0] == path[path.Count - 1])
+                            if (p[0] != p[p.Count - 1] && path[0][0] == path[0][path[0].Count - 1])
                             {
                                 var a = p[0];
                                 p.Add(a);
@@ -92,7 +92,7 @@ namespace App.Meshing
 
                         foreach (var p in temp1)
                         {
-                            if (p[0] != p[p.Count - 1] && path[0] == path[path.Count - 1])
+                            if (p[0] != p[p.Count - 1] && path[0][0] == path[0][path[0].Count - 1])
                             {
 
                                 var a = p[0];
