@@ -60,6 +60,7 @@ namespace App.Meshing
             while (i <= e)
             {
                 list.Add(i);
+                if (jg == 0) break;
                 i += jg;
             }
             return list;
@@ -503,7 +504,7 @@ namespace App.Meshing
                 double t = (double)1e-6, double e = (double)1e-6,
                 double minimalErrorThreshold = (double)1e-6)
             {
-                var accuracy0 = VectorComparer.AreRelativelyClose(nu, nr, e, t);
+                var accuracy0 = VectorComparer.AreRelativelyClose(nu, nr, t, e);
                 var distance0 = VectorComparer.RootMeanSquaredError(nu, nr);
                 var cosSimilarity0 = VectorComparer.CosineSimilarity(nu, nr);
                 var b = accuracy0 || distance0 < minimalErrorThreshold || cosSimilarity0 > 0.999;
@@ -550,7 +551,7 @@ namespace App.Meshing
                         object item = list[i];
                         Type elementType = list.GetType().IsArray ?
                             list.GetType().GetElementType() :
-                            list.GetType().GetGenericArguments()[0];
+                            (list.GetType().GetGenericArguments().FirstOrDefault() ?? typeof(object));
 
                         if (item == null)
                         {
@@ -574,6 +575,7 @@ namespace App.Meshing
                         else
                         {
                             SanitizeRecursive(item, visited, fieldPath + StringTable.CachedText235() + i + StringTable.CachedText236(), nanInfList);
+                            if (item.GetType().IsValueType) list[i] = item;
                         }
                     }
                     return;
@@ -609,6 +611,7 @@ namespace App.Meshing
                         else
                         {
                             SanitizeRecursive(propValue, visited, propFieldPath, nanInfList);
+                            if (propValue.GetType().IsValueType) prop.SetValue(obj, propValue);
                         }
                     }
                 }
@@ -639,6 +642,7 @@ namespace App.Meshing
                     else
                     {
                         SanitizeRecursive(fieldValue, visited, fieldFieldPath, nanInfList);
+                        if (fieldValue.GetType().IsValueType) field.SetValue(obj, fieldValue);
                     }
                 }
             }
