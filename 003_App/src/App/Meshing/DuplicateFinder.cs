@@ -29,7 +29,7 @@ public class DuplicateFinder
 			}
 		}
 		return ("Unique values: [" + string.Join(StringTable.CachedText36(), uniqueItems)
-				+ @"], IsRepeated: [" + string.Join(StringTable.CachedText36(), isRepeated), uniqueItems, isRepeated);
+				+ @"], IsRepeated: [" + string.Join(StringTable.CachedText36(), isRepeated) + "]", uniqueItems, isRepeated);
 	}
 
 
