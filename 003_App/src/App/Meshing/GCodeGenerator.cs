@@ -785,12 +785,12 @@ namespace App.Meshing {
 			}
 			string gcode = StringTable.CachedText13();
 			// convert seconds to hours
-			if (ElapsedTime / 3600 > 1) {
+			if (ElapsedTime / 3600 >= 1) {
 				gcode = gcode + (((ElapsedTime - ElapsedTime % 3600) / 3600).ToString(StringTable.CachedText149()) + StringTable.CachedText150());
 				ElapsedTime = ElapsedTime % 3600;
 			}
 			// convert seconds to minutes
-			if (ElapsedTime / 60 > 1) {
+			if (ElapsedTime / 60 >= 1) {
 				gcode = gcode + (((ElapsedTime - ElapsedTime % 60) / 60).ToString(StringTable.CachedText149()) + StringTable.CachedText151());
 				ElapsedTime = ElapsedTime % 60;
 			}
