@@ -332,7 +332,9 @@ public static class GeometryExtensions
     /// </summary>
     public static PolyLine3d Clone(this PolyLine3d f)
     {
-        return FromVertexSources(f.Vertices);
+        var g = new PolyLine3d();
+        g.AppendVertices(f.Vertices, true);
+        return g;
     }
 
     /// <summary>
@@ -787,7 +789,6 @@ public static class GeometryExtensions
         var h = 0;
         foreach (var j in l.Components)
         {
-            f.SetTriangleGroups(j.Indices, h);
             var k = new DSubmesh3(f, j.Indices)
             {
                 OverrideGroupID = h,
