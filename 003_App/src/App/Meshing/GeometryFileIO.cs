@@ -55,7 +55,7 @@ namespace App.Meshing
 
         public static void SaveMesh(DMesh3 mesh, string filepath)
         {
-            string ext = Path.GetExtension(filepath)?.ToLower();
+            string ext = filepath != null && filepath.EndsWith(".mesh.gz", StringComparison.OrdinalIgnoreCase) ? ".mesh.gz" : Path.GetExtension(filepath)?.ToLower();
             bool isValid = writeFileTypes.Contains(ext);
             if (!isValid)
             {
@@ -177,7 +177,7 @@ namespace App.Meshing
 
         public static DMesh3 LoadMesh(string filepath)
         {
-            string ext = Path.GetExtension(filepath)?.ToLower();
+            string ext = filepath != null && filepath.EndsWith(".mesh.gz", StringComparison.OrdinalIgnoreCase) ? ".mesh.gz" : Path.GetExtension(filepath)?.ToLower();
             bool isValid = writeFileTypes.Contains(ext);
             if (!isValid)
             {
