@@ -7,7 +7,7 @@ public class JsonRangeParser
 	public (string, double[]) ParseRange(string json)
 	{
 		var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true }; //不区分大小写
-		var result = JsonSerializer.Deserialize<List<Dictionary<string, double>>>(json, options);
+		var result = JsonSerializer.Deserialize<List<Dictionary<string, double>>>(json, options)?.Select(d => new Dictionary<string, double>(d, StringComparer.OrdinalIgnoreCase)).ToList();
 		var result2 = new double[2];
 		if (result.Count < 2)
 		{
