@@ -111,7 +111,7 @@ public class MeshModel
 		{
 			this.Mesh = original.Mesh != null ? new DMesh3(original.Mesh) : new DMesh3();
 			this.MeshTree = null;
-			this.NativeHandle = IntPtr.Zero;
+			this.ReleaseNative();
 			this.AfterLoad();
 			this.Weights = original.Weights != null ? new List<double>(original.Weights) : null;
 			this.VertexColors = original.VertexColors != null ? new List<Color>(original.VertexColors) : null;
@@ -148,7 +148,7 @@ public class MeshModel
 			this.Saturation = original.Saturation;
 			this.Tolerance = original.Tolerance;
 			this.Reversed = original.Reversed;
-			this.Series8 = original.Series8;
+			this.Series8 = original.Series8 != null ? new List<double>(original.Series8) : null;
 			this.Ratio = original.Ratio;
 			this.Spacing = original.Spacing;
 			this.Factor = original.Factor;
@@ -297,7 +297,7 @@ public class MeshModel
 			newMesh.Tolerance = this.Tolerance;
 			newMesh.Reversed = this.Reversed;
 			newMesh.Markers = new List<TraceData.Marker>(this.Markers);
-			newMesh.Series8 = this.Series8;
+			newMesh.Series8 = new List<double>(this.Series8);
 			newMesh.Ratio = this.Ratio;
 			newMesh.Spacing = this.Spacing;
 			newMesh.Factor = this.Factor;
@@ -589,7 +589,7 @@ public class MeshModel
 			this.Values17 = other.Values17 != null ? new List<double>(other.Values17) : null;
 			this.Values19 = other.Values19 != null ? new List<double>(other.Values19) : null;
 			this.Scale = other.Scale;
-			this.VertexFactors = other.VertexFactors;
+			this.VertexFactors = other.VertexFactors != null ? new List<double>(other.VertexFactors) : null;
 		}
 
 		public bool IsClosed()
