@@ -22,7 +22,7 @@ public class MeshSampler
 		if (scalars.Count != mesh.VertexCount) { log += StringTable.CachedText119(); return (log, outsideY, d1); } 
 		if (strength == null) { log += StringTable.CachedText120(); return (log, outsideY, d1); } 
 
-		var inFrame = CurveLib.PolylineTools.ChooseSampleCount(mesh, scalars, strength, weight, 0, 1d);
+		var inFrame = CurveLib.PolylineTools.ChooseSampleCount(mesh, scalars, strength, weight, key, gridsize);
 		//return value
 		outsideY = inFrame.Item1;
 		d1 = inFrame.Item2;
