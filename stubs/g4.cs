@@ -129,6 +129,8 @@ namespace g4
 
         public Vector2f(float x, float y) { this.x = x; this.y = y; }
 
+        public static readonly Vector2f Zero = new(0, 0);
+
         public float this[int i]
         {
             get => i == 0 ? x : y;

@@ -234,7 +234,9 @@ namespace App.Meshing
 						NewVertexInfo info = new NewVertexInfo(copy, normal, color)
 						{
 							bHaveN = mesh.HasVertexNormals,
-							bHaveC = mesh.HasVertexColors
+							bHaveC = mesh.HasVertexColors,
+							uv = mesh.HasVertexUVs ? mesh.GetVertexUV(index) : Vector2f.Zero,
+							bHaveUV = mesh.HasVertexUVs
 						};
 						int newID = builder.AppendVertex(info);
 						grid.InsertPoint(newID, position);
