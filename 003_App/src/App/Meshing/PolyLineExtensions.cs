@@ -330,7 +330,7 @@ namespace App.Meshing
             if (polyline == null || polyline.VertexCount < 2)
                 throw new InvalidOperationException(StringTable.CachedText160());
 
-            return polyline.FindClosestPoint(point).Item2;
+            return (polyline.FindClosestPoint(point).Item1 - point).Length;
         }
         public static double DistanceTo(this Vector3d point, Vector3d other)
         {
