@@ -22,6 +22,11 @@ namespace g4
         }
     }
 
+    public struct CompactInfo
+    {
+        public int[] MapV;
+    }
+
     public enum MeshHints { None = 0, IsCompact = 1 }
 
     /// <summary>The optional parts of a mesh.</summary>
@@ -665,10 +670,12 @@ namespace g4
 
         // ---- whole mesh
 
-        /// <summary>Numbers the vertices, triangles and edges anew from 0, dropping the gaps that removals left.</summary>
-        public void CompactInPlace(bool bComputeCompactInfo = false)
+        /// <summary>Numbers the vertices, triangles and edges anew from 0, dropping the gaps that removals left; MapV gives each old vertex id its new one (-1 where removed).</summary>
+        public CompactInfo CompactInPlace(bool bComputeCompactInfo = false)
         {
-            if (IsCompact) return;
+            var info = new CompactInfo { MapV = new int[vertices.Count] };
+            for (int vid = 0, next = 0; vid < vertices.Count; vid++) info.MapV[vid] = vertexAlive[vid] ? next++ : -1;
+            if (IsCompact) return info;
             var compact = new DMesh3(this, true);
             vertices.Clear(); vertices.AddRange(compact.vertices);
             normals.Clear(); normals.AddRange(compact.normals);
@@ -686,6 +693,7 @@ namespace g4
             triangleCount = compact.triangleCount;
             edgeCount = compact.edgeCount;
             Changed();
+            return info;
         }
 
         public AxisAlignedBox3d GetBounds()

@@ -382,7 +382,13 @@ namespace App.Meshing
                     }
                     throw new NotSupportedException($"Triangle {triangleId} was cut {segmentsByPair.Count} times with {segmentCount} doubles, can't handle this");
                 }
-                builder.Mesh.CompactInPlace(false);
+                List<List<Index2i>> groupVertices = builder.EdgeGroups.Select(list => list.Where(builder.Mesh.IsEdge).Select(builder.Mesh.GetEdgeV).ToList()).ToList();
+                var compactInfo = builder.Mesh.CompactInPlace(true);
+                Func<int, int> compactedVertex = v => compactInfo.MapV[v] >= 0 ? compactInfo.MapV[v] : v;
+                for (int group = 0; group < groupVertices.Count; group++)
+                {
+                    builder.EdgeGroups[group] = groupVertices[group].Select(pair => builder.Mesh.FindEdge(compactedVertex(pair.a), compactedVertex(pair.b))).Where(e => e != -1).ToList();
+                }
                 int[] remap = new int[builder.Mesh.MaxVertexID];
                 for (int i = 0; i < builder.Mesh.MaxVertexID; i++)
                 {
