@@ -154,6 +154,7 @@ public class CurveLibTests
         var (cut, groups) = PolylineTools.StitchAndWeldSeams(mesh, [[Crossing(0, 1, 0), Crossing(0, 3, 0.5), Crossing(2, 3, 1)]]);
         Assert.Equal(6, cut.TriangleCount);
         Assert.Equal(2, groups.Single().Count);
+        Assert.All(groups.Single(), e => Assert.All(new[] { cut.GetEdgeV(e).a, cut.GetEdgeV(e).b }, v => Assert.Equal(0.5, cut.GetVertex(v).x)));
         var used = cut.TriangleIndices().SelectMany(t => new[] { cut.GetTriangle(t).a, cut.GetTriangle(t).b, cut.GetTriangle(t).c }).Distinct();
         Assert.Equal(7, used.Count());
         Assert.Equal(3, used.Count(v => cut.GetVertex(v).x == 0.5));
