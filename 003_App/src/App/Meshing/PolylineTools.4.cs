@@ -281,6 +281,7 @@ namespace App.Meshing
 
             public static List<DMesh3> GetNormalAngles(DMesh3 v, List<int> w)
             {
+                v = new DMesh3(v, false, true, true, true);
                 MeshEditor editor = new MeshEditor(v);
                 HashSet<int> tagEdges = new HashSet<int>();
                 foreach (var edgeID in w)
@@ -593,7 +594,7 @@ namespace App.Meshing
                     return new List<TraceData.Stroke>();
                 }
                 List<(TraceData.Stroke, double, int)> slicesWithZCoords = v.Select((s, i) => (s, s.ZLevel, i)).ToList();
-                slicesWithZCoords.Sort((a, b) => a.Item2.CompareTo(b.Item2));
+                slicesWithZCoords.Sort((a, b) => { int c = a.Item2.CompareTo(b.Item2); return c != 0 ? c : a.Item3.CompareTo(b.Item3); });
                 return slicesWithZCoords.Select(item => item.Item1).ToList();
             }
             public static List<TraceData.Node> AverageBoundsPoint(List<TraceData.Stroke> v)
