@@ -288,7 +288,7 @@ namespace App.Meshing
                     var r1 = base_weigh * 0.5;
                     var r = r1 / 2;
                     var normal = (Vector3d)mesh.GetVertexNormal(i);
-                    PolyLineExtensions.Negate(normal);
+                    normal = new Vector3d(-normal.x, -normal.y, -normal.z);
                     normal.Normalize();
 
                     var circle1 = GeometryExtensions.CreateCircle(mesh.GetVertex(i) + normal * (r1), normal, r);
@@ -325,7 +325,7 @@ namespace App.Meshing
                 {
                     var isBoundary = mesh.IsBoundaryVertex(vid);
                     var b1 = used.Contains(vid);
-                    var b2 = isBoundary;
+                    var b2 = checkIsBoundary && isBoundary;
                     if (!(b1 || b2))
                     {
                         used.Add(vid);
