@@ -26,8 +26,8 @@ namespace App.Meshing
             {
                 Clc.Add(Math.Sqrt(item.x * item.x + item.y * item.y + item.z * item.z));
             }
-            double 缩放系数 = Clc.Average();
-            double 最大值 = 1 / 缩放系数;
+            double 缩放系数 = Clc.Count > 0 ? Clc.Average() : 0;
+            double 最大值 = 缩放系数 > 0 ? 1 / 缩放系数 : 1;
             for (int i = 0; i < vertices.Count; i++)
             {
                 double num = 最大值 * vertices[i].x; 
