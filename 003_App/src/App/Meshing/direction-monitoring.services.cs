@@ -349,7 +349,7 @@ namespace App.Meshing;
 
             // Generate color coding for visualization
             for (int tid = 0; tid < mesh.TriangleCount; tid++) {
-                double weightedDirection = weightedWithBoundarediAClassification[tid].Height / weightedWithBoundaryediClassification[tid];
+                double weightedDirection = weightedWithBoundaryediClassification[tid] > 1e-12 ? weightedWithBoundarediAClassification[tid].Height / weightedWithBoundaryediClassification[tid] : 0.0;
 
                 // Initial direction coding
                 Vector3d colorCoding = weightedDirection * avg;
