@@ -155,6 +155,11 @@ public class CurveLibTests
         Assert.Equal(6, cut.TriangleCount);
         Assert.Equal(2, groups.Single().Count);
         Assert.All(groups.Single(), e => Assert.All(new[] { cut.GetEdgeV(e).a, cut.GetEdgeV(e).b }, v => Assert.Equal(0.5, cut.GetVertex(v).x)));
+
+        MeshModel.Sample Hit(int a, int b, double y) => new() { Index1 = mesh.FindEdge(a, b), Position = new(0.5, y, 0) };
+        var (split, _, inserted) = IsoCurveBuilder.SplitMeshAlongContours(mesh, [[Hit(0, 1, 0), Hit(0, 3, 0.5), Hit(2, 3, 1)]], Xs(mesh), [0.5]);
+        Assert.NotEmpty(inserted.Single());
+        Assert.All(inserted.Single(), e => Assert.All(new[] { split.GetEdgeV(e).a, split.GetEdgeV(e).b }, v => Assert.Equal(0.5, split.GetVertex(v).x)));
         var used = cut.TriangleIndices().SelectMany(t => new[] { cut.GetTriangle(t).a, cut.GetTriangle(t).b, cut.GetTriangle(t).c }).Distinct();
         Assert.Equal(7, used.Count());
         Assert.Equal(3, used.Count(v => cut.GetVertex(v).x == 0.5));

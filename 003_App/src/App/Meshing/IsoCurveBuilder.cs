@@ -939,7 +939,12 @@ namespace App.Meshing
                     }
                 }
             }
-            working.CompactInPlace();
+            List<List<Index2i>> insertedVertices = insertedByContour.Select(list => list.Where(working.IsEdge).Select(working.GetEdgeV).ToList()).ToList();
+            var compactInfo = working.CompactInPlace(true);
+            for (int i = 0; i < insertedVertices.Count; i++)
+            {
+                insertedByContour[i] = insertedVertices[i].Select(pair => working.FindEdge(compactInfo.MapV[pair.a], compactInfo.MapV[pair.b])).Where(e => e != -1).ToList();
+            }
 
             // Build welding map: merge vertices at the same position within mergeEps.
             int n = working.MaxVertexID;
