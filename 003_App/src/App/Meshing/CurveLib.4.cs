@@ -127,7 +127,7 @@ namespace App.Meshing
                             var offset = ownPoint - previousPoint; //  반대 방향으로
 
 
-                            PolyLineExtensions.Negate(offset);
+                            offset = -offset;
 
                             var length = offset.Length;
 
