@@ -75,7 +75,8 @@ namespace Core
             {
                 using (var iconstream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("AWPDramevik.Resources.AC_Gem.png"))
                 {
-                    return iconstream != null ? new System.Drawing.Bitmap(iconstream) : null;
+                    if (iconstream == null) return null;
+                    using (var loaded = new System.Drawing.Bitmap(iconstream)) return new System.Drawing.Bitmap(loaded);
                 }
             }
         }
