@@ -16,11 +16,11 @@ namespace Security.Tests;
 
 // The components on the geometry core, each solved behind the licence check: its own SolveCore through the stand-in's
 // data access, the inputs by the indices it registers.
-public class ComponentsPart2Tests : IDisposable
+public class GeometryComponentTests : IDisposable
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("security-part2").FullName;
+    private readonly string folder = Directory.CreateTempSubdirectory("geometry-components").FullName;
 
-    public ComponentsPart2Tests() => AppHost.SetCurrent(new AppHost(folder, string.Empty));
+    public GeometryComponentTests() => AppHost.SetCurrent(new AppHost(folder, string.Empty));
 
     public void Dispose() => Directory.Delete(folder, true);
 

@@ -17,13 +17,13 @@ using Rg = Rhino.Geometry;
 
 namespace Security.Tests;
 
-// The preview, mesh-data, polyline and parameter components of 001_Components (issue 10), their goo types and menus.
-public class ComponentsPart1Tests : IDisposable
+// The preview, mesh-data, polyline and parameter components of 001_Components, their goo types and menus.
+public class PreviewAndDataComponentTests : IDisposable
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("components-part1").FullName;
+    private readonly string folder = Directory.CreateTempSubdirectory("preview-components").FullName;
 
     // a user with no licence: the host refuses the components' solves, so the tests call their SolveCore themselves
-    public ComponentsPart1Tests() => Licensing.AppHost.SetCurrent(new Licensing.AppHost(folder, string.Empty));
+    public PreviewAndDataComponentTests() => Licensing.AppHost.SetCurrent(new Licensing.AppHost(folder, string.Empty));
 
     public void Dispose() => Directory.Delete(folder, true);
 
