@@ -18,7 +18,6 @@ using Rhino.Display;
 using Core;
 using ColorChannels = App.Meshing.MeshModel.WeightSet;
 using MeshData = App.Meshing.MeshModel.MeshSession;
-using cs_g4 = global::g4;
 
 namespace Components
 {
@@ -221,7 +220,7 @@ namespace Components
 			        }
 		        }
 
-		        dmesh.EnableVertexColors(cs_g4.Vector3f.Zero);
+		        dmesh.EnableVertexColors(g4.Vector3f.Zero);
 
 		        for (var i = 0; i < dmesh.MaxVertexID; ++i)
 		        {
@@ -232,7 +231,7 @@ namespace Components
 			        var b = 0.0f;
 			        if (hasChannelOne) g = (float)channelOne[i];
 			        if (hasChannelTwo) b = (float)channelTwo[i];
-			        var c = new cs_g4.Vector3f(r, g, b);
+			        var c = new g4.Vector3f(r, g, b);
 			        dmesh.SetVertexColor(i, c);
 		        }
 		        
@@ -261,7 +260,7 @@ namespace Components
 			        if (hasChannelFour) g = (float)channelFour[i];
 			        if (hasChannelFive) b = (float)channelFive[i];
 			        
-			        var c = new cs_g4.Vector3f(r, g, b);
+			        var c = new g4.Vector3f(r, g, b);
 			        dmesh.SetVertexColor(i, c);
 		        }
 
@@ -280,7 +279,7 @@ namespace Components
 		        if (hasChannelFour) meshData.Series5 = channelFourValues;
 		        if (hasChannelFive) meshData.Series6 = channelFiveValues;
 		      
-		        meshData.Rotation = cs_g4.Quaterniond.Identity;
+		        meshData.Rotation = g4.Quaterniond.Identity;
 		        
 		        var convexAngle = 45.0;
 		        var concaveAngle = false;
