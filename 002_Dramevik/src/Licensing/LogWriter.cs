@@ -33,7 +33,7 @@ internal static class LogWriter
         Write(LogEventLevel.Error, e, context, message, propertyValues);
     }
 
-    internal static string? DecryptValue(string source)
+    internal static string? EncryptValue(string source)
     {
         if (string.IsNullOrWhiteSpace(source))
             return source;

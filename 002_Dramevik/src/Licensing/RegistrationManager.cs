@@ -77,7 +77,7 @@ internal sealed partial class RegistrationManager : IDisposable
         var jsonString = JsonSerializer.Serialize(lic.SignedLicenses);
         var licenseB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonString));
 
-        LogWriter.LogInfo(msg, StringTable.GetText56(), LogWriter.DecryptValue(licenseB64));
+        LogWriter.LogInfo(msg, StringTable.GetText56(), LogWriter.EncryptValue(licenseB64));
     }
 
     private void RestoreSelectedOrganization()
@@ -169,7 +169,7 @@ internal sealed partial class RegistrationManager : IDisposable
             Licensing.AppHost.Current().Logger().Values().SelectedOrganizationID = organizationID;
             Licensing.AppHost.Current().Logger().Save();
 
-            LogWriter.LogInfo(StringTable.GetText64(), StringTable.GetText65(), LogWriter.DecryptValue(organizationID));
+            LogWriter.LogInfo(StringTable.GetText64(), StringTable.GetText65(), LogWriter.EncryptValue(organizationID));
         }
     }
 
