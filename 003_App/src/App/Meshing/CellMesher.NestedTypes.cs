@@ -587,10 +587,10 @@ public static partial class CellMesher
 
         internal bool BoundsOverlap(int k, int l)
         {
-            return !(MinX[k] < MaxX[l] - Tolerance)
-                && !(MaxX[k] > MinX[l] + Tolerance)
-                && !(MinY[k] < MaxY[l] - Tolerance)
-                && !(MaxY[k] > MinY[l] + Tolerance);
+            return !(MaxX[k] < MinX[l] - Tolerance)
+                && !(MinX[k] > MaxX[l] + Tolerance)
+                && !(MaxY[k] < MinY[l] - Tolerance)
+                && !(MinY[k] > MaxY[l] + Tolerance);
         }
 
         internal bool IsOccluded(int k, int l)

@@ -506,10 +506,10 @@ namespace App.Meshing
                         .SelectMany(face => state.IndicesOfFaceB(face))
                         .Select(vertex => state.VertexAt(vertex))
                         .ToList();
-                state.MaxX[x] = points.Min(a => a.X);
-                state.MinX[x] = points.Max(a => a.X);
-                state.MaxY[x] = points.Min(a => a.Y);
-                state.MinY[x] = points.Max(a => a.Y);
+                state.MinX[x] = points.Min(a => a.X);
+                state.MaxX[x] = points.Max(a => a.X);
+                state.MinY[x] = points.Min(a => a.Y);
+                state.MaxY[x] = points.Max(a => a.Y);
                 state.MinZ[x] = points.Min(a => a.Z);
                 state.MaxZ[x] = points.Max(a => a.Z);
             }
