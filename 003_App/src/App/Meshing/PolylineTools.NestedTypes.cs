@@ -328,7 +328,7 @@ namespace App.Meshing {
                     Vector3d pa = Mesh.GetVertex(a);
                     Vector3d pb = Mesh.GetVertex(b);
                     Vector3d pc = Mesh.GetVertex(c);
-                    return Vector3d.Cross(pb - pa, pc - pa).Dot(snapshot.Position) < 0;
+                    return Vector3d.Cross(pb - pa, pc - pa).Dot(snapshot.Normal) < 0;
                 }
 
                 internal void AddOrientedTriangle(int a, int b, int c, ref TriangleSnapshot snapshot) {

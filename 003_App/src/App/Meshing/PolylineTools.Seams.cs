@@ -75,7 +75,7 @@ namespace App.Meshing
                     var p0 = cutter.Mesh.GetVertex(snapshot.Index.a);
                     var p1 = cutter.Mesh.GetVertex(snapshot.Index.b);
                     var p2 = cutter.Mesh.GetVertex(snapshot.Index.c);
-                    snapshot.Position = g4.Vector3d.Cross(p1 - p0, p2 - p0);
+                    snapshot.Normal = g4.Vector3d.Cross(p1 - p0, p2 - p0);
                     var e0 = cutter.Mesh.GetEdge(triEdges.a);
                     var e1 = cutter.Mesh.GetEdge(triEdges.b);
                     var e2 = cutter.Mesh.GetEdge(triEdges.c);

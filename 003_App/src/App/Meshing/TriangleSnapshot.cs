@@ -13,7 +13,7 @@ namespace App.Meshing
             private struct TriangleSnapshot
             {
                 public g4.Index3i Index;
-                public g4.Vector3d Position;
+                public g4.Vector3d Normal;
                 public Dictionary<int, (int, int)> VertexMap;
             }
         }
