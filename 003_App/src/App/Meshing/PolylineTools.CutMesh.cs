@@ -95,7 +95,7 @@ namespace App.Meshing
                     nodes = kept;
                 }
                 TraceData.Graph graph = new TraceData.Graph();
-                graph.SetTolerance(isoValue);
+                graph.SetLevel(isoValue);
                 foreach (TraceData.Node node in nodes)
                 {
                     graph.AddNode(node);

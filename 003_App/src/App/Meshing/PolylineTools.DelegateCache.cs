@@ -79,7 +79,7 @@ namespace App.Meshing
                 internal double GetZ(Vec3 v) { return v.Z; }
                 internal double GetLength(g4.PolyLine3d v) { return GeometryExtensions.GetLength(v); }
                 internal double Identity(double v) { return v; }
-                internal double GetTolerance(TraceData.Graph v) { return v.GetTolerance(); }
+                internal double GetLevel(TraceData.Graph v) { return v.GetLevel(); }
                 internal IEnumerable<g4.Vector3d> GetVertices(TraceData.Node v) { return v.Shape.Vertices; }
                 internal int CountOf1(List<(int, int, int)> x) { return x.Count; }
                 internal double ScoreOf1(((int, int, int), double) x) { return x.Item2; }

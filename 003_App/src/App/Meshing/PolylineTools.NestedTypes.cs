@@ -169,7 +169,7 @@ namespace App.Meshing {
                         }
                     }
                     TraceData.Graph graph = new TraceData.Graph();
-                    graph.SetTolerance(level);
+                    graph.SetLevel(level);
                     foreach (TraceData.Node node in nodes) {
                         graph.AddNode(node);
                     }

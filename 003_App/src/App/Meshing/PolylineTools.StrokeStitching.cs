@@ -227,7 +227,7 @@ namespace App.Meshing
             {
                 public static List<TraceData.Stroke> StitchGraphs(List<TraceData.Graph> v, double w = 25, int? x = null) {
                     Console.WriteLine(StringTable.CachedText423());
-                    var y = new TraceData.Stitcher((v.Last().GetTolerance() - v.First().GetTolerance()) / v.Count, x, null);
+                    var y = new TraceData.Stitcher((v.Last().GetLevel() - v.First().GetLevel()) / v.Count, x, null);
                     foreach (var az in v) foreach (var av in az.GetRoots()) y.Place(av);
                     Console.WriteLine($"{StringTable.CachedText424()}{y.GetGroups().Count}");
                     y.SortGroups();

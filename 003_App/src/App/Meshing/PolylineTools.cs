@@ -775,7 +775,7 @@ namespace App.Meshing
                 ist.Heights.Sort();
                 ist.Results = new ConcurrentBag<TraceData.Graph>();
                 Parallel.For(0, ist.Heights.Count, ist.BuildContours);
-                return ist.Results.OrderBy(graph => graph.GetTolerance()).ToList();
+                return ist.Results.OrderBy(graph => graph.GetLevel()).ToList();
             }
         }
     }

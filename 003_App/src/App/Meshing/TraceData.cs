@@ -49,9 +49,9 @@ public static partial class TraceData
 	/// </summary>
 	public class Graph : MeshModel.Registry, IEnumerable<Node>
 	{
-		public void SetTolerance(double level) => this.Spacing = level;
+		public void SetLevel(double level) => this.Spacing = level;
 
-		public double GetTolerance() => this.Spacing;
+		public double GetLevel() => this.Spacing;
 
 		public void AddNode(Node node) => this.Add(node);
 
