@@ -53,11 +53,11 @@ public class CurveProfileComponent : LicensedComponent
     {
       Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Curve> ioAnimationTrajectories;
       f.GetDataTree<Grasshopper.Kernel.Types.GH_Curve>(StringTable.GetString479(), out ioAnimationTrajectories);
-      Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Number> ioFppdCutoffs = (Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Number>) null;
+      Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Number> ioFppdCutoffs = null;
       f.GetDataTree<Grasshopper.Kernel.Types.GH_Number>(StringTable.GetString481(), out ioFppdCutoffs);
-      Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Number> ioTrajectoryDotStrides = (Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Number>) null;
+      Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Number> ioTrajectoryDotStrides = null;
       f.GetDataTree<Grasshopper.Kernel.Types.GH_Number>(StringTable.GetString483(), out ioTrajectoryDotStrides);
-      Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_String> ioAnimationPointLabels = (Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_String>) null;
+      Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_String> ioAnimationPointLabels = null;
       f.GetDataTree<Grasshopper.Kernel.Types.GH_String>(StringTable.GetString485(), out ioAnimationPointLabels);
       Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.IGH_Goo> oDramevikPolies = new Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.IGH_Goo>();
       for (int index1 = 0; index1 < ioDramevikPolies.PathCount; ++index1)
@@ -123,16 +123,16 @@ public class CurveProfileComponent : LicensedComponent
             }
             polyList.Add(inputDramevikPoly.Copy());
             curveList.Add(CurveConverter.PolylineToCurve(inputDramevikPoly.Outline));
-            weightLists.Add(new List<double>((IEnumerable<double>) inputDramevikPoly.Values5));
-            overrideLists.Add(inputDramevikPoly.Values4 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values4) : new List<double>());
-            startFractionLists.Add(inputDramevikPoly.Values6 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values6) : new List<double>());
-            scaleFactorLists.Add(inputDramevikPoly.Values13 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values13) : new List<double>());
-            offsetLists.Add(inputDramevikPoly.Values7 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values7) : new List<double>());
-            segmentFactorLists.Add(inputDramevikPoly.Values1 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values1) : new List<double>());
-            firstChannelLists.Add(inputDramevikPoly.Values8 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values8) : new List<double>());
-            secondChannelLists.Add(inputDramevikPoly.Values9 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values9) : new List<double>());
-            thirdChannelLists.Add(inputDramevikPoly.Values10 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values10) : new List<double>());
-            fourthChannelLists.Add(inputDramevikPoly.Values11 != null ? new List<double>((IEnumerable<double>) inputDramevikPoly.Values11) : new List<double>());
+            weightLists.Add(new List<double>(inputDramevikPoly.Values5));
+            overrideLists.Add(inputDramevikPoly.Values4 != null ? new List<double>(inputDramevikPoly.Values4) : new List<double>());
+            startFractionLists.Add(inputDramevikPoly.Values6 != null ? new List<double>(inputDramevikPoly.Values6) : new List<double>());
+            scaleFactorLists.Add(inputDramevikPoly.Values13 != null ? new List<double>(inputDramevikPoly.Values13) : new List<double>());
+            offsetLists.Add(inputDramevikPoly.Values7 != null ? new List<double>(inputDramevikPoly.Values7) : new List<double>());
+            segmentFactorLists.Add(inputDramevikPoly.Values1 != null ? new List<double>(inputDramevikPoly.Values1) : new List<double>());
+            firstChannelLists.Add(inputDramevikPoly.Values8 != null ? new List<double>(inputDramevikPoly.Values8) : new List<double>());
+            secondChannelLists.Add(inputDramevikPoly.Values9 != null ? new List<double>(inputDramevikPoly.Values9) : new List<double>());
+            thirdChannelLists.Add(inputDramevikPoly.Values10 != null ? new List<double>(inputDramevikPoly.Values10) : new List<double>());
+            fourthChannelLists.Add(inputDramevikPoly.Values11 != null ? new List<double>(inputDramevikPoly.Values11) : new List<double>());
           }
         }
         List<Grasshopper.Kernel.Types.GH_Curve> aaList2 = new List<Grasshopper.Kernel.Types.GH_Curve>();
@@ -188,15 +188,15 @@ public class CurveProfileComponent : LicensedComponent
               this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, $"{StringTable.GetString496()}{num1}{StringTable.GetString447()}{num3}{StringTable.GetString501()}{vertexCount}{StringTable.GetString054()}");
               return;
             }
-            List<double> pielTextSize = (List<double>) null;
-            List<double> pielTextOpacity = (List<double>) null;
-            List<double> pielDashFraction = (List<double>) null;
-            List<double> pielTextPadding = (List<double>) null;
+            List<double> pielTextSize = null;
+            List<double> pielTextOpacity = null;
+            List<double> pielDashFraction = null;
+            List<double> pielTextPadding = null;
             if (hasLabels)
             {
               ColorChannels channels = new ColorChannels();
               string parseError;
-              if (!channels.TryParse((IEnumerable<string>) pielTexts, out parseError))
+              if (!channels.TryParse(pielTexts, out parseError))
               {
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, parseError);
                 return;
@@ -247,58 +247,58 @@ public class CurveProfileComponent : LicensedComponent
                 this.AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Error, StringTable.GetString506());
                 return;
               }
-              List<double> flrList = new List<double>((IEnumerable<double>) amVar.Values5);
-              List<double> ddflList = !flag1 ? (List<double>) null : new List<double>((IEnumerable<double>) amVar.Values4);
-              List<double> csfractList = (List<double>) null;
+              List<double> flrList = new List<double>(amVar.Values5);
+              List<double> ddflList = !flag1 ? null : new List<double>(amVar.Values4);
+              List<double> csfractList = null;
               if (amVar.Values6 != null && amVar.Values6.Count == vertices.Count)
               {
-                csfractList = new List<double>((IEnumerable<double>) amVar.Values6);
+                csfractList = new List<double>(amVar.Values6);
               }
               else
               {
                 List<double> lockeCsfs = startFractionLists[index5];
                 if (lockeCsfs != null && lockeCsfs.Count == curveList[index5].VertexCount)
-                  csfractList = new List<double>((IEnumerable<double>) lockeCsfs);
+                  csfractList = new List<double>(lockeCsfs);
               }
-              List<double> csfList = (List<double>) null;
+              List<double> csfList = null;
               if (amVar.Values13 != null && amVar.Values13.Count == vertices.Count)
               {
-                csfList = new List<double>((IEnumerable<double>) amVar.Values13);
+                csfList = new List<double>(amVar.Values13);
               }
               else
               {
                 List<double> lockeCsFracs = scaleFactorLists[index5];
                 if (lockeCsFracs != null && lockeCsFracs.Count == curveList[index5].VertexCount)
-                  csfList = new List<double>((IEnumerable<double>) lockeCsFracs);
+                  csfList = new List<double>(lockeCsFracs);
               }
               int count4 = Math.Max(0, vertices.Count - 1);
-              List<double> esFractList = (List<double>) null;
+              List<double> esFractList = null;
               if (amVar.Values7 != null && amVar.Values7.Count == vertices.Count)
               {
-                esFractList = new List<double>((IEnumerable<double>) amVar.Values7);
+                esFractList = new List<double>(amVar.Values7);
               }
               else
               {
                 List<double> lockeEsFracs = offsetLists[index5];
                 if (lockeEsFracs != null && lockeEsFracs.Count == curveList[index5].VertexCount)
-                  esFractList = new List<double>((IEnumerable<double>) lockeEsFracs);
+                  esFractList = new List<double>(lockeEsFracs);
               }
-              List<double> nsFFactors = (List<double>) null;
+              List<double> nsFFactors = null;
               if (amVar.Values1 != null && amVar.Values1.Count == count4)
               {
-                nsFFactors = new List<double>((IEnumerable<double>) amVar.Values1);
+                nsFFactors = new List<double>(amVar.Values1);
               }
               else
               {
                 List<double> lockeNsfFactors = segmentFactorLists[index5];
                 int num6 = Math.Max(0, curveList[index5].VertexCount - 1);
                 if (lockeNsfFactors != null && lockeNsfFactors.Count == num6)
-                  nsFFactors = new List<double>((IEnumerable<double>) lockeNsfFactors);
+                  nsFFactors = new List<double>(lockeNsfFactors);
               }
-              List<double> nsfFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.Values8) : (List<double>) null;
-              List<double> wettingSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.Values9) : (List<double>) null;
-              List<double> weCsFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.Values10) : (List<double>) null;
-              List<double> csSFracts = flag2 ? new List<double>((IEnumerable<double>) amVar.Values11) : (List<double>) null;
+              List<double> nsfFracts = flag2 ? new List<double>(amVar.Values8) : null;
+              List<double> wettingSFracts = flag2 ? new List<double>(amVar.Values9) : null;
+              List<double> weCsFracts = flag2 ? new List<double>(amVar.Values10) : null;
+              List<double> csSFracts = flag2 ? new List<double>(amVar.Values11) : null;
               g4.DCurve3 closestEmitterGeom = curveList[index5];
               List<double> closetEmitterFlows = weightLists[index5];
               closestEmitterGeom.DistanceSquared(vector3d, out int segmentIndex, out double segmentT);
@@ -321,10 +321,10 @@ public class CurveProfileComponent : LicensedComponent
                 double num10 = nsFFactors[index7];
                 List<double> collection = new List<double>(indexList.Count + 3);
                 collection.Add(num10);
-                collection.AddRange((IEnumerable<double>) Enumerable.Repeat<double>(0.0, indexList.Count + 1));
+                collection.AddRange(Enumerable.Repeat<double>(0.0, indexList.Count + 1));
                 collection.Add(num10);
                 nsFFactors.RemoveAt(index7);
-                nsFFactors.InsertRange(index7, (IEnumerable<double>) collection);
+                nsFFactors.InsertRange(index7, collection);
               }
               double val2 = segment.Extent > 1E-12 ? (segmentT + segment.Extent) / (2.0 * segment.Extent) : 0.0;
               double num11 = Math.Max(0.0, Math.Min(1.0, val2));
@@ -462,8 +462,8 @@ public class CurveProfileComponent : LicensedComponent
                 newPolyline.AppendVertex(vector3d1);
               amVar.Outline = newPolyline;
               amVar.Values5 = flrList;
-              amVar.Values2 = (List<double>) null;
-              amVar.Values3 = (List<double>) null;
+              amVar.Values2 = null;
+              amVar.Values3 = null;
               if (flag1)
                 amVar.Values4 = ddflList;
               if (csfractList != null)

@@ -57,7 +57,7 @@ public static class MeshConverter
 
     public static List<MeshModel.PolyLineSet> ToModels(List<TraceData.Model2> meshInfoParts)
     {
-        return Enumerable.ToList<MeshModel.PolyLineSet>(Enumerable.Select<TraceData.Model2, MeshModel.PolyLineSet>((IEnumerable<TraceData.Model2>)meshInfoParts, ToModel));
+        return Enumerable.ToList<MeshModel.PolyLineSet>(Enumerable.Select<TraceData.Model2, MeshModel.PolyLineSet>(meshInfoParts, ToModel));
     }
 
     public static MeshModel.PolyLineSet ToModel(TraceData.Model2 meshInfoPart)
@@ -117,7 +117,7 @@ public static class MeshConverter
 
     private static List<PolyLine3d> ToPolyLines(ICollection<TraceData.Layer> paths)
     {
-        return Enumerable.ToList<PolyLine3d>(Enumerable.Select<TraceData.Layer, PolyLine3d>((IEnumerable<TraceData.Layer>)paths, ToPolyLine));
+        return Enumerable.ToList<PolyLine3d>(Enumerable.Select<TraceData.Layer, PolyLine3d>(paths, ToPolyLine));
     }
 
     private static PolyLine3d ToPolyLine(TraceData.Layer path)
@@ -127,12 +127,12 @@ public static class MeshConverter
 
     private static List<Vector3d> ToVectors(ICollection<TraceData.Scale3> vertices)
     {
-        return Enumerable.ToList<Vector3d>(Enumerable.Select<TraceData.Scale3, Vector3d>((IEnumerable<TraceData.Scale3>)vertices, ToVector));
+        return Enumerable.ToList<Vector3d>(Enumerable.Select<TraceData.Scale3, Vector3d>(vertices, ToVector));
     }
 
     private static List<Vector3d> ToRVectors(ICollection<TraceData.Range> vertices)
     {
-        return Enumerable.ToList<Vector3d>(Enumerable.Select<TraceData.Range, Vector3d>((IEnumerable<TraceData.Range>)vertices, ToRVector));
+        return Enumerable.ToList<Vector3d>(Enumerable.Select<TraceData.Range, Vector3d>(vertices, ToRVector));
     }
 
     private static Vector3d ToVector(TraceData.Scale3 vertex)
@@ -198,7 +198,7 @@ public static class MeshConverter
 
     private static List<TraceData.Layer> ToDataPolyLines(ICollection<PolyLine3d> paths)
     {
-        return Enumerable.ToList<TraceData.Layer>(Enumerable.Select<PolyLine3d, TraceData.Layer>((IEnumerable<PolyLine3d>)paths, ToDataPolyLine));
+        return Enumerable.ToList<TraceData.Layer>(Enumerable.Select<PolyLine3d, TraceData.Layer>(paths, ToDataPolyLine));
     }
 
     private static TraceData.Layer ToDataPolyLine(PolyLine3d line)
@@ -212,7 +212,7 @@ public static class MeshConverter
 
     private static List<TraceData.Scale3> ToDataVectors(ICollection<Vector3d> vector3d)
     {
-        return Enumerable.ToList<TraceData.Scale3>(Enumerable.Select<Vector3d, TraceData.Scale3>((IEnumerable<Vector3d>)vector3d, ToDataVector));
+        return Enumerable.ToList<TraceData.Scale3>(Enumerable.Select<Vector3d, TraceData.Scale3>(vector3d, ToDataVector));
     }
 
     private static TraceData.Scale3 ToDataVector(Vector3d vector3d)
@@ -226,7 +226,7 @@ public static class MeshConverter
 
     private static List<TraceData.Range> ToDataRVectors(ICollection<Vector3d> vector3d)
     {
-        return Enumerable.ToList<TraceData.Range>(Enumerable.Select<Vector3d, TraceData.Range>((IEnumerable<Vector3d>)vector3d, ToDataRVector));
+        return Enumerable.ToList<TraceData.Range>(Enumerable.Select<Vector3d, TraceData.Range>(vector3d, ToDataRVector));
     }
 
     private static TraceData.Range ToDataRVector(Vector3d vector3d)
