@@ -562,14 +562,12 @@ namespace App.Meshing
 
                         if (item is double dItem)
                         {
-                            double val = dItem;
-                            double result = SanitizeDouble(val, fieldPath + StringTable.CachedText235() + i + StringTable.CachedText236(), nanInfList);
+                            double result = SanitizeDouble(dItem, fieldPath + StringTable.CachedText235() + i + StringTable.CachedText236(), nanInfList);
                             if (!dItem.Equals(result)) list[i] = result;
                         }
                         else if (item is float fItem)
                         {
-                            float val = fItem;
-                            float result = SanitizeFloat(val, fieldPath + StringTable.CachedText235() + i + StringTable.CachedText236(), nanInfList);
+                            float result = SanitizeFloat(fItem, fieldPath + StringTable.CachedText235() + i + StringTable.CachedText236(), nanInfList);
                             if (!fItem.Equals(result)) list[i] = result;
                         }
                         else
@@ -598,14 +596,12 @@ namespace App.Meshing
                         }
                         else if (propValue is double dVal)
                         {
-                            double val = dVal;
-                            double result = SanitizeDouble(val, propFieldPath, nanInfList);
+                            double result = SanitizeDouble(dVal, propFieldPath, nanInfList);
                             if (!dVal.Equals(result)) prop.SetValue(obj, result);
                         }
                         else if (propValue is float fVal)
                         {
-                            float val = fVal;
-                            float result = SanitizeFloat(val, propFieldPath, nanInfList);
+                            float result = SanitizeFloat(fVal, propFieldPath, nanInfList);
                             if (!fVal.Equals(result)) prop.SetValue(obj, result);
                         }
                         else
@@ -629,14 +625,12 @@ namespace App.Meshing
                     }
                     else if (fieldValue is double dVal)
                     {
-                        double val = dVal;
-                        double result = SanitizeDouble(val, fieldFieldPath, nanInfList);
+                        double result = SanitizeDouble(dVal, fieldFieldPath, nanInfList);
                         if (!dVal.Equals(result)) field.SetValue(obj, result);
                     }
                     else if (fieldValue is float fVal)
                     {
-                        float val = fVal;
-                        float result = SanitizeFloat(val, fieldFieldPath, nanInfList);
+                        float result = SanitizeFloat(fVal, fieldFieldPath, nanInfList);
                         if (!fVal.Equals(result)) field.SetValue(obj, result);
                     }
                     else
