@@ -185,9 +185,9 @@ namespace App.Meshing
                         n = new Vector3d(-n.x, -n.y, -n.z);
                     }
 
-                    tables.AngleDeltasA[INDEX] = Math.Acos(n.Dot(FromAbove)) * 180 / 3.141592653589793;
-                    tables.AngleDeltasB[INDEX] = Math.Acos(n.Dot(FromRight)) * 180 / 3.141592653589793;
-                    tables.ChordLengths[INDEX] = Math.Acos(n.Dot(FromFront)) * 180 / 3.141592653589793;
+                    tables.AngleDeltasA[INDEX] = Math.Acos(n.Dot(FromAbove)) * 180 / Math.PI;
+                    tables.AngleDeltasB[INDEX] = Math.Acos(n.Dot(FromRight)) * 180 / Math.PI;
+                    tables.ChordLengths[INDEX] = Math.Acos(n.Dot(FromFront)) * 180 / Math.PI;
 
                     Node2Tet2csOppPs[ELEMENT, INDEX] = tables.AngleDeltasA[INDEX];
                     Node2Tet2csZs[ELEMENT, INDEX] = tables.AngleDeltasB[INDEX];
