@@ -102,7 +102,7 @@ public class CurveLibTests
     public void JoinsSegmentsIntoPolylinesWithTheirLabels()
     {
         var lines = new List<Line3d> { new(new(1, 0, 0), new(1, 0, 0)), new(new(5, 5, 0), new(1, 0, 0)), new(new(0, 0, 0), new(1, 0, 0)) };
-        var joined = PolylineTools.ComputeUniformWeights(lines, 0.001);
+        var joined = PolylineTools.JoinIntoPolylines(lines, 0.001);
         Assert.Equal(new[] { 2, 3 }, joined.Select(p => p.VertexCount).OrderBy(n => n));
         var (labelled, labels) = PolylineTools.JoinLabeledLines(lines, [7, 8, 9]);
         Assert.Equal(new[] { 7, 9 }, labels.Single(l => l.Count == 2).OrderBy(n => n));
@@ -142,7 +142,7 @@ public class CurveLibTests
     public void ChainsEdgeCrossingsThroughSharedTriangles()
     {
         PolylineTools.EdgeCrossing Crossing(int from, int to, double y) => new() { StartId = from, EndId = to, Position = new(0.5, y, 0) };
-        var chained = PolylineTools.AverageBoundsPoint([Crossing(-1, 0, 0), Crossing(1, -1, 1), Crossing(0, 1, 0.5)]);
+        var chained = PolylineTools.ChainCrossings([Crossing(-1, 0, 0), Crossing(1, -1, 1), Crossing(0, 1, 0.5)]);
         Assert.Equal(new[] { 0, 0.5, 1 }, chained.Single().Vertices.Select(v => v.y).OrderBy(y => y));
     }
 

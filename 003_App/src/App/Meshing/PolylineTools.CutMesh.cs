@@ -65,7 +65,7 @@ namespace App.Meshing
                         VertexB = vertexB
                     });
                 }
-                List<PolyLine3d> polylines = ComputeUniformWeights(AverageBoundsPoint(crossings), 0.001).Where(settings.IsLongEnough).ToList();
+                List<PolyLine3d> polylines = JoinIntoPolylines(ChainCrossings(crossings), 0.001).Where(settings.IsLongEnough).ToList();
                 List<TraceData.Node> nodes = new List<TraceData.Node>();
                 foreach (PolyLine3d polyline in polylines)
                 {

@@ -328,7 +328,7 @@ public partial class CurveLib {
         }
 
         // 多条线段合并成尽可能少的折线
-        public static List<g4.PolyLine3d> ComputeUniformWeights(List<g4.Line3d> v, double w = 0.001) {
+        public static List<g4.PolyLine3d> JoinIntoPolylines(List<g4.Line3d> v, double w = 0.001) {
             if (v == null || v.Count == 0) return new List<g4.PolyLine3d>();
 
             var x = new List<g4.PolyLine3d>();
@@ -540,7 +540,7 @@ public partial class CurveLib {
         }
 
         // 接受多条折线,将其合并成尽可能少的折线
-        public static List<g4.PolyLine3d> ComputeUniformWeights(List<g4.PolyLine3d> v, double w = 0.001) {
+        public static List<g4.PolyLine3d> JoinIntoPolylines(List<g4.PolyLine3d> v, double w = 0.001) {
             if (v == null || v.Count == 0) return new List<g4.PolyLine3d>();
 
             var x = new List<g4.PolyLine3d>();

@@ -68,7 +68,7 @@ namespace App.Meshing {
                 {
                     for (int i = 0; i < tc.Slices.Length; i++)
                     {
-                        var comps = ComputeUniformWeights(tc.Slices[i], 0.001);
+                        var comps = JoinIntoPolylines(tc.Slices[i], 0.001);
 
                         foreach (var comp in comps)
                         {
@@ -83,7 +83,7 @@ namespace App.Meshing {
                 {
                     for (int i = 0; i < tc.Slices.Length; i++)
                     {
-                        var comps = ComputeUniformWeights(tc.Slices[i], 0.001);
+                        var comps = JoinIntoPolylines(tc.Slices[i], 0.001);
 
                         foreach (var comp in comps)
                         {
@@ -178,7 +178,7 @@ namespace App.Meshing {
                 {
                     for (int i = 0; i < state.Slices.Length; i++)
                     {
-                        var comps = ComputeUniformWeights(state.Slices[i], 0.001);
+                        var comps = JoinIntoPolylines(state.Slices[i], 0.001);
 
                         foreach (var comp in comps)
                         {
@@ -193,7 +193,7 @@ namespace App.Meshing {
                 {
                     for (int i = 0; i < state.Slices.Length; i++)
                     {
-                        var comps = ComputeUniformWeights(state.Slices[i], 0.001);
+                        var comps = JoinIntoPolylines(state.Slices[i], 0.001);
 
                         foreach (var comp in comps)
                         {

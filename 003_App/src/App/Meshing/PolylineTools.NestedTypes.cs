@@ -146,7 +146,7 @@ namespace App.Meshing {
                             });
                         }
                     }
-                    List<PolyLine3d> polylines = PolylineTools.ComputeUniformWeights(PolylineTools.AverageBoundsPoint(crossings), 0.001);
+                    List<PolyLine3d> polylines = PolylineTools.JoinIntoPolylines(PolylineTools.ChainCrossings(crossings), 0.001);
                     polylines = polylines.Where(IsLongEnough).ToList();
                     List<TraceData.Node> nodes = new List<TraceData.Node>();
                     for (int i = 0; i < polylines.Count; i++) {

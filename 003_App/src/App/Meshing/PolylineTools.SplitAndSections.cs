@@ -325,7 +325,7 @@ namespace App.Meshing
                 return splitMeshes;
             }
 
-            public static List<g4.PolyLine3d> AverageBoundsPoint(List<CurveLib.PolylineTools.EdgeCrossing> v)
+            public static List<g4.PolyLine3d> ChainCrossings(List<CurveLib.PolylineTools.EdgeCrossing> v)
             {
                 HashSet<CurveLib.PolylineTools.EdgeCrossing> visited = new HashSet<CurveLib.PolylineTools.EdgeCrossing>();
                 var result = new List<List<g4.Vector3d>>();
@@ -587,7 +587,7 @@ namespace App.Meshing
                 }
                 return oghLoopKeyFramesList;
             }
-            public static List<TraceData.Stroke> ComputeUniformWeights(List<TraceData.Stroke> v, double w = 0.0001)
+            public static List<TraceData.Stroke> SortByZLevel(List<TraceData.Stroke> v, double w = 0.0001)
             {
                 if (v == null)
                 {
@@ -597,7 +597,7 @@ namespace App.Meshing
                 slicesWithZCoords.Sort((a, b) => { int c = a.Item2.CompareTo(b.Item2); return c != 0 ? c : a.Item3.CompareTo(b.Item3); });
                 return slicesWithZCoords.Select(item => item.Item1).ToList();
             }
-            public static List<TraceData.Node> AverageBoundsPoint(List<TraceData.Stroke> v)
+            public static List<TraceData.Node> NodesByZLevel(List<TraceData.Stroke> v)
             {
                 List<TraceData.Node> ghPolyLinePointsList = new List<TraceData.Node>();
                 var ghSlicesOrderedByDist = v.OrderBy(curSlice => curSlice.ZLevel);

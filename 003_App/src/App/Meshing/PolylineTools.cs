@@ -566,7 +566,7 @@ namespace App.Meshing
                     for (var line = 0; line < slicer.Slices.Length; line++)
                     {
                         var slice = slicer.Slices[line];
-                        var joined = ComputeUniformWeights(slice, 0.001);
+                        var joined = JoinIntoPolylines(slice, 0.001);
                         foreach (var polyline3D in joined)
                         {
                             if (GeometryExtensions.IsClosed(polyline3D, 0.0001))
@@ -581,7 +581,7 @@ namespace App.Meshing
                     for (var i = 0; i < slicer.Slices.Length; i++)
                     {
                         var slice = slicer.Slices[i];
-                        var joined = ComputeUniformWeights(slice, 0.001);
+                        var joined = JoinIntoPolylines(slice, 0.001);
                         foreach (var polyline in joined)
                         {
 
@@ -639,7 +639,7 @@ namespace App.Meshing
                 for (var line = 0; line < builder.Slices.Length; line++)
                 {
                     var slice = builder.Slices[line];
-                    var joined = ComputeUniformWeights(slice, 0.001);
+                    var joined = JoinIntoPolylines(slice, 0.001);
                     var poly1 = joined.OrderByDescending(x => x.VertexCount).ToList().FirstOrDefault();
                     if (poly1 != null && poly1.VertexCount > 3)
                     {
