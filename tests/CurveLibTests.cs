@@ -171,7 +171,7 @@ public class CurveLibTests
         var mesh = Grid(2, 1);
         var loops = new List<List<int>> { new() { mesh.FindEdge(1, 4) } };
         var (byValue, byValueParts) = PolylineTools.SplitMeshByGroups(mesh, loops, Xs(mesh), [1.0]);
-        var (byGroup, byGroupParts) = PolylineTools.ClassifyVertices(mesh, loops);
+        var (byGroup, byGroupParts) = PolylineTools.SplitMeshByLoops(mesh, loops);
         var (seamed, seamedParts, changed) = PolylineTools.DuplicateSeamVertices(mesh, loops, Xs(mesh), [1.0]);
         Assert.All(new[] { byValueParts, byGroupParts, seamedParts }, parts => Assert.Equal(new[] { 2, 2 }, parts.Select(p => p.TriangleCount)));
         Assert.Equal(new[] { 9, 9, 8 }, new[] { byValue, byGroup, seamed }.Select(m => m.VertexCount));

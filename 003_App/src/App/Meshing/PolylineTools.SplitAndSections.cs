@@ -140,7 +140,7 @@ namespace App.Meshing
                 return (IghMesh, oghFlippedMeshFinalSplit.ToList());
             }
 
-            public static (DMesh3, List<DMesh3>) ClassifyVertices(DMesh3 v, List<List<int>> w)
+            public static (DMesh3, List<DMesh3>) SplitMeshByLoops(DMesh3 v, List<List<int>> w)
             {
                 DMesh3 IghMesh = new DMesh3(v, false, true, true, true);
 
@@ -279,7 +279,7 @@ namespace App.Meshing
                 return (IghMesh, oghFlippedMeshFinalSplit.ToList());
             }
 
-            public static List<DMesh3> GetNormalAngles(DMesh3 v, List<int> w)
+            public static List<DMesh3> SplitAlongEdges(DMesh3 v, List<int> w)
             {
                 v = new DMesh3(v, false, true, true, true);
                 MeshEditor editor = new MeshEditor(v);
