@@ -778,6 +778,19 @@ public static class GeometryExtensions
     }
 
     /// <summary>
+    /// Compacts the mesh in place and renumbers the edge ids held in each group to match, dropping edges that are gone.
+    /// </summary>
+    public static void CompactKeepingEdgeGroups(this DMesh3 f, List<List<int>> g)
+    {
+        var h = g.Select(j => j.Where(f.IsEdge).Select(f.GetEdgeV).ToList()).ToList();
+        var k = f.CompactInPlace(true);
+        for (var j = 0; j < h.Count; j++)
+        {
+            g[j] = h[j].Select(l => f.FindEdge(k.MapV[l.a], k.MapV[l.b])).Where(l => l != -1).ToList();
+        }
+    }
+
+    /// <summary>
     /// Separates the mesh into multiple meshes, by looking at the connectivity.
     /// </summary>
     public static DMesh3[] SplitConnectedComponents(this DMesh3 f)

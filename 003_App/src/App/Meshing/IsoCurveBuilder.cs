@@ -939,12 +939,7 @@ namespace App.Meshing
                     }
                 }
             }
-            List<List<Index2i>> insertedVertices = insertedByContour.Select(list => list.Where(working.IsEdge).Select(working.GetEdgeV).ToList()).ToList();
-            var compactInfo = working.CompactInPlace(true);
-            for (int i = 0; i < insertedVertices.Count; i++)
-            {
-                insertedByContour[i] = insertedVertices[i].Select(pair => working.FindEdge(compactInfo.MapV[pair.a], compactInfo.MapV[pair.b])).Where(e => e != -1).ToList();
-            }
+            working.CompactKeepingEdgeGroups(insertedByContour);
 
             // Build welding map: merge vertices at the same position within mergeEps.
             int n = working.MaxVertexID;

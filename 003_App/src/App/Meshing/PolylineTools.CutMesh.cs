@@ -382,13 +382,7 @@ namespace App.Meshing
                     }
                     throw new NotSupportedException($"Triangle {triangleId} was cut {segmentsByPair.Count} times with {segmentCount} doubles, can't handle this");
                 }
-                List<List<Index2i>> groupVertices = builder.EdgeGroups.Select(list => list.Where(builder.Mesh.IsEdge).Select(builder.Mesh.GetEdgeV).ToList()).ToList();
-                var compactInfo = builder.Mesh.CompactInPlace(true);
-                Func<int, int> compactedVertex = v => compactInfo.MapV[v] >= 0 ? compactInfo.MapV[v] : v;
-                for (int group = 0; group < groupVertices.Count; group++)
-                {
-                    builder.EdgeGroups[group] = groupVertices[group].Select(pair => builder.Mesh.FindEdge(compactedVertex(pair.a), compactedVertex(pair.b))).Where(e => e != -1).ToList();
-                }
+                builder.Mesh.CompactKeepingEdgeGroups(builder.EdgeGroups);
                 int[] remap = new int[builder.Mesh.MaxVertexID];
                 for (int i = 0; i < builder.Mesh.MaxVertexID; i++)
                 {

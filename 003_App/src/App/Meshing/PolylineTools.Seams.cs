@@ -275,20 +275,7 @@ namespace App.Meshing
                     }
                 }
 
-                var edgePairs = cutter.EdgeGroups.Select(group => group.Where(eid => cutter.Mesh.IsEdge(eid)).Select(eid => cutter.Mesh.GetEdgeV(eid)).ToList()).ToList();
-                var compactInfo = cutter.Mesh.CompactInPlace(true);
-                for (var groupIdx = 0; groupIdx < edgePairs.Count; groupIdx++)
-                {
-                    cutter.EdgeGroups[groupIdx].Clear();
-                    foreach (var ev in edgePairs[groupIdx])
-                    {
-                        var compactEdge = cutter.Mesh.FindEdge(compactInfo.MapV[ev.a], compactInfo.MapV[ev.b]);
-                        if (compactEdge != -1)
-                        {
-                            cutter.EdgeGroups[groupIdx].Add(compactEdge);
-                        }
-                    }
-                }
+                cutter.Mesh.CompactKeepingEdgeGroups(cutter.EdgeGroups);
 
                 // Perform spatial vertex weld
                 var remap = new int[cutter.Mesh.MaxVertexID];
