@@ -222,6 +222,26 @@ public class CellMesherTests
 
         var capped = CellMesher.BuildMeshLayout(m, mt, 4, true, 0.1, 0.3, new() { 0.2, 0.2 }, none, none, none, none, none, 0, 1, 10);
         Assert.All(capped.UvGroups.SelectMany(d => d), d => Assert.Equal(0.3, d));
+
+        // offset mode 4 keeps both ends of a lone strut
+        var shifted = CellMesher.BuildMeshLayout(m, mt, 4, true, 0.1, null, new() { 0.2, 0.2 }, none, none, none, none, none, 0, 4, 10);
+        Assert.All(shifted.Polylines, path => Assert.Equal(2, path.VertexCount));
+        Assert.All(shifted.UvGroups, d => Assert.Equal(diameter, Assert.Single(d), 9));
+    }
+
+    [Fact]
+    public void FilletedLayoutTakesEachDownwardStrutOnce()
+    {
+        var (a, t) = Stack();
+        var (m, mt) = CellMesher.BuildMesh(a, t, 0, false);
+        mt.ShellOrder[1] = 3; // the upper strut starts where the lower one ends
+        var none = new List<double>();
+
+        // a tolerance of 90 degrees turns both struts downwards
+        var layout = CellMesher.BuildMeshLayout(m, mt, 4, true, 0.1, null, new() { 0.2, 0.2 }, none, none, none, none, none, 2, 1, 90);
+
+        Assert.Equal(3, Assert.Single(layout.PolylineCache).VertexCount);
+        Assert.Equal(2, layout.UvGroups.Sum(d => d.Count));
     }
 
     [Fact]

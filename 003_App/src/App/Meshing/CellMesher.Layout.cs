@@ -1631,9 +1631,12 @@ namespace App.Meshing
                             if (flipped[k])
                             {
                                 reversed.Add (orientedAxes[k]);
-                                reversed.Add (orientedAxes[k - 1]);
                                 reversedIds.Add (strutOrder[k]);
-                                reversedIds.Add (strutOrder[k - 1]);
+                                if (!flipped[k - 1])
+                                {
+                                    reversed.Add (orientedAxes[k - 1]);
+                                    reversedIds.Add (strutOrder[k - 1]);
+                                }
                             }
                             else if (!flipped[k] && !flipped[k + 1])
                             {
@@ -1648,9 +1651,12 @@ namespace App.Meshing
                         if (flipped[k])
                         {
                             reversed.Add (orientedAxes[k]);
-                            reversed.Add (orientedAxes[k - 1]);
                             reversedIds.Add (strutOrder[k]);
-                            reversedIds.Add (strutOrder[k - 1]);
+                            if (!flipped[k - 1])
+                            {
+                                reversed.Add (orientedAxes[k - 1]);
+                                reversedIds.Add (strutOrder[k - 1]);
+                            }
                         }
                         else
                         {
@@ -1680,9 +1686,12 @@ namespace App.Meshing
                         {
                             if (flipped[k])
                             {
-                                reversed.Add (orientedAxes[k - 1]);
+                                if (!flipped[k - 1])
+                                {
+                                    reversed.Add (orientedAxes[k - 1]);
+                                    reversedIds.Add (strutOrder[k - 1]);
+                                }
                                 reversed.Add (orientedAxes[k]);
-                                reversedIds.Add (strutOrder[k - 1]);
                                 reversedIds.Add (strutOrder[k]);
                             }
                             else if (!flipped[k] && !flipped[k + 1])
@@ -1697,9 +1706,12 @@ namespace App.Meshing
 
                         if (flipped[k])
                         {
-                            reversed.Add (orientedAxes[k - 1]);
+                            if (!flipped[k - 1])
+                            {
+                                reversed.Add (orientedAxes[k - 1]);
+                                reversedIds.Add (strutOrder[k - 1]);
+                            }
                             reversed.Add (orientedAxes[k]);
-                            reversedIds.Add (strutOrder[k - 1]);
                             reversedIds.Add (strutOrder[k]);
                         }
                         else
@@ -1740,9 +1752,12 @@ namespace App.Meshing
                                         orientedAxes[k - 1] = previous;
                                     }
 
-                                    reversed.Add (orientedAxes[k - 1]);
+                                    if (!flipped[k - 1])
+                                    {
+                                        reversed.Add (orientedAxes[k - 1]);
+                                        reversedIds.Add (strutOrder[k - 1]);
+                                    }
                                     reversed.Add (orientedAxes[k]);
-                                    reversedIds.Add (strutOrder[k - 1]);
                                     reversedIds.Add (strutOrder[k]);
                                 }
                                 else if (!flipped[k] && !flipped[k + 1])
@@ -1765,9 +1780,12 @@ namespace App.Meshing
                                     orientedAxes[k - 1] = lastPrevious;
                                 }
 
-                                reversed.Add (orientedAxes[k - 1]);
+                                if (!flipped[k - 1])
+                                {
+                                    reversed.Add (orientedAxes[k - 1]);
+                                    reversedIds.Add (strutOrder[k - 1]);
+                                }
                                 reversed.Add (orientedAxes[k]);
-                                reversedIds.Add (strutOrder[k - 1]);
                                 reversedIds.Add (strutOrder[k]);
                             }
                             else
@@ -2019,7 +2037,7 @@ namespace App.Meshing
                     PolyLine3d path;
                     path = new PolyLine3d ();
                     path.AppendVertex (outlines[counter.ReadOffset][0]);
-                    if (outlines[counter.ReadOffset].VertexCount > 3)
+                    if (outlines[counter.ReadOffset].VertexCount > 1)
                     {
                         j = 0;
                         while (j < outlines[counter.ReadOffset].VertexCount - 2)
