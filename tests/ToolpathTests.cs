@@ -79,7 +79,17 @@ public class ToolpathTests
         }
         Assert.Equal(4, summary.Values.Count);
         Assert.True(summary.Values.Take(2).All(amount => amount > 0));
+        AssertOneCommandALine(gcode);
+
+        // a layer's field runs from the bottom loop, the sink, up to the top of the tube
+        TraceData.Mapping setup = ToolpathBuilder.ComputeSliceSetup(new DMesh3(mesh), rotation);
+        TraceData.Transform layer = ToolpathBuilder.ComputeToolpathLayer(new DMesh3(mesh), rotation, ones, setup, null, null);
+        Assert.Equal(10, layer.Yaw, 6);
     }
+
+    // each move stands on its own line, also where the header ends and where the moves end
+    private static void AssertOneCommandALine(string gcode) =>
+        Assert.All(gcode.Split(Environment.NewLine).Where(line => line.Contains(StringTable.CachedText260())), line => Assert.StartsWith(StringTable.CachedText260(), line));
 
     [Fact]
     public void ToolpathAndGCodeFromCurves()
@@ -108,6 +118,10 @@ public class ToolpathTests
         }
         Assert.Equal(3, report.Histogram.Count);
         Assert.True(report.Histogram[0] > 0 && report.Histogram[2] == 0);
+
+        var layer = new MeshModel.PolyLineSet { Outline = toolpath, Values5 = perVertex(1)[0], Values8 = perVertex(1)[0], Values9 = perVertex(1)[0], Values10 = perVertex(0)[0], Values11 = perVertex(0)[0], Values12 = perVertex(20)[0] };
+        var (layerGcode, _) = ToolpathBuilder.GenerateLayerGcode(new List<MeshModel.PolyLineSet> { layer }, GCodeGenerator.Create(GCodeGenerator.StrategyKind.Standard), new MeshModel.Tuning());
+        AssertOneCommandALine(layerGcode);
     }
 
     [Fact]

@@ -167,7 +167,7 @@ namespace App.Meshing
             }
             else
             {
-                initialDistances = MeshSolver.ComputeNormalizedFieldExcept(meshPointer, localizationData.Backward[localizationData.Count]);
+                initialDistances = MeshSolver.ComputeNormalizedFieldExcept(meshPointer, localizationData.Forward[localizationData.Count]);
             }
 
             var initialDistMax = initialDistances.Max();
@@ -629,7 +629,7 @@ namespace App.Meshing
             var middleBack = string.Join(Environment.NewLine, cp.Warnings);
             var end = string.Join(Environment.NewLine, cp.Notes);
 
-            var thermalGrid = front + middleBack + end;
+            var thermalGrid = string.Join(Environment.NewLine, front, middleBack, end);
 
 
             var toolheadMovements = new TraceData.Tile()
@@ -1203,7 +1203,7 @@ namespace App.Meshing
             );
 
 
-            string q_new = string.Concat(
+            string q_new = string.Join(Environment.NewLine,
                 string.Join(Environment.NewLine, cp.Labels),
                 string.Join(Environment.NewLine, cp.Warnings),
                 string.Join(Environment.NewLine, cp.Notes));
