@@ -223,6 +223,17 @@ public class GeometryComponentTests : IDisposable
         Assert.Equal(0.5, path.First().z, 9);
         Assert.Equal(2.5, path.Last().z, 9);
         Assert.True(path.Zip(path.Skip(1)).All(p => p.Second.z >= p.First.z - 1e-9));
+
+        // two tubes side by side: their tops are two highest points of the same value
+        Session two = Tube();
+        var second = Tube();
+        foreach (int v in second.Mesh.VertexIndices()) second.Mesh.SetVertex(v, second.Mesh.GetVertex(v) + new G.Vector3d(5, 0, 0));
+        new G.MeshEditor(two.Mesh).AppendMesh(second.Mesh);
+        two.Weights.AddRange(second.Weights);
+        two.Distances.AddRange(second.Distances);
+        access = Solve(new PolylineMeshComponent(), (0, new List<Session> { two }));
+        // one path round each tube, whose leftmost points lie at x = -1 and x = 4
+        Assert.Equal(new[] { -1.0, 4.0 }, ((GH_Structure<PolylineGoo>)access.Outputs[1]).AllData(true).Select(goo => Math.Round(goo.Value.Outline.Vertices.Min(v => v.x), 6)).Order());
     }
 
     [Fact]

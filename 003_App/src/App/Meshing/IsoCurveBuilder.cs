@@ -1429,9 +1429,8 @@ namespace App.Meshing
 
             // Values of explicit contour markers.
             List<double> markerValues = session.Markers
-                .Where(marker => marker.Kind == 2 || marker.Kind == 3)
+                .Where(marker => (marker.Kind == 2 || marker.Kind == 3) && session.Mesh.IsVertex(marker.Vertex))
                 .Select(marker => marker.Value)
-                .Distinct()
                 .OrderBy(value => value)
                 .ToList();
 
@@ -1532,8 +1531,7 @@ namespace App.Meshing
                     Vector3d zAx = new Vector3d(0, 0, 1);
                     foreach (Vector3d r in normals)
                     {
-                        r.Normalize();
-                        double f = Vector3d.AngleD(r, zAx);
+                        double f = Vector3d.AngleD(r.Normalized, zAx);
                         angles.Add(90.0 - f);
                     }
                     List<double> angleRange = CurveLib.VertexAverages(dMesh, angles);
@@ -1579,8 +1577,7 @@ namespace App.Meshing
                         Vector3d zAx = new Vector3d(0, 0, 1);
                         foreach (Vector3d r in normals)
                         {
-                            r.Normalize();
-                            double f = Vector3d.AngleD(r, zAx);
+                            double f = Vector3d.AngleD(r.Normalized, zAx);
                             angles.Add(90.0 - f);
                         }
                         List<double> angleRange = CurveLib.VertexAverages(dMesh, angles);
