@@ -125,6 +125,20 @@ public class ToolpathTests
     }
 
     [Fact]
+    public void ChannelsGoOnePerVertexAlsoWhereVertexIdsHaveGaps()
+    {
+        var mesh = new DMesh3();
+        mesh.AppendTriangle(new Index3i(mesh.AppendVertex(new Vector3d(20, 0, 0)), mesh.AppendVertex(new Vector3d(21, 0, 0)), mesh.AppendVertex(new Vector3d(20, 1, 0))));
+        new MeshEditor(mesh).AppendMesh(Tube());
+        mesh.RemoveTriangle(0);
+        List<double> channel = Enumerable.Range(0, mesh.VertexCount).Select(i => i / 256.0).ToList();
+
+        var (channels, _) = ToolpathBuilder.EncodeChannelsAsColors(mesh, channel);
+
+        Assert.Equal(channel, Assert.Single(channels));
+    }
+
+    [Fact]
     public void AStrategyRefusesAnExtruderItDoesNotHave()
     {
         Assert.Throws<Exception>(() => GCodeGenerator.Create(GCodeGenerator.StrategyKind.Perimeter, 1));

@@ -117,14 +117,13 @@ namespace App.Meshing
             double averageEdge = bounds.DiagonalLength / Math.Sqrt(mesh.TriangleCount);
             double width = 2 * averageEdge;
             session.Factor = width;
-            Vector3d[] positions = mesh.Vertices().ToArray();
             for (int s = 0; s < segmentVertices.Count; s++)
             {
                 List<int> segment = segmentVertices[s];
                 int segmentType = segmentTypes[s];
                 if (segment != null && segment.Count >= 2)
                 {
-                    List<Vector3d> points = segment.Select(v => positions[v]).ToList();
+                    List<Vector3d> points = segment.Select(v => mesh.GetVertex(v)).ToList();
                     if (segmentType == 0)
                     {
                         AddOffsetStrip(session, points, width);
@@ -415,14 +414,13 @@ namespace App.Meshing
             double averageEdge = bounds.DiagonalLength / Math.Sqrt(mesh.TriangleCount);
             double width = 2 * averageEdge;
             session.Factor = width;
-            Vector3d[] positions = mesh.Vertices().ToArray();
             for (int s = 0; s < segmentVertices.Count; s++)
             {
                 List<int> segment = segmentVertices[s];
                 int segmentType = segmentTypes[s];
                 if (segment != null && segment.Count >= 2)
                 {
-                    List<Vector3d> points = segment.Select(v => positions[v]).ToList();
+                    List<Vector3d> points = segment.Select(v => mesh.GetVertex(v)).ToList();
                     if (segmentType == 0)
                     {
                         AddOffsetStrip(session, points, width);

@@ -1275,14 +1275,16 @@ namespace App.Meshing
             mesh.EnableVertexColors(Vector3f.Zero);
 
             // Assign UVW data to the mesh
+            var index = 0;
             for (var I = 0; I < mesh.MaxVertexID; I++)
             {
                 if (!mesh.IsVertex(I)) continue;
 
-                var x = channels.Length is not 0 ? (float)channels[0][I] : 0;
-                var y = channels.Length > 1 ? (float)channels[1][I] : 0;
-                var z = channels.Length > 2 ? (float)channels[2][I] : 0;
+                var x = channels.Length is not 0 ? (float)channels[0][index] : 0;
+                var y = channels.Length > 1 ? (float)channels[1][index] : 0;
+                var z = channels.Length > 2 ? (float)channels[2][index] : 0;
                 mesh.SetVertexColor(I, new Vector3f(x, y, z));
+                index++;
             }
 
             // Make a simple mesh from the mesh, then prepare a new structure to hold UVW channels
