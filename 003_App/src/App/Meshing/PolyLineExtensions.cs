@@ -29,7 +29,7 @@ namespace App.Meshing
 
             return centroid / points.Count;
         }
-        public static void Negate(this Vector3d vector)
+        public static void Negate(this ref Vector3d vector)
         {
             vector.x = -vector.x;
             vector.y = -vector.y;

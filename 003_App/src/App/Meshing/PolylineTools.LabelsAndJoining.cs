@@ -648,7 +648,7 @@ public partial class CurveLib {
 
         // 用Ramer-Douglas-Peucker (RDP) 算法,对折线进行简化
         // 原则上w越大,减去但顶点数越多;反之亦然。
-        public static int SimplifyPolyline(g4.PolyLine3d v, double w) {
+        public static int SimplifyPolyline(ref g4.PolyLine3d v, double w) {
             int x = v.VertexCount;
             if (x < 3) return 0;
 
