@@ -160,6 +160,23 @@ public class GeometryCoreTests
         }
     }
 
+    [Fact]
+    public void AMeshFileWithTwoMeshesIsNotReadAsOne()
+    {
+        string path = TempFile(".mesh");
+        try
+        {
+            using (var writer = new BinaryWriter(File.Create(path)))
+                new GltfMeshWriter().Write(writer, new List<WriteMesh> { new(Tetrahedron(1)), new(Tetrahedron(2)) }, new WriteOptions());
+
+            Assert.Contains("found 2", Assert.Throws<Exception>(() => GeometryFileIO.LoadMesh(path)).Message);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
     [Theory]
     [InlineData(Mode.Zero)]
     [InlineData(Mode.One)]

@@ -23,44 +23,45 @@ internal class GltfMeshReader : IMeshReader //IMeshReader:g4接口 g4要求按�
 	{
 		try
 		{
-			var rs = ReadContext.Create(uri => throw new System.NotSupportedException()).ReadSchema2(stream).LogicalMeshes[0].Primitives[0];
-
-			var positions = rs.GetVertices(StringTable.CachedText10()).AsVector3Array().ToList().ConvertAll(v => new Vector3f(v.X, v.Y, v.Z));
-			var normal = rs.VertexAccessors.ContainsKey(StringTable.CachedText11())
-				? rs.GetVertices(StringTable.CachedText11()).AsVector3Array().ToList().ConvertAll(v => new Vector3f(v.X, v.Y, v.Z))
-				: null;
-			var uv = rs.VertexAccessors.ContainsKey(StringTable.CachedText12())
-				? rs.GetVertices(StringTable.CachedText12()).AsVector3Array().ToList().ConvertAll(v => new Vector3f(v.X, v.Y, v.Z))
-				: null;
-
-			List<float> listvalues = null;
-			try
+			foreach (var rs in ReadContext.Create(uri => throw new System.NotSupportedException()).ReadSchema2(stream).LogicalMeshes.SelectMany(mesh => mesh.Primitives))
 			{
-				var xxx = rs.GetVertices(StringTable.CachedText121()).AsScalarArray().ToList();
-				if(xxx != null) listvalues = xxx;
-			}
-			catch(System.Exception)
-			{
-				listvalues = null;
-			}
+				var positions = rs.GetVertices(StringTable.CachedText10()).AsVector3Array().ToList().ConvertAll(v => new Vector3f(v.X, v.Y, v.Z));
+				var normal = rs.VertexAccessors.ContainsKey(StringTable.CachedText11())
+					? rs.GetVertices(StringTable.CachedText11()).AsVector3Array().ToList().ConvertAll(v => new Vector3f(v.X, v.Y, v.Z))
+					: null;
+				var uv = rs.VertexAccessors.ContainsKey(StringTable.CachedText12())
+					? rs.GetVertices(StringTable.CachedText12()).AsVector3Array().ToList().ConvertAll(v => new Vector3f(v.X, v.Y, v.Z))
+					: null;
 
-			var tri = rs.GetIndices().ToList().ConvertAll(index => unchecked((int)index));
+				List<float> listvalues = null;
+				try
+				{
+					var xxx = rs.GetVertices(StringTable.CachedText121()).AsScalarArray().ToList();
+					if(xxx != null) listvalues = xxx;
+				}
+				catch(System.Exception)
+				{
+					listvalues = null;
+				}
 
-			if (listvalues != null)
-			{
-				builder.AppendNewMesh(GeometryExtensions.BuildMesh<Vector3f, int, Vector3f, Vector3f, Vector3f>(positions, tri, normal, uv, null, null));
-				builder.AppendMetaData(StringTable.CachedText9(), listvalues);
-			}
-			else
-			{
-				builder.AppendNewMesh(
-					GeometryExtensions.BuildMesh<Vector3f, int, Vector3f, Vector3f, Vector3f>(
-						positions,
-						tri,
-						normal,
-						uv,
-						null,
-						null));
+				var tri = rs.GetIndices().ToList().ConvertAll(index => unchecked((int)index));
+
+				if (listvalues != null)
+				{
+					builder.AppendNewMesh(GeometryExtensions.BuildMesh<Vector3f, int, Vector3f, Vector3f, Vector3f>(positions, tri, normal, uv, null, null));
+					builder.AppendMetaData(StringTable.CachedText9(), listvalues);
+				}
+				else
+				{
+					builder.AppendNewMesh(
+						GeometryExtensions.BuildMesh<Vector3f, int, Vector3f, Vector3f, Vector3f>(
+							positions,
+							tri,
+							normal,
+							uv,
+							null,
+							null));
+				}
 			}
 
 			return new IOReadResult(IOCode.Ok, StringTable.CachedText13());
