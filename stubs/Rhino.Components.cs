@@ -37,9 +37,11 @@ namespace Rhino.Commands
 namespace Rhino.DocObjects
 {
     /// <summary>A texture of the document: the bitmap it shows.</summary>
-    public class Texture
+    public class Texture : IDisposable
     {
         public Texture(Bitmap bitmap) => Bitmap = bitmap;
+
+        public void Dispose() { }
 
         public Bitmap Bitmap { get; }
     }
@@ -60,9 +62,11 @@ namespace Rhino.DocObjects.Tables
 namespace Rhino.Render
 {
     /// <summary>A render texture made from a bitmap; the stand-in renders nothing and keeps the bitmap.</summary>
-    public class RenderTexture
+    public class RenderTexture : IDisposable
     {
         public enum TextureGeneration { Disallow }
+
+        public void Dispose() { }
 
         private readonly Bitmap bitmap;
 
@@ -73,9 +77,11 @@ namespace Rhino.Render
         public Rhino.Render.SimulatedTexture SimulatedTexture(TextureGeneration generation) => new(bitmap);
     }
 
-    public class SimulatedTexture
+    public class SimulatedTexture : IDisposable
     {
         private readonly Bitmap bitmap;
+
+        public void Dispose() { }
 
         internal SimulatedTexture(Bitmap bitmap) => this.bitmap = bitmap;
 
@@ -90,9 +96,11 @@ namespace Rhino.Display
         public void DrawLine(Rhino.Geometry.Line line, Color color, int thickness) { }
     }
 
-    public partial class DisplayMaterial
+    public partial class DisplayMaterial : IDisposable
     {
         public DisplayMaterial() { }
+
+        public void Dispose() { }
 
         public DisplayMaterial(Color diffuse) => Diffuse = diffuse;
 
@@ -105,9 +113,11 @@ namespace Rhino.Display
         }
     }
 
-    public class DisplayBitmap
+    public class DisplayBitmap : IDisposable
     {
         public DisplayBitmap(Bitmap bitmap) => Bitmap = bitmap;
+
+        public void Dispose() { }
 
         public Bitmap Bitmap { get; }
     }

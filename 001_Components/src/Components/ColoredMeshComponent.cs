@@ -180,18 +180,19 @@ namespace Components
             {
                 if (_mode == StringTable.GetString704() && OutputMesh.TextureCoordinates.Count > 0)
                 {
-                    var mat = new Rhino.Display.DisplayMaterial();
-                    var gradient = MeshColourizer.CreateGradientStrip();
-                    var displayBitmap = new Rhino.Display.DisplayBitmap(gradient);
-                    var rhinoTexture = Rhino.Render.RenderTexture.NewBitmapTexture(gradient, RhinoDoc.ActiveDoc);
-                    var fake = rhinoTexture.SimulatedTexture(Rhino.Render.RenderTexture.TextureGeneration.Disallow);
-                    var texId = fake.Texture();
+                    using var mat = new Rhino.Display.DisplayMaterial();
+                    using var gradient = MeshColourizer.CreateGradientStrip();
+                    using var displayBitmap = new Rhino.Display.DisplayBitmap(gradient);
+                    using var rhinoTexture = Rhino.Render.RenderTexture.NewBitmapTexture(gradient, RhinoDoc.ActiveDoc);
+                    using var fake = rhinoTexture.SimulatedTexture(Rhino.Render.RenderTexture.TextureGeneration.Disallow);
+                    using var texId = fake.Texture();
                     mat.SetBitmapTexture(texId, true);
                     args.Display.DrawMeshShaded(OutputMesh, mat);
                 }
                 else
                 {
-                    args.Display.DrawMeshShaded(OutputMesh, new Rhino.Display.DisplayMaterial());
+                    using var plain = new Rhino.Display.DisplayMaterial();
+                    args.Display.DrawMeshShaded(OutputMesh, plain);
                 }
             }
 
