@@ -181,7 +181,7 @@ namespace Components
                 if (_mode == StringTable.GetString704() && OutputMesh.TextureCoordinates.Count > 0)
                 {
                     using var mat = new Rhino.Display.DisplayMaterial();
-                    using var gradient = MeshColourizer.CreateGradientStrip();
+                    var gradient = MeshColourizer.GradientStripBitmap;
                     using var displayBitmap = new Rhino.Display.DisplayBitmap(gradient);
                     using var rhinoTexture = Rhino.Render.RenderTexture.NewBitmapTexture(gradient, RhinoDoc.ActiveDoc);
                     using var fake = rhinoTexture.SimulatedTexture(Rhino.Render.RenderTexture.TextureGeneration.Disallow);
