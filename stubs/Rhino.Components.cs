@@ -66,11 +66,11 @@ namespace Rhino.Render
     {
         public enum TextureGeneration { Disallow }
 
-        public void Dispose() { }
-
         private readonly Bitmap bitmap;
 
         private RenderTexture(Bitmap bitmap) => this.bitmap = bitmap;
+
+        public void Dispose() { }
 
         public static RenderTexture NewBitmapTexture(Bitmap bitmap, RhinoDoc doc) => new(bitmap);
 
@@ -81,9 +81,9 @@ namespace Rhino.Render
     {
         private readonly Bitmap bitmap;
 
-        public void Dispose() { }
-
         internal SimulatedTexture(Bitmap bitmap) => this.bitmap = bitmap;
+
+        public void Dispose() { }
 
         public Rhino.DocObjects.Texture Texture() => new(bitmap);
     }
@@ -100,9 +100,9 @@ namespace Rhino.Display
     {
         public DisplayMaterial() { }
 
-        public void Dispose() { }
-
         public DisplayMaterial(Color diffuse) => Diffuse = diffuse;
+
+        public void Dispose() { }
 
         public Rhino.DocObjects.Texture BitmapTexture { get; private set; }
 
